@@ -1,0 +1,9 @@
+namespace BsqReader
+{
+    class Util
+    {
+        public static void ConvertToTRI(string file)
+        {
+        }
+    }
+}

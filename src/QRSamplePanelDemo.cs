@@ -1,0 +1,42 @@
+using Brimeto.Common;
+using UnityEngine;
+using UnityEngine.UI;
+using System;
+
+using TouchScript;
+using TouchScript.Gestures;
+using ZXing;
+
+public  class QRSamplePanelDemo : PanelBase
+{
+    public QRSamplePanelDemo()
+    {
+    }
+
+    /// <summary>
+    /// The hot-spot panel opens only when the QR dialog closes through its success callback, and it
+    /// takes the position and rotation the reader decoded.
+    /// </summary>
+    public  void OnButtonQrPosDemo()
+    {
+        try
+        {
+            QRPositionReader oDlg = LoadPanel<QRPositionReader>("Panels/QrCodePosReader");
+
+            oDlg.ShowModal(this,
+            delegate()
+            {
+                HotSpotPanelDemo _hotSpotPanel = PanelBase.LoadPanel<HotSpotPanelDemo>("Panels/HotSpotPanel");
+                _hotSpotPanel.ShowPanel(this, true);
+                _hotSpotPanel.SetAxes(oDlg.m_position, oDlg.m_rotation);
+            },
+            null);
+
+        }
+        catch (Exception e)
+        {
+            Debug.Log("OnQrPosDecoded error called ,panel dismiss");
+            MessageBox.ShowError(e.Message.ToString());
+        }
+    }
+}

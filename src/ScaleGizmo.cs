@@ -1,0 +1,21 @@
+using UnityEngine;
+
+public partial class ScaleGizmo : MonoBehaviour
+{
+    public bool XAxisActive {
+        // Reports activeInHierarchy, so this reads false while the gizmo itself is inactive, even
+        // if the axis was set active.
+        get { return XAxis.activeInHierarchy; }
+        set { XAxis.SetActive(value); }
+    }
+
+    public bool YAxisActive {
+        get { return YAxis.activeInHierarchy; }
+        set { YAxis.SetActive(value); }
+    }
+
+    public bool ZAxisActive {
+        get { return ZAxis.activeInHierarchy; }
+        set { ZAxis.SetActive(value); }
+    }
+}
