@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Brimeto.Core;
-using HoloToolkit.Unity;
 
 /// <summary>
 /// Transition table keyed by (state, input). Rows whose state is ANY_STATE match any current state.
@@ -64,7 +63,7 @@ public class StateManagerT<STATE, INPUT> where STATE : struct,IComparable where 
     }
   }
   
-  public virtual void Start(STATE nStartState,object oData)
+  public virtual void Start(STATE nStartState,object oData = null)
   {
     m_nCurrentState=nStartState;
 
@@ -73,7 +72,7 @@ public class StateManagerT<STATE, INPUT> where STATE : struct,IComparable where 
     _NotifyEnteringState(nStartState,default(INPUT),nStartState,oData);
   }
 
-  public virtual void NotifyDispatched(INPUT nInput,object oData)
+  public virtual void NotifyDispatched(INPUT nInput,object oData = null)
   {
     //...add action to dispatcher thread...
     UnitySingleton<UiDispatcher>.Instance().Dispatch(() => 
@@ -88,7 +87,7 @@ public class StateManagerT<STATE, INPUT> where STATE : struct,IComparable where 
   /// Must run on the main thread. An exact (state, input) row wins over an ANY_STATE row. With no
   /// match an error is returned and the state is unchanged.
   /// </summary>
-  public virtual Result Notify(INPUT nInput,object oData)
+  public virtual Result Notify(INPUT nInput,object oData = null)
   {
     //...verify we are in UI thread...
 	UnitySingleton<UiDispatcher>.Instance().VerifyOnMainThread();

@@ -1,0 +1,37 @@
+using System;
+using UnityEngine;
+
+/// <summary>
+/// Builds the root objects each scene holds, as Unity's scene files would: the app's start
+/// object and the singletons the code expects to find. The tests build the same scenes.
+/// </summary>
+public static class Scenes
+{
+  public static bool Build(string scene)
+  {
+    switch (scene)
+    {
+      case "samples":
+        BuildCommon();
+        return true;
+      case "bruno":
+        BuildCommon();
+        return true;
+      default:
+        return false;
+    }
+  }
+
+  /// <summary>The camera and event system both apps' scenes hold.</summary>
+  static void BuildCommon()
+  {
+    var camera = new GameObject("MainCamera");
+    camera.tag = "MainCamera";
+    camera.AddComponent<Camera>();
+    var events = new GameObject("EventSystem");
+    events.AddComponent<UnityEngine.EventSystems.EventSystem>();
+    events.AddComponent<UnityEngine.EventSystems.StandaloneInputModule>();
+    new GameObject("UiDispatcher").AddComponent<UiDispatcher>();
+    new GameObject("InputManager").AddComponent<InputManager>();
+  }
+}

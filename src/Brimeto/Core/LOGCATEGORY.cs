@@ -1,0 +1,12 @@
+namespace Brimeto.Core
+{
+    /// <summary>
+    /// Category of a logged message.
+    /// </summary>
+    public enum LOGCATEGORY
+    {
+        Information,
+        Warning,
+        Error
+    }
+}

@@ -1,0 +1,203 @@
+// The stand-in's driver for the host and the tests (no Unity here): reset the world, step frames,
+// feed keys and taps, click or type into a UI object found by path or visible text, and print the
+// screen: the active UI as an indented tree.
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace UnityStandIn
+{
+    public static class Driver
+    {
+        /// <summary>Destroys every object and forgets input, caches and preferences.</summary>
+        public static void Reset()
+        {
+            Engine.Reset();
+            Resources.ClearCache();
+            Input.s_held.Clear();
+            Input.EndFrame();
+            Input.s_touches.Clear();
+            PlayerPrefs.Forget();
+            Application.QuitRequested = false;
+        }
+
+        public static void Frames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                Engine.Step();
+                Input.EndFrame();
+            }
+        }
+
+        public static void Key(KeyCode key)
+        {
+            Input.s_down.Add(key);
+            Frames(1);
+        }
+
+        /// <summary>A finger (and the mouse) down at a screen point for one frame, then up.</summary>
+        public static void Tap(float x, float y)
+        {
+            Input.mousePosition = new Vector3(x, y, 0f);
+            Input.s_touches.Add(new Touch { fingerId = 0, position = new Vector2(x, y), phase = TouchPhase.Began, tapCount = 1 });
+            Input.s_down.Add(KeyCode.Mouse0);
+            Frames(1);
+            Input.s_touches[0] = new Touch { fingerId = 0, position = new Vector2(x, y), phase = TouchPhase.Ended, tapCount = 1 };
+            Frames(1);
+        }
+
+        public static string PathOf(GameObject go)
+        {
+            Transform t = go.transform;
+            string path = t.name;
+            for (t = t.parent; t != null; t = t.parent)
+            {
+                path = t.name + "/" + path;
+            }
+            return path;
+        }
+
+        /// <summary>An active object by its path (or the path's end), its visible text, or its name.</summary>
+        public static GameObject Find(string target)
+        {
+            GameObject[] active = Engine.AllGameObjects().Where(go => go.activeInHierarchy).ToArray();
+            return active.FirstOrDefault(go => PathOf(go) == target)
+                ?? active.FirstOrDefault(go => PathOf(go).EndsWith("/" + target))
+                ?? active.FirstOrDefault(go => go.GetComponent<Text>() != null && go.GetComponent<Text>().text != null && go.GetComponent<Text>().text.Trim() == target)
+                ?? active.FirstOrDefault(go => go.name == target);
+        }
+
+        /// <summary>Clicks the object (or the first clickable object above it), then runs a frame.</summary>
+        public static bool Click(string target)
+        {
+            GameObject go = Find(target);
+            if (go == null)
+            {
+                return false;
+            }
+            ExecuteEvents.ExecuteHierarchy(go, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+            Frames(1);
+            return true;
+        }
+
+        /// <summary>Types into an input field and ends the edit, then runs a frame.</summary>
+        public static bool Type(string target, string text)
+        {
+            GameObject go = Find(target);
+            InputField field = go == null ? null : go.GetComponentInParent<InputField>() ?? go.GetComponentInChildren<InputField>();
+            if (field == null)
+            {
+                return false;
+            }
+            field.text = text;
+            field.onEndEdit.Invoke(field.text);
+            Frames(1);
+            return true;
+        }
+
+        /// <summary>The active UI as an indented tree.</summary>
+        public static string Screen()
+        {
+            var sb = new StringBuilder();
+            foreach (GameObject root in Engine.Roots())
+            {
+                Print(root, 0, sb);
+            }
+            return sb.ToString();
+        }
+
+        static bool Shows(Component c)
+        {
+            return c is UIBehaviour || c is Canvas || c.GetType().Assembly != typeof(Component).Assembly;
+        }
+
+        static void Print(GameObject go, int depth, StringBuilder sb)
+        {
+            if (!go.activeInHierarchy || !go.GetComponentsInChildren<Component>().Any(Shows))
+            {
+                return;
+            }
+            sb.Append(new string(' ', depth * 2)).Append(go.name);
+            foreach (Component c in go.GetComponents<Component>())
+            {
+                switch (c)
+                {
+                    case Text text:
+                        sb.Append(" \"").Append(text.text).Append('"');
+                        break;
+                    case Button button:
+                        sb.Append(button.interactable ? " [button]" : " [button, disabled]");
+                        break;
+                    case Toggle toggle:
+                        sb.Append(toggle.isOn ? " [x]" : " [ ]");
+                        break;
+                    case InputField field:
+                        sb.Append(" [field: \"").Append(field.text).Append("\"]");
+                        break;
+                    case Slider slider:
+                        sb.Append(" [slider ").Append(slider.value).Append(']');
+                        break;
+                    default:
+                        if (c.GetType().Assembly != typeof(Component).Assembly && c.GetType().Name != go.name)
+                        {
+                            sb.Append(" <").Append(c.GetType().Name).Append('>');
+                        }
+                        break;
+                }
+            }
+            sb.AppendLine();
+            foreach (Transform child in go.transform)
+            {
+                Print(child.gameObject, depth + 1, sb);
+            }
+        }
+
+        /// <summary>Runs one host command; false on quit.</summary>
+        public static bool Command(string line, TextWriter output)
+        {
+            string[] parts = line.Trim().Split(new[] { ' ' }, 2);
+            string arg = parts.Length > 1 ? parts[1].Trim() : "";
+            switch (parts[0])
+            {
+                case "":
+                    return true;
+                case "quit":
+                    return false;
+                case "frames":
+                    Frames(int.Parse(arg));
+                    return true;
+                case "screen":
+                    output.Write(Screen());
+                    return true;
+                case "click":
+                    if (!Click(arg))
+                    {
+                        output.WriteLine("not found: " + arg);
+                    }
+                    return true;
+                case "type":
+                    string[] typeArgs = arg.Split(new[] { ' ' }, 2);
+                    if (!Type(typeArgs[0], typeArgs.Length > 1 ? typeArgs[1] : ""))
+                    {
+                        output.WriteLine("no input field: " + typeArgs[0]);
+                    }
+                    return true;
+                case "key":
+                    Key((KeyCode)Enum.Parse(typeof(KeyCode), arg, true));
+                    return true;
+                case "tap":
+                    string[] xy = arg.Split(' ');
+                    Tap(float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture));
+                    return true;
+                default:
+                    output.WriteLine("unknown command: " + parts[0] + " (frames N, screen, click X, type X TEXT, key K, tap X Y, quit)");
+                    return true;
+            }
+        }
+    }
+}

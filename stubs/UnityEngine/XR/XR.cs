@@ -1,0 +1,23 @@
+// Stand-in for UnityEngine.XR (no Unity here): no headset is present.
+namespace UnityEngine.XR
+{
+    public static class XRDevice
+    {
+        public static bool isPresent
+        {
+            get { return false; }
+        }
+    }
+
+    public static class XRSettings
+    {
+        public static bool enabled { get; set; }
+        public static string loadedDeviceName { get; private set; } = "";
+        public static string[] supportedDevices { get; } = new string[0];
+
+        public static void LoadDeviceByName(string[] prioritizedDeviceNameList)
+        {
+            loadedDeviceName = "";
+        }
+    }
+}
