@@ -11,6 +11,7 @@ public static class Program
   {
     string scene = args.Length > 0 ? args[0] : "samples";
     Driver.Reset();
+    UnityEngine.Application.persistentDataPath = System.IO.Path.Combine(UnityEngine.Application.RootPath, ".data", scene);
     if (!Scenes.Build(scene))
     {
       Console.Error.WriteLine("Unknown scene '" + scene + "': use samples or bruno.");

@@ -9,11 +9,18 @@ public partial class ARCoreMeshConstructor : MonoBehaviour, ISurfaceMeshConstruc
 {
 	protected Material m_oCurrentMaterial;
 	protected bool m_bDrawVisualMeshes = false;
+	/// <summary>
+	/// Parent of every plane object; hidden or shown with the render mode.
+	/// </summary>
+	protected GameObject m_oSurfaceObserverGameObject;
 	private partial class SurfaceEntry
 	{
 		public string m_Id;
 		public DateTime m_UpdateTime;
 		public TrackedPlane m_PlaneAnchor;
+		public GameObject m_Surface;
+		public List<Vector3> m_MeshVerticies;
+		public List<Vector3> m_PreviousMeshVerticies;
 	}
 	private List<SurfaceEntry> m_oSurfaces = new List<SurfaceEntry>();
 	/// <summary>
@@ -330,7 +337,7 @@ public partial class ARCoreMeshConstructor : MonoBehaviour, ISurfaceMeshConstruc
 	}
 	public void SetSpotlightModeOn()
 	{
-		SetRenderMode(RenderMaterial.WireFrame, UpdateRate.Fast);
+		SetRenderMode(RenderMaterial.WireFrameSpotlight, UpdateRate.Fast);
 	}
 
 	public void OnDestroy()

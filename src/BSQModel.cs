@@ -5,6 +5,8 @@ using Brimeto.Core;
 using UnityEngine;
 using BsqReader;
 using Mesh = UnityEngine.Mesh;
+using Material = UnityEngine.Material;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// BSQModel Load and instantiate a BSQ model
@@ -12,7 +14,7 @@ using Mesh = UnityEngine.Mesh;
 public partial class BSQModel : IModel
 {
     /// <summary>
-    /// Kept across loads; a later load that fails to parse falls back to the last reader held here.
+    /// The reader of the last load; null when that load's file did not parse.
     /// </summary>
     BsqReader.Reader m_bsqReader;
 
@@ -34,6 +36,18 @@ public partial class BSQModel : IModel
     bool _useMatrixShader = true;
     bool _instantiateMeshes = false;
     bool _loadEnabled=false;
+    GameObject ModelTemplate;
+    GameObject m_rootGameObject;
+
+    static T Instantiate<T>(T original) where T : UnityEngine.Object
+    {
+        return UnityEngine.Object.Instantiate(original);
+    }
+
+    static void Destroy(UnityEngine.Object obj)
+    {
+        UnityEngine.Object.Destroy(obj);
+    }
 
     public BSQModel()
     {
@@ -117,12 +131,12 @@ public partial class BSQModel : IModel
                 {
                     // The unpacked entry is written over the file at filePath, so that file is
                     // then read again below and holds the unpacked data from here on.
-                    var gzip = SharpCompress.Reader.GZip.GZipReader.Open(stream, SharpCompress.Common.Options.KeepStreamsOpen);
+                    var gzip = SharpCompress.Readers.GZip.GZipReader.Open(stream, new SharpCompress.Readers.ReaderOptions { LeaveStreamOpen = true });
                     while (gzip.MoveToNextEntry())
                     {
                         if (gzip.Entry.IsDirectory == false)
                         {
-                            Debug.Log(gzip.Entry.FilePath);
+                            Debug.Log(gzip.Entry.Key);
                             using (var toFile = System.IO.File.OpenWrite(filePath))
                             {
                                 gzip.WriteEntryTo(toFile);
@@ -144,10 +158,15 @@ public partial class BSQModel : IModel
                 modelLoadResult = Brimeto.Core.Result.FromException(ex);
             }
         }
-        if (parser != null)
+        //If Parser is not null, Reads data as a stream into reader.
+        try
         {
-            //If Parser is not null, Reads data as a stream into reader.
-            m_bsqReader = new BsqReader.Reader(parser);
+            m_bsqReader = parser != null ? new BsqReader.Reader(parser) : null;
+        }
+        catch (Exception ex)
+        {
+            m_bsqReader = null;
+            modelLoadResult = Brimeto.Core.Result.FromException(ex);
         }
         if (m_bsqReader != null)
         {
@@ -162,7 +181,7 @@ public partial class BSQModel : IModel
 
     public IEnumerator LoadModel(IDownloadData modelData, string resourcesPath, System.Action<Result> completedAction)
     {
-        yield return 1;
+        return LoadModel(modelData.m_sModelFilename, completedAction, null);
     }
 
     public void ResetModel()
@@ -528,6 +547,10 @@ public partial class BSQModel : IModel
 
     partial class BSQBBox
     {
+        public Vector3 center;
+        public Vector3 size;
+        public Vector3[] mCorners;
+
         /// <summary>
         /// Holds the eight corners of the box so it can be placed by any matrix, not only by
         /// translation and scale.

@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.IO;
 using System.Dynamic;
-using UnityExtras;
 
 public class BrunoServer : UnitySingleton<BrunoServer>, HTTPServerDelegate
 {

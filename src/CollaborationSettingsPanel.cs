@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Brimeto.Core;
-using Brimeto.Platform.CollaborationKit;
 using PRIROVEX.Collaboration;
 using UnityEngine;
 using UnityEngine.UI;

@@ -5,9 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using PRIROVEX.Collaboration;
-using PRIROVEX.Collaboration.Helpers;
 using UnityEngine;
-using UnityEngine.SpatialTracking;
 using UnityEngine.UI;
 
 public class CollaborationTab : TabItemBase, IAdvancedImageListDelegate

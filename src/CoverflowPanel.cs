@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.UI;
-using VRStandardAssets.Common;
 
 /// <summary>
 /// Lays out preview cards around a fractional scroll position (_coverPos, in item units), snaps it

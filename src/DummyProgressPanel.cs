@@ -2,7 +2,7 @@ using UnityEngine;
 using Brimeto;
 using Brimeto.Core;
 
-public delegate void UpdateEventDelegate( object sender, ProgressEventArgs evt);
+public delegate void UpdateEventDelegate( object sender, ProgressEventArgs evt = null);
 
 /// <summary>
 /// A panel with no UI: progress is ignored and the only state kept is whether CancelOperation was

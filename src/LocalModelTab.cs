@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Ara;
-using AOT;
-using Bruno;
-using Bruno.Collaboration;
-using Bruno.Embedded;
 using Brimeto.Core;
-using Brimeto.ValnoTecModelZoo;
 using UnityEngine;
 using UnityEngine.UI;
 

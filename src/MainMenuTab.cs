@@ -1,6 +1,3 @@
-using Ara;
-using Bruno;
-using Brimeto.ValnoTecModelZoo;
 using UnityEngine;
 using UnityEngine.UI;
 

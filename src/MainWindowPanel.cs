@@ -1,6 +1,5 @@
 using HoloToolkit.Unity;
 using UnityEngine;
-using UnityEngine.SpatialTracking;
 using UnityEngine.UI;
 
 /// <summary>

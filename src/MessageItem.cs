@@ -7,6 +7,7 @@ public partial class MessageItem : MonoBehaviour {
 	bool _toastComplete;
 	bool _toastDismissing;
 	RectTransformAnimation _dismissAnimation;
+	Vector3 _finalPos;
 	public float ToastTime = 3.0f;
 	public float SlideTime = 0.25f;
 	public float DecayTime = 10f;
@@ -140,6 +141,9 @@ public partial class MessageItem : MonoBehaviour {
 
 		float _startTime;
 		RectTransform _transform;
+		Vector3 _destVal;
+		Vector3 _startPos;
+		Vector3 _startScale;
 		bool _animationDone;
 		bool _animationStarted;
 

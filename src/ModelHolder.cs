@@ -17,6 +17,18 @@ public partial class ModelHolder : MonoBehaviour
 	public static float initialScale = 0.0254f ;
 	private IModel m_Model;
 	private float _preVRScale;
+	private Vector3 _preVRPos;
+	private Quaternion _preVRRotation;
+
+	protected GameObject m_modelRotationHolder;
+	protected GameObject m_modelDynamicHolder;
+
+	protected Vector3 _transitionStartPosition;
+	protected Vector3 _transitionPosition;
+	protected Quaternion _transitionStartRotation;
+	protected Quaternion _transitionRotation;
+	protected Vector3 _transitionStartScaleFull;
+	protected Vector3 _transitionScaleFull;
 	
 	protected float _transitionPositionStartedTime = 0.0f;
 	protected float _transitionPositionTime = 0.0f;

@@ -1,9 +1,6 @@
 using UnityEngine;
-using UnityEngine.AR.Experiences.Graphics;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
-using TouchScript;
-using TouchScript.Gestures;
 
 public partial class ModelOptionsPanel : PanelBase
 {

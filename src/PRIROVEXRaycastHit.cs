@@ -19,6 +19,54 @@ public partial struct PRIROVEXRaycastHit
         get;set;
     }
 
+    public Collider collider
+    {
+        get; set;
+    }
+
+    public float distance
+    {
+        get; set;
+    }
+
+    public Vector2 lightmapCoord
+    {
+        get; set;
+    }
+
+    public Rigidbody rigidbody
+    {
+        get; set;
+    }
+
+    public Vector2 textureCoord
+    {
+        get; set;
+    }
+
+    public Vector2 textureCoord2
+    {
+        get; set;
+    }
+
+    public Transform transform
+    {
+        get; set;
+    }
+
+    public int triangleIndex
+    {
+        get; set;
+    }
+
+    /// <summary>
+    /// The SimpleMeshCollider that refined the hit, or null.
+    /// </summary>
+    public SimpleMeshCollider simpleMeshCollider
+    {
+        get; set;
+    }
+
     public PRIROVEXRaycastHit(RaycastHit hit)
     {
         this.barycentricCoordinate = hit.barycentricCoordinate;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using Brimeto.MARTI;
 
 /// <summary>
 /// On-screen keyboard bound to a PRIROVEXInputField. Only one instance is current at a time, and

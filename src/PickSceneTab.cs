@@ -4,7 +4,6 @@ using UnityEngine.UI;
 using System.Collections.Generic;
 using System.Linq;
 using System;
-using D3;
 using System.Security.Cryptography;
 
 public class PickSceneTab : TabItemBase, IAdvancedImageListDelegate

@@ -2,7 +2,6 @@ using System.Collections.Generic; // IEnumerator, List
 using Brimeto.Core;
 using UnityEngine;
 using UnityEngine.UI; // For progression UI
-using Photon;
 
 public class ProgressPanel : PanelBase, IProgressPanel
 {

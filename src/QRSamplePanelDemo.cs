@@ -1,10 +1,7 @@
-using Brimeto.Common;
 using UnityEngine;
 using UnityEngine.UI;
 using System;
 
-using TouchScript;
-using TouchScript.Gestures;
 using ZXing;
 
 public  class QRSamplePanelDemo : PanelBase

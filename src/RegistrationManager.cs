@@ -1,4 +1,3 @@
-using Brimeto.Fieldlink.Interfaces;
 using UnityEngine;
 
 /// <summary>

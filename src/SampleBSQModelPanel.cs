@@ -1,9 +1,7 @@
-using Brimeto.Common;
 using Brimeto.Core;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
-using TouchScript;
 
 public class SampleBSQModelPanel : PanelBase
 {

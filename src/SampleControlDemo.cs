@@ -1,9 +1,6 @@
-using Brimeto.Common;
 using UnityEngine;
 using UnityEngine.UI;
 
-using TouchScript;
-using TouchScript.Gestures;
 
 public class SampleControlDemo : DlgBase
 {

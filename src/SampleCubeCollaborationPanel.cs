@@ -1,10 +1,6 @@
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
-using Brimeto.Common;
-using UnityEngine.AR.Experiences.Graphics;
-using TouchScript;
-using TouchScript.Gestures;
 using Brimeto.Core;
 
 partial class SampleCubeCollaborationPanel : DlgBase

@@ -1,9 +1,5 @@
-using Kudan.AR;
 using System;
 using Brimeto.Core;
-using Brimeto.Core.Logging;
-using Brimeto.SDK.Communication;
-using BrimetoCore.Panels;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -14,6 +10,9 @@ public partial class SampleGameManager : UnitySingleton<SampleGameManager> {
     protected SampleTConnectDemo m_BrimetoConnectPanel;
     protected SampleBSQModelPanel m_bsqModelPanel;
     protected SampleToolbeltPanel m_oPanelSampleToolbelt;
+    protected GameObject m_BrimetoConnectRegionsObject;
+    protected GameObject m_BrimetoConnectProjectsObject;
+    protected GameObject m_BrimetoConnectFoldersObject;
 
     public PanelBase currentPanel;
 
@@ -269,7 +268,7 @@ public partial class SampleGameManager : UnitySingleton<SampleGameManager> {
         }
 
         // Instantiate throws if the resource is missing, since Resources.Load then returns null.
-        m_BrimetoConnectRegionsObject = GameObject.Instantiate(Resources.Load("Panels/ConnectRegionBroswer")) as GameObject;
+        m_BrimetoConnectRegionsObject = GameObject.Instantiate(Resources.Load("Panels/ConnectRegionBrowser")) as GameObject;
     }
 
     protected void _ExitBrimetoConnectRegionsState() {
@@ -285,7 +284,7 @@ public partial class SampleGameManager : UnitySingleton<SampleGameManager> {
             m_BrimetoConnectProjectsObject = null;
         }
 
-        m_BrimetoConnectProjectsObject = GameObject.Instantiate(Resources.Load("Panels/ConnectProjectBrowser")) as GameObject;
+        m_BrimetoConnectProjectsObject = GameObject.Instantiate(Resources.Load("Panels/ConnectProjectsBrowser")) as GameObject;
     }
 
     protected void _ExitBrimetoConnectProjectsListingState() {

@@ -1,11 +1,8 @@
 using System;
 using Brimeto.Core;
-using Brimeto.Core.Logging;
-using Brimeto.SDK.Communication;
 using UnityEngine;
 using UnityEngine.UI;
 using PRIROVEX.Collaboration;
-using PRIROVEX.Control.Selection;
 
 public class SampleModelManagementPanel : DlgBase
 {

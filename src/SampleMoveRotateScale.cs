@@ -1,6 +1,4 @@
 using Brimeto.Core;
-using Brimeto.Core.Logging;
-using Brimeto.SDK.Communication;
 using UnityEngine;
 using UnityEngine.UI;
 using PRIROVEX.Collaboration;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using tiltBrush;
 using PRIROVEX;
 
 partial class SnapCursorBehavior : CursorBehaviour {

@@ -153,8 +153,8 @@ public class StateManagerT<STATE, INPUT> where STATE : struct,IComparable where 
     {
       if (EnterStateEvent!=null)
       {
-        // GetInvocationList works on a copy, so a handler that throws can be logged and
-        // unsubscribed mid-loop while the rest still run.
+        // Each handler runs on its own, so a handler that throws is logged while the rest still
+        // run, and it stays subscribed for the next state.
         foreach(Delegate d in EnterStateEvent.GetInvocationList())
         {
           EnterState oDel = (EnterState)d;
@@ -165,7 +165,6 @@ public class StateManagerT<STATE, INPUT> where STATE : struct,IComparable where 
           catch(Exception e)
           {
             Result.LogException(e);
-            EnterStateEvent -= oDel;
           }
         }
       }
@@ -194,7 +193,6 @@ public class StateManagerT<STATE, INPUT> where STATE : struct,IComparable where 
           catch (Exception e)
           {
             Result.LogException(e);
-            LeaveStateEvent -= oDel;
           }
         }
       }

@@ -3,6 +3,8 @@ using UnityEngine;
 public partial class StatusPanelManager : UnitySingleton<StatusPanelManager>
 {
     private const float DistanceFromCamera = 1f;
+    private System.Collections.Generic.List<GameObject> _visibleToasts;
+    private GameObject _itemTemplate;
 
     public StatusPanelManager()
     {

@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using UnityEngine.UI.Extensions;
 using UI = UnityEngine.UI;
 
 public partial class TabItemButton : MonoBehaviour

@@ -134,6 +134,28 @@ public static partial class TransformUtils
 
 
     /// <summary>
+    /// Splits a translation-rotation-scale matrix into its parts. A mirroring matrix (negative
+    /// determinant) gives a negative x scale.
+    /// </summary>
+    public static void Decompose4x4Matrix(Matrix4x4 m, out Vector3 position, out Quaternion rotation, out Vector3 scale)
+    {
+        position = new Vector3(m.m03, m.m13, m.m23);
+        Vector3 x = m.GetColumn(0);
+        Vector3 y = m.GetColumn(1);
+        Vector3 z = m.GetColumn(2);
+        scale = new Vector3(x.magnitude, y.magnitude, z.magnitude);
+        if (Vector3.Dot(Vector3.Cross(x, y), z) < 0)
+        {
+            scale.x = -scale.x;
+            x = -x;
+        }
+        if (y.sqrMagnitude > 0 && z.sqrMagnitude > 0)
+            rotation = Quaternion.LookRotation(z, y);
+        else
+            rotation = Quaternion.identity;
+    }
+
+    /// <summary>
     /// An easy to use function to determine whether a scale Vector is a flip transform.
     /// </summary>
     public static bool HasFlipTransform(Vector3 scaleVec)

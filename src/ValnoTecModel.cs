@@ -12,7 +12,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 
 using Brimeto.Core;
-using UI.Widgets;
 
 using Debug = UnityEngine.Debug;
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Json;
 using System.Xml.Serialization;
-using ProtoBuf;
 using Brimeto.Core;
 
 public static class ValnotecModelIO

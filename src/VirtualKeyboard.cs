@@ -2,7 +2,6 @@ using UnityEngine;
 using Brimeto.Core;
 using System;
 using UnityEngine.UI;
-using Brimeto.MARTI;
 
 
 /// <summary>

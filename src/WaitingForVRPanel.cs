@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.XR;
-using Dusk2;
 
 /// <summary>
 /// Panel shown while no headset is detected; closes as soon as one appears, or lets the user

@@ -43,6 +43,19 @@ namespace Tests
     }
 
     [Fact]
+    public void HandlerThatThrowsStaysSubscribed()
+    {
+      StartDispatcher();
+      var sm = new TestStateManager();
+      sm.AddState(SM_STATE.ANY, SM_INPUT.Cancel, SM_STATE.Start);
+      int calls = 0;
+      sm.EnterStateEvent += (o, i, n, d) => { calls++; throw new System.InvalidOperationException("no data"); };
+      sm.Start(SM_STATE.Explore);
+      sm.Notify(SM_INPUT.Cancel);
+      Assert.Equal(2, calls);
+    }
+
+    [Fact]
     public void DuplicateRowIsRejected()
     {
       var sm = new TestStateManager();

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.Physics, RaycastHit and LayerMask (no Unity here): ray casts against
 // the colliders of the active scene, with layers and masks. Layer names: Unity's built-in ones
-// and the layers the code names (Model, SurfaceMesh).
+// and the layers the code names (Model, SurfaceMesh, PanelCursor).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,6 +44,17 @@ namespace UnityEngine
         public Vector2 textureCoord
         {
             get { return m_UV; }
+        }
+
+        // The stand-in's meshes have no second UV set and nothing is lightmapped: both are zero.
+        public Vector2 textureCoord2
+        {
+            get { return Vector2.zero; }
+        }
+
+        public Vector2 lightmapCoord
+        {
+            get { return Vector2.zero; }
         }
 
         public Vector3 barycentricCoordinate
@@ -137,6 +148,7 @@ namespace UnityEngine
             names[5] = "UI";
             names[8] = "Model";
             names[9] = "SurfaceMesh";
+            names[10] = "PanelCursor";
             return names;
         }
 

@@ -115,8 +115,18 @@ namespace UnityStandIn
                     {
                         continue;
                     }
-                    if (typeof(Delegate).IsAssignableFrom(f.FieldType) || typeof(UnityEngine.Events.UnityEventBase).IsAssignableFrom(f.FieldType))
+                    if (typeof(Delegate).IsAssignableFrom(f.FieldType))
                     {
+                        continue;
+                    }
+                    if (typeof(UnityEngine.Events.UnityEventBase).IsAssignableFrom(f.FieldType))
+                    {
+                        var fromEvent = (UnityEngine.Events.UnityEventBase)f.GetValue(from);
+                        var toEvent = (UnityEngine.Events.UnityEventBase)f.GetValue(to);
+                        if (fromEvent != null && toEvent != null)
+                        {
+                            toEvent.m_PersistentCalls.AddRange(fromEvent.m_PersistentCalls.Select(c => ((Object)Map(c.target, map, 0), c.method, c.argument)));
+                        }
                         continue;
                     }
                     f.SetValue(to, Map(f.GetValue(from), map, 0));

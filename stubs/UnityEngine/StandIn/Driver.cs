@@ -23,6 +23,7 @@ namespace UnityStandIn
             Input.s_touches.Clear();
             PlayerPrefs.Forget();
             Application.QuitRequested = false;
+            GoogleARCore.Session.Forget();
         }
 
         public static void Frames(int count)
@@ -194,8 +195,12 @@ namespace UnityStandIn
                     string[] xy = arg.Split(' ');
                     Tap(float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture));
                     return true;
+                case "plane":
+                    float[] p = arg.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                    GoogleARCore.Session.AddPlane(new Vector3(p[0], p[1], p[2]), p[3], p[4], p.Length > 5 ? p[5] : 0f);
+                    return true;
                 default:
-                    output.WriteLine("unknown command: " + parts[0] + " (frames N, screen, click X, type X TEXT, key K, tap X Y, quit)");
+                    output.WriteLine("unknown command: " + parts[0] + " (frames N, screen, click X, type X TEXT, key K, tap X Y, plane X Y Z SIZEX SIZEZ [YAW], quit)");
                     return true;
             }
         }

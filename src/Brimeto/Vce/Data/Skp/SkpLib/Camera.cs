@@ -94,8 +94,7 @@ namespace Brimeto.Vce.Data.Skp.SkpLib
             return false;
         }
         /// <summary>
-        /// The up vector is read through dX/dY/dZ, while the points use X/Y/Z. The result of
-        /// SetOrientation is not passed back to the caller.
+        /// The result of SetOrientation is not passed back to the caller.
         /// </summary>
         public void SetOrientation(Point3D position, Point3D target, Vector3D up_vector)
         {
@@ -107,9 +106,9 @@ namespace Brimeto.Vce.Data.Skp.SkpLib
             cam_target.Y = target.Y;
             cam_target.Z = target.Z;
             SkpVector3D cam_up;
-            cam_up.X = up_vector.dX;
-            cam_up.Y = up_vector.dY;
-            cam_up.Z = up_vector.dZ;
+            cam_up.X = up_vector.X;
+            cam_up.Y = up_vector.Y;
+            cam_up.Z = up_vector.Z;
             CameraAPI.SetOrientation(m_Handle, ref cam_pos, ref cam_target, ref cam_up);
         }
 

@@ -1,0 +1,10 @@
+/// <summary>
+/// How the surface meshes are drawn.
+/// </summary>
+public enum RenderMaterial
+{
+    WireFrame,
+    WireFrameSpotlight,
+    Occlusion,
+    Hidden
+}

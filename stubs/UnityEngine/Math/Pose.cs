@@ -1,0 +1,15 @@
+// Stand-in for UnityEngine.Pose (no Unity here): a position and a rotation.
+namespace UnityEngine
+{
+    public struct Pose
+    {
+        public Vector3 position;
+        public Quaternion rotation;
+
+        public Pose(Vector3 position, Quaternion rotation)
+        {
+            this.position = position;
+            this.rotation = rotation;
+        }
+    }
+}
