@@ -33,5 +33,8 @@ public static class Scenes
     events.AddComponent<UnityEngine.EventSystems.StandaloneInputModule>();
     new GameObject("UiDispatcher").AddComponent<UiDispatcher>();
     new GameObject("InputManager").AddComponent<InputManager>();
+    new GameObject("SurfaceObserverManager").AddComponent<SurfaceObserverManager>();
+    new GameObject("UnifiedCamera").AddComponent<UnifiedCamera>();
+    new GameObject("CursorManager").AddComponent<CursorManager>();
   }
 }

@@ -207,7 +207,7 @@ public class BrunoServer : UnitySingleton<BrunoServer>, HTTPServerDelegate
 			break;
 		case "/model/scene":
 			ret = SetModelScene(fromHost, queryParams["modelid"], queryParams["scenename"], Vector3FromString(queryParams["pos"]), QuaternionFromString(queryParams["rot"]), 
-				queryParams["scale"], queryParams["newmode"] == "1" ? RoomManager.RoomMode.ImmersiveMode : RoomManager.RoomMode.WindowMode, float.Parse(queryParams["transitiontime"]));
+				queryParams["scale"], queryParams["newmode"] == "1" ? RoomManager.RoomMode.ImmersiveMode : RoomManager.RoomMode.ExploreMode, float.Parse(queryParams["transitiontime"]));
 			break;
 		case "/model/datastarted":
 			ret = SetModelDataStarted(queryParams["modelid"]);

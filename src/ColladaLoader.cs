@@ -7,8 +7,7 @@ using UnityEngine.Rendering;
 
 using Collada141;
 
-using SharpCompress.Reader;
-using SharpCompress.Common;
+using SharpCompress.Readers;
 
 public partial class ColladaLoader : IModel
 {
@@ -27,12 +26,16 @@ public partial class ColladaLoader : IModel
     // file stuff
     string _daeDir;
 
+    GameObject _rootGO;
+
     // assorted data
     Dictionary<string, object> _loadCache; // geom and groups!
     Dictionary<string, Mesh> _meshCache;
     Dictionary<string, string[]> _matSymCache; // material slots for each mesh (no sharing)
     Dictionary<string, Material> _matCache; // cache of materials
     Dictionary<string, Vector2[]> _vec2Cache;
+    Dictionary<string, Vector3[]> _vec3Cache;
+    Dictionary<string, GameObject> _nodeCache;
 
     const bool _duplicateGeometry = false;
 
@@ -80,7 +83,7 @@ public partial class ColladaLoader : IModel
         using (Stream zipStream = PlatformUtils.OpenFile(zipFile))
         {
             // Unzip file!
-            var reader = ReaderFactory.Open(zipStream, Options.KeepStreamsOpen);
+            var reader = ReaderFactory.Open(zipStream, new ReaderOptions { LeaveStreamOpen = true });
 
             string zipPath = Path.Combine(Path.GetDirectoryName(zipFile), "modeldata");
             if (PlatformUtils.DoesFolderExist(zipPath))
@@ -97,7 +100,7 @@ public partial class ColladaLoader : IModel
                     resultFile(null);
                     yield break;
                 }
-                string outPath = reader.Entry.IsDirectory ? null : Path.Combine(zipPath, reader.Entry.FilePath);
+                string outPath = reader.Entry.IsDirectory ? null : Path.Combine(zipPath, reader.Entry.Key);
                 if (outPath != null && _IsInsideFolder(zipPath, outPath))
                 {
                     if (outPath.ToLower().EndsWith(fileExt))
@@ -286,8 +289,19 @@ public partial class ColladaLoader : IModel
         return true;
     }
 
+    public bool GetLayerVisibility(string layerName)
+    {
+        return true;
+    }
+
+    public string GetScenePreviewFile(string sceneName)
+    {
+        return null;
+    }
+
     public void ResetModel()
     {
+        if (_matCache != null)
         foreach (var mat in _matCache)
         {
             if (mat.Value != null)
@@ -299,6 +313,7 @@ public partial class ColladaLoader : IModel
                 UnityEngine.Object.Destroy(mat.Value);
             }
         }
+        if (_meshCache != null)
         foreach (var mesh in _meshCache)
         {
             UnityEngine.Object.Destroy(mesh.Value);
@@ -468,8 +483,8 @@ public partial class ColladaLoader : IModel
                 posInput = v;
                 if (_loadCache.ContainsKey(v.source))
                 {
-                    Collada141.vertices verts = _loadCache[v.source] as Collada141.vertices;
-                    foreach (InputLocal iv in verts.input)
+                    Collada141.vertices vertsElem = _loadCache[v.source] as Collada141.vertices;
+                    foreach (InputLocal iv in vertsElem.input)
                     {
                         InputLocalOffset newOff = null;
                         if (iv.semantic == "POSITION")
@@ -570,8 +585,8 @@ public partial class ColladaLoader : IModel
             flipTriangles(triInds, 0);
         if (twoSided)
         {
-            int[] temp = _appendVals(triInds, triInds);
-            flipTriangles(temp, triInds.Length + 1);
+            int[] temp = _appendVals(triInds, triInds, triInds.Length);
+            flipTriangles(temp, triInds.Length);
             triInds = temp;
         }
         ret.SetTriangles(triInds, subMesh);

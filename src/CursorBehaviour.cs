@@ -5,6 +5,10 @@ public partial class CursorBehaviour : MonoBehaviour
     public bool showCursor = true;
     public bool supportsOrientation = true;
 
+    // The cursors shown while the finger is up (tapped) and while it is pressed
+    public GameObject fingerTappedCursorType;
+    public GameObject fingerPressedCursorType;
+
     public virtual void setFingerTappedCursorposition(Vector3 position, Quaternion orientation, PRIROVEXRaycastHit hit)
     {
         setCursorActive(fingerTappedCursorType, true);

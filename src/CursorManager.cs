@@ -7,6 +7,17 @@ using UnityEngine.UI;
 // Manages which cursors or highlighting should be used based on what the raycast from the user's head is hitting in the scene
 public partial class CursorManager : UnitySingleton<CursorManager> {
 
+    // The cursor prefabs (replaced by scene instances in Start)
+    public GameObject defaultCursor;
+    public GameObject UICursor;
+
+    // The cursor shown this frame, where it goes, and the last panel hit
+    private GameObject currentCursor;
+    private Vector3 cursorPosition;
+    private Quaternion cursorOrientation;
+    private PRIROVEXRaycastHit? _lastHit;
+    private GameObject _lastHitUIObject;
+
     private float nDistance = 0.0f; // How far away is our ray hit point ?
     private float nCursorOffset = 0.0f; // What is the thickness of the 3d cursor (so we can place the 3d cursor on top of the hit)
 

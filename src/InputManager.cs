@@ -25,8 +25,8 @@ public class InputManager : UnitySingleton<InputManager>
     public INPUTMODE m_nInputMode = INPUTMODE.Gaze;
 
     /// <summary>
-    /// Distance in front of the camera, in metres, at which a finger on the screen is placed in
-    /// the world: about where a hand would be.
+    /// Distance from the camera, in metres, at which a finger on the screen is placed in the
+    /// world: about where a hand would be.
     /// </summary>
     public float m_nFingerDistance = 0.5f;
 
@@ -128,8 +128,8 @@ public class InputManager : UnitySingleton<InputManager>
     }
 
     /// <summary>
-    /// The finger in the world: the point m_nFingerDistance along the ray through it, while it is
-    /// down and on the frame it lifts; null otherwise.
+    /// The finger in the world: the point m_nFingerDistance from the camera towards it, while it
+    /// is down and on the frame it lifts; null otherwise.
     /// </summary>
     public Vector3? GetFingerPosition()
     {
@@ -138,7 +138,8 @@ public class InputManager : UnitySingleton<InputManager>
         {
             return null;
         }
-        return oCamera.ScreenPointToRay(GetFirstTouchPosition()).GetPoint(m_nFingerDistance);
+        Ray oRay = oCamera.ScreenPointToRay(GetFirstTouchPosition());
+        return oCamera.transform.position + oRay.direction * m_nFingerDistance;
     }
 
     /// <summary>

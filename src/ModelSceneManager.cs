@@ -13,7 +13,10 @@ public partial class ModelSceneManager :UnitySingleton<ModelSceneManager>
     /// </summary>
     public delegate void onCollaborationNeeded(ModelHolder modelHolder, int networkId, string relativePath);
     public delegate void onDeleteNetWorkEntity(ModelHolder modelHolder);
+    public delegate void ModelPositionChanged(string modelID, Vector3 position, Quaternion rotation, float scale);
+    public delegate void OnModelPlaced(string modelID, string modelPath, Vector3 position, Quaternion rotation, float scale, bool placed);
     static int modelCounter;
+    private Dictionary<string, GameObject> modelsDict;
     public ModelSceneManager():base()
     {
         modelsDict = new Dictionary<string, GameObject>();

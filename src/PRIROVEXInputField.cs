@@ -8,6 +8,11 @@ public partial class PRIROVEXInputField : PRIROVEXUnityInputField
 	public PRIROVEXVirtualKeyBoardAlphaNum m_oVirtualKeyboard;
 
 	/// <summary>
+	/// The keyboard object while it is open.
+	/// </summary>
+	private GameObject m_oVirtualKeyboardInstance;
+
+	/// <summary>
 	/// Only one field owns the on-screen keyboard at a time. Selecting another field deactivates
 	/// the previous one first.
 	/// </summary>

@@ -13,6 +13,12 @@ public class PRIROVEXVirtualKeyBoardAlphaNum : PanelBase {
 
     private bool m_HardWareKeyBoardDetected;
 
+    /// <summary>
+    /// The number and the letter keypads; one shows at a time.
+    /// </summary>
+    public GameObject m_numKeyPad;
+    public GameObject m_alphaKeyPad;
+
     protected bool m_bIsShiftKeyPressed = false;
     public bool IsShiftKeyPressed
     {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using HoloToolkit.Unity;
 using UnityEngine;
 
 /// <summary>
@@ -18,11 +19,45 @@ public class PanelBase : MonoBehaviour
     public GameObject LowMemContent;
     public GameObject HeaderArea;
     public GameObject ContentArea;
+    public GameObject TitleArea;
+    public GameObject TransformButton;
+    public GameObject PinButton;
+    public GameObject DialogHeader;
+    public GameObject m_Panel;
+    public GameObject ScrollContent;
+    public GameObject BrowserPanel;
+    public GameObject m_UserBrowserContent;
+    public GameObject m_UserListItem;
+
+    /// <summary>
+    /// What _HitTestCursor casts against: the surface mesh, the model (or the mesh behind it), or
+    /// UI panels.
+    /// </summary>
+    public enum HITTEST_TYPE
+    {
+        Mesh,
+        Model,
+        UIPanel
+    }
+
+    protected HITTEST_TYPE m_nHitTestType = HITTEST_TYPE.UIPanel;
+
+    private bool m_bIsPinned;
+
+    /// <summary>
+    /// Raised when PinPanel has pinned the panel.
+    /// </summary>
+    public event Action PinComplete;
 
     /// <summary>
     /// Distance in metres from the viewer at which a panel without a parent is shown.
     /// </summary>
     public float m_fShowDistance = 1.5f;
+
+    /// <summary>
+    /// Whether the cursor is drawn while it is over this panel.
+    /// </summary>
+    public bool m_bDrawCursor = true;
 
     protected Dictionary<string, Action> m_oKeyWords = new Dictionary<string, Action>();
 
@@ -112,6 +147,79 @@ public class PanelBase : MonoBehaviour
     public void ShowModal(PanelBase oParent)
     {
         ShowPanel(oParent, true);
+    }
+
+    /// <summary>
+    /// True while the panel is pinned in the room instead of following the viewer.
+    /// </summary>
+    public bool IsPinned
+    {
+        get { return m_bIsPinned; }
+    }
+
+    /// <summary>
+    /// Pins the panel where it is: its tag-along stops, so it stays in the room. Pinning a pinned
+    /// panel releases it to follow the viewer again.
+    /// </summary>
+    public void PinPanel()
+    {
+        m_bIsPinned = !m_bIsPinned;
+        if (m_bIsPinned)
+        {
+            DisableTagAlong();
+            if (PinComplete != null)
+            {
+                PinComplete();
+            }
+        }
+        else
+        {
+            EnableTagAlong();
+        }
+    }
+
+    public void EnableTagAlong()
+    {
+        SimpleTagalong oTagalong = GetComponent<SimpleTagalong>();
+        if (oTagalong != null)
+        {
+            oTagalong.enabled = true;
+        }
+    }
+
+    public void DisableTagAlong()
+    {
+        SimpleTagalong oTagalong = GetComponent<SimpleTagalong>();
+        if (oTagalong != null)
+        {
+            oTagalong.enabled = false;
+        }
+    }
+
+    /// <summary>
+    /// The cursor's hit for a ray, by m_nHitTestType; null when nothing is hit.
+    /// </summary>
+    protected virtual PRIROVEXRaycastHit? _HitTestCursor(Ray oRay)
+    {
+        LayerCache oLayers = Singleton<LayerCache>.Instance();
+        switch (m_nHitTestType)
+        {
+            case HITTEST_TYPE.Mesh:
+                return RaycastUtils.RayCastMesh(oRay, oLayers.m_nRayCastMaskMesh);
+            case HITTEST_TYPE.Model:
+                return RaycastUtils.RayCastModel(oRay, oLayers.m_nRayCastMaskModelAndMesh, oLayers.m_nModelLayer);
+            default:
+                GameObject oHitObject;
+                return RaycastUtils.RayCastUiPanel(oRay, oLayers.m_nPanelCursorLayer, out oHitObject);
+        }
+    }
+
+    /// <summary>
+    /// Hides the panel without closing it; ShowPanel shows it again.
+    /// </summary>
+    public void HidePanel()
+    {
+        gameObject.SetActive(false);
     }
 
     /// <summary>

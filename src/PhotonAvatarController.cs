@@ -18,6 +18,17 @@ public partial class PhotonAvatarController : PhotonNetworkEntity
     private Vector3 prevGazePosition = Vector3.zero;
 
     public Text m_AvatarText;
+
+    /// <summary>
+    /// The avatar's head mesh, tinted at start.
+    /// </summary>
+    public GameObject m_AvatarHead;
+
+    /// <summary>
+    /// Marks where the remote user looks; the default cursor is loaded at start.
+    /// </summary>
+    private GameObject m_GazeCursor;
+
     private void Start()
     {
         gazeLineMaterial = getColorMaterial(Color.cyan);

@@ -27,6 +27,12 @@ public class PhotonNetworkEntity : Photon.MonoBehaviour, INetworkEntity
     protected PhotonStream photonStream;
     protected PhotonMessageInfo photonMessageInfo;
 
+    /// <summary>
+    /// The pose last read from the owner, relative to the shared root.
+    /// </summary>
+    protected Vector3 localPos;
+    protected Quaternion localRotation;
+
     public virtual void Start()
     {
         // The uid is taken from the PhotonView at Start, so it is not valid before Start has run.

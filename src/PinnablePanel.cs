@@ -43,6 +43,10 @@ public abstract partial class PinnablePanel : PanelBase
 
     private bool _closeRequested;
 
+    private Vector3 _pinnedPosition;
+    private Vector3 _startResizePos;
+    private Vector3 _originalDragScale;
+
     protected PinnablePanel()
     {
         _startResizePos = Vector3.zero;

@@ -9,6 +9,11 @@ public static partial class RaycastUtils
 
 	public static List<RaycastResult> m_RaycastResultCache = new List<RaycastResult>();
 
+	/// <summary>
+	/// Reused for the four corners of a RectTransform in RaycastUIRectTransform.
+	/// </summary>
+	private static Vector3[] _tempWorldCorners;
+
 	static RaycastUtils()
 	{
 		_tempWorldCorners = new Vector3[4];

@@ -148,6 +148,9 @@ public class RegistrationManager
 
 public partial class Pose
 {
+    public Vector3 m_oPosition;
+    public Quaternion m_oRotation;
+
     /// <summary>
     /// A new Pose starts at the origin with no rotation.
     /// </summary>

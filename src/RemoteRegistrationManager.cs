@@ -184,6 +184,55 @@ public partial class RemoteRegistrationManager : Singleton<RemoteRegistrationMan
 		SessionActive		
 	}
 
+	/// <summary>
+	/// Where a device registered its room: a point on a wall, the wall's normal, and how far the
+	/// camera was from the point.
+	/// </summary>
+	public struct RoomRegistration
+	{
+		public Vector3 origin;
+		public Vector3 normal;
+		public float dist;
+
+		public RoomRegistration (Vector3 origin, Vector3 normal)
+		{
+			this.origin = origin;
+			this.normal = normal;
+			this.dist = 0.0f;
+		}
+
+		/// <summary>
+		/// Reads what ToJSON writes; a missing key, or no object at all, leaves that value zero.
+		/// </summary>
+		public RoomRegistration (JObject json)
+		{
+			origin = Vector3.zero;
+			normal = Vector3.zero;
+			dist = 0.0f;
+			if (json == null) {
+				return;
+			}
+			if (json ["origin"] != null) {
+				origin = BrunoServer.Vector3FromString (json ["origin"].Value<string> ());
+			}
+			if (json ["normal"] != null) {
+				normal = BrunoServer.Vector3FromString (json ["normal"].Value<string> ());
+			}
+			if (json ["dist"] != null) {
+				dist = json ["dist"].Value<float> ();
+			}
+		}
+
+		public JObject ToJSON ()
+		{
+			JObject ret = new JObject ();
+			ret.Add ("origin", BrunoServer.Vector3ToString (origin));
+			ret.Add ("normal", BrunoServer.Vector3ToString (normal));
+			ret.Add ("dist", new JValue (dist));
+			return ret;
+		}
+	}
+
 	public enum PermissionLevel {
 		// Hosts share their model, have full control over the session
 		Presenter,	
@@ -208,6 +257,11 @@ public partial class RemoteRegistrationManager : Singleton<RemoteRegistrationMan
 		private string _activeScene;
 		private Dictionary<string,bool> _layerVis = new Dictionary<string, bool>();
 		private RoomManager.RoomMode _roomMode;
+		private Vector3 _modelPos;
+		private Quaternion _modelRot = Quaternion.identity;
+		private RoomRegistration _registration;
+		private RoomRegistration _reference;
+		private GameObject _avatarGO;
 		private DateTime _lastUpdated;
 		private DateTime _lastSeen;
 
@@ -339,7 +393,7 @@ public partial class RemoteRegistrationManager : Singleton<RemoteRegistrationMan
 		{
 			_reference = new RoomRegistration (serverInfo ["reg"] as JObject);
 			// Mode 1 is immersive; any other value is normal.
-			_roomMode = ((int)serverInfo ["mode"]) == 1 ? RoomManager.RoomMode.ImmersiveMode : RoomManager.RoomMode.NormalMode;
+			_roomMode = ((int)serverInfo ["mode"]) == 1 ? RoomManager.RoomMode.ImmersiveMode : RoomManager.RoomMode.ExploreMode;
 			_modelPos = BrunoServer.Vector3FromString ((string)serverInfo ["modelpos"]);
 			_modelRot = BrunoServer.QuaternionFromString ((string)serverInfo ["modelrot"]);
 			_modelScale = serverInfo ["modelscale"].Value<string> ();
@@ -419,6 +473,7 @@ public partial class RemoteRegistrationManager : Singleton<RemoteRegistrationMan
 	private Dictionary<string,RemoteRoom> _remoteRooms = new Dictionary<string, RemoteRoom>();
 	private Dictionary<string, ParticipantInfo> _roomParticipants = new Dictionary<string, ParticipantInfo>();
 	private byte[] _jpegData;
+	private RoomRegistration _myRoom;
 	private bool _allowRoam;
 	private string _roomOwner; // IP address as string of server, null if I'm it
 	private string _roomPresenter; // IP address as string of server, null if I'm it

@@ -227,7 +227,8 @@ class RemoteRoomManager : Singleton<RemoteRoomManager>
         Metadata
     }
 
-    // Web server for the Bruno cloud
+    // Web server for the Bruno cloud; the environment variable BRUNO_ROOMS_URL points the client
+    // at another one (the local replacement service)
     const string _serverBaseUrl = "https://rooms-api.example";
 
     // We have joined a room when this is set, we left the room when it is set to null
@@ -587,6 +588,7 @@ class RemoteRoomManager : Singleton<RemoteRoomManager>
                 qp += (qp.Length == 0 ? '?' : '&') + param.Key + "=" + param.Value;
             }
         }
-        return _serverBaseUrl + endPoint + qp;
+        string baseUrl = Environment.GetEnvironmentVariable("BRUNO_ROOMS_URL");
+        return (string.IsNullOrEmpty(baseUrl) ? _serverBaseUrl : baseUrl) + endPoint + qp;
     }
 }

@@ -17,6 +17,9 @@ public partial class ScaleHandle : MonoBehaviour
 	private CanvasGroup _parentCanvasGroup;
 	private ScaleHandle[] _allHandles;
 	private float _centerVecLen;
+	private Vector3 _centerVec;
+	private Vector3 _originalScale;
+	private Vector3 _fingerStartPos;
 
 	/// <summary>
 	/// Places four handles at ±half size from the pivot. These are the rect corners only when the

@@ -14,6 +14,7 @@ public partial class SimpleMeshCollider : MonoBehaviour
     /// from the same mesh.
     /// </summary>
     int[] _lastTris;
+    Vector3[] _lastVerts;
     bool _isBuilding = false;
     bool _needRebuild = false;
     /// <summary>
@@ -601,10 +602,10 @@ public partial class SimpleMeshCollider : MonoBehaviour
 
         // If the bounds of the collider don't contain the ray, at least for 1 unit
         // then there's no way we could ever make a clean hit.
-        RaycastHit hit;
+        RaycastHit colliderHit;
         // Coarse rejection: the collider must be hit within maxDistance, or the ray must start
         // inside its bounds.
-        if (!cld.Raycast (ray, out hit, maxDistance) && !cld.bounds.Contains (ray.origin))
+        if (!cld.Raycast (ray, out colliderHit, maxDistance) && !cld.bounds.Contains (ray.origin))
         {
             return false;
         }

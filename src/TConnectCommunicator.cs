@@ -8,8 +8,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using Assets.PRIROVEX.Scripts.BrimetoConnect;
-using SharpCompress.Common;
-using SharpCompress.Reader.GZip;
+using SharpCompress.Readers;
+using SharpCompress.Readers.GZip;
 using SimpleJSON;
 using Brimeto.Core;
 using UnityEngine;
@@ -42,7 +42,7 @@ public class TConnectCommunicator
     private const string usersPath = "/projects/$$$/users";
     private const string modelsPath = "/models/bsqfile";
     private const string modelQueryParams = "storageId";
-    private const string fileServerPath = "files/$$$/content";
+    private const string fileServerPath = "/files/$$$/content";
     private const string bimPropertiesPath = "query/getPropertySets";
     private const string BIM_OBJ_ID_TAG = "id";
     private const string BIM_PROJ_ID_TAG = "prjId";
@@ -158,9 +158,13 @@ public class TConnectCommunicator
 
             String requestBodyForAuth = oJsonObj.ToString();
             Stream responseStream = null;
-            HTTPUtils._PerformHttpPost("https", ServiceUri + TCAPP + "1.0" + AuthPath,
+            requestResult = HTTPUtils._PerformHttpPost("https", ServiceUri + TCAPP + "1.0" + AuthPath,
                                       String.Empty, null, null,
                                       requestBodyForAuth, "application/json", Timeout, out responseStream);
+            if (requestResult != Result.Success)
+            {
+                return requestResult;
+            }
             using (StreamReader readStream = new StreamReader(responseStream))
             {
                 string responseText = readStream.ReadToEnd();
@@ -1114,15 +1118,13 @@ public class TConnectCommunicator
         {
             Dictionary<String, String> requestCustomHeaders = new Dictionary<string, string>();
             requestCustomHeaders.Add(AUTHORIZATION_HEADER_TAG, "Bearer " + CurrentUser.AuthenticationToken);
-            var requestResult = HTTPUtils._PerformHttpGET(url, requestCustomHeaders, "application/json", Timeout, out dataStream);
+            return HTTPUtils._PerformHttpGET(url, requestCustomHeaders, "application/json", Timeout, out dataStream);
         }
         catch (Exception e)
         {
             Debug.Log("Exception " + e.ToString());
             return Result.FromException(e);
         }
-
-        return Result.Success;
     }
 
     public Result GetBSQModelFile(FileEntity file, string filePath, Func<float, bool> progress = null)
@@ -1155,13 +1157,13 @@ public class TConnectCommunicator
                     {
                         try
                         {
-                            using (GZipReader zipReader = GZipReader.Open(responseStream, Options.KeepStreamsOpen))
+                            using (GZipReader zipReader = GZipReader.Open(responseStream, new ReaderOptions { LeaveStreamOpen = true }))
                             {
                                 while (zipReader.MoveToNextEntry())
                                 {
                                     if (!zipReader.Entry.IsDirectory)
                                     {
-                                        Debug.Log(zipReader.Entry.FilePath);
+                                        Debug.Log(zipReader.Entry.Key);
                                         zipReader.WriteEntryTo(writeStream);
 
                                         totalBytesDownloaded += PlatformUtils.GetFileSize(filePath);
@@ -1248,12 +1250,12 @@ public class TConnectCommunicator
                 {
                     using (responseStream)
                     {
-                        GZipReader zipReader = GZipReader.Open(responseStream, Options.KeepStreamsOpen);
+                        GZipReader zipReader = GZipReader.Open(responseStream, new ReaderOptions { LeaveStreamOpen = true });
                         while (zipReader.MoveToNextEntry())
                         {
                             if (!zipReader.Entry.IsDirectory)
                             {
-                                Debug.Log(zipReader.Entry.FilePath);
+                                Debug.Log(zipReader.Entry.Key);
                                 zipReader.WriteEntryTo(writeStream);
                             }
                         }

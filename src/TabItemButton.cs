@@ -8,6 +8,7 @@ public partial class TabItemButton : MonoBehaviour
     public ThemeObject ItemBackground;
 	public ThemeObject ItemForeground;
     public UI.Text ItemText;
+    public GameObject ItemBorder;
 
     public event Action OnClick;
     /// <summary>

@@ -40,6 +40,31 @@ public partial class TabbedMenuTool : ToolBase, ITabbedMenu, IMainWindowContent
 	public Sprite HomeSprite;
 
 	/// <summary>
+	/// The strip holding TabButtons
+	/// </summary>
+	public GameObject TabArea;
+
+	/// <summary>
+	/// Parent of the tabs' content and of custom content
+	/// </summary>
+	public GameObject TabContentArea;
+
+	/// <summary>
+	/// Shown until the provider's tabs are loaded
+	/// </summary>
+	public GameObject InactiveToolArea;
+
+	/// <summary>
+	/// Shown once the provider's tabs are loaded
+	/// </summary>
+	public GameObject ActiveToolArea;
+
+	/// <summary>
+	/// Content loaded through LoadMainContent, in place of a tab
+	/// </summary>
+	private GameObject _activeCustomContent;
+
+	/// <summary>
 	/// An event arg containing the old tab item and a new tab item
 	/// </summary>
 	public event Action<ITabItem, ITabItem> OnTabChanged;
@@ -283,7 +308,7 @@ public partial class TabbedMenuTool : ToolBase, ITabbedMenu, IMainWindowContent
 		// OnMenu opened it is skipped.
 		if (!_menuAreaOpened && MenuArea.gameObject.activeInHierarchy && UnitySingleton<InputManager>.Instance().IsFingerPressed())
 		{
-			RaycastHit? hitInfo = RaycastUtils.RaycastUIRectTransform(MenuArea.transform as RectTransform);
+			PRIROVEXRaycastHit? hitInfo = RaycastUtils.RaycastUIRectTransform(MenuArea.transform as RectTransform);
 			if (!hitInfo.HasValue)
 			{
 				MenuArea.gameObject.SetActive(false);

@@ -8,7 +8,7 @@ public class ToolBase : MonoBehaviour
 	/// <summary>
 	/// Initial active tool when opening the palette
 	/// </summary>
-	public ToolDockLocation DockLocation;
+	public ToolDock DockLocation;
 
 	/// <summary>
 	/// Where the icon should align itself
@@ -35,17 +35,19 @@ public class ToolBase : MonoBehaviour
 	/// <summary>
 	/// Describes where an icon is docked in the tool palette
 	/// </summary>
-	public enum ToolDockLocation
+	public enum ToolDock
 	{
 		/// <summary>
-		/// At the top of the palette
+		/// Not docked: a button in the palette, the content above it
 		/// </summary>
 		None,
 
 		/// <summary>
-		/// At the bottom of the palette
+		/// Docked: no button, the content beside the palette's buttons
 		/// </summary>
-		Left
+		Left,
+
+		Right
 	}
 
 	/// <summary>

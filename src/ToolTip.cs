@@ -41,6 +41,18 @@ public partial class ToolTip : MonoBehaviour, IPointerEnterHandler, IPointerExit
 
     private bool _inRect;
 
+    /// <summary>
+    /// The prefab tooltips are made from, loaded by the first ToolTip to start.
+    /// </summary>
+    public static GameObject ToolTipTemplate;
+
+    /// <summary>
+    /// A tooltip object shared by every ToolTip in place of the template, when set.
+    /// </summary>
+    public static GameObject CustomToolTip;
+
+    private GameObject _activeToolTipGO;
+
     public void Hide() {
         this._hidden = true;
     }

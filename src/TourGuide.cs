@@ -7,6 +7,10 @@ public partial class TourGuide : MonoBehaviour
     public bool RequireGotIt = true;
 	public Text Instructions;
 	public RectTransform GuideBox;
+	/// <summary>
+	/// The marker each attention point is made from.
+	/// </summary>
+	public GameObject AttentionTemplate;
     public event Action OnClose;
 
     public RectTransform rectTransform { get { return transform as RectTransform; } }
@@ -101,7 +105,7 @@ public partial class TourGuide : MonoBehaviour
     /// <summary>
     /// Dismisses whichever tooltip is active. id is used only to record the tip as seen.
     /// </summary>
-    public static void DismissActionTooltip(TourGuideTip id, bool actionTaken)
+    public static void DismissActionTooltip(TourGuideTip id, bool actionTaken = false)
     {
         if (_activeTooltip == null)
         {

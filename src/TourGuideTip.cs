@@ -1,5 +1,6 @@
 /// <summary>
-/// The tips of the app tour; each is shown once.
+/// The tour guide's tips; each is shown once and its seen state is kept in RoomSettings under
+/// its name.
 /// </summary>
 public enum TourGuideTip
 {

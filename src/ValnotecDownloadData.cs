@@ -11,4 +11,6 @@ public class ValnotecDownloadData : IDownloadData
     public List<ValnotecLayer> m_oValnotecLayers;
 
     public JObject m_oEntityInfo;
+
+    public string m_sModelFilename { get; set; }
 }

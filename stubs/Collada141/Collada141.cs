@@ -2,7 +2,6 @@
 // elements and attributes the project's loader reads, as properties (the loader walks them by
 // reflection to index every element by id). Elements not declared here are skipped when reading.
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Xml.Serialization;

@@ -140,6 +140,10 @@ namespace Brimeto.Core
             // Only the code decides failure; a message alone with code 0 still counts as success.
             return (m_nError != 0);
         }
+        public bool Succeeded()
+        {
+            return !Failed();
+        }
         public virtual Result AddError(string sError)
         {
             m_sError = m_sError + "\n" + sError;

@@ -366,6 +366,8 @@ namespace Core.Networking
                 // Store this cached data.
                 lock (oFragment)
                 {
+                    // A placeholder made by a waiting RecvMessage has no command yet.
+                    oFragment.m_nCommand = nCommand;
                     oFragment.Write(oStream, bFinalFragment);
 
                     if (bFinalFragment)

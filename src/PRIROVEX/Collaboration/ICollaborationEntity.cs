@@ -1,6 +1,3 @@
-using UnityEngine;
-using Vectrosity;
-
 namespace PRIROVEX.Collaboration
 {
 	/// <summary>

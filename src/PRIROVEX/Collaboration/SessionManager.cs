@@ -30,6 +30,12 @@ namespace PRIROVEX.Collaboration
             return true;
         }
 
+        /// <summary>
+        /// Asks the server for a new session with this unique id and display name; returns the
+        /// session (null on failure, with the reason in result).
+        /// </summary>
+        public abstract SessionEntity CreateSession(string uniqueRoomId, string name, int maxPlayersCount, out Result result);
+
         //shut down
         public virtual void ShutDown()
         {

@@ -1,6 +1,4 @@
 using UnityEngine;
-using SimpleJSON;
-using Ping = PRIROVEX.Collaboration.Networking.Ping2;
 
 namespace PRIROVEX.Collaboration {
     /// <summary>
@@ -17,6 +15,11 @@ namespace PRIROVEX.Collaboration {
 
         protected bool m_VoiceMuted = false;
         protected bool m_VideoMuted = false;
+
+        /// <summary>
+        /// The avatar CreateAvatar instantiated over the network for this user.
+        /// </summary>
+        protected GameObject roboHeadAvatar;
 
         /// <summary>
         /// Nothing in this class sets this, so IsHost is false unless a subclass overrides it.

@@ -161,5 +161,16 @@ namespace UnityEngine
             BeforeChange();
             m_tags[tag] = val;
         }
+
+        public string GetTag(string tag, bool searchFallbacks)
+        {
+            return GetTag(tag, searchFallbacks, "");
+        }
+
+        public string GetTag(string tag, bool searchFallbacks, string defaultValue)
+        {
+            string val;
+            return m_tags.TryGetValue(tag, out val) ? val : defaultValue;
+        }
     }
 }

@@ -24,6 +24,7 @@ namespace UnityStandIn
             PlayerPrefs.Forget();
             Application.QuitRequested = false;
             GoogleARCore.Session.Forget();
+            PhotonServer.Forget();
         }
 
         public static void Frames(int count)

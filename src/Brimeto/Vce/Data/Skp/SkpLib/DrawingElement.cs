@@ -57,14 +57,14 @@ namespace Brimeto.Vce.Data.Skp.SkpLib
             }
         }
 
-        // returns null if the operation fails
+        // returns null if the operation fails or no material is assigned
         // material assigned to the entity
         public Material Material
         {
             get
             {
                 IntPtr matRef = IntPtr.Zero;
-                if (DrawingElementAPI.GetMaterial(DrawingElementHandle, out matRef) == SkpResult.ERROR_NONE)
+                if (DrawingElementAPI.GetMaterial(DrawingElementHandle, out matRef) == SkpResult.ERROR_NONE && matRef != IntPtr.Zero)
                 {
                     return new Material(matRef);
                 }

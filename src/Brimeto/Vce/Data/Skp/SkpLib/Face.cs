@@ -68,7 +68,7 @@ namespace Brimeto.Vce.Data.Skp.SkpLib
         }
 
         /// <summary>
-        /// Unlike BackMaterial, a wrapper is always returned even if the native call fails.
+        /// Null when the face has no front material (the native call succeeds with a zero handle).
         /// </summary>
         public Material FrontMaterial
         {
@@ -76,7 +76,7 @@ namespace Brimeto.Vce.Data.Skp.SkpLib
             {
                 IntPtr material;
                 FaceAPI.GetFrontMaterial(m_Handle, out material);
-                return new Material(material);
+                return material != IntPtr.Zero ? new Material(material) : null;
             }
         }
         /// <summary>
@@ -103,14 +103,14 @@ namespace Brimeto.Vce.Data.Skp.SkpLib
         }
 
         /// <summary>
-        /// Returns null when the native call fails.
+        /// Returns null when the native call fails or the face has no back material.
         /// </summary>
         public Material BackMaterial
         {
             get
             {
                 IntPtr material;
-                if (FaceAPI.GetBackMaterial(m_Handle, out material) == SkpResult.ERROR_NONE)
+                if (FaceAPI.GetBackMaterial(m_Handle, out material) == SkpResult.ERROR_NONE && material != IntPtr.Zero)
                 {
                     return new Material(material);
                 }
