@@ -13,9 +13,13 @@ public static class Scenes
     {
       case "samples":
         BuildCommon();
+        new GameObject("CollaborationManager").AddComponent<CollaborationManager>();
+        new GameObject("ModelSceneManager").AddComponent<ModelSceneManager>();
         return true;
       case "bruno":
         BuildCommon();
+        Camera.main.gameObject.AddComponent<HoloToolkit.Unity.ManualCameraControl>().enabled = false;
+        new GameObject("ScreenFadeMgr").AddComponent<ScreenFadeMgr>();
         return true;
       default:
         return false;
@@ -36,5 +40,10 @@ public static class Scenes
     new GameObject("SurfaceObserverManager").AddComponent<SurfaceObserverManager>();
     new GameObject("UnifiedCamera").AddComponent<UnifiedCamera>();
     new GameObject("CursorManager").AddComponent<CursorManager>();
+    new GameObject("PinnablePanelRoot").AddComponent<PinnablePanelRoot>();
+    new GameObject("StatusPanelManager").AddComponent<StatusPanelManager>();
+    new GameObject("AnalyticsManager").AddComponent<AnalyticsManager>();
+    new GameObject("TangoCamFeedReader").AddComponent<TangoCamFeedReader>();
+    new GameObject("BrimetoConnectController").AddComponent<BrimetoConnectController>();
   }
 }

@@ -1,6 +1,5 @@
 using UnityEngine.UI;
 using UnityEngine;
-using Assets.PRIROVEX.Scripts.BrimetoConnect;
 
 /// <summary>
 /// Shows the product name and version plus this machine's HTTP server host name and IP.

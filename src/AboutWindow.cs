@@ -8,6 +8,11 @@ public partial class AboutWindow : MonoBehaviour
     public Text IPText;
 
     /// <summary>
+    /// The window prefab, loaded once.
+    /// </summary>
+    private static GameObject _template;
+
+    /// <summary>
     /// Opens the window under the parent if none exists there, otherwise closes it; the prefab is
     /// loaded once and cached.
     /// </summary>

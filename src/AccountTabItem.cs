@@ -13,6 +13,12 @@ public partial class AccountTabItem : ToolBase
     public Text SignInButtonText;
     public Text LoginButtonText;
 
+    /// <summary>
+    /// The Connect login block and the Warehouse sign-in block.
+    /// </summary>
+    public GameObject TCControls;
+    public GameObject WarehouseControls;
+
     private WarehouseModelSource _warehouse = new WarehouseModelSource();
 
     private static string LOG_OUT = SM.T("Logout", "Action button to log the user out");

@@ -22,6 +22,19 @@ public partial class AdvancedImageListEmbed : MonoBehaviour {
 	public VerticalLayoutGroup RecentSearchArea;
 
 	public RectTransform BreadcrumbItems;
+	public GameObject BreadcrumbArea;
+	public GameObject ContentArea;
+	public GameObject ScrollNextPageButtonArea;
+
+	public GameObject SortButton;
+	public GameObject FilterButton;
+	public GameObject PopoutButton;
+	public GameObject GridToggleButton;
+	public GameObject SearchButton;
+	public GameObject FolderButton;
+	public GameObject FullSearchBar;
+	public GameObject GridLayoutImage;
+	public GameObject ListLayoutImage;
 
 	AdvancedImageList _parent;
 
@@ -616,6 +629,18 @@ public partial class AdvancedImageListEmbed : MonoBehaviour {
 
 	public void ApplySort() {
 		_UpdateList();
+	}
+
+	/// <summary>
+	/// Lays out the items just loaded: each in the current grid or list layout, then filtered,
+	/// searched and sorted, and the grid sized to them.
+	/// </summary>
+	public void OnResults() {
+		bool isGrid = ContentGrid.cellSize == _cellSizeGrid;
+		foreach (AdvancedImageListItemPreview preview in ContentGrid.GetComponentsInChildren<AdvancedImageListItemPreview>(true)) {
+			preview.LayoutGrid = isGrid;
+		}
+		UpdateGridSize();
 	}
 
 	void _UpdateList() {

@@ -5,6 +5,9 @@ using UnityEngine;
 /// </summary>
 public partial class AlwaysFaceCamera : MonoBehaviour
 {
+    // The local rotation the object had when Reset last ran
+    private Quaternion _initialRotation;
+
     // Use this for initialization
 	void Start()
     {

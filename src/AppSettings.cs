@@ -29,6 +29,16 @@ public class AppSettings : Singleton<AppSettings>
         get { return _FromEnvironment("BRIMETO_IDENTITY_URL", "https://identity.brimeto.com/"); }
     }
 
+    /// <summary>
+    /// The model store where a collaboration host puts the shared model for the other participants.
+    /// BRIMETO_MODELSTORE_URL points it elsewhere (for example at the local replacement service,
+    /// https://localhost:5443/models/).
+    /// </summary>
+    public string ModelStoreUrl
+    {
+        get { return _FromEnvironment("BRIMETO_MODELSTORE_URL", "https://models.storage.example/"); }
+    }
+
     public string GetAppDataFolder()
     {
         return Application.persistentDataPath;

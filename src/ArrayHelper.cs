@@ -5,7 +5,7 @@ using System.Collections.Generic;
 /// </summary>
 public static class ArrayHelper
 {
-    public static bool IsNullOrEmpty<T>(T[] rgArray)
+    public static bool IsNullOrEmpty<T>(this T[] rgArray)
     {
         return rgArray == null || rgArray.Length == 0;
     }

@@ -9,6 +9,7 @@ public class BrimetoConnectTab : TabItemBase, IAdvancedImageListDelegate
 {
     public AdvancedImageList ModelSelection;
     public Text InstructionsText;
+    public GameObject LoginControls;
 
     private List<RegionEntity> _regions;
     private List<ProjectEntity> _projects;
@@ -34,7 +35,7 @@ public class BrimetoConnectTab : TabItemBase, IAdvancedImageListDelegate
 		
 		// The account tab is placed inside this tab's login controls, and a successful login
 		// starts the region load.
-		var acctTab = ToolBase.LoadTool<AccountTabItem>();
+		var acctTab = ToolBase.LoadTool<AccountTabItem>(null, false);
 		acctTab.ShowWarehouseLogin = false;
 		acctTab.LoginSuccessConnect += _LoginSuccessEvent;
 		acctTab.transform.SetParent(LoginControls.transform, false);
@@ -373,7 +374,7 @@ public class BrimetoConnectTab : TabItemBase, IAdvancedImageListDelegate
         if (md == null) {
             md = new BrunoModelData(fe.id, fe.name, string.Empty,
 				fe.thumbNailURLs.IsNullOrEmpty() ? null : fe.thumbNailURLs[0],
-				isSkp ? BrunoModelData.ModelFileType.Skp : BrunoModelData.ModelFileType.Unknown)
+				isSkp ? BrunoModelData.ModelFileType.SKP : BrunoModelData.ModelFileType.Unknown)
 			{
 				InitialScaleText = item.InitialScaleText,
 				Modified = fe.modifiedOndate
@@ -715,8 +716,8 @@ public class BrimetoConnectTab : TabItemBase, IAdvancedImageListDelegate
         public bool HasInitialScale
         {
 			get {
-				// Only plain files, not folders, report an initial scale.
-				return _entity is FileEntity && ((FileEntity)_entity).type == FileTypeEnum.kTypeFile;
+				// Only files, not folders, report an initial scale.
+				return _entity is FileEntity && ((FileEntity)_entity).type != FileTypeEnum.kTypeFolder;
 			}
         }
 
@@ -804,7 +805,7 @@ public class BrimetoConnectTab : TabItemBase, IAdvancedImageListDelegate
                 resource = "Prefabs/TCIcons/FolderList";
             }
             else if (_entity is FileEntity) {
-                if (((FileEntity)_entity).type == FileTypeEnum.kTypeFile) {
+                if (((FileEntity)_entity).type != FileTypeEnum.kTypeFolder) {
                     resource = "Prefabs/TCIcons/FileList";
                 }
                 else {

@@ -35,7 +35,7 @@ public class BrunoCollaborationManager : UnitySingleton<BrunoCollaborationManage
     }
 
     public bool IsSupported {
-        get { return false; }
+        get { return AllowCollaboration; }
     }
 
     /// <summary>
@@ -50,12 +50,14 @@ public class BrunoCollaborationManager : UnitySingleton<BrunoCollaborationManage
             SessionMgr.hostName = OwnerName;
             SessionMgr.ConnectToServer();
         }
-        // Subscriptions are added on every call; calling this twice without ShutDown runs each
-        // handler twice.
+        SessionMgr.HandleEventRecieved -= HandleCollaborationEvent;
         SessionMgr.HandleEventRecieved += HandleCollaborationEvent;
+        UnitySingleton<RoomManager>.Instance().EventAddNetWorkObserver -= AddModelNetWorkOberserver;
         UnitySingleton<RoomManager>.Instance().EventAddNetWorkObserver += AddModelNetWorkOberserver;
+        UnitySingleton<RoomManager>.Instance().EventDeleteNetworkEntities -= DeleteModelNetworkObserver;
         UnitySingleton<RoomManager>.Instance().EventDeleteNetworkEntities += DeleteModelNetworkObserver;
 
+        EventUsersChanged -= BrunoCollaborationManager_EventUsersChanged;
         EventUsersChanged += BrunoCollaborationManager_EventUsersChanged;
     }
 
@@ -241,7 +243,7 @@ public class BrunoCollaborationManager : UnitySingleton<BrunoCollaborationManage
 
     public event Action<BrunoPhotonUser> EventUsersChanged;
 
-    public void OnUserJoined(UserEntity user) {
+    public void OnUserJoined(PRIROVEX.Collaboration.UserEntity user) {
         Debug.Log("Player joined " + user.Name + "-" + user.UID);
         var cs = CurrentSession();
         if (cs != null) {
@@ -253,7 +255,7 @@ public class BrunoCollaborationManager : UnitySingleton<BrunoCollaborationManage
         }
     }
 
-    public void OnUserLeft(UserEntity user) {
+    public void OnUserLeft(PRIROVEX.Collaboration.UserEntity user) {
         Debug.Log("Player Left " + user.Name + "-" + user.UID);
 
         var bUser = user as BrunoPhotonUser;
@@ -288,7 +290,7 @@ public class BrunoCollaborationManager : UnitySingleton<BrunoCollaborationManage
         }
     }
 
-    public void OnUserChanged(UserEntity user) {
+    public void OnUserChanged(PRIROVEX.Collaboration.UserEntity user) {
         Debug.Log("Player changed " + user.Name + "-" + user.UID);
 
         if (EventUsersChanged != null) {
@@ -296,7 +298,7 @@ public class BrunoCollaborationManager : UnitySingleton<BrunoCollaborationManage
         }
     }
 
-    public void OnHostChanged(UserEntity user) {
+    public void OnHostChanged(PRIROVEX.Collaboration.UserEntity user) {
       StatusPanelManager.Toast(
         string.Format(SM.T("{0} is now the Presenter.", null), (user as BrunoPhotonUser).VisibleName, "The placeholder will be a username, and presenter refers to someone who has control of the collaboration session"),
         Color.green, 2.0f);
@@ -446,7 +448,7 @@ public class BrunoCollaborationManager : UnitySingleton<BrunoCollaborationManage
     void _RefreshLocalUsers() {
         if (IsJoined) {
             var cs = CurrentSession();
-            foreach (UserEntity u in cs.GetUsersList()) {
+            foreach (PRIROVEX.Collaboration.UserEntity u in cs.GetUsersList()) {
                 var user = u as BrunoPhotonUser;
                 CheckIsLocalUser(user, true, null);
             }
@@ -462,7 +464,7 @@ public class BrunoCollaborationManager : UnitySingleton<BrunoCollaborationManage
         var session = CurrentSession();
         if (session != null) {
             var me = Me();
-            foreach (UserEntity u in session.GetUsersList()) {
+            foreach (PRIROVEX.Collaboration.UserEntity u in session.GetUsersList()) {
                 var user = u as BrunoPhotonUser;
                 if (!includeMe && user.Name == me.Name) {
                     continue;

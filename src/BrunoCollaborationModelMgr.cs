@@ -14,7 +14,7 @@ public class BrunoCollaborationModelMgr : Singleton<BrunoCollaborationModelMgr>
 	const string awsAccessKey = ""; //NEVER COMMIT. PUT LOCALLY!!!
 	const string awsSecretKey = ""; //NEVER COMMIT. PUT LOCALLY!!!
 	const string awsS3Bucket = "example-models";
-	const string awsS3BucketUrl = "https://models.storage.example/";
+	static string awsS3BucketUrl { get { return Singleton<AppSettings>.Instance().ModelStoreUrl; } }
 
 	/// <summary>
 	/// Uploads run in order data, preview, then metadata, and stop at the first failure. onDone
@@ -227,7 +227,8 @@ public class BrunoCollaborationModelMgr : Singleton<BrunoCollaborationModelMgr>
 		// 10000, and anything under 10,000 bytes gets 2000.
 		restClient.SetTimeout(Math.Max(2000, fileData.Length / 5));
 		var resVal = restClient.DownloadFromURL(objUrl, RestClient.Verb.PUT, out outStream, out streamLen, fileData, "application/octet-stream");
-		outStream.Dispose();
+		if (outStream != null)
+			outStream.Dispose();
 		return resVal;
 	}
 

@@ -20,6 +20,17 @@ public class BrunoPhotonAvatarController : PhotonNetworkEntity
 	private string _currAvatar;
 	private byte _currentVersion;
 
+	// The owner's head pose and gaze as last read, relative to the shared root.
+	private Vector3 correctPlayerPos;
+	private Quaternion correctPlayerRot;
+	private Vector3 correctGazePos;
+	private Vector3 correctGazeNormal;
+	private Vector3 prevGazePosition;
+
+	// The gaze cursor (the default cursor, loaded at start) and the chosen avatar's mesh.
+	private GameObject m_GazeCursor;
+	private GameObject m_AvatarMeshRoot;
+
 	public BrunoPhotonAvatarController()
 	{
 		// Default pose is 1 unit above the root until the first network read.

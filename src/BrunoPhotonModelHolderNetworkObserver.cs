@@ -16,6 +16,8 @@ public class BrunoPhotonModelHolderNetworkObserver : PhotonNetworkEntity
 
 	public float SmoothingDelay = 5;
 	byte _currentVersion;
+	Vector3 correctPlayerPos;
+	Quaternion correctPlayerRot;
 	string correctPlayerScale;
 	RoomManager.RoomMode correctMode;
 	string correctScene;

@@ -5,11 +5,15 @@ using PRIROVEX.Collaboration;
 /// </summary>
 public class BrunoPhotonObserver : PhotonObserver
 {
+	public BrunoPhotonObserver()
+	{
+	}
+
 	public BrunoPhotonObserver(SessionManager manager, ICollaborationNotifier notifier) : base(manager, notifier)
 	{
 	}
 
-	public override UserEntity CreateUser(PhotonPlayer player)
+	public override PRIROVEX.Collaboration.UserEntity CreateUser(PhotonPlayer player)
 	{
 		return new BrunoPhotonUser(player);
 	}

@@ -126,7 +126,7 @@ public class BrunoPhotonRoom : PhotonRoom
 		return false;
 	}
 
-	public override UserEntity CreateUser(PhotonPlayer player)
+	public override PRIROVEX.Collaboration.UserEntity CreateUser(PhotonPlayer player)
 	{
 		return new BrunoPhotonUser(player);
 	}

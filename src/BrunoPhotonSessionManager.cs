@@ -38,6 +38,7 @@ public class BrunoPhotonSessionManager : PRIROVEX.Collaboration.SessionManager
 		// Quick resend timeout in case Wifi blacks out for 3 sec. then sends back.
 		PhotonNetwork.QuickResends = 3;
 		PhotonNetwork.playerName = hostName;
+		PhotonNetwork.OnEventCall -= this.OnEventRaised;
 		PhotonNetwork.OnEventCall += this.OnEventRaised;
 		// #Critical, we must first and foremost connect to Photon Online Server.
 		return PhotonNetwork.ConnectUsingSettings( version + "." + Application.loadedLevel );
@@ -50,6 +51,8 @@ public class BrunoPhotonSessionManager : PRIROVEX.Collaboration.SessionManager
 			CurrentSession.LeaveSession();
 			CurrentSession = null;
 		}
+		PhotonNetwork.OnEventCall -= this.OnEventRaised;
+		UnityEngine.Object.Destroy(m_photonObserver);
 		PhotonVoiceNetwork.Disconnect();
 		PhotonNetwork.Disconnect();
 		base.ShutDown();
@@ -85,6 +88,7 @@ public class BrunoPhotonSessionManager : PRIROVEX.Collaboration.SessionManager
 			result = Result.Success;
 			BrunoPhotonRoom session = new BrunoPhotonRoom(null);
 			session.Name = uniqueRoomId;
+			session.UID = uniqueRoomId.GetHashCode();
 			session.RoomName = name;
 			session.RoomPin = roomPin;
 			session.RoomSecurity = roomSecurity;
@@ -334,7 +338,7 @@ public class BrunoPhotonSessionManager : PRIROVEX.Collaboration.SessionManager
 	{
 		if (CurrentSession != null && isHost())
 		{
-			PhotonNetwork.RaiseEvent((byte)BrunoCollaborationConstants.kLeaveAll, string.Empty, true, new RaiseEventOptions() { CachingOption = EventCaching.AddToRoomCache });
+			PhotonNetwork.RaiseEvent((byte)BrunoCollaborationConstants.kLeaveAll, string.Empty, true, RaiseEventOptions.Default);
 			return CurrentSession.LeaveSession();
 		}
 		return false;

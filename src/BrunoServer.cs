@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.IO;
-using System.Dynamic;
+using System.Linq;
 
 public class BrunoServer : UnitySingleton<BrunoServer>, HTTPServerDelegate
 {
@@ -460,7 +459,9 @@ public class BrunoServer : UnitySingleton<BrunoServer>, HTTPServerDelegate
 				{
 					// tell the local library that a new model is available
 					StatusPanelManager.Toast(SM.T("New model available.", "A new model has been uploaded to this device"), Color.white, 2);
-					BroadcastMessage("ModelAvailable", md, SendMessageOptions.DontRequireReceiver);
+					// The library tabs are not under this object: every root object is told.
+					foreach (GameObject root in FindObjectsOfType<GameObject>().Where(go => go.transform.parent == null))
+						root.BroadcastMessage("ModelAvailable", md, SendMessageOptions.DontRequireReceiver);
 				}
 			});
 			ret.Add("Status", "Success");
@@ -496,7 +497,8 @@ public class BrunoServer : UnitySingleton<BrunoServer>, HTTPServerDelegate
 					StreamUtils.CopyStream(data, destStream);
 				}
 				UnitySingleton<UiDispatcher>.Instance().Dispatch(delegate {
-					BroadcastMessage("PreviewAvailable", md, SendMessageOptions.DontRequireReceiver);
+					foreach (GameObject root in FindObjectsOfType<GameObject>().Where(go => go.transform.parent == null))
+						root.BroadcastMessage("PreviewAvailable", md, SendMessageOptions.DontRequireReceiver);
 				});
 				ret.Add("Status", "Success");
 			}
@@ -521,14 +523,14 @@ public class BrunoServer : UnitySingleton<BrunoServer>, HTTPServerDelegate
 		else
 		{
 			var mhs = UnitySingleton<RoomManager>.Instance().GetModelHolders(modelId);
-			if (mhs.Count == 0)
+			if (mhs == null || mhs.Count == 0)
 				ret.Add("Error", "Model not loaded");
 			else
 			{
 				UnitySingleton<UiDispatcher>.Instance().Dispatch(delegate ()
 				{
 					var mh = mhs[0];
-					mh.GetModel().ShowScene(sceneName);
+					mh.GetModel().ShowScene(sceneName, newMode == RoomManager.RoomMode.ImmersiveMode, transitionTime);
 					UnitySingleton<RoomManager>.Instance().TransitionToRoomMode(mh, newMode, transitionTime);
 					mh.TransitionModelPosition(Singleton<RemoteRegistrationManager>.Instance().GetLocalPoint(modelPos, remoteRoom.Reference), transitionTime);
 					mh.TransitionModelRotation(Singleton<RemoteRegistrationManager>.Instance().GetLocalRotation(modelRot, remoteRoom.Reference), transitionTime);
@@ -604,7 +606,7 @@ public class BrunoServer : UnitySingleton<BrunoServer>, HTTPServerDelegate
 		else
 		{
 			var mhs = UnitySingleton<RoomManager>.Instance().GetModelHolders(modelId);
-			if (mhs.Count == 0)
+			if (mhs == null || mhs.Count == 0)
 				ret.Add("Error", "Model not loaded");
 			else
 			{
@@ -626,7 +628,7 @@ public class BrunoServer : UnitySingleton<BrunoServer>, HTTPServerDelegate
 		else
 		{
 			var mhs = UnitySingleton<RoomManager>.Instance().GetModelHolders(modelId);
-			if (mhs.Count == 0)
+			if (mhs == null || mhs.Count == 0)
 				ret.Add("Error", "Model not loaded");
 			else
 			{

@@ -37,11 +37,11 @@ public class CollaborationManager : UnitySingleton<CollaborationManager>, IColla
             this.RoomManager.ConnectToServer();
 
         }
-        // These subscriptions run on every call, so calling setup twice adds duplicate handlers.
-        // ShutDown removes one subscription to the model-scene events each time, and does not
-        // detach HandleEventRecieved.
+        this.RoomManager.HandleEventRecieved -= this.HandleCollaborationEvent;
         this.RoomManager.HandleEventRecieved += this.HandleCollaborationEvent;
+        ModelSceneManager.Instance().EventAddNetWorkObserver -= this.AddModelNetWorkOberserver;
         ModelSceneManager.Instance().EventAddNetWorkObserver += this.AddModelNetWorkOberserver;
+        ModelSceneManager.Instance().EventDeleteNetworkEntities -= this.DeleteModelNetworkObserver;
         ModelSceneManager.Instance().EventDeleteNetworkEntities += this.DeleteModelNetworkObserver;
     }
     public void ShutDown()
@@ -124,7 +124,7 @@ public class CollaborationManager : UnitySingleton<CollaborationManager>, IColla
                 }, "Presentation");
                 break;
             case CollaborationConstants.CollaborationEvents.kSayHello:
-                MessageBox.ShowError(null, "Message from Presenter :" + values[0].ToString(), null, null);
+                MessageBox.ShowError(null, "Message from Presenter :" + values[0].ToString(), null, (string)null);
                 break;
             default:
                 break;
@@ -200,21 +200,21 @@ public class CollaborationManager : UnitySingleton<CollaborationManager>, IColla
             EventSessionStatus(CollaborationConstants.SessionStatus.kSessionCreated);
         }
     }
-    public void OnUserJoined(UserEntity user)
+    public void OnUserJoined(PRIROVEX.Collaboration.UserEntity user)
     {
         Debug.Log("Player joined " + user.Name + "-" + user.UID);
         // The returned user list is not used here.
         this.RoomManager.CurrentSession.GetUsersList();
     }
-    public void OnUserLeft(UserEntity user)
+    public void OnUserLeft(PRIROVEX.Collaboration.UserEntity user)
     {
         Debug.Log("Player Left " + user.Name + "-" + user.UID);
     }
-    public void OnUserChanged(UserEntity user)
+    public void OnUserChanged(PRIROVEX.Collaboration.UserEntity user)
     {
         Debug.Log("Player changed " + user.Name + "-" + user.UID);
     }
-    public void OnHostChanged(UserEntity user)
+    public void OnHostChanged(PRIROVEX.Collaboration.UserEntity user)
     {
         ToastPanel.Toast(user.Name + " is now the Presenter.", Color.green);
     }

@@ -86,10 +86,10 @@ public class CollaborationSettingsPanel : PanelBase
             obj1.SetActive(false);
         }
 
-        List<UserEntity> userEntities = m_CurrentSession.GetUsersList();
+        List<PRIROVEX.Collaboration.UserEntity> userEntities = m_CurrentSession.GetUsersList();
         int itemIndex = 0;
         //and show only the users related list
-        foreach (UserEntity user in userEntities)
+        foreach (PRIROVEX.Collaboration.UserEntity user in userEntities)
         {
             UserListItem item = m_UserBrowserContent.transform.GetChild(itemIndex).GetComponent<UserListItem>();
             item.SetData(user);

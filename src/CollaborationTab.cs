@@ -1050,6 +1050,8 @@ public class CollaborationTab : TabItemBase, IAdvancedImageListDelegate
     panel.EventAnchorPicked += (pos, normal, jpeg) =>
     {
       panel.ClosePanel();
+      // The LAN room is registered at the same point; its session starts once the model is placed.
+      Singleton<RemoteRegistrationManager>.Instance().Register(pos, normal, jpeg);
       if (jpeg != null)
       {
         var posDist = Vector3.Distance(UnitySingleton<UnifiedCamera>.Instance().GetCameraPosition(), pos);

@@ -80,10 +80,25 @@ public partial class ColladaLoader : IModel
     {
         string daeFile = null;
 
-        using (Stream zipStream = PlatformUtils.OpenFile(zipFile))
+        // A missing file or one that is no archive ends with no file found.
+        Stream zipStream = null;
+        IReader reader;
+        try
         {
-            // Unzip file!
-            var reader = ReaderFactory.Open(zipStream, new ReaderOptions { LeaveStreamOpen = true });
+            zipStream = PlatformUtils.OpenFile(zipFile);
+            reader = ReaderFactory.Open(zipStream, new ReaderOptions { LeaveStreamOpen = true });
+        }
+        catch (System.Exception e)
+        {
+            Debug.LogException(e);
+            if (zipStream != null)
+                zipStream.Dispose();
+            resultFile(null);
+            yield break;
+        }
+
+        using (zipStream)
+        {
 
             string zipPath = Path.Combine(Path.GetDirectoryName(zipFile), "modeldata");
             if (PlatformUtils.DoesFolderExist(zipPath))

@@ -81,7 +81,7 @@ public class ConnectFileBrowser : MonoBehaviour
 			// Indices match mFiles because the items were built from it in order. Any exception
 			// here is swallowed and no message is shown.
 			FileEntity entity = mFiles [index];
-			if (entity.type == FileType.Folder) {
+			if (entity.type == FileTypeEnum.kTypeFolder) {
 				FetchFolderContents (entity);
 			} else {
 				string downloadedFile;

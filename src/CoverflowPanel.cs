@@ -260,7 +260,7 @@ public class CoverflowPanel : MonoBehaviour {
             go.transform.localScale = Vector3.one;
 
             var button = go.GetComponent<PreviewButton>();
-            button.SetModelData(item);
+            button.SetData(item);
             button.ButtonClicked += PreviewButton_ButtonClicked;
             this._itemDict[item.ID] = go.transform;
 

@@ -35,7 +35,7 @@ public class CreateRoomPanel : PanelBase
             waitPanel = null;
         }
         //Recieved create session event
-        if (status == CollaborationConstants.SessionStatus.SessionCreated)
+        if (status == CollaborationConstants.SessionStatus.kSessionCreated)
         {
             ToastPanel.Toast("Session Created.", Color.green, 2);
             ClosePanel();//close this panel

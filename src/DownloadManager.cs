@@ -342,12 +342,12 @@ public class DownloadManager
                                                 return fileInfoDict[b.ID].m_oLastModifiedTime.CompareTo(fileInfoDict[a.ID].m_oLastModifiedTime);
                                             }
 
-                                            // Descending date.
+                                            // Dated models come before undated ones.
                                             if (hasA && !hasB)
-                                                return 1;
+                                                return -1;
 
                                             if (!hasA && hasB)
-                                                return -1;
+                                                return 1;
 
                                             return a.DisplayName.CompareTo(b.DisplayName);
                                         });

@@ -17,6 +17,8 @@ public partial class DropdownControl : MonoBehaviour
         public int CurrentSelection = -1;
         public bool VariableHeight = true;
         public bool KeepVisible;
+        public GameObject OptionPanel;
+        public GameObject OptionPanelContent;
 
         /// <summary>
         /// Items built by the last ShowDropdown; their order matches Options indices only when no

@@ -7,6 +7,8 @@ public partial class DropdownOptionItem : MonoBehaviour
 
     public Button ItemButton;
 
+    public GameObject Check;
+
     public bool IsChecked {
         // With no Check object the item always reads as unchecked, and setting it does nothing.
         get { return Check != null && Check.activeInHierarchy; }

@@ -82,8 +82,9 @@ public static class HTTPUtils
     }
 
     /// <summary>
-    /// A streamed reply hands over the body as it arrives (the caller reads and reports progress);
-    /// otherwise the body is read whole, reporting progress to fnProgress, which can cancel.
+    /// The body is read whole, reporting the fraction done to fnProgress, which can cancel; a
+    /// streamed reply (a model file) goes to a temporary file, deleted when the stream is closed,
+    /// rather than to memory. Either way the caller gets a seekable stream.
     /// </summary>
     private static Result _Perform(HttpMethod oMethod, string sUrl, Dictionary<string, string> oHeaders, string sBody,
                                    string sContentType, int nTimeout, bool bStreamed, Func<float, bool> fnProgress,
@@ -119,20 +120,15 @@ public static class HTTPUtils
                                            null, WebExceptionStatus.ProtocolError, null);
                 }
 
-                Stream oBody = oResponse.Content.ReadAsStreamAsync(oTimeout.Token).GetAwaiter().GetResult();
-                if (bStreamed)
-                {
-                    oResponseStream = oBody;
-                    oResponse = null;
-                    return Result.Success;
-                }
-
-                MemoryStream oBuffer = new MemoryStream();
-                using (oBody)
+                Stream oBuffer = bStreamed
+                    ? new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 81920, FileOptions.DeleteOnClose)
+                    : (Stream)new MemoryStream();
+                using (Stream oBody = oResponse.Content.ReadAsStreamAsync(oTimeout.Token).GetAwaiter().GetResult())
                 {
                     Result oCopy = StreamUtils.CopyStream(oBody, oBuffer, fnProgress, oResponse.Content.Headers.ContentLength ?? 0);
                     if (oCopy.Failed())
                     {
+                        oBuffer.Dispose();
                         return oCopy;
                     }
                 }

@@ -209,7 +209,7 @@ public class LocalModelTab : TabItemBase, IAdvancedImageListDelegate
 
     // The page size is 21. _SearchResults uses the same number to decide whether more pages exist.
     _warehouse.Search(searchQuery, _currPage, 21, _currentSort,
-      new ModelSourceSearchResult(_SearchResults));
+      new ModelSourceSearchResult(_SearchResults), null);
   }
 
   /// <summary>

@@ -7,6 +7,7 @@ public partial class MeshInterrogator : MonoBehaviour {
   private int _modelLayer;
   private int _modelLayerMask;
   private int _meshLayer;
+  private GameObject _meshDisplay;
 
   public MeshFilter[] renderers;
 

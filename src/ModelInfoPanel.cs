@@ -9,6 +9,7 @@ public class ModelInfoPanel : PinnablePanel
     public ScrollRect ModelInfoList;
     public NumPadInputField TransitionTime;
     public NumPadInputField DelayTime;
+    public GameObject SettingsPanel;
 
     private BrunoModelHolder _modelHolder = null;
     private IModel _model = null;

@@ -10,6 +10,7 @@ public partial class ModelOptionsPanel : PanelBase
     public Button              m_MoveBtn;
     public Button              m_DeleteBtn;
     public Button              m_AddBtn;
+    public GameObject          m_CollaborationSettings;
 
 
     public delegate void OptionsPanelClosed ();
@@ -29,10 +30,10 @@ public partial class ModelOptionsPanel : PanelBase
             return;
         }
 
-        // Free-form mode hands the model to the immersive view and locks every edit button; any
-        // other mode restores the last saved table-top pose and unlocks them, so the buttons
-        // always follow the mode that was just left.
-        if (m_holder.Mode == ModelMode.FreeForm)
+        // Tabletop (explore) mode hands the model to the immersive view and locks every edit
+        // button; any other mode restores the last saved table-top pose and unlocks them, so the
+        // buttons always follow the mode that was just left.
+        if (m_holder.Mode == ModelHolder.RoomMode.ExploreMode)
         {
             UnitySingleton<ImmersiveManager>.Instance().LaunchImmersiveMode(m_holder);
             m_ScaleBtn.GetComponent<Button>().interactable = false;

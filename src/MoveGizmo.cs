@@ -2,6 +2,11 @@ using UnityEngine;
 
 public partial class MoveGizmo : MonoBehaviour
 {
+    // The arrows of the three axes
+    public GameObject XAxis;
+    public GameObject YAxis;
+    public GameObject ZAxis;
+
     /// <summary>
     /// Reads activeInHierarchy, so an axis reports inactive whenever the gizmo itself is inactive,
     /// even if its own flag is set.

@@ -37,6 +37,12 @@ public partial class NumPadInputField : MonoBehaviour
     /// <summary>Hides the top bar and Navigation button while showing the keypad while enabled</summary>
     public bool ShowHideEmbedParent;
 
+    /// <summary>Offset of an embedded keypad from the prefab's anchor</summary>
+    public Vector3 EmbedOffset;
+
+    /// <summary>The object an embedded keypad fills, or null to show it under the field</summary>
+    public GameObject EmbedParentObject;
+
     bool _isRaisingValueChanged;
     bool _isRaisingKeyboardShown;
     bool _isRaisingEndEdit;

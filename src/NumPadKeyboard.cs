@@ -8,6 +8,22 @@ public partial class NumPadKeyboard : MonoBehaviour
 {
 	// Set in prefab.
 	public Image KeypadBackground;
+	public GameObject KeyPad;
+	public GameObject KeyDone;
+	public GameObject KeyBk;
+	public GameObject DotButton;
+	public GameObject MinusButton;
+	public GameObject ValueEntry;
+
+    /// <summary>
+    /// The keypad prefab, loaded once.
+    /// </summary>
+    private static GameObject _template;
+
+    /// <summary>
+    /// The prefab's own anchored position (plus the embed offset), taken off when placing a keypad.
+    /// </summary>
+    private static Vector3 _prefabAnchorOffset;
 
     private BumpDistance _parentBump;
     private NumPadInputField _inputField;

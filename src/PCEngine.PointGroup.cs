@@ -31,6 +31,9 @@ public partial class PCEngine
         string _ptFile;
         bool _hasFile = false;
 
+        //! Points not yet written to the dump file.
+        List<PointData> pts;
+
         //! Constructor
         public PointGroup(PointData pt)
         {

@@ -20,6 +20,14 @@ public partial class PCEngine
     private Bounds          _pointBounds;
     private HybridTreeNode  _finalTree;
 
+    //! One point of the cloud: position, intensity and colour.
+    public struct PointData
+    {
+        public Vector3 pt;
+        public float intensity;
+        public Color color;
+    }
+
     public PCEngine()
     {
         _ptMaterial = Resources.Load<Material>("PCEngine/PCMaterial");

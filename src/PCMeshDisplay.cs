@@ -33,6 +33,9 @@ public partial class PCMeshDisplay : MonoBehaviour
 
     bool _loading = false;
 
+    //! corners of the group's box
+    Vector3[] boundPts;
+
     public void Attach(PCEngine.PointGroup pg, int id, int numMeshes)
     {
         this.grp = pg;

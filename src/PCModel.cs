@@ -6,11 +6,16 @@ using System.IO;
 using System.Diagnostics;
 using System.Linq;
 using Brimeto.Core;
+using Debug = UnityEngine.Debug;
 
 internal partial class PCModel : IModel,IInsertionPointProvider
 {
     private Bounds _bounds;
     private bool _hasBounds = false;
+    private List<List<PCEngine.PointData>> CloudPoints;
+    private GameObject _root;
+    private Vector3 averageCenter;
+    private Result _readResult;
 
     public PCModel()
     {
@@ -91,7 +96,7 @@ internal partial class PCModel : IModel,IInsertionPointProvider
 
     /// <summary>
     /// Runs as a coroutine. Parsing happens on a worker thread, then mesh creation runs on the UI
-    /// dispatcher, and done always reports success.
+    /// dispatcher; a file that can't be read or parsed ends with its error.
     /// </summary>
     public IEnumerator LoadModel(string filePath, string resourcesPath, Action<Result> done, ProgressFuncDelegate progress = null)
     {
@@ -105,7 +110,13 @@ internal partial class PCModel : IModel,IInsertionPointProvider
         PointMaterial = Resources.Load<Material>("PCModel/PointMaterial");
         _pcEngine = new PCEngine();
 
+        _readResult = Result.Success;
         yield return UiDispatcher.Instance().StartCoroutine(ReadPtsFile(filePath, progress));
+        if (_readResult.Failed())
+        {
+            done(_readResult);
+            yield break;
+        }
 
         yield return UiDispatcher.Instance().StartCoroutine(FinishPointLoad(progress));
         done(Result.Success);
@@ -121,6 +132,8 @@ internal partial class PCModel : IModel,IInsertionPointProvider
         bool loadDone = false;
         TaskPool.AddTask(() =>
         {
+            try
+            {
             using (FileStream fs = new FileStream(args, FileMode.Open, FileAccess.Read))
             using (StreamReader reader = new StreamReader(fs))
             {
@@ -166,8 +179,10 @@ internal partial class PCModel : IModel,IInsertionPointProvider
                     ptData.pt = point;
                     if (coords.Length > 3)
                     {
-                        // has color data   
+                        // has color data; with intensity only the point is black, which the
+                        // display shows as grey from the intensity
                         ptData.intensity = coords[3];
+                        ptData.color = Color.black;
                         if (coords.Length > 4)
                         {
                             // Seven or more values are treated as x y z intensity r g b, with 0 to
@@ -206,9 +221,13 @@ internal partial class PCModel : IModel,IInsertionPointProvider
                 _pcEngine.LoadComplete();
 
             }
+            }
+            catch (Exception e)
+            {
+                _readResult = Result.FromException(e);
+            }
             // loadDone is set on the UI thread, so the polling loop below sees it on the same
-            // thread that reads it. If the worker throws before this point, the flag is never set
-            // and the loop waits forever.
+            // thread that reads it, also after a bad file made the worker stop.
             UiDispatcher.Instance().Dispatch(() =>
             {
                 loadDone = true;

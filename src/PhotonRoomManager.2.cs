@@ -32,7 +32,7 @@ public class PhotonRoomManager : PRIROVEX.Collaboration.SessionManager
         PhotonVoiceNetwork.Connect();
         PhotonNetwork.QuickResends = 3;
         PhotonNetwork.playerName = hostName;
-        // Each call adds another handler, so connecting again delivers every event twice.
+        PhotonNetwork.OnEventCall -= this.OnEventRaised;
         PhotonNetwork.OnEventCall += this.OnEventRaised;
         // Voice connects before the main network does.
         return PhotonNetwork.ConnectUsingSettings(version + "." + Application.loadedLevel);
@@ -48,6 +48,8 @@ public class PhotonRoomManager : PRIROVEX.Collaboration.SessionManager
         }
 
         //destory objects
+        PhotonNetwork.OnEventCall -= this.OnEventRaised;
+        UnityEngine.Object.Destroy(m_photonObserver);
         PhotonVoiceNetwork.Disconnect();
         PhotonNetwork.Disconnect();
         base.ShutDown();
@@ -120,7 +122,7 @@ public class PhotonRoomManager : PRIROVEX.Collaboration.SessionManager
         return player != null ? PhotonNetwork.SetMasterClient(player) : false;
     }
 
-    public override UserEntity Me()
+    public override PRIROVEX.Collaboration.UserEntity Me()
     {
         //assuming that photon has already intialzed the user.
         PhotonPlayer player = PhotonNetwork.player;

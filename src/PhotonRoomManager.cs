@@ -14,9 +14,13 @@ public class PhotonObserver : Photon.PunBehaviour
     #endregion
 
     /// <summary>
-    /// Unity never runs constructors of components added with AddComponent, so components made that
+    /// AddComponent makes the observer with the parameterless constructor, so components made that
     /// way must call SetupData directly.
     /// </summary>
+    public PhotonObserver()
+    {
+    }
+
     public PhotonObserver(PRIROVEX.Collaboration.SessionManager manager, PRIROVEX.Collaboration.ICollaborationNotifier notifier)
     {
         SetupData(manager, notifier);
@@ -184,6 +188,7 @@ public class PhotonRoom : PRIROVEX.Collaboration.SessionEntity
         {
             PhotonMetaData = room;
             Name = room.name;
+            UID = room.name.GetHashCode();
         }
     }
 
@@ -230,7 +235,7 @@ public class PhotonRoom : PRIROVEX.Collaboration.SessionEntity
     /// Rebuilds the list on every call from the room Photon currently holds, whatever session this
     /// object stands for.
     /// </summary>
-    public override List<UserEntity> GetUsersList()
+    public override List<PRIROVEX.Collaboration.UserEntity> GetUsersList()
     {
         m_Users.Clear();
         PhotonPlayer[] photonPlayers = PhotonNetwork.playerList;
@@ -238,7 +243,7 @@ public class PhotonRoom : PRIROVEX.Collaboration.SessionEntity
         //iterate over the photon players
         foreach (PhotonPlayer player in photonPlayers)
         {
-            UserEntity user = CreateUser(player);
+            PRIROVEX.Collaboration.UserEntity user = CreateUser(player);
             // If no player is master client, the host from an earlier call stays in place.
             if (player.isMasterClient)
             {
@@ -249,7 +254,7 @@ public class PhotonRoom : PRIROVEX.Collaboration.SessionEntity
         return m_Users;
     }//~func
 
-    public override UserEntity GetHostUser()
+    public override PRIROVEX.Collaboration.UserEntity GetHostUser()
     {
         //since host user can change make sure to update users list
         GetUsersList();

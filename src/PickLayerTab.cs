@@ -7,7 +7,7 @@ using System.Linq;
 public class PickLayerTab : TabItemBase, IAdvancedImageListDelegate {
 	public AdvancedImageList LayerList;
 
-	private CalvalorModelHolder _modelHolder;
+	private BrunoModelHolder _modelHolder;
 
 	/// <summary>
 	/// Layer entries use the layer name as both ID and display name and have no preview, so
@@ -53,7 +53,7 @@ public class PickLayerTab : TabItemBase, IAdvancedImageListDelegate {
 	}
 
 	public override bool IsToolAvailable() {
-		return UnitySingleton<CalvalorCollaborationManager>.Instance().CanManipulateModel();
+		return UnitySingleton<BrunoCollaborationManager>.Instance().CanManipulateModel();
 	}
 
 	void Start() {
@@ -119,7 +119,7 @@ public class PickLayerTab : TabItemBase, IAdvancedImageListDelegate {
 		_tabMenu.ShowContentBackground = true;
 	}
 
-	public void ShowPanelForModel(CalvalorModelHolder model) {
+	public void ShowPanelForModel(BrunoModelHolder model) {
 		_modelHolder = model;
 
 		try {

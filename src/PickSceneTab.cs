@@ -31,6 +31,7 @@ public class PickSceneTab : TabItemBase, IAdvancedImageListDelegate
 	public NumPadInputField TransitionTime;
 	public NumPadInputField DelayTime;
 	public Toggle LoopAnimation;
+	public GameObject SettingsPanel;
 	BrunoModelHolder _modelHolder;
 	IModel _model;
 	TrackedSpriteDisplay _viveSprite;
@@ -539,7 +540,7 @@ public class PickSceneTab : TabItemBase, IAdvancedImageListDelegate
 
 	public override ITabItem Popout()
 	{
-		var tab = LoadTool<PickSceneTab>();
+		var tab = LoadTool<PickSceneTab>(null, true);
 		tab.ShowPanelForModel(_modelHolder);
 		return tab;
 	}

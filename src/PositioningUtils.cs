@@ -2,9 +2,6 @@ using System;
 using System.IO;
 using UnityEngine;
 using Tango;
-using ZXing;
-using ZXing.Common;
-using ZXing.QrCode;
 
 
 
@@ -32,9 +29,8 @@ public static class PositioningUtils
     }
 
     /// <summary>
-    /// Returns Success whenever no exception escapes, even when the pose solve fails; callers must
-    /// read the status through the out values, which stay at their zero defaults on failure
-    /// (transformationQRtoUW is Matrix4x4.zero, not identity).
+    /// Fails when the code's text or points give no pose; the out values then stay at their zero
+    /// defaults (transformationQRtoUW is Matrix4x4.zero, not identity).
     /// </summary>
     public static Brimeto.Core.Result ProcessQRPosition(ZXing.Result oQrResult, double textureHeight, Matrix4x4 deviceMat, out Vector3 locationVector, out Quaternion rotation,
      out Vector3 position, out Matrix4x4 transformationQRtoUW)
@@ -43,7 +39,7 @@ public static class PositioningUtils
         // failed scans keeps appending to one open file until a solve succeeds.
         if(debugLogWriter == null)
         {
-            logfileName = "/storage/emulated/0/debugLog.txt";
+            logfileName = Path.Combine(Application.persistentDataPath, "debugLog.txt");
             // File.CreateText truncates, so each new writer starts the log file empty.
             debugLogWriter = File.CreateText(logfileName);
         }
@@ -101,7 +97,7 @@ public static class PositioningUtils
             }
             
            
-            return Brimeto.Core.Result.Success;
+            return status ? Brimeto.Core.Result.Success : new Brimeto.Core.Result(WINERROR.ERROR_BAD_ARGUMENTS, "No pose found for the QR code.");
         }
         catch (Exception e)
         {
@@ -642,6 +638,27 @@ public static class PositioningUtils
         q.y *= Mathf.Sign(q.y * (m[0, 2] - m[2, 0]));
         q.z *= Mathf.Sign(q.z * (m[1, 0] - m[0, 1]));
         return q;
+    }
+
+    /// <summary>
+    /// Splits a transform into its translation (the fourth column), its scale and its rotation
+    /// (the upper 3x3 as rotation * scale * shear).
+    /// </summary>
+    public static void decomposition(Matrix4x4 m, out Vector3 position, out Vector3 scale, out Quaternion rotation)
+    {
+        position = m.GetTranslation();
+        float[,] kMatrix = new float[3, 3];
+        for (int i = 0; i < 3; i++)
+        {
+            for (int j = 0; j < 3; j++)
+            {
+                kMatrix[i, j] = m[i, j];
+            }
+        }
+        float[,] kQ = new float[3, 3];
+        Vector3 kShear;
+        QDUDecomposition(kMatrix, kQ, out scale, out kShear);
+        rotation = FromRotationMatrix(kQ);
     }
 
     /// <summary>

@@ -34,6 +34,14 @@ public class QRPositionReader : DlgBase
 
 	private TangoCamFeedReader _ARFeedReader;
 
+	// The cursor shown at the centre of the view while searching
+	public GameObject m_oQrCursor;
+
+	// The pose decoded from the code: where the code's frame lies in the world
+	public Vector3 m_position;
+	public Quaternion m_rotation;
+	public Vector3 m_scale;
+
 	public virtual void AddFormat(ZXing.BarcodeFormat eFormat)
 	{
 		m_oFormats.Add(eFormat);
@@ -152,8 +160,8 @@ public class QRPositionReader : DlgBase
 			arFeedCroppedTexture.Apply();
 			byte[] arFeedTextureByte = arFeedTexture.EncodeToPNG();
 			byte[] arFeedCroppedTextureByte = arFeedCroppedTexture.EncodeToPNG();
-			File.WriteAllBytes(@"/storage/emulated/0/Mobile_model_viewer/OriginalImage.png", arFeedTextureByte);
-			File.WriteAllBytes(@"/storage/emulated/0/Mobile_model_viewer/CroppedImage.png", arFeedCroppedTextureByte);
+			File.WriteAllBytes(Path.Combine(Application.persistentDataPath, "OriginalImage.png"), arFeedTextureByte);
+			File.WriteAllBytes(Path.Combine(Application.persistentDataPath, "CroppedImage.png"), arFeedCroppedTextureByte);
 
 			// RGB24 raw data is 3 bytes per pixel, so a 1920x1080 screen gives 6,220,800 bytes.
 			m_oImageBufferBytes = arFeedCroppedTexture.GetRawTextureData();
@@ -192,8 +200,8 @@ public class QRPositionReader : DlgBase
 			if (WriteFile)
 			{
 				var arfeed = arFeedTexture.EncodeToPNG();
-				File.WriteAllBytes(@"/storage/emulated/0/Mobile_model_viewer/" + position.x + "," + position.y + "," + position.z + ".png", arfeed);
-				Debug.LogError("Image saved: " + Application.dataPath);
+				File.WriteAllBytes(Path.Combine(Application.persistentDataPath, position.x + "," + position.y + "," + position.z + ".png"), arfeed);
+				Debug.LogError("Image saved: " + Application.persistentDataPath);
 			}
 
 			if (oResult == Brimeto.Core.Result.Success)
@@ -315,6 +323,10 @@ public class QRPositionReader : DlgBase
 	// Set up the panel for polling.
 	protected void _BeforeQrCodePoll()
 	{
+		// The label and cursor, hidden in Start, show from the first poll on.
+		m_oLabelInstrunctions.gameObject.SetActive(true);
+		m_oQrCursor.SetActive(true);
+
 		// Update the instruction label.
 		m_oLabelInstrunctions.text = m_oInstructions[m_nInstructionIndex++ % m_oInstructions.Length];
 	}

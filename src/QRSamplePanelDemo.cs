@@ -1,8 +1,6 @@
 using UnityEngine;
-using UnityEngine.UI;
 using System;
 
-using ZXing;
 
 public  class QRSamplePanelDemo : PanelBase
 {

@@ -1150,7 +1150,7 @@ public partial class RemoteRegistrationManager : Singleton<RemoteRegistrationMan
 
 				var cmdModels = UnitySingleton<RoomManager>.Instance().GetModelHolders (modelId);
 				// Only the first matching model holder is changed below.
-				if (cmdModels.Count == 0) {
+				if (cmdModels == null || cmdModels.Count == 0) {
 					continue; // nothing changed, that model doesn't exist
 				}
 

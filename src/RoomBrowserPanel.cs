@@ -28,6 +28,7 @@ public class RoomBrowserPanel : PanelBase {
         public static int xpos;
         public static int ypos;
         public SessionEntity panelEntity;
+        public GameObject UIPanel;
 
 
         /// <summary>

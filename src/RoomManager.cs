@@ -15,6 +15,8 @@ public partial class RoomManager : UnitySingleton<RoomManager>
     private partial class LoadInfo
     {
         public BrunoModelData modelData;
+        public Vector3 position;
+        public Quaternion rotation;
         public string scale;
         public bool newInstance;
         public Action<BrunoModelHolder> loadComplete;
@@ -55,6 +57,16 @@ public partial class RoomManager : UnitySingleton<RoomManager>
     private BrunoModelHolder _vrModel;
     private bool _preVRIsDirty;
     private string _preVRScaleString;
+    private Vector3? _preVRScaleFull;
+    private Quaternion _preVRRotation;
+    private Vector3 _preVRPos;
+    private Vector3 _lastCameraPos;
+    private GameObject _defaultCursor;
+
+    /// <summary>
+    /// The object every loaded model's holder is placed under.
+    /// </summary>
+    public GameObject ModelRoot;
 
     public event onCollaborationNeeded EventAddNetWorkObserver;
 
@@ -948,7 +960,7 @@ public partial class RoomManager : UnitySingleton<RoomManager>
 
         yield return null;
 
-        yield return StartCoroutine(SKPEntityBehavior.AttemptChildMerge(model.GetRootGameObject()));
+        yield return StartCoroutine(SKPEntityBehavior.AttemptChildMerge(model.GetRootGameObject(), transMatShader));
 
         yield return null;
 

@@ -6,6 +6,8 @@ using System.Linq;
 using Brimeto.Vce.Data.Skp.SkpLib;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
+using Material = UnityEngine.Material;
+using Mesh = UnityEngine.Mesh;
 
 public class SKPEntityBehavior : MonoBehaviour
 {

@@ -36,6 +36,13 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
     Material _defaultMat;
     Material _transMat;
 
+    private Vector3? _insertionPt;
+    private GameObject _rootObject;
+    private GameObject _entityTemplate;
+    private GameObject _compDefTemplate;
+    private Dictionary<string, GameObject> _instMap;
+    private Dictionary<string, GameObject> _instFlipMap;
+
     private ProgressFuncDelegate _progress;
     private ProgressContext _progressContext;
     private Dictionary<long, string> _instDefMap;
@@ -102,7 +109,7 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
     /// <summary>
     /// Runs action on the task pool and yields null each frame until it finishes. The flag is set
     /// only through the UI dispatcher, so the coroutine sees it on the main thread. If action
-    /// throws, the flag is never set.
+    /// throws, the flag is set all the same (the task pool logs the exception).
     /// </summary>
     public static IEnumerator BkAction(Action action)
     {
@@ -110,9 +117,14 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
 
         TaskPool.AddTask(() =>
             {
-                action();
-
-                UnitySingleton<UiDispatcher>.Instance().Dispatch(() => { taskDone = true; });
+                try
+                {
+                    action();
+                }
+                finally
+                {
+                    UnitySingleton<UiDispatcher>.Instance().Dispatch(() => { taskDone = true; });
+                }
             });
 
         while (!taskDone)
@@ -1236,8 +1248,8 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
 
     /// <summary>
     /// Builds meshes for one bin of faces that share front and back material ids. Only the first
-    /// face's materials are read, since every face in the bin has the same ids. Back-side UVs are
-    /// never read, and each piece gets a single front material.
+    /// face's materials are read, since every face in the bin has the same ids. Each piece holds
+    /// both sides of its faces, with the front and back materials.
     /// </summary>
     internal IEnumerator LoadMergedFaces(List<Face> faces, string mergedName,
         SkpMaterial currMaterial, GameObject parent, float handSystem)
@@ -1262,6 +1274,7 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
 
         /*  UVs */
         List<Vector2[]> tmpUV = new List<Vector2[]>();
+        List<Vector2[]> tmpUVBack = new List<Vector2[]>();
 
         /*  Verts  */
         List<Vector3[]> tmpPoints = new List<Vector3[]>();
@@ -1269,22 +1282,32 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
         //Get the mesh data
         foreach (var facePt in faces)
         {
-            var mesh = facePt.GetMesh(0);
-            var faceNormals = mesh.Normals;
-            var points = mesh.Points;
+            using (var mesh = new Brimeto.Vce.Data.Skp.SkpLib.Mesh(facePt))
+            {
+                var faceNormals = mesh.GetNormals();
+                var points = mesh.GetVertices();
 
-            // Points go from inches to metres. Normals stay unitless direction vectors.
-            tmpPoints.Add((from Point3D p in points select ToVecM(p)).ToArray());
-            tmpNormals.Add((from Vector3D n in faceNormals select ToVec(n)).ToArray());
-            // ValnoTec UVs are multiplied by the texture's real-world size, which gives repeats
-            // per metre. V is flipped because Unity's texture origin is bottom-left.
-            tmpUV.Add((from Point3D uvPt in mesh.UVFront select new Vector2((float)(uvPt.X * frontWidth), 1.0f - (float)(uvPt.Y * frontHeight))).ToArray());
+                // Points go from inches to metres. Normals stay unitless direction vectors.
+                tmpPoints.Add((from Point3D p in points select ToVecM(p)).ToArray());
+                tmpNormals.Add((from Vector3D n in faceNormals select ToVec(n)).ToArray());
+                // ValnoTec UVs are multiplied by the texture's real-world size, which gives repeats
+                // per metre. V is flipped because Unity's texture origin is bottom-left.
+                tmpUV.Add((from Point3D uvPt in mesh.GetFrontSTQCoords() select new Vector2((float)(uvPt.X * frontWidth), 1.0f - (float)(uvPt.Y * frontHeight))).ToArray());
+                tmpUVBack.Add((from Point3D uvPt in mesh.GetBackSTQCoords() select new Vector2((float)(uvPt.X * backWidth), 1.0f - (float)(uvPt.Y * backHeight))).ToArray());
+
+                // Indices count from the face's first vertex; the back side is the same triangles
+                // wound the other way.
+                var front = mesh.GetVertexIndices().Select(i => (int)i).ToArray();
+                itemsF.Add(front);
+                itemsB.Add(GetBackVerticies(front));
+            }
         }
 
         //merge all the things
         var verts = GetMergedArray(tmpPoints);
         var normals = GetMergedArray(tmpNormals);
         var uv = GetMergedArray(tmpUV);
+        var uvBack = GetMergedArray(tmpUVBack);
 
         // Zero-length normals are replaced with forward so that lighting and later merges never
         // meet a degenerate normal.
@@ -1292,49 +1315,27 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
             if (normals[idx].sqrMagnitude == 0)
                 normals[idx] = Vector3.forward;
 
-        List<int[]> indexes = new List<int[]>();
-
-        // vertPos grows by every face's vertex count on each call, so it ends up far past the
-        // merged vertex array.
-        var vertPos = 0;
-        for (var f = 0; f < faces.Count; f++)
-        {
-            var frontV = GetMergedArrayIndexes(itemsF, tmpPoints, ref vertPos);
-            OffsetIndexes(frontV, vertPos);
-
-            itemsF.Clear();
-            indexes.Add(frontV);
-        }
-
-        //have to split it up into 65k verts each
+        //have to split it up into 65k verts each; every vertex is stored twice, once per side
         List<List<Face>> facesSplitting = new List<List<Face>>();
         List<int> vertCntAtIndex = new List<int>();
-        //simple sum (more than 65k? start a new list)
-        if (verts.Length > MaxUnityVerts)
+        //simple sum (more than 32.5k? start a new list)
+        if (verts.Length * 2 > MaxUnityVerts)
         {
-            int idx = 0, cnt = 0;
+            int cnt = 0;
             var tmpList = new List<Face>();
             for (int f = 0; f < faces.Count; f++)
             {
-                var face = faces[f];
-                cnt += (int)tmpPoints[f].Length;
-                // The face that pushes the running count past MaxFaceVerts starts the next piece.
-                // The recorded count still includes that face's vertices. Example: counts 20000
-                // and 15000 give cnt 35000 > 32500, so the first piece holds one face and 35000 is
-                // recorded for it.
-                if (cnt > MaxFaceVerts)
+                // The face that would push the running count past MaxFaceVerts starts the next
+                // piece. Example: counts 20000 and 15000 give pieces of 20000 and 15000.
+                if (cnt + tmpPoints[f].Length > MaxFaceVerts && tmpList.Count > 0)
                 {
                     vertCntAtIndex.Add(cnt);
                     facesSplitting.Add(tmpList);
                     tmpList = new List<Face>();
-                    tmpList.Add(face);
                     cnt = 0;
-                    idx++;
                 }
-                else
-                {
-                    tmpList.Add(face);
-                }
+                tmpList.Add(faces[f]);
+                cnt += tmpPoints[f].Length;
             }
 
             vertCntAtIndex.Add(cnt);
@@ -1342,64 +1343,72 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
         }
         else
         {
+            vertCntAtIndex.Add(verts.Length);
             facesSplitting.Add(faces);
         }
 
+        var frontUMat = GetMaterial(frontMat);
+        var backUMat = GetMaterial(backMat);
+
         int splitCounter = 0;
+        // The piece's first vertex and first face in the merged arrays.
+        int eint = 0;
+        int firstFace = 0;
         foreach (var face in facesSplitting)
         {
             var objFront = new GameObject(mergedName);
             objFront.transform.SetParent(parent.transform, false);
 
             var entB = objFront.AddComponent<SKPEntityBehavior>();
-            entB.faces = face;
-            // Piece starts are assumed to fall at multiples of 32500 vertices, so this offset is
-            // only exact when each piece holds exactly that many vertices.
-            var eint = splitCounter * 32500;
-            // With no split, the piece takes every vertex from the start. With a split, it takes
-            // the count recorded for that piece.
-            var lint = vertCntAtIndex.Count == 0 ? verts.Length - eint : vertCntAtIndex[splitCounter];
+            var lint = vertCntAtIndex[splitCounter];
 
-            Vector3[] vertArray;
-            Vector3[] normalsArray;
-            Vector2[] uvArray;
-            int[] frontIndices;
+            // The back side gets its own copy of the vertices, after the front ones, so that each
+            // side keeps its normals and UVs.
+            var vertArray = verts.Skip(eint).Take(lint).ToArray();
+            vertArray = vertArray.Concat(vertArray).ToArray();
+            var frontNormals = normals.Skip(eint).Take(lint).ToArray();
+            var normalsArray = frontNormals.Concat(frontNormals.Select(n => -n)).ToArray();
+            var uvArray = uv.Skip(eint).Take(lint).Concat(uvBack.Skip(eint).Take(lint)).ToArray();
 
-            if (vertCntAtIndex.Count > 0)
-            {
-                vertArray = (Vector3[])verts.Skip(eint).Take(lint).ToArray();
-                normalsArray = (Vector3[])normals.Skip(eint).Take(lint).ToArray();
-                uvArray = (Vector2[])uv.Skip(eint).Take(lint).ToArray();
+            var vpos = 0;
+            var frontIndices = GetMergedArrayIndexes(itemsF.GetRange(firstFace, face.Count),
+                tmpPoints.GetRange(firstFace, face.Count), ref vpos);
+            vpos = 0;
+            var backIndices = GetMergedArrayIndexes(itemsB.GetRange(firstFace, face.Count),
+                tmpPoints.GetRange(firstFace, face.Count), ref vpos);
+            OffsetIndexes(backIndices, lint);
 
-                // itemsF is empty, so this returns an empty index array. Its only lasting effect
-                // is advancing eint.
-                var dIndices = GetMergedArrayIndexes(itemsF, tmpPoints, ref eint);
-                frontIndices = (int[])dIndices.Clone();
-                OffsetIndexes(frontIndices, 0);
-            }
-            else
-            {
-                vertArray = (Vector3[])verts.Clone();
-                normalsArray = (Vector3[])normals.Clone();
-                uvArray = (Vector2[])uv.Clone();
-                frontIndices = (int[])indexes[splitCounter].Clone();
-            }
-               
+            // The first triangle of each face, for Attach.
+            var firstTriangles = new int[face.Count];
+            for (int f = 1; f < face.Count; f++)
+                firstTriangles[f] = firstTriangles[f - 1] + itemsF[firstFace + f - 1].Length / 3;
+
             var mftr = objFront.AddComponent<MeshFilter>();
             var msh = new Mesh();
 
             msh.vertices = vertArray;
             msh.normals = normalsArray;
             msh.uv = uvArray;
-            msh.subMeshCount = 1;
-            msh.SetTriangles(frontIndices, 0);
+
+            Material[] mr;
+            // One material for both sides: one submesh, the front triangles then the back ones.
+            // Otherwise submesh 0 is the front and submesh 1 the back.
+            if (frontUMat == backUMat)
+            {
+                mr = new[] { frontUMat };
+                msh.subMeshCount = 1;
+                msh.SetTriangles(frontIndices.Concat(backIndices).ToArray(), 0);
+            }
+            else
+            {
+                mr = new[] { frontUMat, backUMat };
+                msh.subMeshCount = 2;
+                msh.SetTriangles(frontIndices, 0);
+                msh.SetTriangles(backIndices, 1);
+            }
 
             mftr.mesh = msh;
             var mRend = objFront.AddComponent<MeshRenderer>();
-
-            var mr = new Material[1];
-
-            mr[0] = GetMaterial(frontMat);
 
             mRend.sharedMaterials = mr;
 
@@ -1407,8 +1416,12 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
             objFront.transform.localPosition = Vector3.zero;
             objFront.transform.localRotation = Quaternion.Euler(Vector3.zero);
 
+            entB.Attach(this, face.Cast<DrawingElement>(), firstTriangles);
+
             objFront.AddComponent<MeshCollider>();
             splitCounter++;
+            eint += lint;
+            firstFace += face.Count;
             if (_sw.ElapsedMilliseconds > _loadThresholdMS)
             {
                 yield return null;

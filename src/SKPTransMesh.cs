@@ -19,7 +19,8 @@ public class SKPTransMesh : MonoBehaviour
 
     List<int> _submeshes = new List<int>();
 
-    int[] _lastTraverseOrder = new int[] { 0, 1, 2, 3, 4, 5, 6, 7 };
+    // Per submesh, the traverse order of the last sort; all zeros until the first sort.
+    int[][] _lastTraverseOrder;
     int[] _traverseOrderTmp = new int[8];
 
     void SKPLoadComplete()
@@ -74,6 +75,7 @@ public class SKPTransMesh : MonoBehaviour
 
         _trees = new OctTreeNode[mtl.Length];
         _numTriangles = new int[mtl.Length];
+        _lastTraverseOrder = new int[mtl.Length][];
 
         HashSet<int> desiredSubmeshes = new HashSet<int>(_submeshes); 
         for (int i = 0; i < mtl.Length; i++)
@@ -89,6 +91,7 @@ public class SKPTransMesh : MonoBehaviour
                 _indexesNew[i] = new int[tris.Length];
                 _triIndexesNew[i] = new int[tris.Length/3]; // One int per triangle
                 _triIndexesOld[i] = new int[tris.Length/3]; // One int per triangle
+                _lastTraverseOrder[i] = new int[8];
                 int mySubMesh = i;
                 // Captured per task so the checks below compare against the version current when
                 // this task was queued.
@@ -193,14 +196,13 @@ public class SKPTransMesh : MonoBehaviour
                 // Center of mass is not inside the camera bound
                 // So as the camera moves, we need to figure out which side
                 // we are getting closer to so sorting works
-                if (ArrayHelper.ContentsEqual(_traverseOrderTmp, _lastTraverseOrder))
+                if (ArrayHelper.ContentsEqual(_traverseOrderTmp, _lastTraverseOrder[submesh]))
                 {
                     // For large models, we can cache results of traversal because
                     // we probably dont need to re-sort when we move a centimeter
                     continue;
                 }
-                // This cached order is one field shared by all submeshes, not one per submesh.
-                Array.Copy(_traverseOrderTmp, _lastTraverseOrder, _traverseOrderTmp.Length);
+                Array.Copy(_traverseOrderTmp, _lastTraverseOrder[submesh], _traverseOrderTmp.Length);
             }
             // Writes original triangle numbers into newOrd, farthest first; nx ends at the count
             // written.

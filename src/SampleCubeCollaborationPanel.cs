@@ -7,6 +7,7 @@ partial class SampleCubeCollaborationPanel : DlgBase
 {
     float lastUpdateTime = 0;
     bool isHost = false;
+    GameObject cube;
     public override void Start()
     {
          base.Start();

@@ -2,6 +2,9 @@ using UnityEngine;
 
 public partial class ScaleByDistance : MonoBehaviour
 {
+	// The scale at a distance of one unit from the camera
+	private Vector3 m_oOriginalScale;
+
 	public ScaleByDistance()
 	{
 		m_oOriginalScale = Vector3.one;

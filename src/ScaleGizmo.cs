@@ -2,6 +2,11 @@ using UnityEngine;
 
 public partial class ScaleGizmo : MonoBehaviour
 {
+    // The handles of the three axes
+    public GameObject XAxis;
+    public GameObject YAxis;
+    public GameObject ZAxis;
+
     public bool XAxisActive {
         // Reports activeInHierarchy, so this reads false while the gizmo itself is inactive, even
         // if the axis was set active.

@@ -18,6 +18,7 @@ public partial class ScreenFadeMgr : UnitySingleton<ScreenFadeMgr>
 	
 	private FadeState _fadeState;
 	
+	private GameObject _fadePlane;
 	private Mesh _fadeMesh;
 	private Material _fadeMaterial;
 	private Vector3[] _cameraCorners = new Vector3[4];

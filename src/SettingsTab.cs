@@ -6,6 +6,7 @@ public class SettingsTab : TabItemBase
     public DropdownControl DimensionUnits;
     public NumPadInputField CalibrationValue;
     public Toggle AutoSelectImmersiveOrTabletop;
+    public GameObject CalibrationControls;
 
     private BrunoModelHolder _modelHolder;
     private const float AdjustmentValue = .05f;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using PRIROVEX;
 
 partial class SnapCursorBehavior : CursorBehaviour {
 	
@@ -9,6 +8,17 @@ partial class SnapCursorBehavior : CursorBehaviour {
 	public SnapUtils.SnapMode LastSnap;
 	
 	public SnapUtils.SnapMode LineSnapMode;
+
+	// The corner, or the ends of the edge, of the last snap (world space)
+	public Vector3 SnapPt1;
+	public Vector3 SnapPt2;
+
+	// While LineSnapMode is Edge, hits are moved onto this line (a point on it and its direction)
+	public Vector3 LineSnapEdgePos;
+	public Vector3 LineSnapEdgeDir;
+
+	// The cursor made by AttachTo
+	private GameObject _cursor;
 
 	/// <summary>
 	/// Idempotent. The cursor is created only on the first attach, and both cursor types share that

@@ -22,6 +22,11 @@ public class TabItemBase : ToolBase, ITabItem
 	public string ToolTipText;
 
 	/// <summary>
+	/// The tab's content below its button, which touch screens show and hide
+	/// </summary>
+	public GameObject ContentArea;
+
+	/// <summary>
 	/// The actual tab item button in active memory
 	/// </summary>
 	protected TabItemButton _tabButton;

@@ -2,11 +2,10 @@ using UnityEngine;
 
 public partial class TargetLocation
 {
-    /// <summary>
-    /// Target fields are declared in another part of this partial class.
-    /// </summary>
     protected Transform m_oTransform;
     protected float m_nSmooth;
+    protected Vector3 m_oTargetPosition;
+    protected Quaternion m_oTargetRotation;
 
     public TargetLocation(Transform oTransform, Vector3 oTargetPosition, Quaternion oTargetRotation, float nSmooth)
     {

@@ -1,11 +1,15 @@
 using UnityEngine;
-using PRIROVEX;
 
 public partial class TrackedRotateDisplay : MonoBehaviour
 {
     #region member variables
 
     private float _startRotateAngle = 0.0f;
+
+    // The dial prefab, and its copy on the controller's touch-pad with the rotation it started with
+    public GameObject RotateGizmo;
+    private GameObject _controllerGizmo;
+    private Quaternion _controllerGizmoInitialRotation;
 
     #endregion member variables
 

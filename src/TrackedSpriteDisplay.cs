@@ -1,11 +1,12 @@
 using UnityEngine;
-using PRIROVEX;
 
 public partial class TrackedSpriteDisplay : MonoBehaviour
 {
     #region member variables
 
     private Material _mat;
+    // The plane showing Image on the controller's touch-pad
+    private GameObject _plane;
     public Sprite Image;
     #endregion member variables
 

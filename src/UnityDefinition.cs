@@ -3,8 +3,11 @@ using UnityEngine;
 
 public partial class UnityDefinition
 {
+    protected List<List<Vector3>> m_oPoints = new List<List<Vector3>>();
+    protected List<List<Vector3>> m_oNormals = new List<List<Vector3>>();
     protected List<List<Vector2>> m_oUvS = new List<List<Vector2>>();
     protected Dictionary<string, List<List<int>>> m_oIndices = new Dictionary<string, List<List<int>>>();
+    protected List<Vector3> decimatedPoints = new List<Vector3>();
     protected List<Vector2> decimatedUvs = new List<Vector2>();
     protected Dictionary<string, List<int>> decimatedIndices = new Dictionary<string, List<int>>();
     protected Dictionary<string, UnityMaterial> m_oMaterials = new Dictionary<string, UnityMaterial>();

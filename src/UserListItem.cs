@@ -4,12 +4,12 @@ using UnityEngine.UI;
 
 public class UserListItem : MonoBehaviour {
     public Text m_NameText;
-    UserEntity m_User;
+    PRIROVEX.Collaboration.UserEntity m_User;
 
     /// <summary>
     /// A null entity leaves the previous name and colour on screen.
     /// </summary>
-    public void SetData(UserEntity entity) {
+    public void SetData(PRIROVEX.Collaboration.UserEntity entity) {
         m_User = entity;
         if (m_User != null) { 
             m_NameText.text = m_User.Name;

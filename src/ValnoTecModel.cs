@@ -12,6 +12,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 
 using Brimeto.Core;
+using Tekla.Technology.Proto.SimplifiedBimModel;
 
 using Debug = UnityEngine.Debug;
 
@@ -20,6 +21,7 @@ using Debug = UnityEngine.Debug;
 /// </summary>
 public partial class ValnoTecModel : IModel, IImmersiveModeProvider
 {
+	public GameObject						ModelTemplate;
 	public Material 						MaterialTempate;
 	public Material							TransparentMaterialTemplate;
 
@@ -69,6 +71,15 @@ public partial class ValnoTecModel : IModel, IImmersiveModeProvider
 	private List<ValnotecMaterial> _modelMaterials;
 	private JObject _entityInfo;
 	private ProgressFuncDelegate _progress;
+	private GameObject m_rootGameObject;
+	private Vector3 minBounds;
+	private Vector3 maxBounds;
+	private Dictionary<string, GameObject> _instanceCache;
+
+	/// <summary>
+	/// Offset of the model added to a scene's camera when a scene moves the view (zero unless set).
+	/// </summary>
+	public Vector3 ModelOffset;
 
 	//
 	//	Constructor
@@ -235,9 +246,38 @@ public partial class ValnoTecModel : IModel, IImmersiveModeProvider
 		return layerObject.activeInHierarchy;
 	}
 
+	/// <summary>
+	/// Reads a HoloZU model: the .z file, its layer files and the optional entity info kept in the
+	/// folder named like it.
+	/// </summary>
 	public IEnumerator LoadModel(string filePath, Action<Result> onDoneCallback) {
-		onDoneCallback(Result.Success);
-		yield break;
+		ValnotecDownloadData data = new ValnotecDownloadData();
+		data.m_sModelFilename = filePath;
+		data.m_oValnotecLayers = new List<ValnotecLayer>();
+		string folder = Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath));
+		Result res = ValnotecModelIO.LoadModel(filePath, out data.m_oValnotecModel);
+		if (!res.Failed()) {
+			foreach (ValnotecLayer layer in data.m_oValnotecModel.m_oLayers) {
+				ValnotecLayer loaded;
+				res = ValnotecModelIO.LoadLayer(Path.Combine(folder, layer.m_nEntityID + "_" + layer.m_sEntityName + ".l"), out loaded);
+				if (res.Failed())
+					break;
+				data.m_oValnotecLayers.Add(loaded);
+			}
+		}
+		string info;
+		if (!res.Failed() && !PlatformUtils.ReadAllText(Path.Combine(folder, "entityinfo.json"), out info).Failed()) {
+			try {
+				data.m_oEntityInfo = JObject.Parse(info);
+			} catch (Exception e) {
+				Debug.LogException(e);
+			}
+		}
+		if (res.Failed()) {
+			onDoneCallback(res);
+			yield break;
+		}
+		yield return LoadModel(data, filePath, onDoneCallback);
 	}
 
 	public IEnumerator LoadModel(IDownloadData downloadData, string resourcesPath, Action<Result> onDoneCallback) {
@@ -341,6 +381,7 @@ public partial class ValnoTecModel : IModel, IImmersiveModeProvider
 		yield return UiDispatcher.Instance().StartCoroutine(_LoadModel(oValnotecModel, oValnotecLayers, (objs, res) => { oLoadedObjects = objs; oResult = res; }));
 		if (oResult.Failed())
 		{
+			if (oLoadedObjects != null)
 			foreach (GameObject obj in oLoadedObjects)
 				UnityEngine.Object.Destroy(obj);
 			done(oResult);
@@ -357,6 +398,7 @@ public partial class ValnoTecModel : IModel, IImmersiveModeProvider
 
 			// Load Layers.
 			m_rootGameObject = new GameObject("root2gameobject");
+			m_rootGameObject.AddComponent<ValnotecEventListener>().Model = this;
 			foreach (var obj in oLoadedObjects) {
 				obj.transform.SetParent(m_rootGameObject.transform, false);
 			}
@@ -595,6 +637,7 @@ public partial class ValnoTecModel : IModel, IImmersiveModeProvider
 			m_oLayerObjects = null;
 			m_oLayerNameMap = null;
 			done(oLoadedObjects, Result.FromException(e));
+			yield break;
 		}
 
 		// Create container for each layer with corresponding definition and add to active scene list.

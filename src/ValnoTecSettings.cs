@@ -2,7 +2,8 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 
 /// <summary>
-/// The settings are public fields. Assigning them directly does not raise PropertyChanged.
+/// The settings are public fields. Assigning them directly does not raise PropertyChanged; setting
+/// TransparencyEnabled does.
 /// </summary>
 public class ValnoTecSettings{
 
@@ -11,4 +12,20 @@ public class ValnoTecSettings{
 
     public delegate void PropertyChangedDelegate(object sender, PropertyChangedEventArgs e);
     public event PropertyChangedDelegate PropertyChanged;
+
+    public bool TransparencyEnabled
+    {
+        get { return m_bTransparencyEnabled; }
+        set
+        {
+            m_bTransparencyEnabled = value;
+            OnPropertyChanged();
+        }
+    }
+
+    void OnPropertyChanged([CallerMemberName] string propertyName = null)
+    {
+        if (PropertyChanged != null)
+            PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
+    }
 }

@@ -1,12 +1,17 @@
 using System;
 using System.IO;
-using Tekla.Technology.Proto.SimplifiedBimModel;
 using Polenter.Serialization;
 using Brimeto.Core;
 using UnityEngine;
 
+/// <summary>
+/// Applies the live ValnoTec changes that reach the NotificationManager to the model it listens
+/// for.
+/// </summary>
 public class ValnotecEventListener : MonoBehaviour
 {
+    public ValnoTecModel Model;
+
     void Start()
     {
         NotificationManager.Instance().NotificationAddedEvent += ValnotecEventListener_NotificationAddedEvent;
@@ -28,20 +33,25 @@ public class ValnotecEventListener : MonoBehaviour
                 {
                     Debug.Log("Entity Addition Detected");
                     var activeEntity = SharpSerializer.Deserialize<ValnotecEntity>(new MemoryStream(changeEvent.m_oChangeData));
-                    UnitySingleton<UiDispatcher>.Instance().Dispatch(() => { });
+                    UnitySingleton<UiDispatcher>.Instance().Dispatch(() => { Model.AddEntity(activeEntity); });
                 }
 
                 if (changeEvent.m_sChangeType == "Modified")
                 {
                     Debug.Log("Entity Modification Detected");
                     var activeEntities = SharpSerializer.Deserialize<ValnotecEntities>(new MemoryStream(changeEvent.m_oChangeData));
-                    UnitySingleton<UiDispatcher>.Instance().Dispatch(() => { });
+                    UnitySingleton<UiDispatcher>.Instance().Dispatch(() =>
+                    {
+                        foreach (var entity in activeEntities.mEntities)
+                            Model.ModifyEntity(entity);
+                    });
                 }
 
                 if (changeEvent.m_sChangeType == "onElementRemoved")
                 {
                     Debug.Log("Entity Deletion Detected");
-                    UnitySingleton<UiDispatcher>.Instance().Dispatch(() => { });
+                    var removedEntity = SharpSerializer.Deserialize<ValnotecEntity>(new MemoryStream(changeEvent.m_oChangeData));
+                    UnitySingleton<UiDispatcher>.Instance().Dispatch(() => { Model.DeleteEntity(removedEntity.EntityID.ToString()); });
                 }
             }
         }

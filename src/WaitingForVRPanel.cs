@@ -1,3 +1,4 @@
+using HoloToolkit.Unity;
 using UnityEngine;
 using UnityEngine.XR;
 

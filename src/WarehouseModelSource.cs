@@ -246,11 +246,11 @@ public class WarehouseModelSource : IModelSource {
 						}
 					}
 					// Without an s-version, the first k2, zip or ks binary is the download. Only
-					// zip maps to Zip, and the rest map to KMZ.
+					// zip maps to Collada (a zipped .dae), and the rest map to KMZ.
 					if(latestSU == null) {
 						if(binVal == "k2" || binVal == "zip" || binVal == "ks") {
 							latestSU = binVal;
-							fileType = latestSU == "zip" ? BrunoModelData.ModelFileType.Zip : BrunoModelData.ModelFileType.KMZ;
+							fileType = latestSU == "zip" ? BrunoModelData.ModelFileType.Collada : BrunoModelData.ModelFileType.KMZ;
 						}
 					}
 				}
@@ -285,7 +285,7 @@ public class WarehouseModelSource : IModelSource {
 					if (fileSKP == null && latestSU == null) {
 						if (bin.Key == "k2" || bin.Key == "zip" || bin.Key == "ks") {
 							fileSKP = (bin.Value as JObject)["contentUrl"].Value<string>();
-							fileType = bin.Key == "zip" ? BrunoModelData.ModelFileType.Zip : BrunoModelData.ModelFileType.KMZ;
+							fileType = bin.Key == "zip" ? BrunoModelData.ModelFileType.Collada : BrunoModelData.ModelFileType.KMZ;
 							fileSize = (bin.Value as JObject)["fileSize"].Value<long>();
 						}
 					}

@@ -21,6 +21,8 @@ public partial class Workspace
 
     private QuantizedAxisAlignedBox3Tree quantizedAabbTree;
 
+    private Dictionary<int, List<GameObject>> entityObjects;
+
     public Workspace(IEnumerable<ValnotecEntity> valnotecEntities)
     {
         this.valnotecEntities = new List<ValnotecEntity>(valnotecEntities);

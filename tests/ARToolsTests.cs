@@ -49,12 +49,164 @@ namespace Tests
 
       // The plane grows, then stops being tracked.
       observer.SetRenderModeOn();
-      plane.Update(new Pose(new Vector3(0f, -1f, 2f), Quaternion.identity), new[] { new Vector3(-2f, -1f, 1f), new Vector3(-2f, -1f, 3f), new Vector3(2f, -1f, 3f), new Vector3(2f, -1f, 1f) });
+      plane.Update(new UnityEngine.Pose(new Vector3(0f, -1f, 2f), Quaternion.identity), new[] { new Vector3(-2f, -1f, 1f), new Vector3(-2f, -1f, 3f), new Vector3(2f, -1f, 3f), new Vector3(2f, -1f, 1f) });
       Driver.Frames(1);
       Assert.NotNull(RaycastUtils.RayCastMesh(DownOnto(new Vector3(1.5f, -1f, 2f)), LayerCache.Instance().m_nRayCastMaskMesh));
       plane.Stop();
       Driver.Frames(1);
       Assert.Empty(observer.GetComponentsInChildren<MeshCollider>(true));
+    }
+
+    [Fact]
+    public void CursorSitsOnTheModelUnderTheFingerAndPanelsTakeTheHitFirst()
+    {
+      BuildScene();
+      var model = new GameObject("Model");
+      model.layer = LayerMask.NameToLayer("Model");
+      model.transform.position = new Vector3(0f, 0f, 3f);
+      model.AddComponent<BoxCollider>();
+
+      Driver.Tap(640, 360);
+      CursorManager cursor = UnitySingleton<CursorManager>.Instance();
+      Assert.False(cursor.IsUIHit);
+      Assert.Equal(2.5f, cursor.CursorPosition.Value.z, 3);
+
+      // A world-space panel in front of the model.
+      var canvas = new GameObject("Canvas");
+      canvas.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
+      canvas.AddComponent<UnityEngine.UI.GraphicRaycaster>();
+      canvas.transform.position = new Vector3(0f, 0f, 1.5f);
+      canvas.transform.localScale = Vector3.one * 0.01f;
+      var panel = new GameObject("Panel");
+      panel.transform.SetParent(canvas.transform, false);
+      panel.AddComponent<UnityEngine.UI.Image>();
+      panel.AddComponent<PanelBase>();
+
+      Driver.Tap(640, 360);
+      Assert.True(cursor.IsUIHit);
+      Assert.InRange(cursor.CursorPosition.Value.z, 1f, 1.5f);
+    }
+
+    /// <summary>A unit cube on the model layer at (0, 0, 3), with the exact mesh collider models get.</summary>
+    static GameObject ModelCube()
+    {
+      GameObject cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
+      cube.layer = LayerMask.NameToLayer("Model");
+      cube.transform.position = new Vector3(0f, 0f, 3f);
+      SimpleMeshCollider exact = cube.AddComponent<SimpleMeshCollider>();
+      // The tree over the triangles is built on a pool thread.
+      PRIROVEXRaycastHit probe;
+      for (int i = 0; i < 200 && !exact.Raycast(new Ray(Vector3.zero, Vector3.forward), out probe, 10f); i++)
+      {
+        System.Threading.Thread.Sleep(10);
+        Driver.Frames(1);
+      }
+      return cube;
+    }
+
+    [Fact]
+    public void SnapCursorSnapsToTheCornerAndEdgeNearTheFinger()
+    {
+      BuildScene();
+      GameObject cube = ModelCube();
+      SnapCursorBehavior snap = SnapCursorBehavior.AttachTo(cube);
+
+      // A few pixels inside the front face's top right corner.
+      Vector3 corner = new Vector3(0.5f, 0.5f, 2.5f);
+      Vector3 screen = Camera.main.WorldToScreenPoint(corner);
+      Driver.Tap(screen.x - 4f, screen.y - 4f);
+      Assert.Equal(SnapUtils.SnapMode.Point, snap.LastSnap);
+      Assert.Equal(corner, UnitySingleton<CursorManager>.Instance().CursorPosition.Value);
+
+      // Near the middle of the top edge: onto the edge; the face's diagonal is no edge.
+      screen = Camera.main.WorldToScreenPoint(new Vector3(0.1f, 0.5f, 2.5f));
+      Driver.Tap(screen.x, screen.y - 4f);
+      Assert.Equal(SnapUtils.SnapMode.Edge, snap.LastSnap);
+      Assert.Equal(0.5f, UnitySingleton<CursorManager>.Instance().CursorPosition.Value.y, 4);
+      screen = Camera.main.WorldToScreenPoint(new Vector3(0.2f, 0.2f, 2.5f));
+      Driver.Tap(screen.x, screen.y);
+      Assert.Equal(SnapUtils.SnapMode.None, snap.LastSnap);
+    }
+
+    /// <summary>
+    /// The camera's view of a QR code lying on the floor (y = 0), its top left corner at topLeft
+    /// and its rows running toward -z, written as a PNG frame; modules is the code's width.
+    /// </summary>
+    static string QrCodeFrame(string text, Vector3 topLeft, float size, out int modules)
+    {
+      var hints = new Dictionary<ZXing.EncodeHintType, object>
+      {
+        { ZXing.EncodeHintType.QR_VERSION, 6 },
+        { ZXing.EncodeHintType.MARGIN, 0 },
+        { ZXing.EncodeHintType.ERROR_CORRECTION, ZXing.QrCode.Internal.ErrorCorrectionLevel.L }
+      };
+      ZXing.Common.BitMatrix code = new ZXing.QrCode.QRCodeWriter().encode(text, ZXing.BarcodeFormat.QR_CODE, 0, 0, hints);
+      modules = code.Width;
+      float module = size / modules;
+      var pixels = new Color[Screen.width * Screen.height];
+      for (int y = 0; y < Screen.height; y++)
+      {
+        for (int x = 0; x < Screen.width; x++)
+        {
+          // Four samples a pixel.
+          float grey = 0f;
+          for (int s = 0; s < 4; s++)
+          {
+            Ray ray = Camera.main.ScreenPointToRay(new Vector3(x + 0.25f + 0.5f * (s % 2), y + 0.25f + 0.5f * (s / 2), 0f));
+            Vector3 p = ray.GetPoint(-ray.origin.y / ray.direction.y);
+            int col = (int)System.Math.Floor((p.x - topLeft.x) / module);
+            int row = (int)System.Math.Floor((topLeft.z - p.z) / module);
+            bool dark = ray.direction.y < 0f && col >= 0 && row >= 0 && col < modules && row < modules && code[col, row];
+            grey += dark ? 0.025f : 0.225f;
+          }
+          pixels[y * Screen.width + x] = new Color(grey, grey, grey);
+        }
+      }
+      var frame = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
+      frame.SetPixels(pixels);
+      frame.Apply();
+      string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "qr-frame-" + System.Guid.NewGuid() + ".png");
+      System.IO.File.WriteAllBytes(file, frame.EncodeToPNG());
+      return file;
+    }
+
+    [Fact]
+    public void QrCodeInTheCameraFrameGivesThePoseOfItsFrame()
+    {
+      BuildScene();
+      Camera.main.transform.position = new Vector3(0.6f, 0.9f, 0.4f);
+      Camera.main.transform.rotation = Quaternion.Euler(75f, 10f, 0f);
+
+      // A 50 cm code on the floor. Its text gives, in a room frame of its own, the centres of the
+      // bottom-left, top-left and top-right finder patterns and of the alignment pattern (module
+      // centres 3.5 and N - 3.5, and N - 6.5 for the alignment pattern of version 6: N = 41).
+      Vector3 topLeft = new Vector3(0.4f, 0f, 0.85f);
+      const float size = 0.5f;
+      const int n = 41;
+      float module = size / n;
+      Vector2[] centres = { new Vector2(3.5f, n - 3.5f), new Vector2(3.5f, 3.5f), new Vector2(n - 3.5f, 3.5f), new Vector2(n - 6.5f, n - 6.5f) };
+      Vector3[] world = centres.Select(c => topLeft + new Vector3(c.x * module, 0f, -c.y * module)).ToArray();
+      Vector3[] room = world.Select(w => new Vector3(w.x + 9.65f, w.z + 19.2f, 0f)).ToArray();
+      string text = string.Join(":", room.Select(r => string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F4},{1:F4},{2:F4}", r.x, r.y, r.z)));
+      int modules;
+      TangoCamFeedReader.FrameFile = QrCodeFrame(text, topLeft, size, out modules);
+      Assert.Equal(n, modules);
+
+      PanelBase.LoadPanel<QRSamplePanelDemo>("Panels/QRSamplePanelDemo").ShowPanel();
+      Assert.True(Driver.Click("Locate from QR code"));
+      // A poll every 3.5 s.
+      Driver.Frames(150);
+
+      HotSpotPanelDemo hotSpot = Object.FindObjectOfType<HotSpotPanelDemo>();
+      Assert.NotNull(hotSpot);
+      Transform axes = hotSpot.m_oAxes.transform;
+      // The room frame placed in the world puts each room point where the camera saw it.
+      for (int i = 0; i < 4; i++)
+      {
+        Vector3 placed = axes.rotation * room[i] + axes.position;
+        Assert.True(Vector3.Distance(placed, world[i]) < 0.01f, "point " + i + ": " + placed + " for " + world[i]);
+      }
+      Assert.Null(Object.FindObjectOfType<QRPositionReader>());
     }
   }
 }

@@ -27,13 +27,23 @@ namespace Tests
             Driver.Frames(1);
         }
 
+        // Runs frames until the condition holds (loaders also work on worker threads), for 10 s at most.
+        static void FramesUntil(Func<bool> condition)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition() && watch.ElapsedMilliseconds < 10000)
+            {
+                Driver.Frames(1);
+                System.Threading.Thread.Sleep(1);
+            }
+        }
+
         // Runs a loader coroutine to its callback.
         static Result Run(Func<Action<Result>, IEnumerator> load)
         {
             Result result = null;
             UiDispatcher.Instance().StartCoroutine(load(r => result = r));
-            for (int i = 0; i < 500 && result == null; i++)
-                Driver.Frames(1);
+            FramesUntil(() => result != null);
             Assert.NotNull(result);
             return result;
         }
@@ -210,6 +220,180 @@ namespace Tests
             Result r = Run(done => model.LoadBackground(zipFile, done, null));
             Assert.True(r.Failed());
             Assert.Contains("No COLLADA", r.ToString());
+
+            // a file that is no archive at all (as the room extracts a HoloZ) ends with no file found
+            string notZip = Path.Combine(dir, "bad.holoz");
+            File.WriteAllText(notZip, "not an archive");
+            bool called = false;
+            string found = "";
+            UiDispatcher.Instance().StartCoroutine(ColladaLoader.ExtractAndFindFile(notZip, ".z", f => { called = true; found = f; }));
+            FramesUntil(() => called);
+            Assert.True(called);
+            Assert.Null(found);
+        }
+        // --- ValnoTec HoloZU: m.z plus m/5_Layer0.l, written by ValnotecModelIO.Save
+        static string SaveHoloZU(string dir)
+        {
+            var face = new ValnotecFace(100)
+            {
+                m_sPoints = ValnotecModelIO.ParseFloats(new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }),
+                m_sNormals = ValnotecModelIO.ParseFloats(new float[] { 0, 0, 1, 0, 0, 1, 0, 0, 1 }),
+                m_sIndices = ValnotecModelIO.ParseInts(new uint[] { 0, 1, 2 }),
+            };
+            var definition = new ValnotecComponentDefinition(10, "Tri");
+            definition.m_oFaces.Add(face);
+            var layer = new ValnotecLayer(5, "Layer0", true);
+            layer.m_oComponents.Add(new ValnotecComponentReference(20, 10, "TriRef",
+                "1 0 0 0 0 1 0 0 0 0 1 0 0 0 0 1", "1 0 0 0 1 0 0 0 1", 5, false));
+            var model = new ValnotecModelDataContainer { m_nScale = 1 };
+            model.m_oDefinitions.Add(definition);
+            model.m_oLayers.Add(layer);
+            foreach (string name in new[] { "All", "NoLayer0" })
+            {
+                var scene = new ValnotecScene(name) { EntityID = name.Length };
+                scene.SetCameraPosition(new Vector3Data { x = 1, y = 2, z = 3 });
+                scene.SetCameraTarget(new Vector3Data());
+                scene.SetCameraUp(new Vector3Data { z = 1 });
+                scene.UpdateCamera();
+                if (name == "NoLayer0")
+                    scene.AddInactiveLayer("Layer0");
+                model.m_oScenes.Add(scene);
+            }
+            string zFile = Path.Combine(dir, "m.z");
+            Directory.CreateDirectory(Path.Combine(dir, "m"));
+            Assert.False(ValnotecModelIO.Save(model, zFile).Failed());
+            return zFile;
+        }
+
+        [Fact]
+        public void HoloZuOpensWithScenesAndLayers()
+        {
+            Start();
+            string zFile = SaveHoloZU(NewDir());
+            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(zFile), "m", "5_Layer0.l")));
+
+            var model = new ValnoTecModel(new ValnoTecSettings());
+            Result r = Run(done => model.LoadModel(zFile, done));
+            Assert.False(r.Failed(), r.ToString());
+            GameObject root = model.GetRootGameObject();
+            Assert.Equal("root2gameobject", root.name);
+            MeshFilter mf = Assert.Single(root.GetComponentsInChildren<MeshFilter>());
+            Assert.Equal(6, mf.sharedMesh.vertexCount);          // the default material draws both sides
+            Assert.Equal(6, mf.sharedMesh.triangles.Length);
+            Assert.Equal("Layer0", mf.transform.parent.name);
+
+            Assert.Equal(new[] { "Layer0" }, model.GetLayerNames());
+            Assert.True(model.SetLayerVisibility("Layer0", false));
+            Assert.False(model.GetLayerVisibility("Layer0"));
+            model.SetLayerVisibility("Layer0", true);
+
+            Assert.Equal(new[] { "All", "NoLayer0" }, model.GetSceneNames());
+            Assert.False(model.ShowScene("NoLayer0", false).Failed());
+            Assert.Equal("NoLayer0", model.GetCurrentSceneName());
+            Assert.False(model.GetLayerVisibility("Layer0"));
+            model.ShowScene("All", false);
+            Assert.True(model.GetLayerVisibility("Layer0"));
+            Assert.Equal(new Vector3(1, 3, 2), model.GetScenePosition("All"));
+            Assert.EndsWith(Path.Combine("m", "3_All.jpg"), model.GetScenePreviewFile("All"));
+        }
+
+        [Fact]
+        public void HoloZuWithMissingLayerFileReportsIt()
+        {
+            Start();
+            string zFile = SaveHoloZU(NewDir());
+            File.Delete(Path.Combine(Path.GetDirectoryName(zFile), "m", "5_Layer0.l"));
+            var model = new ValnoTecModel(new ValnoTecSettings());
+            Result r = Run(done => model.LoadModel(zFile, done));
+            Assert.True(r.Failed());
+            Assert.Null(model.GetRootGameObject());
+        }
+        // --- Point cloud (.pts): a count line, then "x y z" or "x y z i r g b" per line
+        static IModel NewPCModel()
+        {
+            // PCModel is internal to the app
+            return (IModel)Activator.CreateInstance(typeof(IModel).Assembly.GetType("PCModel"), true);
+        }
+
+        [Fact]
+        public void PtsOpensIntoPointMeshes()
+        {
+            Start();
+            var cam = new GameObject("MainCamera") { tag = "MainCamera" };
+            cam.AddComponent<Camera>();
+            cam.transform.position = new Vector3(0, 0, -10);
+            string file = Path.Combine(NewDir(), "cloud.pts");
+            File.WriteAllText(file, "3\n0 0 0 128 255 0 0\n1 0 0 128 255 0 0\n0 1 0 51\n");
+
+            IModel model = NewPCModel();
+            Result r = Run(done => model.LoadModel(file, done));
+            Assert.False(r.Failed(), r.ToString());
+            Assert.Equal("PC Root", model.GetRootGameObject().name);
+            Assert.Equal(new Vector3(1f / 3, 0, 1f / 3), ((IInsertionPointProvider)model).InsertionPoint.Value);   // the file's z is up
+            MeshFilter mf = Assert.Single(model.GetRootGameObject().GetComponentsInChildren<MeshFilter>());
+            FramesUntil(() => mf.sharedMesh.vertexCount > 0);
+            Mesh mesh = mf.sharedMesh;
+            Assert.Equal(3, mesh.vertexCount);
+            Assert.Equal(MeshTopology.Points, mesh.GetTopology(0));
+            Assert.Contains(Color.red, mesh.colors);
+            Assert.Contains(new Color(0.2f, 0.2f, 0.2f), mesh.colors);    // "x y z i": grey from the intensity
+        }
+
+        [Fact]
+        public void PtsWithABadLineReportsTheError()
+        {
+            Start();
+            string file = Path.Combine(NewDir(), "bad.pts");
+            File.WriteAllText(file, "2\n0 0 0\n1 zero 0\n");
+            IModel model = NewPCModel();
+            Result r = Run(done => model.LoadModel(file, done));
+            Assert.True(r.Failed());
+        }
+        // --- Download cache: dlmgr/<id>/{download<ext>, preview, modeldata.json}
+        [Fact]
+        public void DownloadCacheKeepsSortsMovesAndDeletesModels()
+        {
+            Start();
+            string saved = Application.persistentDataPath;
+            Application.persistentDataPath = NewDir();
+            try
+            {
+                var a = new BrunoModelData("a", "Beta", null, null, BrunoModelData.ModelFileType.BSQ);
+                var b = new BrunoModelData("b", "Alpha", null, null, BrunoModelData.ModelFileType.PTS);
+                var c = new BrunoModelData("c", "Gamma", null, null, BrunoModelData.ModelFileType.DAE);
+                foreach (var m in new[] { a, b, c })
+                {
+                    Directory.CreateDirectory(DownloadManager.GetModelDataFolder(m));
+                    DownloadManager.SaveModelData(m);
+                }
+                Assert.EndsWith(Path.Combine("dlmgr", "a", "download.bsq"), a.InternalDataFile);
+                File.WriteAllText(a.InternalDataFile, "old");
+                File.WriteAllText(b.InternalDataFile, "new");
+                File.SetLastWriteTime(a.InternalDataFile, DateTime.Now.AddDays(-1));
+
+                Assert.Equal(new[] { "Alpha", "Beta", "Gamma" },
+                    DownloadManager.GetModels(DownloadManager.ModelOrder.ByNameAsc).ConvertAll(m => m.DisplayName));
+                // newest first; "Gamma" has no file, so it comes last
+                Assert.Equal(new[] { "Alpha", "Beta", "Gamma" },
+                    DownloadManager.GetModels(DownloadManager.ModelOrder.ByDateDesc).ConvertAll(m => m.DisplayName));
+
+                var t = new BrunoModelData("t", "Temp", null, null, BrunoModelData.ModelFileType.PTS) { Temporary = true };
+                Directory.CreateDirectory(DownloadManager.GetModelDataFolder(t));
+                File.WriteAllText(t.InternalDataFile, "3\n0 0 0\n");
+                File.WriteAllText(DownloadManager.GetModelDataDownloadPreview(t), "png");
+                Assert.Equal(3, DownloadManager.GetModels(DownloadManager.ModelOrder.None).Count);   // temp models are not listed
+                DownloadManager.SaveToPermanent(t, "kept");
+                Assert.Equal("3\n0 0 0\n", File.ReadAllText(DownloadManager.LoadModelData("kept").InternalDataFile));
+                Assert.False(Directory.Exists(DownloadManager.GetModelDataFolderTemp("t")));
+
+                Assert.False(DownloadManager.DeleteModel(a).Failed());
+                Assert.Equal(3, DownloadManager.GetModels(DownloadManager.ModelOrder.None).Count);
+                Assert.Null(DownloadManager.LoadModelData("a"));
+            }
+            finally
+            {
+                Application.persistentDataPath = saved;
+            }
         }
     }
 }

@@ -99,6 +99,7 @@ namespace UnityStandIn
             s_rooms.Clear();
             s_lobby.Clear();
             s_endpoints.Clear();
+            PhotonPeer.Forget();
             PhotonNetwork.Forget();
         }
 

@@ -12,6 +12,9 @@ namespace UnityEngine
         internal readonly List<Component> m_components = new List<Component>();
         internal bool m_activeSelf = true;
         internal bool m_isTemplate;
+        // Set when a RectTransform was asked for by name (new GameObject(n, typeof(RectTransform)),
+        // AddComponent<RectTransform>()); see HasPlainTransform.
+        internal bool m_explicitRect;
         RectTransform m_transform;
 
         public GameObject() : this("New Game Object")
@@ -113,6 +116,7 @@ namespace UnityEngine
         {
             if (componentType == typeof(Transform) || componentType == typeof(RectTransform))
             {
+                m_explicitRect |= componentType == typeof(RectTransform);
                 return m_transform;
             }
             foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
@@ -148,7 +152,48 @@ namespace UnityEngine
 
         public Component GetComponent(Type type)
         {
+            if (type == typeof(RectTransform) && HasPlainTransform())
+            {
+                return null;
+            }
             return m_components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.m_destroyed);
+        }
+
+        /// <summary>
+        /// Every object here carries a RectTransform, but on the engine a 3D object (a mesh, a
+        /// renderer or a collider, with nothing of the UI that needs a RectTransform) has a plain
+        /// Transform: asked for its RectTransform, such an object answers null, as there.
+        /// </summary>
+        internal bool HasPlainTransform()
+        {
+            if (m_explicitRect)
+            {
+                return false;
+            }
+            bool is3D = false;
+            foreach (Component c in m_components)
+            {
+                Type t = c.GetType();
+                if (c is Canvas || c is CanvasGroup || t.Namespace == "UnityEngine.UI"
+                    || c is EventSystems.UIBehaviour || NeedsRectTransform(t))
+                {
+                    return false;
+                }
+                is3D |= c is MeshFilter || c is Renderer || c is Collider;
+            }
+            return is3D;
+        }
+
+        static bool NeedsRectTransform(Type type)
+        {
+            foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
+            {
+                if (req.m_Type0 == typeof(RectTransform) || req.m_Type1 == typeof(RectTransform) || req.m_Type2 == typeof(RectTransform))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         public T GetComponent<T>()

@@ -1,7 +1,9 @@
 // Stand-in for UnityEngine.Resources (no Unity here): serves Assets/Resources/<path>. Text files
 // load as TextAsset, images as Texture2D/Sprite, `<path>.prefab.json` as a prefab (see
 // UnityStandIn.Prefabs). With no file, a GameObject prefab carries the MonoBehaviour named like
-// the path's last part where one exists; materials, textures, sprites and clips are blank.
+// the path's last part where one exists; a material takes the shader named in
+// `<path>.mat.json` ({ "shader": "Legacy Shaders/Transparent/Diffuse" }), else "Standard";
+// textures, sprites and clips with no file are blank.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -85,7 +87,9 @@ namespace UnityEngine
             }
             if (type == typeof(Material))
             {
-                return new Material(Shader.Find("Standard"));
+                string file = FindFile(path, new[] { ".mat.json" });
+                string shader = file == null ? null : (string)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file))["shader"];
+                return new Material(Shader.Find(shader ?? "Standard"));
             }
             if (type == typeof(AudioClip))
             {
@@ -104,6 +108,10 @@ namespace UnityEngine
             if (File.Exists(Path.Combine(Folder, path + ".prefab.json")))
             {
                 return typeof(GameObject);
+            }
+            if (File.Exists(Path.Combine(Folder, path + ".mat.json")))
+            {
+                return typeof(Material);
             }
             if (FindFile(path, s_imageExtensions) != null)
             {

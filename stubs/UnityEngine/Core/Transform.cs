@@ -277,6 +277,11 @@ namespace UnityEngine
             return localToWorldMatrix.MultiplyVector(v);
         }
 
+        public Vector3 TransformVector(float x, float y, float z)
+        {
+            return TransformVector(new Vector3(x, y, z));
+        }
+
         public Vector3 InverseTransformVector(Vector3 v)
         {
             return worldToLocalMatrix.MultiplyVector(v);

@@ -29,6 +29,7 @@ namespace UnityEngine
         public Vector3 extents
         {
             get { return m_Extents; }
+            set { m_Extents = value; }
         }
 
         public Vector3 min

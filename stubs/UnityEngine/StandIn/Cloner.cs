@@ -75,6 +75,7 @@ namespace UnityStandIn
             go.m_activeSelf = source.m_activeSelf;
             go.layer = source.layer;
             go.tag = source.tag;
+            go.m_explicitRect = source.m_explicitRect;
             map[source] = go;
             RectTransform from = (RectTransform)source.transform;
             RectTransform to = (RectTransform)go.transform;

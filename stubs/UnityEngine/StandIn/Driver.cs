@@ -24,6 +24,8 @@ namespace UnityStandIn
             PlayerPrefs.Forget();
             Application.QuitRequested = false;
             GoogleARCore.Session.Forget();
+            Tango.VideoOverlayProvider.Intrinsics = null;
+            TangoCamFeedReader.FrameFile = null;
             PhotonServer.Forget();
         }
 
@@ -196,12 +198,18 @@ namespace UnityStandIn
                     string[] xy = arg.Split(' ');
                     Tap(float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture));
                     return true;
+                case "peer":
+                    PhotonPeer.Command(arg, output);
+                    return true;
                 case "plane":
                     float[] p = arg.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
                     GoogleARCore.Session.AddPlane(new Vector3(p[0], p[1], p[2]), p[3], p[4], p.Length > 5 ? p[5] : 0f);
                     return true;
+                case "camframe":
+                    TangoCamFeedReader.FrameFile = Path.GetFullPath(arg);
+                    return true;
                 default:
-                    output.WriteLine("unknown command: " + parts[0] + " (frames N, screen, click X, type X TEXT, key K, tap X Y, plane X Y Z SIZEX SIZEZ [YAW], quit)");
+                    output.WriteLine("unknown command: " + parts[0] + " (frames N, screen, click X, type X TEXT, key K, tap X Y, plane X Y Z SIZEX SIZEZ [YAW], camframe FILE, quit)");
                     return true;
             }
         }

@@ -2,6 +2,8 @@ using UnityEngine;
 
 public partial class ModelSpaceConstantScale : MonoBehaviour {
 	public float ConstantSize;
+	// The axes the constant size applies to (1) or leaves alone (0)
+	public Vector3 VectorMask;
 	
 	public ModelSpaceConstantScale() {
 		ConstantSize = 1;

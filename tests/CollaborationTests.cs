@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Brimeto.Core;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Hosting;
+using PRIROVEX.Collaboration;
+using UnityEngine;
+using UnityStandIn;
+using Xunit;
+
+namespace Tests
+{
+  /// <summary>
+  /// Collaboration over the Photon stand-in. One process holds one PhotonNetwork client, so the
+  /// other participants are the stand-in's simulated peers (PhotonPeer).
+  /// </summary>
+  public class CollaborationTests
+  {
+    static CollaborationManager ConnectSample()
+    {
+      Driver.Reset();
+      Scenes.Build("samples");
+      Driver.Frames(1);
+      CollaborationManager mgr = CollaborationManager.Instance();
+      mgr.StartCollaborationSetup("me");
+      Driver.Frames(2);
+      return mgr;
+    }
+
+    [Fact]
+    public void SampleJoinsAListedRoomAndGetsItsCachedModel()
+    {
+      CollaborationManager mgr = ConnectSample();
+      Assert.True(mgr.RoomManager.IsConnected());
+      var statuses = new List<CollaborationConstants.CollaborationStatus>();
+      mgr.EventCollaborationStatus += s => statuses.Add(s);
+      var models = new List<object>();
+      SampleStateManager.Instance().EnterStateEvent += (o, i, n, d) => { if (i == SM_INPUT2.ModelSelected) models.Add(d); };
+
+      var host = new PhotonPeer("host");
+      host.CreateRoom("Room1", new RoomOptions { maxPlayers = 4 });
+      host.RaiseEvent(CollaborationConstants.MODEL_SELECT_EVENT, "FBX/house.bsq;1001", EventCaching.AddToRoomCache);
+      Driver.Frames(1);
+      Assert.Contains(CollaborationConstants.CollaborationStatus.kCollaborationSessionsRefreshed, statuses);
+      SessionEntity room = mgr.RoomManager.GetSessionsList().Single();
+      Assert.Equal("Room1", room.Name);
+
+      Assert.True(room.ConnectSession());
+      Driver.Frames(2);
+      Assert.Equal("Room1", mgr.RoomManager.CurrentSession.Name);
+      Assert.Equal(new[] { "host", "me" }, mgr.RoomManager.CurrentSession.GetUsersList().Select(u => u.Name));
+      Assert.Equal("host", mgr.RoomManager.CurrentSession.GetHostUser().Name);
+      Assert.False(mgr.isHost());
+      Assert.Equal(new object[] { "FBX/house.bsq;1001" }, models);
+      Assert.NotNull(UnityEngine.Object.FindObjectOfType<PhotonAvatarController>());
+    }
+
+    [Fact]
+    public void SampleCreatesARoomAndBecomesItsHost()
+    {
+      CollaborationManager mgr = ConnectSample();
+      var sessions = new List<CollaborationConstants.SessionStatus>();
+      mgr.EventSessionStatus += s => sessions.Add(s);
+
+      Result res;
+      Assert.NotNull(mgr.RoomManager.CreateSession("Mine", "Mine", 12, out res));
+      Driver.Frames(2);
+      Assert.Equal(new[] { CollaborationConstants.SessionStatus.kSessionCreated, CollaborationConstants.SessionStatus.kSessionJoined }, sessions);
+      Assert.True(mgr.isHost());
+      Assert.Equal(new[] { "Mine" }, PhotonServer.RoomNames());
+
+      // A second room of the same name is refused by the manager's own check.
+      mgr.RoomManager.LeaveSession();
+      Driver.Frames(2);
+      var peer = new PhotonPeer("other");
+      peer.CreateRoom("Taken", null);
+      Driver.Frames(1);
+      Assert.Null(mgr.RoomManager.CreateSession("Taken", "Taken", 12, out res));
+      Assert.Equal(183, res.m_nError);
+    }
+
+    [Fact]
+    public void PresenterRequestReachesTheHostAndHandsOver()
+    {
+      CollaborationManager mgr = ConnectSample();
+      Result res;
+      mgr.RoomManager.CreateSession("Mine", "Mine", 12, out res);
+      Driver.Frames(2);
+      var peer = new PhotonPeer("guest");
+      Assert.True(peer.JoinRoom("Mine"));
+      var requests = new List<object[]>();
+      mgr.RoomManager.HandleEventRecieved += (e, v) => { if (e == CollaborationConstants.CollaborationEvents.kChangeHost) requests.Add(v); };
+
+      peer.RaiseEvent(CollaborationConstants.REQ_HOST_EVENT, peer.ID.ToString());
+      Driver.Frames(1);
+      Assert.Equal(new object[] { "guest", peer.ID }, requests.Single());
+      Assert.True(mgr.RoomManager.SetHost(peer.ID));
+      Driver.Frames(1);
+      Assert.False(mgr.isHost());
+      Assert.Equal("guest", mgr.RoomManager.CurrentSession.GetHostUser().Name);
+    }
+    [Fact]
+    public void CubeDemoHostMovesTheSharedCube()
+    {
+      CollaborationManager mgr = ConnectSample();
+      Result res;
+      mgr.RoomManager.CreateSession("Cube", "Cube", 12, out res);
+      Driver.Frames(2);
+      var guest = new PhotonPeer("guest");
+      guest.JoinRoom("Cube");
+
+      PanelBase.LoadPanel<PanelBase>("Panels/Collaboration/SampleCubeCollaboratorPanel").ShowModal();
+      Driver.Frames(2);
+      Assert.Contains(guest.Events, e => e.code == CollaborationConstants.CUBE_SELECT_EVENT);
+      int cube = UnityEngine.Object.FindObjectsOfType<PhotonView>().Single(v => v.name.StartsWith("CubeNetworkObserver")).viewID;
+      Assert.Equal(Vector3.zero, (Vector3)guest.Received(cube)[0]);
+
+      Driver.Frames(301);
+      Assert.Equal(new Vector3(1f, 0f, 0f), (Vector3)guest.Received(cube)[0]);
+    }
+    /// <summary>Runs a frame at a time until the condition holds (worker threads answer meanwhile).</summary>
+    static void FramesUntil(Func<bool> done)
+    {
+      for (int i = 0; i < 500 && !done(); i++)
+      {
+        Driver.Frames(1);
+        System.Threading.Thread.Sleep(10);
+      }
+      Assert.True(done());
+    }
+
+    [Fact]
+    public void SharedModelGoesThroughTheModelStore()
+    {
+      Driver.Reset();
+      Scenes.Build("bruno");
+      Driver.Frames(1);
+      string data = Path.Combine(Path.GetTempPath(), "modelstore-test-" + Guid.NewGuid().ToString("N"));
+      Directory.CreateDirectory(data);
+      WebApplication service = Services.Program.Build(data, "https://127.0.0.1:0");
+      service.Start();
+      Environment.SetEnvironmentVariable("BRIMETO_MODELSTORE_URL", "https://localhost:" + new Uri(Services.Program.Addresses(service)[0]).Port + "/models/");
+      try
+      {
+        var model = new BrunoModelData("house-1", "House", null, null, BrunoModelData.ModelFileType.BSQ);
+        byte[] bytes = { 0x42, 0x53, 0x51, 1, 2, 3 };
+        Directory.CreateDirectory(DownloadManager.GetModelDataFolder(model));
+        File.WriteAllBytes(DownloadManager.GetModelDataDownloadFile(model), bytes);
+        File.WriteAllBytes(DownloadManager.GetModelDataDownloadPreview(model), new byte[] { 9 });
+
+        Result uploaded = null;
+        string fileId = null;
+        Singleton<BrunoCollaborationModelMgr>.Instance().AddModel(model, (r, id) => { fileId = id; uploaded = r; });
+        FramesUntil(() => uploaded != null);
+        Assert.False(uploaded.Failed());
+        Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(data, "models", fileId + ".data")));
+
+        BrunoModelData received = null;
+        Result got = null;
+        Singleton<BrunoCollaborationModelMgr>.Instance().DownloadModel(new DummyProgressPanel(), fileId, (r, md) => { received = md; got = r; });
+        FramesUntil(() => got != null);
+        Assert.Equal(Result.Success, got);
+        Assert.Equal("House", received.DisplayName);
+        Assert.True(received.Temporary);
+        Assert.Equal(bytes, File.ReadAllBytes(DownloadManager.GetModelDataDownloadFile(received)));
+
+        // An id the store does not hold ends the download with Cancelled.
+        got = null;
+        Singleton<BrunoCollaborationModelMgr>.Instance().DownloadModel(new DummyProgressPanel(), "missing", (r, md) => got = r);
+        FramesUntil(() => got != null);
+        Assert.Equal(Result.Cancelled, got);
+      }
+      finally
+      {
+        Environment.SetEnvironmentVariable("BRIMETO_MODELSTORE_URL", null);
+        service.StopAsync().GetAwaiter().GetResult();
+        ((IDisposable)service).Dispose();
+        Directory.Delete(data, true);
+      }
+    }
+    [Fact]
+    public void FailedUploadStillAnswersTheHost()
+    {
+      Driver.Reset();
+      Scenes.Build("bruno");
+      Driver.Frames(1);
+      Environment.SetEnvironmentVariable("BRIMETO_MODELSTORE_URL", "https://localhost:1/models/");
+      try
+      {
+        var model = new BrunoModelData("house-2", "House", null, null, BrunoModelData.ModelFileType.BSQ);
+        Directory.CreateDirectory(DownloadManager.GetModelDataFolder(model));
+        File.WriteAllBytes(DownloadManager.GetModelDataDownloadFile(model), new byte[] { 1 });
+        Result uploaded = null;
+        string fileId = "unset";
+        Singleton<BrunoCollaborationModelMgr>.Instance().AddModel(model, (r, id) => { fileId = id; uploaded = r; });
+        FramesUntil(() => uploaded != null);
+        Assert.True(uploaded.Failed());
+        Assert.Null(fileId);
+      }
+      finally
+      {
+        Environment.SetEnvironmentVariable("BRIMETO_MODELSTORE_URL", null);
+      }
+    }
+  }
+}

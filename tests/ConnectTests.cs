@@ -1,0 +1,186 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using Assets.PRIROVEX.Scripts.BrimetoConnect;
+using Brimeto.Core;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Hosting;
+using UnityStandIn;
+using Xunit;
+
+namespace Tests
+{
+  /// <summary>
+  /// Connect (jobs C1-C5) against the local replacement service (stubs/Services), started here
+  /// over a data folder the test makes, with the app pointed at it through its settings.
+  /// </summary>
+  public class ConnectTests : IDisposable
+  {
+    const string Email = "demo.user@mail.example";
+    const string Password = "demo-password";
+    const string ApiKey = "demo-key";
+
+    readonly string _data;
+    readonly WebApplication _service;
+    readonly byte[] _model = { 0x42, 0x53, 0x51, 0x31, 1, 2, 3, 4, 5, 6, 7, 8 };
+
+    public ConnectTests()
+    {
+      _data = Path.Combine(Path.GetTempPath(), "connect-test-" + Guid.NewGuid().ToString("N"));
+      Write("users.json", "[{\"id\":\"u1\",\"email\":\"" + Email + "\",\"password\":\"" + Password + "\",\"apiKey\":\"" + ApiKey +
+                          "\",\"firstName\":\"Demo\",\"lastName\":\"User\"}]");
+      Write("projects/p1/project.json", "{\"name\":\"Harbour\",\"createdBy\":\"u1\",\"users\":[\"u1\"]}");
+      Write("projects/p1/files/notes.txt", "notes");
+      File.WriteAllBytes(Write("projects/p1/files/Models/box.bsq", ""), _model);
+
+      _service = Services.Program.Build(_data, "https://127.0.0.1:0");
+      _service.Start();
+      string port = new Uri(Services.Program.Addresses(_service)[0]).Port.ToString();
+      Environment.SetEnvironmentVariable("BRIMETO_CONNECT_URL", "https://localhost:" + port);
+      Environment.SetEnvironmentVariable("BRIMETO_IDENTITY_URL", "https://localhost:" + port);
+
+      Driver.Reset();
+      Scenes.Build("bruno");
+      Driver.Frames(1);
+    }
+
+    public void Dispose()
+    {
+      _service.StopAsync().GetAwaiter().GetResult();
+      ((IDisposable)_service).Dispose();
+      Environment.SetEnvironmentVariable("BRIMETO_CONNECT_URL", null);
+      Environment.SetEnvironmentVariable("BRIMETO_IDENTITY_URL", null);
+      Directory.Delete(_data, true);
+    }
+
+    string Write(string path, string text)
+    {
+      string full = Path.Combine(_data, path);
+      Directory.CreateDirectory(Path.GetDirectoryName(full));
+      File.WriteAllText(full, text);
+      return full;
+    }
+
+    static BrimetoConnectController Connect
+    {
+      get { return BrimetoConnectController.Instance(); }
+    }
+
+    static void SignIn()
+    {
+      Assert.Same(Result.Success, Connect.SessionLogin(BrimetoIdentityHelper.GetTIDToken(Email, Password), Email));
+    }
+
+    [Fact]
+    public void SignsInWithPasswordAndWithApiKey()
+    {
+      Assert.True(string.IsNullOrEmpty(Connect.GetCurrentUserEmail()));
+      SignIn();
+      Assert.Equal(Email, Connect.GetCurrentUserEmail());
+      Assert.Equal("u1", Connect.GetCurrentUserId());
+
+      Connect.Logout();
+      Assert.Null(Connect.GetCurrentUserEmail());
+      Assert.Same(Result.Success, Connect.Login(Email, ApiKey));
+      Assert.Equal(Email, Connect.GetCurrentUserEmail());
+    }
+
+    [Fact]
+    public void WrongPasswordOrKeyIsRefused()
+    {
+      var refused = Assert.Throws<WebException>(() => BrimetoIdentityHelper.GetTIDToken(Email, "wrong"));
+      Assert.Equal(WebExceptionStatus.ProtocolError, refused.Status);
+
+      Result result = Connect.Login(Email, "wrong-key");
+      Assert.True(result.Failed());
+      Assert.Equal(WebExceptionStatus.ProtocolError, ((WebException)result.m_oException).Status);
+      Assert.Null(Connect.GetCurrentUserEmail());
+
+      // a token the service did not sign is refused too
+      Result session;
+      new TConnectCommunicator(AppSettings.Instance().ConnectServiceUrl, 30000).Login("a.eyJ1c2VySWQiOiJ1MSJ9.c", out session);
+      Assert.IsType<WebException>(session.m_oException);
+    }
+
+    [Fact]
+    public void BrowsesRegionProjectAndFolders()
+    {
+      SignIn();
+      List<RegionEntity> regions;
+      Assert.Same(Result.Success, Connect.GetRegions(out regions));
+      Assert.StartsWith("//localhost:", Assert.Single(regions).origin);
+
+      List<ProjectEntity> projects;
+      Assert.Same(Result.Success, Connect.GetProjectsForUser(regions[0], out projects));
+      ProjectEntity project = Assert.Single(projects);
+      Assert.Equal("Harbour", project.name);
+      Assert.Equal(2, project.filesCount);
+
+      List<FileEntity> root;
+      Assert.Same(Result.Success, Connect.GetFolderContentsForProject(project, out root));
+      Assert.Equal(new[] { "Models:kTypeFolder", "notes.txt:kTypeFile" }, root.Select(f => f.name + ":" + f.type));
+      Assert.Equal("u1", Assert.Single(Connect.usersList).id);
+
+      List<FileEntity> models;
+      Assert.Same(Result.Success, Connect.GetFolderContents(root[0], out models));
+      FileEntity box = Assert.Single(models);
+      Assert.Equal(FileTypeEnum.kTypeModelFile, box.type);
+      Assert.Equal(_model.Length, box.size);
+    }
+
+    [Fact]
+    public void DownloadsAModelAsItsBsq()
+    {
+      SignIn();
+      List<RegionEntity> regions;
+      List<ProjectEntity> projects;
+      List<FileEntity> root, models;
+      Connect.GetRegions(out regions);
+      Connect.GetProjectsForUser(regions[0], out projects);
+      Connect.GetFolderContentsForProject(projects[0], out root);
+      Connect.GetFolderContents(root[0], out models);
+
+      string path;
+      bool isModel;
+      var progress = new List<float>();
+      Result result = Connect.DownloadFile(models[0], out path, out isModel, p => { progress.Add(p); return false; });
+      Assert.Same(Result.Success, result);
+      Assert.True(isModel);
+      Assert.EndsWith("box.bsq", path);
+      Assert.Equal(_model, File.ReadAllBytes(path));
+
+      // the file as it is, and a file that has no BSQ form
+      Assert.Same(Result.Success, Connect.DownloadFile(root[1], out path, out isModel, null));
+      Assert.False(isModel);
+      Assert.Equal("notes", File.ReadAllText(path));
+    }
+
+    [Fact]
+    public void CreatesListsAndDeletesATask()
+    {
+      SignIn();
+      var connect = new TConnectCommunicator(AppSettings.Instance().ConnectServiceUrl, 30000);
+      Result result;
+      connect.Login(BrimetoIdentityHelper.GetTIDToken(Email, Password), out result);
+      List<RegionEntity> regions;
+      List<ProjectEntity> projects;
+      connect.GetRegions(out regions);
+      connect.GetProjects(regions[0], out projects);
+      ProjectEntity project = projects[0];
+
+      var todo = new ToDoEntity { description = "Check the handrail", priority = ToDoPriorityEnum.kHigh, assignees = new ArrayList() };
+      Assert.True(connect.CreateToDo(project, todo));
+      ToDoEntity created = Assert.Single(connect.GetToDos(project));
+      Assert.Equal("Check the handrail", created.description);
+      Assert.Equal(ToDoPriorityEnum.kHigh, created.priority);
+      Assert.Equal(ToDoStatusEnum.kNew, created.todoStatus);
+
+      Assert.True(connect.DeleteToDo(project, created.id));
+      Assert.Empty(connect.GetToDos(project));
+      Assert.False(connect.DeleteToDo(project, created.id));
+    }
+  }
+}
