@@ -339,7 +339,11 @@ public partial class BSQModel : IModel
                 {
                     // The root rotation and mirror are folded in only for the matrix shader;
                     // otherwise the child's transform sits under the root and picks them up from
-                    // the hierarchy.
+                    // the hierarchy. The translation is in file units like the vertices, so it
+                    // takes the same scale factor.
+                    instanceMatrix.m03 *= bsqScaleFactor;
+                    instanceMatrix.m13 *= bsqScaleFactor;
+                    instanceMatrix.m23 *= bsqScaleFactor;
                     instanceMatrix = rootTRS * instanceMatrix;
                 }
                 // A geometry id is reused only when meshes are shared; with instanced meshes each

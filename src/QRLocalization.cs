@@ -1,5 +1,4 @@
 using UnityEngine;
-using System.Collections;
 using ZXing;
 using System.Collections.Generic;
 using ZXing.Common;
@@ -58,7 +57,7 @@ public partial class QRLocalization
 
         BinaryBitmap binarybit = new BinaryBitmap(binarizer);
 
-        QRCodeReader2 reader = new QRCodeReader2();
+        QRCodeReader reader = new QRCodeReader();
 
         Result r = reader.decode(binarybit);
 
@@ -220,7 +219,7 @@ public partial class QRLocalization
         HybridBinarizer h = new HybridBinarizer(luminance);
         BinaryBitmap binarybit = new BinaryBitmap(h);
 
-        QRCodeReader2 qrDecoder = new QRCodeReader2();
+        QRCodeReader qrDecoder = new QRCodeReader();
         Result r = qrDecoder.decode(binarybit);
         return r;
     }
@@ -236,6 +235,32 @@ public partial class QRLocalization
         Vector3 locationVector;
         bool status = determinePoseFromQR(null, imagePath, camcalibFocalParams, camcalibPrincipleOffset,
                                          camcalibDistortionCoeff, out locationVector);
+    }
+
+    /// <summary>
+    /// Decodes the QR code in image (with none, in the texture at the Resources path imagePath)
+    /// and gives the camera's position in the code's frame; false when no code or no pose is found.
+    /// </summary>
+    public bool determinePoseFromQR(Texture2D image, string imagePath, double[] camcalibFocalParams, double[] camcalibPrincipleOffset,
+        double[] camcalibDistortionCoeff, out Vector3 locationVector)
+    {
+        locationVector = Vector3.zero;
+        if (image == null)
+        {
+            image = Resources.Load<Texture2D>(imagePath);
+        }
+        if (image == null)
+        {
+            return false;
+        }
+        Result result = decodeQR(image);
+        if (result == null)
+        {
+            return false;
+        }
+        Matrix4x4 qrTransformationMat;
+        return GivePosition(image.height, result, camcalibFocalParams, camcalibPrincipleOffset, camcalibDistortionCoeff,
+            out locationVector, out qrTransformationMat, new double[12]);
     }
 
     private Vector3 findLocation(Result result, int imgHeight)

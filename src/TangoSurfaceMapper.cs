@@ -4,6 +4,7 @@ public partial class TangoSurfaceMapper : MonoBehaviour, ISurfaceMeshConstructor
 {
 	private CustomPointCloudListener m_TangoPointCloud;
 	private ARGUIController m_livePlaneDetector;
+	private GameObject m_meshSurface;
 	private TangoSurfaceMappingType m_SurfaceConstructionType;
 	private bool occlusionEnabled;
 	

@@ -76,22 +76,24 @@ namespace Tests
             foreach (float f in v) w.Write(f);
         }
 
-        // one triangle of 1 m sides (file units are mm), placed by an identity transform
-        static byte[] TriangleBsq()
+        // one triangle of 1 m sides (file units are mm), placed once per x offset given (in mm)
+        static byte[] TriangleBsq(params float[] xOffsets)
         {
-            return Bsq(
-                ("GEOM", Body(b =>
+            var blocks = new System.Collections.Generic.List<(string, byte[])>();
+            blocks.Add(("GEOM", Body(b =>
+            {
+                b.Write(0u);
+                Floats(b, 0, 0, 0, 1000, 0, 0, 0, 1000, 0);
+                Floats(b, 0, 0, 1, 0, 0, 1, 0, 0, 1);
+                b.Write(3u); b.Write((ushort)0); b.Write((ushort)1); b.Write((ushort)2); b.Write((ushort)0);
+            })));
+            foreach (float x in xOffsets.Length == 0 ? new float[] { 0 } : xOffsets)
+                blocks.Add(("TRAF", Body(b =>
                 {
                     b.Write(0u);
-                    Floats(b, 0, 0, 0, 1000, 0, 0, 0, 1000, 0);
-                    Floats(b, 0, 0, 1, 0, 0, 1, 0, 0, 1);
-                    b.Write(3u); b.Write((ushort)0); b.Write((ushort)1); b.Write((ushort)2); b.Write((ushort)0);
-                })),
-                ("TRAF", Body(b =>
-                {
-                    b.Write(0u);
-                    foreach (float f in new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 }) b.Write(f);
+                    foreach (float f in new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, x, 0, 0, 1 }) b.Write(f);
                 })));
+            return Bsq(blocks.ToArray());
         }
 
         static BSQModel RoomBsqModel()
@@ -127,6 +129,22 @@ namespace Tests
                 Assert.Equal(new Vector3(1, 0, 0), meshes[0].sharedMesh.vertices[1]);
                 Assert.NotNull(meshes[0].GetComponent<MeshCollider>());
             }
+        }
+
+        [Fact]
+        public void BsqSampleLoaderPlacesInstancesInMetres()
+        {
+            Start();
+            string file = Path.Combine(NewDir(), "two.bsq");
+            File.WriteAllBytes(file, TriangleBsq(0, 2000));
+            // as the sample app makes it: the matrix shader places each instance of a shared mesh
+            var model = new BSQModel();
+            Assert.False(Run(done => model.LoadModel(file, done)).Failed());
+            MeshFilter[] meshes = model.GetRootGameObject().GetComponentsInChildren<MeshFilter>(true);
+            Assert.Equal(2, meshes.Length);
+            Assert.Same(meshes[0].sharedMesh, meshes[1].sharedMesh);
+            // the shared mesh's bounds take in both instances: 2 m apart, 1 m wide
+            Assert.Equal(3f, meshes[0].sharedMesh.bounds.size.x, 3);
         }
 
         [Fact]
