@@ -15,6 +15,8 @@ public static class Scenes
         BuildCommon();
         new GameObject("CollaborationManager").AddComponent<CollaborationManager>();
         new GameObject("ModelSceneManager").AddComponent<ModelSceneManager>();
+        new GameObject("SampleGestureManager").AddComponent<SampleGestureManager>();
+        new GameObject("SampleGameManager").AddComponent<SampleGameManager>();
         return true;
       case "bruno":
         BuildCommon();

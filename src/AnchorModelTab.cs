@@ -28,7 +28,7 @@ public class AnchorModelTab : TabItemBase
 	protected bool m_bVoicePick;
 	protected bool m_bVoiceHold;
 	
-	protected CalvalorModelHolder _modelHolder;
+	protected BrunoModelHolder _modelHolder;
 	
 	private Bounds _modelBounds;
 	private int _modelHolderPrevLayer;
@@ -41,7 +41,7 @@ public class AnchorModelTab : TabItemBase
 
 	private SnapUtils.SnapMode _currSnap;
 
-	public delegate void ModelPlaced(CalvalorModelHolder model);
+	public delegate void ModelPlaced(BrunoModelHolder model);
 	public event ModelPlaced EventModelPlaced;
 	
 	public ITabItem PrevTab { get { return _prevTab; } }
@@ -72,7 +72,7 @@ public class AnchorModelTab : TabItemBase
 	
 	public void Attach(ModelHolder model)
 	{
-		_modelHolder = model as CalvalorModelHolder;
+		_modelHolder = model as BrunoModelHolder;
 		m_oABCursorTracker = AnchorCursor.GetComponentInChildren<ABCursorTracker>();
 		m_oCursorStageShowBehaviour = AnchorCursor.GetComponentInChildren<CursorStageShowBehaviour>();
 		// Line snapping is used only for non-touch input.
@@ -83,7 +83,7 @@ public class AnchorModelTab : TabItemBase
 	
 	public override bool IsToolAvailable()
 	{
-		return UnitySingleton<RoomManager>.Instance().Mode == RoomManager.ECanvasRoomMode.eLobby || _tabMenu is PlaceModelPalette;
+		return UnitySingleton<RoomManager>.Instance().Mode == RoomManager.RoomMode.ExploreMode || _tabMenu is PlaceModelPalette;
 	}
 
 	public override bool IsButtonEnabled()
@@ -91,22 +91,22 @@ public class AnchorModelTab : TabItemBase
 		return Singleton<RemoteRegistrationManager>.Instance().CanMoveAround;
 	}
 
-	private void AnchorPanel_EventModelPlaced(CalvalorModelHolder model)
+	private void AnchorPanel_EventModelPlaced(BrunoModelHolder model)
 	{
 		_tabMenu.SelectTab(_prevTab);
 
 		// Reattaching before reading m_RootTransform means the shared pose reflects the new
 		// placement.
-		UnitySingleton<CalvalorCollaborationManager>.Instance().AttachToModel(model);
+		UnitySingleton<BrunoCollaborationManager>.Instance().AttachToModel(model);
 		
-		var me = UnitySingleton<CalvalorCollaborationManager>.Instance().Me();
+		var me = UnitySingleton<BrunoCollaborationManager>.Instance().Me();
 		if (me != null)
 		{
-			me.PlacementPos = UnitySingleton<CalvalorCollaborationManager>.Instance().m_RootTransform.position;
-			me.PlacementRot = UnitySingleton<CalvalorCollaborationManager>.Instance().m_RootTransform.rotation;
+			me.PlacementPos = UnitySingleton<BrunoCollaborationManager>.Instance().m_RootTransform.position;
+			me.PlacementRot = UnitySingleton<BrunoCollaborationManager>.Instance().m_RootTransform.rotation;
 			me.PlacedModel = true;
 		}
-		var session = UnitySingleton<CalvalorCollaborationManager>.Instance().SessionMgr;
+		var session = UnitySingleton<BrunoCollaborationManager>.Instance().SessionMgr;
 		if (session != null)
 		{
 			session.NotifyAnchorPointChanged();
@@ -134,7 +134,7 @@ public class AnchorModelTab : TabItemBase
 		{
 			// The collaboration root is detached while the model is moved and reattached on
 			// placement or when the tab is deselected.
-			UnitySingleton<CalvalorCollaborationManager>.Instance().DetachFromModel();
+			UnitySingleton<BrunoCollaborationManager>.Instance().DetachFromModel();
 			// This subscription is paired with the removal in OnTabDeselected. Without that
 			// removal, reselecting the tab would add the handler twice.
 			EventModelPlaced += AnchorPanel_EventModelPlaced;
@@ -152,7 +152,7 @@ public class AnchorModelTab : TabItemBase
 
 		if (_modelHolder != null)
 		{
-			UnitySingleton<CalvalorCollaborationManager>.Instance().AttachToModel(_modelHolder);
+			UnitySingleton<BrunoCollaborationManager>.Instance().AttachToModel(_modelHolder);
 			StopModelTracking();
 			EventModelPlaced -= AnchorPanel_EventModelPlaced;
 			UnitySingleton<SurfaceObserverManager>.Instance().SetRenderModeOff();
@@ -487,7 +487,7 @@ public class AnchorModelTab : TabItemBase
                 _initialScale = ScaleUtils.ScaleFloatToText(newScale);
 				_initialScaleFull = newScale * Vector3.one;
 
-				_modelHolder.SetModelScale(_initialScale);
+				_modelHolder.SetModelScale(_initialScale, false);
 				// The offset is scaled, so it has to be recomputed after every scale change.
 				_ResetModelOffset();
 			}
@@ -514,12 +514,12 @@ public class AnchorModelTab : TabItemBase
 			{
 				case PlacementMode.PositionOnly:
 					_modelHolder.SetModelPosition(modelPosWithoutOffset, true);
-					_modelHolder.SetModelRotation(m_oAnchorRotation);
+					_modelHolder.SetModelRotation(m_oAnchorRotation, false);
 					break;
 				case PlacementMode.PositionAndRotation:
 				case PlacementMode.PositionAndRotationNoHold:
-					_modelHolder.SetModelPosition(modelPosWithoutOffset);
-					_modelHolder.SetModelRotation(m_oAnchorRotation);
+					_modelHolder.SetModelPosition(modelPosWithoutOffset, false);
+					_modelHolder.SetModelRotation(m_oAnchorRotation, false);
 					_modelHolder._NotifyModelPositionChanged();
 					break;
 				case PlacementMode.PositionRotationAndScale:
@@ -602,8 +602,8 @@ public class AnchorModelTab : TabItemBase
 			switch (PlaceMode)
 			{
 				case PlacementMode.PositionAndRotation:
-					_modelHolder.SetModelPosition(_holdPos - rotation * _modelOffset);
-					_modelHolder.SetModelRotation(rotation);
+					_modelHolder.SetModelPosition(_holdPos - rotation * _modelOffset, false);
+					_modelHolder.SetModelRotation(rotation, false);
 					_modelHolder._NotifyModelPositionChanged();
 					break;
 				case PlacementMode.PositionRotationAndScale:

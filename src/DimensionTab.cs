@@ -7,7 +7,7 @@ public class DimensionTab : TabItemBase {
 	public RectTransform				DimensionMgr = null;
 	public RectTransform				DimensionList = null;
 
-	protected CalvalorModelHolder			m_oModelHolder = null;
+	protected BrunoModelHolder			m_oModelHolder = null;
 	private int							_modelCache = 0;
     private int							_modelLayer = 0;
     private float                       _maxModelBounds = 0f;
@@ -29,7 +29,7 @@ public class DimensionTab : TabItemBase {
     private float						_startPendingTime = 0;
     private MagnifyControl				_magnifyCtrl = null;
 
-	public void Attach(CalvalorModelHolder oModelHolder) {
+	public void Attach(BrunoModelHolder oModelHolder) {
 		m_oModelHolder = oModelHolder;
 		var extents = m_oModelHolder.GetBoundBox().Bound.extents;
 		_maxModelBounds = Mathf.Max(extents.x, extents.y, extents.z);

@@ -1,3 +1,5 @@
+using System.Collections;
+using UnityEngine;
 using UnityEngine.XR;
 
 /// <summary>
@@ -7,7 +9,13 @@ using UnityEngine.XR;
 /// </summary>
 public class GameManager : UnitySingleton<GameManager>
 {
+    /// <summary>
+    /// Distance in metres in front of the viewer at which a new model is loaded for placing.
+    /// </summary>
+    private const float ModelLoadDistance = 1.5f;
+
     private PanelManager _panels = new PanelManager();
+    private IProgressPanel _downloadPanel;
 
     /// <summary>
     /// Subscribing before Start(SM_STATE.Start) lets the first enter event reach _OnEnterState.
@@ -40,6 +48,17 @@ public class GameManager : UnitySingleton<GameManager>
         return _panels.LoadPanel<T>(panelPath, closePrevious, bringToTop);
     }
 
+    /// <summary>
+    /// Puts the model back where it was last anchored.
+    /// </summary>
+    public void RestoreModelPosition(BrunoModelHolder modelHolder)
+    {
+        if (modelHolder != null)
+        {
+            modelHolder.LoadAnchorOffset();
+        }
+    }
+
     private void _OnEnterState(SM_STATE nOldState, SM_INPUT nInput, SM_STATE nNewState, object oData)
     {
         switch (nNewState)
@@ -65,6 +84,27 @@ public class GameManager : UnitySingleton<GameManager>
                 // The panel sends Cancel when it closes, which goes back to Start.
                 WaitingForVRPanel.Show();
                 break;
+
+            case SM_STATE.WaitForDownload:
+                // The model's tab downloads it; the download is shown here until it is complete.
+                StartCoroutine(_WaitForDownload(oData as BrunoModelData));
+                break;
+
+            case SM_STATE.LoadRemoteModel:
+            case SM_STATE.PlaceModel:
+                _LoadAndPlace(oData);
+                break;
+
+            case SM_STATE.Explore:
+                if (MainWindowPanel.FindPanel<BrunoRoomTabs>() == null && MainWindowPanel.FindPanel<ManipulateTabs>() == null)
+                {
+                    MainWindowPanel.Load<TabbedMenuTool>().AttachProvider<BrunoRoomTabs>().Attach(RoomManager.Instance().GetFirstModelHolder());
+                }
+                break;
+
+            case SM_STATE.ManipulateModel:
+                RoomManager.Instance().StartManipulation(RoomManager.Instance().GetFirstModelHolder());
+                break;
         }
     }
 
@@ -79,6 +119,68 @@ public class GameManager : UnitySingleton<GameManager>
                     MainWindowPanel.Close<BrunoStartTabs>();
                 }
                 break;
+
+            case SM_STATE.WaitForDownload:
+                StopAllCoroutines();
+                if (_downloadPanel != null)
+                {
+                    _downloadPanel.ClosePanel();
+                    _downloadPanel = null;
+                }
+                break;
         }
+    }
+
+    /// <summary>
+    /// Shows the download's progress; sends ModelReceived once the model's tab has it, and Cancel
+    /// when the user cancels. A failed download is sent by the tab itself.
+    /// </summary>
+    private IEnumerator _WaitForDownload(BrunoModelData md)
+    {
+        _downloadPanel = ProgressPanel.Show();
+        while (!md.DownloadComplete)
+        {
+            if (_downloadPanel.DidCancel)
+            {
+                md.DownloadCancelled = true;
+                StateManager.Instance().Notify(SM_INPUT.Cancel);
+                yield break;
+            }
+            _downloadPanel.SetProgress(SM.T("Downloading model..."), md.DownloadProgress);
+            yield return null;
+        }
+        StateManager.Instance().Notify(SM_INPUT.ModelReceived, md);
+    }
+
+    /// <summary>
+    /// Loads the model into the room in front of the viewer, then places it with the anchor tool.
+    /// A model already in the room (re-anchoring) is placed again as it is.
+    /// </summary>
+    private void _LoadAndPlace(object oData)
+    {
+        BrunoModelHolder holder = oData as BrunoModelHolder;
+        if (holder != null)
+        {
+            ToolPalette.Create<PlaceModelPalette>().AttachAndShow(holder);
+            return;
+        }
+
+        BrunoModelData md = oData as BrunoModelData;
+        if (md == null)
+        {
+            return;
+        }
+        UnifiedCamera view = UnifiedCamera.Instance();
+        Vector3 forward = view.GetCameraForward();
+        forward.y = 0;
+        Vector3 position = view.GetCameraPosition() + forward.normalized * ModelLoadDistance;
+        RoomManager.Instance().AddModel(md, position, Quaternion.LookRotation(forward.normalized, Vector3.up), md.InitialScaleText, loaded =>
+        {
+            // A cancelled load reports null and sends its own Cancel.
+            if (loaded != null)
+            {
+                ToolPalette.Create<PlaceModelPalette>().AttachAndShow(loaded);
+            }
+        });
     }
 }

@@ -15,7 +15,7 @@ public class MoveModelTab : TabItemBase {
 	public Selectable UndoButton;
 
 	protected float m_nScaleFactor = 1.0f;
-	protected CalvalorModelHolder m_oModelHolder;
+	protected BrunoModelHolder m_oModelHolder;
 	protected TrackedRotateDisplay _viveRotate;
 	private MoveGizmo _moveGizmo;
 	private bool _isPlacingAxis = false;
@@ -46,7 +46,7 @@ public class MoveModelTab : TabItemBase {
 	}
 
 	public void Attach( ModelHolder oModelHolder ) {
-		m_oModelHolder = oModelHolder as CalvalorModelHolder;
+		m_oModelHolder = oModelHolder as BrunoModelHolder;
 		_modelOffset = RotateModelTab.GetModelOffset( m_oModelHolder );
 
 		_SetGizmoToModelAxis();

@@ -24,7 +24,7 @@ public class PlaceMeHereTab : TabItemBase
 
 	public override bool IsToolAvailable()
 	{
-		return UnitySingleton<RoomManager>.Instance().Mode == RoomManager.ManipMode.DIORAMA && UnitySingleton<BrunoCollaborationManager>.Instance().CanManipulateModel();
+		return UnitySingleton<RoomManager>.Instance().Mode == RoomManager.RoomMode.ExploreMode && UnitySingleton<BrunoCollaborationManager>.Instance().CanManipulateModel();
 	}
 
 	public override bool IsButtonEnabled()

@@ -37,8 +37,9 @@ public class PlaceModelPalette : MonoBehaviour, ITabbedMenu
 		// Setup the content for the placement tool
 		_anchor = palette.AddTool<AnchorModelTab>();
 		_anchor.TabMenu = this;
-		// positionOnly selects visual-only placement instead of absolute placement.
-		_anchor.PlaceMode = (positionOnly ? AnchorModelTab.PlacementMode.VisualOnly : AnchorModelTab.PlacementMode.Absolute);
+		// positionOnly places the model where the cursor is; otherwise a hold also sets its
+		// rotation and scale.
+		_anchor.PlaceMode = (positionOnly ? AnchorModelTab.PlacementMode.PositionOnly : AnchorModelTab.PlacementMode.PositionRotationAndScale);
 		_anchor.ShouldQuickPinWhenActive = false;
 		_anchor.Attach(modelHolder);
 		palette.InitialTool = _anchor;

@@ -28,16 +28,16 @@ public class SampleCursorPanel : DlgBase
         sphereholder.SetModel(new ModelWrapper(sphere));
         // Both shapes are scaled to 0.09, with the sphere one metre in front of the camera and the
         // cube half a metre to its right along world x.
-        sphereholder.SetModelScale(0.09f);
-        sphereholder.SetModelPosition(UnitySingleton<UnifiedCamera>.Instance().GetCenterTransform().position + UnitySingleton<UnifiedCamera>.Instance().GetCenterTransform().forward.normalized * 1f);
+        sphereholder.SetModelScale(0.09f, false);
+        sphereholder.SetModelPosition(UnitySingleton<UnifiedCamera>.Instance().GetCenterTransform().position + UnitySingleton<UnifiedCamera>.Instance().GetCenterTransform().forward.normalized * 1f, false);
         ModelSceneManager.Instance().AddModel(sphereCenter.name, sphereholder);
 
         //Cube Creation
         GameObject cubeCenter = new GameObject("Cube-Cursor");
         cubeholder = cubeCenter.AddComponent<ModelHolder>();
         cubeholder.SetModel(new ModelWrapper(cube));
-        cubeholder.SetModelScale(0.09f);
-        cubeholder.SetModelPosition(sphereholder.GetModelPosition() + new Vector3(0.5f, 0.0f, 0.0f));
+        cubeholder.SetModelScale(0.09f, false);
+        cubeholder.SetModelPosition(sphereholder.GetModelPosition() + new Vector3(0.5f, 0.0f, 0.0f), false);
         ModelSceneManager.Instance().AddModel(cubeCenter.name, cubeholder);
         if (cube)
         {

@@ -12,6 +12,11 @@ public partial class SampleGestureManager : UnitySingleton<SampleGestureManager>
         E_None
     };
     protected Animation m_CurosrAnimationCtrl = null;
+    protected GameObject m_PanelCursor;
+    protected GameObject m_PanelCursorAnimationCtrl;
+    protected GameObject m_RingCtrl;
+    protected GameObject m_sphereCtrl;
+    protected GameObject m_sphere;
     protected bool m_IsForwardAxis = false;
     [HideInInspector]
     public E_GestureState m_GestureState = E_GestureState.E_None;

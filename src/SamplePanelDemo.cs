@@ -1,3 +1,5 @@
+using UnityEngine;
+
 /// <summary>
 /// Opens the sample dialogs and panels that no state opens.
 /// </summary>
@@ -13,9 +15,19 @@ public class SamplePanelDemo : PanelBase
         DlgBase.CreateDialog<SampleCursorPanel>("Panels/SampleCursorPanel").ShowModal(this, null, null);
     }
 
+    /// <summary>
+    /// The demo moves a cube of its own, kept by the scene manager, so closing the demo removes it.
+    /// </summary>
     public void OnButtonMoveRotateScale()
     {
-        LoadPanel<SampleMoveRotateScale>("Panels/SampleMoveRotateScale").ShowPanel(this);
+        GameObject oCenter = new GameObject("MoveRotateScale-Cube");
+        ModelHolder oHolder = oCenter.AddComponent<ModelHolder>();
+        oHolder.SetModel(new ModelWrapper(GameObject.CreatePrimitive(PrimitiveType.Cube)));
+        oHolder.SetModelScale(0.2f, false);
+        ModelSceneManager.Instance().AddModel(oCenter.name, oHolder);
+        SampleMoveRotateScale oPanel = LoadPanel<SampleMoveRotateScale>("Panels/SampleMoveRotateScale");
+        oPanel.Attach(oHolder);
+        oPanel.ShowPanel(this);
     }
 
     public void OnButtonQRDemo()

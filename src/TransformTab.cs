@@ -7,19 +7,20 @@ using UnityEngine.UI;
 public class TransformTab : TabItemBase, ITabbedMenuProvider
 {
     private TabbedMenuTool _tabs;
-    private CalvalorModelHolder _modelHolder;
+    private BrunoModelHolder _modelHolder;
     private ITabItem[] _tabItems;
     private ITabItem _previousTab;
     private MoveModelTab _moveTab;
     private ScaleModelTab _scaleTab;
     private RotateModelTab _rotateTab;
     private AnchorModelTab _anchorTab;
+    private ITabbedMenu _providerMenu;
 
     public TransformTab()
     {
     }
 
-    public void Attach(CalvalorModelHolder modelHolder)
+    public void Attach(BrunoModelHolder modelHolder)
     {
         _modelHolder = modelHolder;
     }
@@ -28,7 +29,7 @@ public class TransformTab : TabItemBase, ITabbedMenuProvider
     {
         // Available only in local rooms where the collaboration manager allows the model to be
         // changed.
-        return UnitySingleton<RoomManager>.Instance().Mode == RoomMode.Local && UnitySingleton<CalvalorCollaborationManager>.Instance().CanManipulateModel();
+        return UnitySingleton<RoomManager>.Instance().Mode == RoomManager.RoomMode.ExploreMode && UnitySingleton<BrunoCollaborationManager>.Instance().CanManipulateModel();
     }
 
     public Vector2 ContentSize
@@ -37,6 +38,16 @@ public class TransformTab : TabItemBase, ITabbedMenuProvider
     }
 
     #region ITabbedMenuProvider Members
+
+    /// <summary>
+    /// The inner tool strip, as the provider of its tabs; TabMenu (the tab's own) stays the outer
+    /// menu this tab sits in.
+    /// </summary>
+    ITabbedMenu ITabbedMenuProvider.TabMenu
+    {
+        get { return _providerMenu; }
+        set { _providerMenu = value; }
+    }
 
     public string[] MenuItems
     {
@@ -255,18 +266,18 @@ public class TransformTab : TabItemBase, ITabbedMenuProvider
     {
         var tabs = new List<ITabItem>();
         yield return null;
-        tabs.Add(_moveTab = ToolBase.LoadTool<MoveModelTab>(attachToCanvas: true));
+        tabs.Add(_moveTab = ToolBase.LoadTool<MoveModelTab>(null, true));
         // Attach runs during LoadTabs, which Awake starts, so if the model holder is set later
         // through Attach, the tools keep the value it had at that time.
         _moveTab.Attach(_modelHolder);
         yield return null;
-        tabs.Add(_scaleTab = ToolBase.LoadTool<ScaleModelTab>(attachToCanvas: true));
+        tabs.Add(_scaleTab = ToolBase.LoadTool<ScaleModelTab>(null, true));
         _scaleTab.Attach(_modelHolder);
         yield return null;
-        tabs.Add(_rotateTab = ToolBase.LoadTool<RotateModelTab>(attachToCanvas: true));
+        tabs.Add(_rotateTab = ToolBase.LoadTool<RotateModelTab>(null, true));
         _rotateTab.Attach(_modelHolder);
         yield return null;
-        tabs.Add(_anchorTab = ToolBase.LoadTool<AnchorModelTab>(attachToCanvas: true));
+        tabs.Add(_anchorTab = ToolBase.LoadTool<AnchorModelTab>(null, true));
         // The anchor tool here only repositions the model.
         _anchorTab.PlaceMode = AnchorModelTab.PlacementMode.PositionOnly;
         _anchorTab.Attach(_modelHolder);
@@ -276,7 +287,7 @@ public class TransformTab : TabItemBase, ITabbedMenuProvider
         _tabItems = tabs.ToArray();
 
         // load the tabs
-        _tabs = ToolBase.LoadTool<TabbedMenuTool>(attachToCanvas: true);
+        _tabs = ToolBase.LoadTool<TabbedMenuTool>(null, true);
         _tabs.transform.SetParent(transform, false);
         _tabs.AttachProvider(this);
         _tabs.SetTabLayout(TabLayout.Horizontal);

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization.Json;
-using System.Xml.Serialization;
 using Brimeto.Core;
 
 public static class ValnotecModelIO

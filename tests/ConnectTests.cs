@@ -8,6 +8,7 @@ using Assets.PRIROVEX.Scripts.BrimetoConnect;
 using Brimeto.Core;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Hosting;
+using UnityEngine;
 using UnityStandIn;
 using Xunit;
 
@@ -21,11 +22,11 @@ namespace Tests
   {
     const string Email = "demo.user@mail.example";
     const string Password = "demo-password";
-    const string ApiKey = "demo-key";
+    const string ApiKey = "YOUR_API_KEY";   // the key the sample's Test Login sends
 
     readonly string _data;
     readonly WebApplication _service;
-    readonly byte[] _model = { 0x42, 0x53, 0x51, 0x31, 1, 2, 3, 4, 5, 6, 7, 8 };
+    readonly byte[] _model = File.ReadAllBytes(Path.Combine(Application.RootPath, "tests", "data", "connect", "box.bsq"));
 
     public ConnectTests()
     {
@@ -41,10 +42,14 @@ namespace Tests
       string port = new Uri(Services.Program.Addresses(_service)[0]).Port.ToString();
       Environment.SetEnvironmentVariable("BRIMETO_CONNECT_URL", "https://localhost:" + port);
       Environment.SetEnvironmentVariable("BRIMETO_IDENTITY_URL", "https://localhost:" + port);
+      StartApp("bruno");
+    }
 
+    static void StartApp(string scene)
+    {
       Driver.Reset();
-      Scenes.Build("bruno");
-      Driver.Frames(1);
+      Scenes.Build(scene);
+      Driver.Frames(3);
     }
 
     public void Dispose()
@@ -72,6 +77,26 @@ namespace Tests
     static void SignIn()
     {
       Assert.Same(Result.Success, Connect.SessionLogin(BrimetoIdentityHelper.GetTIDToken(Email, Password), Email));
+    }
+
+    [Fact]
+    public void SampleAppSignsInBrowsesAndOpensAModel()
+    {
+      StartApp("samples");
+      Assert.True(Driver.Click("Connect Demo"));
+      Assert.True(Driver.Click("Test Login"));
+      Assert.Equal(Email, Connect.GetCurrentUserEmail());
+      foreach (string item in new[] { "Local", "Harbour", "Models", "box.bsq" })
+      {
+        Driver.Frames(2);
+        Assert.True(Driver.Click(item), item + " not shown");
+      }
+      Driver.Frames(30);
+      // loaded, waiting to be placed
+      GameObject model = Engine.AllGameObjects().FirstOrDefault(go => go.name == "BSQ Model");
+      Assert.NotNull(model);
+      Assert.NotEmpty(model.GetComponentsInChildren<MeshFilter>(true));
+      Assert.Equal(SM_STATE2.ModelPPE, SampleStateManager.Instance().GetCurrentState());
     }
 
     [Fact]

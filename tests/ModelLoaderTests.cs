@@ -250,10 +250,11 @@ namespace Tests
             Assert.Null(found);
         }
         // --- ValnoTec HoloZU: m.z plus m/5_Layer0.l, written by ValnotecModelIO.Save
-        static string SaveHoloZU(string dir)
+        static string SaveHoloZU(string dir, bool glass = false)
         {
             var face = new ValnotecFace(100)
             {
+                m_oMaterialFront = glass ? 0 : -1,
                 m_sPoints = ValnotecModelIO.ParseFloats(new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }),
                 m_sNormals = ValnotecModelIO.ParseFloats(new float[] { 0, 0, 1, 0, 0, 1, 0, 0, 1 }),
                 m_sIndices = ValnotecModelIO.ParseInts(new uint[] { 0, 1, 2 }),
@@ -264,6 +265,8 @@ namespace Tests
             layer.m_oComponents.Add(new ValnotecComponentReference(20, 10, "TriRef",
                 "1 0 0 0 0 1 0 0 0 0 1 0 0 0 0 1", "1 0 0 0 1 0 0 0 1", 5, false));
             var model = new ValnotecModelDataContainer { m_nScale = 1 };
+            if (glass)
+                model.m_oMaterials.Add(new ValnotecMaterial(0, "0", "Glass", true) { m_fAlpha = 0.5f, m_sMaterial = "0 0 255 255" });
             model.m_oDefinitions.Add(definition);
             model.m_oLayers.Add(layer);
             foreach (string name in new[] { "All", "NoLayer0" })
@@ -412,6 +415,72 @@ namespace Tests
             {
                 Application.persistentDataPath = saved;
             }
+        }
+        [Fact]
+        public void HoloZuLiveEditsAndTransparencyReachTheModel()
+        {
+            Start();
+            string zFile = SaveHoloZU(NewDir(), glass: true);
+            var settings = new ValnoTecSettings();
+            var model = new ValnoTecModel(settings)
+            {
+                MaterialTempate = new Material(Shader.Find("Opaque")),
+                TransparentMaterialTemplate = new Material(Shader.Find("Transparent")),
+            };
+            Assert.False(Run(done => model.LoadModel(zFile, done)).Failed());
+            MeshRenderer renderer = model.GetRootGameObject().GetComponentInChildren<MeshRenderer>();
+            Func<Material> glass = () => Array.Find(renderer.sharedMaterials, m => m.name == "Glass");
+            Assert.Equal("Transparent", glass().shader.name);
+            settings.TransparencyEnabled = false;
+            Assert.Equal("Opaque", glass().shader.name);
+
+            // a ValnoTec change notification (an edge added, moved, removed) reaches the model
+            Driver.Frames(1);
+            byte[] Edge(float x) => Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(
+                new ValnotecEntity(77, ValnotecEntity.eType.Edge)
+                {
+                    mEdge = new ValnotecEdge(77) { m_sPoints = ValnotecModelIO.ParseFloats(new float[] { 0, 0, 0, x, 0, 0 }) }
+                }));
+            NotificationManager.Instance().Notify(new NotificationDataValnoTecChange("desktop", "Add", Edge(1)));
+            Driver.Frames(2);
+            LineRenderer line = model.GetRootGameObject().transform.Find("77").GetComponent<LineRenderer>();
+            Assert.Equal(new Vector3(1, 0, 0), line.GetPosition(1));
+
+            var moved = new ValnotecEntities();
+            moved.mEntities.Add(Newtonsoft.Json.JsonConvert.DeserializeObject<ValnotecEntity>(Encoding.UTF8.GetString(Edge(3))));
+            NotificationManager.Instance().Notify(new NotificationDataValnoTecChange("desktop", "Modified",
+                Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(moved))));
+            Driver.Frames(2);
+            Assert.Equal(new Vector3(3, 0, 0), line.GetPosition(1));
+
+            NotificationManager.Instance().Notify(new NotificationDataValnoTecChange("desktop", "onElementRemoved", Edge(3)));
+            Driver.Frames(2);
+            Assert.Null(model.GetRootGameObject().transform.Find("77"));
+        }
+        // --- Exact ray casts: a box collider finds the object, SimpleMeshCollider the triangle
+        [Fact]
+        public void SimpleMeshColliderRefinesRayCastsToTheTriangle()
+        {
+            Start();
+            var go = new GameObject("tri") { layer = 8 };
+            var mesh = new Mesh { vertices = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0) }, triangles = new[] { 0, 1, 2 } };
+            mesh.RecalculateBounds();
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            var box = go.AddComponent<BoxCollider>();
+            box.center = new Vector3(0.5f, 0.5f, 0);
+            box.size = new Vector3(1, 1, 0.1f);
+            var smc = go.AddComponent<SimpleMeshCollider>();
+            smc.sharedMesh = mesh;
+            var inside = new Ray(new Vector3(0.25f, 0.25f, 5), Vector3.back);    // onto the triangle's front
+            FramesUntil(() => smc.Raycast(inside, out _, 100f));     // the tree builds on a worker
+
+            PRIROVEXRaycastHit? hit = RaycastUtils.RayCastModel(inside, 1 << 8, 8);
+            Assert.True(hit.HasValue);
+            Assert.Equal(0, hit.Value.triangleIndex);
+            Assert.Equal(5f, hit.Value.distance, 3);
+            Assert.Same(smc, hit.Value.simpleMeshCollider);
+            // through the box but beside the triangle: no hit
+            Assert.False(RaycastUtils.RayCastModel(new Ray(new Vector3(0.9f, 0.9f, 5), Vector3.back), 1 << 8, 8).HasValue);
         }
     }
 }

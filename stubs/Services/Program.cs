@@ -3,7 +3,7 @@
 // a data folder given on the command line.
 //   dotnet run --project stubs/Services -- <data folder> [--urls https://localhost:5443]
 // The certificate is the one stubs/Services/setup-cert.sh makes and adds to the machine's
-// trusted certificates (cert/localhost.crt and cert/localhost.key beside this file).
+// trusted certificates.
 using System;
 using System.IO;
 using System.Linq;
@@ -68,33 +68,18 @@ namespace Services
             return oApp.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.ToArray();
         }
 
-        /// <summary>cert/localhost.crt and .key, found beside this program's source.</summary>
+        /// <summary>
+        /// The certificate setup-cert.sh made: localhost.crt and .key in bruno-services/ under the
+        /// user's data folder (~/.local/share).
+        /// </summary>
         public static X509Certificate2 LoadCertificate()
         {
-            string sFolder = FindCertificateFolder();
-            if (sFolder == null)
+            string sFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "bruno-services");
+            if (!File.Exists(Path.Combine(sFolder, "localhost.crt")))
             {
-                throw new FileNotFoundException("No HTTPS certificate: run stubs/Services/setup-cert.sh first.");
+                throw new FileNotFoundException("No HTTPS certificate in " + sFolder + ": run stubs/Services/setup-cert.sh first.");
             }
             return X509Certificate2.CreateFromPemFile(Path.Combine(sFolder, "localhost.crt"), Path.Combine(sFolder, "localhost.key"));
-        }
-
-        private static string FindCertificateFolder()
-        {
-            foreach (string sStart in new[] { AppContext.BaseDirectory, Directory.GetCurrentDirectory() })
-            {
-                for (string sDir = Path.GetFullPath(sStart); sDir != null; sDir = Path.GetDirectoryName(sDir))
-                {
-                    foreach (string sCandidate in new[] { Path.Combine(sDir, "cert"), Path.Combine(sDir, "stubs", "Services", "cert") })
-                    {
-                        if (File.Exists(Path.Combine(sCandidate, "localhost.crt")))
-                        {
-                            return sCandidate;
-                        }
-                    }
-                }
-            }
-            return null;
         }
     }
 }

@@ -117,7 +117,7 @@ namespace UnityStandIn
 
         static bool Shows(Component c)
         {
-            return c is UIBehaviour || c is Canvas || c.GetType().Assembly != typeof(Component).Assembly;
+            return c is Graphic || c is Selectable || c is Canvas;
         }
 
         static void Print(GameObject go, int depth, StringBuilder sb)
