@@ -135,7 +135,9 @@ public partial class ARCoreMeshConstructor : MonoBehaviour, ISurfaceMeshConstruc
 		{
 			entry.m_Surface.GetComponentInChildren<MeshFilter>(true).sharedMesh = mesh = new Mesh();
 		}
-        MobilePlaneUtilities.UpdateFadedEdgeMesh(mesh, entry.m_MeshVerticies);
+        // The mesh builder appends its inner ring to the list it is given, so it gets a copy and
+        // the boundary stays as it is for the area below.
+        MobilePlaneUtilities.UpdateFadedEdgeMesh(mesh, new List<Vector3>(entry.m_MeshVerticies));
 		MeshCollider meshCollider = entry.m_Surface.GetComponentInChildren<MeshCollider>(true);
 		// The mesh is reassigned so the collider picks up the changed geometry.
 		meshCollider.sharedMesh = mesh;

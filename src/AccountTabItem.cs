@@ -232,7 +232,7 @@ public partial class AccountTabItem : ToolBase
         else
         {
             AnalyticsManager.RecordEvent("WarehouseLogin", "Started");
-            Application.OpenURL("https://login.valnotec.com/login/brimetoid/skpaction");
+            Application.OpenURL(AppSettings.Instance().WarehouseLoginUrl + "login/brimetoid/skpaction");
         }
     }
 

@@ -40,6 +40,27 @@ public class AnchorModelTab : TabItemBase
 	private TrackedRotateDisplay _viveRotate;
 
 	private SnapUtils.SnapMode _currSnap;
+	// The corner, or the ends of the edge, of the last snap
+	private Vector3 _snapPt1;
+	private Vector3 _snapPt2;
+
+	// The cursor the model follows (its tracker and its stage look)
+	public GameObject AnchorCursor;
+
+	// The model's full scale and rotation when tracking started, and its offset from pivot to
+	// the centre of its bounds
+	private Vector3 _initialScaleFull;
+	private Quaternion _initialModelRotation;
+	private Vector3 _modelOffset;
+
+	// Where and how the model is anchored this frame, and the anchor last set before a hold
+	private Vector3 m_oAnchorPosition;
+	private Quaternion m_oAnchorRotation;
+	private Vector3 _lastAnchorPositionSet;
+
+	// The pose when a hold began
+	private Vector3 _holdPos;
+	private Quaternion _holdRot;
 
 	public delegate void ModelPlaced(BrunoModelHolder model);
 	public event ModelPlaced EventModelPlaced;
@@ -659,6 +680,8 @@ public class AnchorModelTab : TabItemBase
         // to use. But it is also a very slow process. 
         // 
         List<Collider> allHits = new List<Collider>();
+        // Where the ray meets each candidate, in the same order.
+        List<Vector3?> allPoints = new List<Vector3?>();
 		hitPosition = null;
 		planeSize = null;
 		// The cursor's own collider joins the candidates only without multi-touch. Raycast hits
@@ -666,10 +689,13 @@ public class AnchorModelTab : TabItemBase
 		if (hitCollider != null && !UnitySingleton<InputManager>.Instance().EnableMultiTouchGestures)
 		{
 			allHits.Add(hitCollider);
+			RaycastHit ownHit;
+			allPoints.Add(hitCollider.Raycast(oRay, out ownHit, 100) ? ownHit.point : (Vector3?)null);
 		}
 		if (hits != null)
 		{
 			allHits.AddRange(hits.Select(h => h.collider));
+			allPoints.AddRange(hits.Select(h => (Vector3?)h.point));
 		}
 
 		for (int iHit = 0; iHit < allHits.Count; iHit++) 
@@ -691,7 +717,7 @@ public class AnchorModelTab : TabItemBase
 				{
 					bestScale = boxCollierSurface;
 					planeSize = Vector3Utils.ComponentMultiply(boxCollider.size, scale);
-					hitPosition = hits[iHit].point;
+					hitPosition = allPoints[iHit];
 				}
 			}
 
@@ -706,7 +732,7 @@ public class AnchorModelTab : TabItemBase
 				{
 					bestScale = meshColiderSurface;
 					planeSize = bounds.size;
-					hitPosition = hits[iHit].point;
+					hitPosition = allPoints[iHit];
 				}
 			}
 		}

@@ -39,6 +39,24 @@ public class AppSettings : Singleton<AppSettings>
         get { return _FromEnvironment("BRIMETO_MODELSTORE_URL", "https://models.storage.example/"); }
     }
 
+    /// <summary>
+    /// The 3D Warehouse (search and downloads). BRIMETO_WAREHOUSE_URL points it elsewhere (for
+    /// example at the local replacement service, https://localhost:5443/).
+    /// </summary>
+    public string WarehouseUrl
+    {
+        get { return _FromEnvironment("BRIMETO_WAREHOUSE_URL", "https://3dwarehouse.valnotec.com/"); }
+    }
+
+    /// <summary>
+    /// The 3D Warehouse sign-in (the browser's login page and userinfo).
+    /// BRIMETO_WAREHOUSE_LOGIN_URL points it elsewhere.
+    /// </summary>
+    public string WarehouseLoginUrl
+    {
+        get { return _FromEnvironment("BRIMETO_WAREHOUSE_LOGIN_URL", "https://login.valnotec.com/"); }
+    }
+
     public string GetAppDataFolder()
     {
         return Application.persistentDataPath;

@@ -173,7 +173,7 @@ public partial class BrunoModelData : IPreviewProvider {
 	}
 
 	protected System.IO.Stream _previewStream;
-	private GameObject _previewGameObject;
+	protected GameObject _previewGameObject;
 	[JsonIgnore]
 	public System.IO.Stream PreviewStream {
 		// Each read opens the cached preview file again when it exists; otherwise it returns

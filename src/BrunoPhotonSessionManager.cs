@@ -539,6 +539,7 @@ public partial class CollabCalloutMgr
 
     
 	long? _activeEntityID;
+	Vector3? _activeEntityPos;
 
 	EntityInfoTab _entityInfoCollab;
     int _modelLayer;

@@ -11,6 +11,9 @@ public class CollabItemPreview : AdvancedImageListItemPreview
     public Image MicrophoneImage;
     public Sprite MicrophoneOffSprite;
     public Text SubItemText;
+    public GameObject ActionButton;
+    public GameObject MicrophoneButton;
+    public GameObject RemoveButton;
 
     /// <summary>
     /// IsLocal compares against this translated text, so it must match what the setter writes.

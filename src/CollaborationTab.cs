@@ -42,6 +42,25 @@ public class CollaborationTab : TabItemBase, IAdvancedImageListDelegate
   public Button RequestPresenter;
   public Toggle ValnoTecPermissionToggle;
 
+  // The tab's areas, shown and hidden as the connection and the session change.
+  public GameObject InitilizationWait;
+  public GameObject FirstCompactPanel;
+  public GameObject SecondCompactPanel;
+  public GameObject SettingsButton;
+  public GameObject BackButton;
+  public GameObject ActiveSessionControls;
+  public GameObject InactiveSessionControls;
+  public GameObject MyRoomHeader;
+  public GameObject MyRoomRow;
+  public GameObject RoomInfoHeader;
+  public GameObject NoRoomMessage;
+  public GameObject PINOverlay;
+  public GameObject RoomRegistrationArea;
+  public GameObject PublicTabControls;
+  public GameObject PrivateTabControls;
+  public GameObject RoomSecurityArea;
+  public GameObject RoomPINArea;
+
   #region Private Variables
   private string[] _filterCategories = new string[] {
     SM.T("Local", "Show only local users"),

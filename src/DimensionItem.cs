@@ -11,6 +11,7 @@ public partial class DimensionItem : MonoBehaviour
     public Text DimensionText;
 
     public Image EyeImage;
+    public GameObject DimensionTrash;
     public Sprite HiddenSprite;
 
     private Sprite _visibleSprite;

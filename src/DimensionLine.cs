@@ -28,6 +28,11 @@ public partial class DimensionLine : MonoBehaviour
 
     private Material _lineMaterial;
 
+    // The ends, in PointTransform's space, and the label object
+    private Vector3 _startPt;
+    private Vector3 _endPoint;
+    private GameObject _dimensionTextGO;
+
     public Vector3 StartPoint { get { return _startPt; }
         set
         {
@@ -73,7 +78,8 @@ public partial class DimensionLine : MonoBehaviour
         // starting and ending points of the line, and when it's asked for its width,
         // it calculates it based off of how far away the line is from the camera.
         _lineRenderer = gameObject.AddComponent<FakeLineRenderer>();
-        _lineRenderer.useWorldSpace = true;
+        // LateUpdate gives it the ends in this object's space.
+        _lineRenderer.useWorldSpace = false;
         _lineRenderer.SetVertexCount(2);
 
         // Until Start has created the text and line renderer, UpdateDimensionText returns early,

@@ -16,6 +16,9 @@ public class DimensionTab : TabItemBase {
 
     private DimensionItem				_activeLine = null;
 	private FakeLineRenderer			_guideLine = null;
+	private GameObject					_dimensionItemTemplate = null;
+	// The snapped edge's direction in the model's space, along which the guide runs
+	private Vector3						_snapEdgeDirModel;
     /// <summary>
     /// Starts at -1 so the first Update always sees a mismatch with the child count and lays out
     /// the panel once.
@@ -265,7 +268,8 @@ public class DimensionTab : TabItemBase {
 
             var guideLine = new GameObject("Dimension Guide", typeof(FakeLineRenderer));
             _guideLine = guideLine.GetComponent<FakeLineRenderer>();
-            _guideLine.useWorldSpace = true;
+            // _UpdateGuideLine gives it points in the guide's own space.
+            _guideLine.useWorldSpace = false;
             _guideLine.SetColors(Color.white, Color.white);
             _guideLine.SetVertexCount(2);
             guideLine.transform.SetParent(_activeLine.DimensionParent, false);

@@ -13,6 +13,7 @@ public class ModelPreviewTabItem : TabItemBase
     public Text ModelText;
     public ScrollRect DetailList;
     public PRIROVEXInputField ModelTextEdit;
+    public GameObject EditButton;
     public Image EditButtonImage;
     public Sprite EditSprite;
     public Sprite AcceptSprite;

@@ -13,6 +13,10 @@ public class MoveModelTab : TabItemBase {
 	public Toggle PositionAxis;
 	public Selectable ResetButton;
 	public Selectable UndoButton;
+	public GameObject MoveGizmoPrefab;
+	public GameObject Instructions;
+	public GameObject StandardInstructions;
+	public GameObject PositionAxisInstructions;
 
 	protected float m_nScaleFactor = 1.0f;
 	protected BrunoModelHolder m_oModelHolder;
@@ -23,6 +27,11 @@ public class MoveModelTab : TabItemBase {
 	private bool _shouldShowInstructions = true;
 	private MainWindowPanel _mainWindow;
 	private Vector3 _lastOffset = Vector3.zero;
+	// From the model's pivot to the centre of its bounds, in the model's space
+	private Vector3 _modelOffset;
+	// The model's position and the hit point when a drag started; null while not dragging
+	private Vector3? m_oStartingModelPosition;
+	private Vector3? m_oStartPosition;
 
 	/// <summary>
 	/// Set while a panel is enabled so the static ApplyMovementDelta can use that panel's axis

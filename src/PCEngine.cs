@@ -19,6 +19,7 @@ public partial class PCEngine
     private int             _pointCount;
     private Bounds          _pointBounds;
     private HybridTreeNode  _finalTree;
+    private static bool     s_dumpCleaned;
 
     //! One point of the cloud: position, intensity and colour.
     public struct PointData
@@ -34,8 +35,11 @@ public partial class PCEngine
 
         //clean up old files
         List<string> oldFiles;
-        // Dump files from an earlier run are deleted at startup so stale group files never mix
-        // with new ones.
+        // Dump files from an earlier run are deleted when the first engine of this run starts, so
+        // stale group files never mix with new ones and a cloud already shown keeps its files.
+        if (s_dumpCleaned)
+            return;
+        s_dumpCleaned = true;
         PlatformUtils.GetFiles(GetDumpFolderRoot(), out oldFiles);
         if(oldFiles != null)
             foreach(var x in oldFiles) PlatformUtils.DeleteFile(x);

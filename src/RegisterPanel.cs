@@ -8,6 +8,9 @@ public partial class RegisterPanel : PanelBase
     public ABCursorTracker m_oABCursorTracker;
     public CursorStageShowBehaviour m_oCursorStageShowBehaviour;
     public MeshRenderer RoomImage;
+    public MeshRenderer RoomPlusImage;
+    public GameObject JoinInstructions;
+    public GameObject RegistrationInstructions;
     public LineRenderer m_oLineRenderer;
 
     protected bool m_bVoicePick = false;
@@ -26,6 +29,17 @@ public partial class RegisterPanel : PanelBase
 
     private delegate void TriangleDelegate(int pt0, int pt1, int pt2);
     private delegate int VertexDelegate(int vtx);
+    private delegate Vector3 TriangleNormal(int pt0, int pt1, int pt2);
+
+    // The snapshot's placement beside the anchor, at a distance of _distanceScale
+    private Vector3 _imgCenterOffset;
+    private Vector3 _imgInitialScale;
+    // The panel's scale at a distance of one metre
+    private Vector3 _initialScale;
+    // The overlay of the vertical triangles under the gaze
+    private GameObject _meshDisplay;
+    // The anchor picked, once picked
+    private Vector3? m_oAnchorPosition;
 
     public RegisterPanel()
     {
@@ -337,7 +351,7 @@ public partial class RegisterPanel : PanelBase
         MonoBehaviour constructor = SurfaceObserverManager.Instance().gameObject.GetComponentInChildren<ISurfaceMeshConstructor>() as MonoBehaviour;
         if (constructor == null) return;
 
-        PRIROVEXRaycastHit? rayHit = RaycastUtils.RayCastMesh(InputManager.Instance().GetCurrentRay(), 1 << ((MonoBehaviour)constructor).gameObject.layer);
+        PRIROVEXRaycastHit? rayHit = RaycastUtils.RayCastMesh(InputManager.Instance().GetCurrentRay(), Singleton<LayerCache>.Instance().m_nRayCastMaskMesh);
         if (!rayHit.HasValue) return;
 
         MeshCollider hitCollider = rayHit.Value.collider as MeshCollider;

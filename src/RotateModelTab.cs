@@ -13,6 +13,9 @@ public class RotateModelTab : TabItemBase
 	public AxisController XRotation;
 	public AxisController YRotation;
 	public AxisController ZRotation;
+	public GameObject RotateGizmo;
+	public GameObject AxisGizmoTemplate;
+	public GameObject Instructions;
 
 	protected BrunoModelHolder _modelHolder;
 	protected TrackedRotateDisplay _viveRotate;
@@ -26,6 +29,14 @@ public class RotateModelTab : TabItemBase
 	private float _lastZRotation;
 	protected float m_nScaleFactor = 1.5f;
 	private bool _shouldShowInstructions = true;
+	// The copy of AxisGizmoTemplate showing the active axis
+	private GameObject _axisGizmo;
+	// From the model's pivot to the centre of its bounds, in the model's space
+	private Vector3 _modelOffset;
+	// The up of the plane a drag turns the model in
+	private Vector3 _rotateGizmoPlaneUp;
+	// The hit point when a drag started; null while not dragging
+	private Vector3? m_oStartPosition;
 
 	void OnDestroy()
 	{

@@ -17,6 +17,10 @@ public class ScaleModelTab : TabItemBase
     public AxisController XScale;
     public AxisController YScale;
     public AxisController ZScale;
+    public GameObject ScaleGizmoPrefab;
+    public GameObject ManualPanel;
+    public GameObject PresetPanel;
+    public GameObject CustomScalePanel;
 
     public const float MinScaleValue = 0.0001f;
     public const float MaxScaleValue = 100;
@@ -27,6 +31,11 @@ public class ScaleModelTab : TabItemBase
 
     protected BrunoModelHolder _modelHolder;
     protected ScaleGizmo _scaleGizmo;
+    // From the model's pivot to the centre of its bounds, in the model's space
+    private Vector3 _modelOffset;
+    // The model's per-axis scale and the hit point when a drag started; null while not dragging
+    private Vector3? m_nStartingScaleManual;
+    private Vector3? m_oStartPosition;
 
     private string[] _availableUnits = new string[] { "Inches", "Feet", "Meters", "cm", "mm" };
 

@@ -44,7 +44,7 @@ public static class StreamUtils
     /// <summary>
     /// Reads oStream to its end.
     /// </summary>
-    public static Result ReadAsBytes(Stream oStream, out byte[] rgBytes)
+    public static Result ReadAsBytes(this Stream oStream, out byte[] rgBytes)
     {
         rgBytes = null;
         using (MemoryStream oMemory = new MemoryStream())

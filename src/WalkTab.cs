@@ -22,6 +22,14 @@ public class WalkTab : TabItemBase
     public Button ElevatorDownButton;
     public Button ElevatorUpButton;
 
+    public GameObject HelpInstructions;
+    public GameObject SettingsArea;
+    public GameObject EyeHeightEdit;
+    public GameObject ElevatorErrorMessage;
+
+    // The preview avatar standing where a jump would land; made on first use
+    private GameObject _jumpAvatar;
+
     /// <summary>
     /// Heights are in meters, with walk speeds in MPH. The minimum eye height drops to -5 ft when
     /// the value is an offset (see GetMinHeight).
@@ -785,8 +793,8 @@ public class WalkTab : TabItemBase
             UnitySingleton<InputManager>.Instance().IsTouchScreen && UnitySingleton<InputManager>.Instance().IsFingerReleased() ) )
         {
             // A jump needs a valid target shown this frame. A hidden avatar means the last
-            // placement failed.
-            if(!_jumpAvatar.activeInHierarchy)
+            // placement failed; none yet means nothing was aimed at.
+            if(_jumpAvatar == null || !_jumpAvatar.activeInHierarchy)
             {
                 StatusPanelManager.Toast(SM.T("Cannot jump to location"), Color.red, 3f);
                 return;

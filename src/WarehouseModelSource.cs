@@ -20,11 +20,12 @@ public class WarehouseModelSource : IModelSource {
 	public bool UseLoggedInCredentials { get; set; }
 
 	/// <summary>
-	/// The login is attached only to valnotec.com URLs, and only while the stored SID is non-empty
-	/// and not expired.
+	/// The login is attached only to valnotec.com URLs and those of the warehouse and its login
+	/// (AppSettings), and only while the stored SID is non-empty and not expired.
 	/// </summary>
 	public void AddHeadersIfNecessary(RestClient wd, string url) {
-		if (UseLoggedInCredentials && url.Contains(".valnotec.com") &&
+		if (UseLoggedInCredentials && (url.Contains(".valnotec.com") || url.StartsWith(AppSettings.Instance().WarehouseUrl) ||
+										url.StartsWith(AppSettings.Instance().WarehouseLoginUrl)) &&
 			!String.IsNullOrEmpty(RoomSettings.Instance().WarehouseSID) &&
 			RoomSettings.Instance().WarehouseSIDExp > DateTime.Now) {
 			wd.Headers.Add(new KeyValuePair<string, string>("Authorization", RoomSettings.Instance().WarehouseSID));
@@ -33,7 +34,7 @@ public class WarehouseModelSource : IModelSource {
 	}
 
 	public void GetUserInfo(Action<Result, JObject> result) {
-		_GetJsonAsync("https://login.valnotec.com/idp/userinfo", (JObject json) => {
+		_GetJsonAsync(AppSettings.Instance().WarehouseLoginUrl + "idp/userinfo", (JObject json) => {
 			if(json == null || json["3dw_id"] == null) {
 				result(Result.LogError("Failed to load"), null);
 				return;
@@ -96,11 +97,12 @@ public class WarehouseModelSource : IModelSource {
 
 		// Page numbers start at 0, and the row range is 1-based and inclusive. For example,
 		// pageNum 2 with 20 per page gives rows 41 to 60.
-		var url = string.Format("https://3dwarehouse.valnotec.com/warehouse/search?showBinaryMetadata=true&showAttributes=true&q={0}&startRow={1}&endRow={2}{3}",
+		var url = string.Format("{4}warehouse/search?showBinaryMetadata=true&showAttributes=true&q={0}&startRow={1}&endRow={2}{3}",
 								PlatformUtils.UrlEncode(query),
 								pageNum*numPerPage + 1,
 								(pageNum + 1)*numPerPage,
-								sortBy == null ? string.Empty : "&sortBy=" + PlatformUtils.UrlEncode(sortBy));
+								sortBy == null ? string.Empty : "&sortBy=" + PlatformUtils.UrlEncode(sortBy),
+								AppSettings.Instance().WarehouseUrl);
 
 		// With a stored user id, results are limited to that user's own uploads.
 		if (UseLoggedInCredentials && !string.IsNullOrEmpty(RoomSettings.Instance().WarehouseUID)) {
@@ -115,11 +117,12 @@ public class WarehouseModelSource : IModelSource {
 	}
 
 	public void GetCollection(string collectionId, int pageNum, int numPerPage, string sortBy, ModelSourceSearchResult result) {
-		var url = string.Format("https://3dwarehouse.valnotec.com/warehouse/search?class=both&showAttributes=true&startRow={0}&endRow={1}&parentCollectionId={2}&showBinaryMetadata=true{3}",
+		var url = string.Format("{4}warehouse/search?class=both&showAttributes=true&startRow={0}&endRow={1}&parentCollectionId={2}&showBinaryMetadata=true{3}",
 								pageNum*numPerPage + 1,
 								(pageNum + 1)*numPerPage,
 								collectionId,
-								sortBy == null ? string.Empty : "&sortBy=" + PlatformUtils.UrlEncode(sortBy));
+								sortBy == null ? string.Empty : "&sortBy=" + PlatformUtils.UrlEncode(sortBy),
+								AppSettings.Instance().WarehouseUrl);
 
 		if (UseLoggedInCredentials && !string.IsNullOrEmpty(RoomSettings.Instance().WarehouseUID)) {
 			url += "&createUserId=" + RoomSettings.Instance().WarehouseUID;
@@ -138,8 +141,7 @@ public class WarehouseModelSource : IModelSource {
 		string latestVersion = null;
 		int latestNumber = 0;
 		foreach (var binName in binNames) {
-			// Indexing the first character assumes every name is non-empty.
-			if (binName[0] != 's') {
+			if (!binName.StartsWith("s")) {
 				continue;
 			}
 
@@ -254,16 +256,17 @@ public class WarehouseModelSource : IModelSource {
 						}
 					}
 				}
-				// In this branch an entry needs both a download and a preview, so collections
-				// without a download are skipped here.
-				if(latestSU == null || ltKey == null) {
+				// An entry needs a preview, and a download unless it is a collection.
+				if(ltKey == null || (latestSU == null && !isCollection)) {
 					continue;
 				}
 
 				// The links are built from the entity id and the binary name rather than taken
 				// from the response.
-				fileSKP = string.Format("https://3dwarehouse.valnotec.com/warehouse/getbinary?subjectId={0}&subjectClass=entity&name={1}", fileID, latestSU);
-				filezip = string.Format("https://3dwarehouse.valnotec.com/warehouse/getbinary?subjectId={0}&subjectClass=entity&name={1}", fileID, ltKey);
+				if (latestSU != null) {
+					fileSKP = string.Format("{0}warehouse/getbinary?subjectId={1}&subjectClass=entity&name={2}", AppSettings.Instance().WarehouseUrl, fileID, latestSU);
+				}
+				filezip = string.Format("{0}warehouse/getbinary?subjectId={1}&subjectClass=entity&name={2}", AppSettings.Instance().WarehouseUrl, fileID, ltKey);
 			} else if (entData["binaries"] != null) {
 				var binData = ent["binaries"] as JObject;
 				var binKeys = new List<string>();

@@ -189,7 +189,7 @@ namespace Tests
       Vector3[] room = world.Select(w => new Vector3(w.x + 9.65f, w.z + 19.2f, 0f)).ToArray();
       string text = string.Join(":", room.Select(r => string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F4},{1:F4},{2:F4}", r.x, r.y, r.z)));
       int modules;
-      TangoCamFeedReader.FrameFile = QrCodeFrame(text, topLeft, size, out modules);
+      CameraFeed.FrameFile = QrCodeFrame(text, topLeft, size, out modules);
       Assert.Equal(n, modules);
 
       PanelBase.LoadPanel<QRSamplePanelDemo>("Panels/QRSamplePanelDemo").ShowPanel();
@@ -207,6 +207,39 @@ namespace Tests
         Assert.True(Vector3.Distance(placed, world[i]) < 0.01f, "point " + i + ": " + placed + " for " + world[i]);
       }
       Assert.Null(Object.FindObjectOfType<QRPositionReader>());
+    }
+
+    [Fact]
+    public void DimensionLineShowsItsLengthInTheRoomsUnits()
+    {
+      BuildScene();
+      RoomSettings settings = Singleton<RoomSettings>.Instance();
+      DimensionUtils.DisplayUnits units = settings.DimensionUnits;
+      try
+      {
+        settings.DimensionUnits = DimensionUtils.DisplayUnits.Feet;
+        var line = new GameObject("Line").AddComponent<DimensionLine>();
+        line.PointTransform = line.transform;
+        line.StartPoint = new Vector3(0f, 0f, 2f);
+        line.EndPoint = new Vector3(0f, 1.2192f, 2f);
+        Driver.Frames(2);
+        // 48 inches: the inches roll over into a fourth foot.
+        Assert.Equal("4 ' 0.00 \"", line.DimensionTextGO.GetComponent<TextMesh>().text);
+        // The line runs between its ends, as wide as the view needs.
+        Mesh strip = line.GetComponent<MeshFilter>().sharedMesh;
+        Assert.Equal(4, strip.vertices.Length);
+        Assert.Equal(1.2192f, strip.bounds.size.y, 3);
+
+        settings.DimensionUnits = DimensionUtils.DisplayUnits.Centimeters;
+        line.EndPoint = new Vector3(0.3f, 0f, 2f);
+        Assert.Equal("30.000 cm", line.DimensionTextGO.GetComponent<TextMesh>().text);
+        Assert.Equal("0 ' 11.81 \"", DimensionUtils.GetDimensionText(0.3f, DimensionUtils.DisplayUnits.Feet));
+        Assert.Equal("-1 ' 0 \"", DimensionUtils.GetDimensionText(-0.3048f, DimensionUtils.DisplayUnits.Feet, true));
+      }
+      finally
+      {
+        settings.DimensionUnits = units;
+      }
     }
   }
 }

@@ -29,56 +29,103 @@ namespace Tests
       return mgr;
     }
 
-    [Fact]
-    public void SampleJoinsAListedRoomAndGetsItsCachedModel()
+    /// <summary>The sample app's room browser, opened from its start screen.</summary>
+    static void OpenRoomBrowser()
     {
-      CollaborationManager mgr = ConnectSample();
-      Assert.True(mgr.RoomManager.IsConnected());
-      var statuses = new List<CollaborationConstants.CollaborationStatus>();
-      mgr.EventCollaborationStatus += s => statuses.Add(s);
-      var models = new List<object>();
-      SampleStateManager.Instance().EnterStateEvent += (o, i, n, d) => { if (i == SM_INPUT2.ModelSelected) models.Add(d); };
-
-      var host = new PhotonPeer("host");
-      host.CreateRoom("Room1", new RoomOptions { maxPlayers = 4 });
-      host.RaiseEvent(CollaborationConstants.MODEL_SELECT_EVENT, "FBX/house.bsq;1001", EventCaching.AddToRoomCache);
+      Driver.Reset();
+      Scenes.Build("samples");
       Driver.Frames(1);
-      Assert.Contains(CollaborationConstants.CollaborationStatus.kCollaborationSessionsRefreshed, statuses);
-      SessionEntity room = mgr.RoomManager.GetSessionsList().Single();
-      Assert.Equal("Room1", room.Name);
-
-      Assert.True(room.ConnectSession());
+      Assert.True(Driver.Click("Panel Demo"));
+      Assert.True(Driver.Click("Collaboration Rooms"));
       Driver.Frames(2);
-      Assert.Equal("Room1", mgr.RoomManager.CurrentSession.Name);
-      Assert.Equal(new[] { "host", "me" }, mgr.RoomManager.CurrentSession.GetUsersList().Select(u => u.Name));
-      Assert.Equal("host", mgr.RoomManager.CurrentSession.GetHostUser().Name);
-      Assert.False(mgr.isHost());
-      Assert.Equal(new object[] { "FBX/house.bsq;1001" }, models);
-      Assert.NotNull(UnityEngine.Object.FindObjectOfType<PhotonAvatarController>());
+    }
+
+    static string Toast()
+    {
+      return Driver.Find("ToastPanel(Clone)/MessageText").GetComponent<UnityEngine.UI.Text>().text;
     }
 
     [Fact]
-    public void SampleCreatesARoomAndBecomesItsHost()
+    public void SampleRoomBrowserJoinsAListedRoomAndGetsItsModel()
+    {
+      OpenRoomBrowser();
+      Assert.Equal("Collaboration Setup Done", Toast());
+      var host = new PhotonPeer("anna");
+      host.CreateRoom("Harbour", new RoomOptions { maxPlayers = 4 });
+      host.RaiseEvent(CollaborationConstants.MODEL_SELECT_EVENT, "FBX/house.bsq;1001", EventCaching.AddToRoomCache);
+      Driver.Frames(1);
+
+      Assert.True(Driver.Click("Harbour"));
+      Driver.Frames(2);
+      SessionManager rooms = CollaborationManager.Instance().RoomManager;
+      Assert.Equal("Harbour", rooms.CurrentSession.Name);
+      Assert.Equal(new[] { "anna", "test" }, rooms.CurrentSession.GetUsersList().Select(u => u.Name));
+      Assert.False(CollaborationManager.Instance().isHost());
+      Assert.NotNull(Driver.Find("RoboHeadAvatar(Clone)"));
+      Assert.Equal(SM_STATE2.ModelRC, SampleStateManager.Instance().GetCurrentState());
+    }
+
+    [Fact]
+    public void SampleCreatesARoomAndRefusesATakenName()
+    {
+      OpenRoomBrowser();
+      new PhotonPeer("anna").CreateRoom("Taken", null);
+      Driver.Frames(1);
+      Driver.Click("Create Room");
+      Driver.Type("Name", "Taken");
+      Driver.Click("Create");
+      Assert.Equal("Error - Session already created.", Toast());
+
+      Driver.Type("Name", "Team");
+      Driver.Click("Create");
+      Driver.Frames(1);
+      Assert.Null(Driver.Find("CreateRoomPanel(Clone)"));
+      Assert.True(CollaborationManager.Instance().isHost());
+      Assert.Equal(new[] { "Taken", "Team" }, PhotonServer.RoomNames());
+    }
+
+    [Fact]
+    public void SettingsPanelListsParticipantsAndStopsTheSession()
+    {
+      OpenRoomBrowser();
+      new PhotonPeer("anna").CreateRoom("Harbour", new RoomOptions { maxPlayers = 4 });
+      Driver.Frames(1);
+      Driver.Click("Harbour");
+      Driver.Frames(2);
+
+      CollaborationManager.Instance().ShowOptionsPanel();
+      Driver.Click("Options");
+      Assert.Equal("2 Users", Driver.Find("m_DurationText").GetComponent<UnityEngine.UI.Text>().text);
+      Assert.Equal("anna", Driver.Find("m_HostText").GetComponent<UnityEngine.UI.Text>().text);
+      var names = UnityEngine.Object.FindObjectsOfType<UserListItem>().Select(i => i.m_NameText).ToArray();
+      Assert.Equal(Color.red, names.Single(t => t.text == "anna").color);
+      Assert.Equal(Color.black, names.Single(t => t.text == "test").color);
+
+      Driver.Click("Stop Session");
+      Driver.Frames(2);
+      Assert.Null(CollaborationManager.Instance().RoomManager);
+      Assert.False(PhotonNetwork.connected);
+      Assert.Equal(new[] { "anna" }, PhotonServer.Players("Harbour").Select(p => p.name));
+    }
+
+    [Fact]
+    public void ReconnectingHandlesEachEventOnce()
     {
       CollaborationManager mgr = ConnectSample();
-      var sessions = new List<CollaborationConstants.SessionStatus>();
-      mgr.EventSessionStatus += s => sessions.Add(s);
-
-      Result res;
-      Assert.NotNull(mgr.RoomManager.CreateSession("Mine", "Mine", 12, out res));
+      var host = new PhotonPeer("anna");
+      host.CreateRoom("Harbour", null);
+      host.RaiseEvent(CollaborationConstants.MODEL_SELECT_EVENT, "FBX/house.bsq;1001", EventCaching.AddToRoomCache);
+      mgr.ShutDown();
       Driver.Frames(2);
-      Assert.Equal(new[] { CollaborationConstants.SessionStatus.kSessionCreated, CollaborationConstants.SessionStatus.kSessionJoined }, sessions);
-      Assert.True(mgr.isHost());
-      Assert.Equal(new[] { "Mine" }, PhotonServer.RoomNames());
-
-      // A second room of the same name is refused by the manager's own check.
-      mgr.RoomManager.LeaveSession();
+      mgr.StartCollaborationSetup("me");
       Driver.Frames(2);
-      var peer = new PhotonPeer("other");
-      peer.CreateRoom("Taken", null);
-      Driver.Frames(1);
-      Assert.Null(mgr.RoomManager.CreateSession("Taken", "Taken", 12, out res));
-      Assert.Equal(183, res.m_nError);
+      int models = 0;
+      SampleStateManager.Instance().EnterStateEvent += (o, i, n, d) => { if (i == SM_INPUT2.ModelSelected) models++; };
+
+      mgr.RoomManager.GetSessionsList().Single().ConnectSession();
+      Driver.Frames(2);
+      Assert.Equal(1, models);
+      Assert.Single(UnityEngine.Object.FindObjectsOfType<PhotonAvatarController>());
     }
 
     [Fact]
@@ -104,22 +151,24 @@ namespace Tests
     [Fact]
     public void CubeDemoHostMovesTheSharedCube()
     {
-      CollaborationManager mgr = ConnectSample();
-      Result res;
-      mgr.RoomManager.CreateSession("Cube", "Cube", 12, out res);
-      Driver.Frames(2);
+      OpenRoomBrowser();
+      Driver.Click("Create Room");
+      Driver.Type("Name", "Cube");
+      Driver.Click("Create");
+      Driver.Frames(1);
       var guest = new PhotonPeer("guest");
       guest.JoinRoom("Cube");
 
-      PanelBase.LoadPanel<PanelBase>("Panels/Collaboration/SampleCubeCollaboratorPanel").ShowModal();
-      Driver.Frames(2);
+      Driver.Click("Collaborate Cube");
+      Driver.Frames(1);
       Assert.Contains(guest.Events, e => e.code == CollaborationConstants.CUBE_SELECT_EVENT);
-      int cube = UnityEngine.Object.FindObjectsOfType<PhotonView>().Single(v => v.name.StartsWith("CubeNetworkObserver")).viewID;
+      int cube = Driver.Find("CubeNetworkObserver(Clone)").GetComponent<PhotonView>().viewID;
       Assert.Equal(Vector3.zero, (Vector3)guest.Received(cube)[0]);
 
       Driver.Frames(301);
       Assert.Equal(new Vector3(1f, 0f, 0f), (Vector3)guest.Received(cube)[0]);
     }
+
     /// <summary>Runs a frame at a time until the condition holds (worker threads answer meanwhile).</summary>
     static void FramesUntil(Func<bool> done)
     {

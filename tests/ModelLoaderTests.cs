@@ -361,6 +361,28 @@ namespace Tests
         }
 
         [Fact]
+        public void SecondPointCloudLeavesTheFirstShown()
+        {
+            Start();
+            var cam = new GameObject("MainCamera") { tag = "MainCamera" };
+            cam.AddComponent<Camera>();
+            cam.transform.position = new Vector3(0, 0, -10);
+            cam.transform.rotation = Quaternion.Euler(0, 180, 0);      // looking away while both load
+            string dir = NewDir();
+            var meshes = new System.Collections.Generic.List<Mesh>();
+            foreach (string name in new[] { "a.pts", "b.pts" })
+            {
+                File.WriteAllText(Path.Combine(dir, name), "2\n0 0 0\n1 0 0\n");
+                IModel model = NewPCModel();
+                Assert.False(Run(done => model.LoadModel(Path.Combine(dir, name), done)).Failed());
+                meshes.Add(model.GetRootGameObject().GetComponentInChildren<MeshFilter>().sharedMesh);
+            }
+            cam.transform.rotation = Quaternion.identity;
+            FramesUntil(() => meshes.TrueForAll(m => m.vertexCount == 2));
+            Assert.True(meshes.TrueForAll(m => m.vertexCount == 2));
+        }
+
+        [Fact]
         public void PtsWithABadLineReportsTheError()
         {
             Start();
@@ -481,6 +503,29 @@ namespace Tests
             Assert.Same(smc, hit.Value.simpleMeshCollider);
             // through the box but beside the triangle: no hit
             Assert.False(RaycastUtils.RayCastModel(new Ray(new Vector3(0.9f, 0.9f, 5), Vector3.back), 1 << 8, 8).HasValue);
+        }
+        // --- Open a local file (My Models' folder button): copied into the cache and picked
+        [Fact]
+        public void LocalHoloZuFileIsCachedWithItsLayers()
+        {
+            Start();
+            string saved = Application.persistentDataPath;
+            Application.persistentDataPath = NewDir();
+            try
+            {
+                string zFile = SaveHoloZU(NewDir());
+                LaunchURLManager.OnFile("Local", zFile);
+                BrunoModelData md = Assert.Single(DownloadManager.GetModels(DownloadManager.ModelOrder.ByNameAsc));
+                Assert.Equal("m", md.DisplayName);
+                Assert.Equal(BrunoModelData.ModelFileType.HoloZU, md.OpenFileType);
+                var model = new ValnoTecModel(new ValnoTecSettings());
+                Assert.False(Run(done => model.LoadModel(md.InternalDataFile, done)).Failed());
+                Assert.Equal(new[] { "Layer0" }, model.GetLayerNames());
+            }
+            finally
+            {
+                Application.persistentDataPath = saved;
+            }
         }
     }
 }

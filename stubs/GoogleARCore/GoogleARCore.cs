@@ -98,12 +98,13 @@ namespace GoogleARCore
         }
 
         /// <summary>
-        /// The host's input: a level rectangle of the given size, centred at center and turned by
-        /// yaw degrees about the vertical, as a horizontal plane ARCore 1.x finds.
+        /// The host's input: a rectangle of the given size centred at center, level and turned by
+        /// yaw degrees about the vertical (a floor or table), or tilted up by tilt degrees about
+        /// its x side (90: a wall).
         /// </summary>
-        public static TrackedPlane AddPlane(Vector3 center, float sizeX, float sizeZ, float yaw = 0f)
+        public static TrackedPlane AddPlane(Vector3 center, float sizeX, float sizeZ, float yaw = 0f, float tilt = 0f)
         {
-            Quaternion rotation = Quaternion.Euler(0f, yaw, 0f);
+            Quaternion rotation = Quaternion.Euler(tilt, yaw, 0f);
             float hx = sizeX * 0.5f;
             float hz = sizeZ * 0.5f;
             Vector3[] corners =

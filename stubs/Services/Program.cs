@@ -56,8 +56,8 @@ namespace Services
             ConnectApi.Map(oApp, sDataDir);
             RemoteRoomsApi.Map(oApp, sDataDir);
             ModelStoreApi.Map(oApp, sDataDir);
-            // Each other service adds its endpoint group here, in a file of its own:
-            //   WarehouseApi.Map(oApp, sDataDir);
+            WarehouseApi.Map(oApp, sDataDir);
+            // Each other service adds its endpoint group here, in a file of its own.
 
             return oApp;
         }

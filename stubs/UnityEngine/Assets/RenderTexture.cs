@@ -11,5 +11,17 @@ namespace UnityEngine
         }
 
         public static RenderTexture active { get; set; }
+
+        public override int width
+        {
+            get { return m_width; }
+            set { m_width = value; }
+        }
+
+        public override int height
+        {
+            get { return m_height; }
+            set { m_height = value; }
+        }
     }
 }

@@ -1,5 +1,6 @@
-// Stand-in for UnityEngine.WebCamTexture and WebCamDevice (no Unity here): one camera that plays
-// blank 640x480 frames.
+// Stand-in for UnityEngine.WebCamTexture and WebCamDevice (no Unity here): one camera. While it
+// plays it shows the image the host gives the device's camera (UnityStandIn.CameraFeed), at that
+// image's size; with none, blank 640x480 frames.
 namespace UnityEngine
 {
     public sealed class WebCamTexture : Texture
@@ -25,6 +26,12 @@ namespace UnityEngine
         public void Play()
         {
             isPlaying = true;
+            Texture2D frame = UnityStandIn.CameraFeed.Frame();
+            if (frame != null)
+            {
+                m_width = frame.width;
+                m_height = frame.height;
+            }
         }
 
         public void Stop()
@@ -34,6 +41,11 @@ namespace UnityEngine
 
         public Color32[] GetPixels32()
         {
+            Texture2D frame = isPlaying ? UnityStandIn.CameraFeed.Frame() : null;
+            if (frame != null && frame.width == m_width && frame.height == m_height)
+            {
+                return frame.GetPixels32();
+            }
             return new Color32[m_width * m_height];
         }
     }

@@ -25,7 +25,7 @@ namespace UnityStandIn
             Application.QuitRequested = false;
             GoogleARCore.Session.Forget();
             Tango.VideoOverlayProvider.Intrinsics = null;
-            TangoCamFeedReader.FrameFile = null;
+            CameraFeed.Forget();
             PhotonServer.Forget();
         }
 
@@ -203,13 +203,13 @@ namespace UnityStandIn
                     return true;
                 case "plane":
                     float[] p = arg.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-                    GoogleARCore.Session.AddPlane(new Vector3(p[0], p[1], p[2]), p[3], p[4], p.Length > 5 ? p[5] : 0f);
+                    GoogleARCore.Session.AddPlane(new Vector3(p[0], p[1], p[2]), p[3], p[4], p.Length > 5 ? p[5] : 0f, p.Length > 6 ? p[6] : 0f);
                     return true;
                 case "camframe":
-                    TangoCamFeedReader.FrameFile = Path.GetFullPath(arg);
+                    CameraFeed.FrameFile = Path.GetFullPath(arg);
                     return true;
                 default:
-                    output.WriteLine("unknown command: " + parts[0] + " (frames N, screen, click X, type X TEXT, key K, tap X Y, plane X Y Z SIZEX SIZEZ [YAW], camframe FILE, quit)");
+                    output.WriteLine("unknown command: " + parts[0] + " (frames N, screen, click X, type X TEXT, key K, tap X Y, plane X Y Z SIZEX SIZEZ [YAW [TILT]], camframe FILE, quit)");
                     return true;
             }
         }
