@@ -22,6 +22,21 @@ public static class Scenes
         BuildCommon();
         Camera.main.gameObject.AddComponent<HoloToolkit.Unity.ManualCameraControl>().enabled = false;
         new GameObject("ScreenFadeMgr").AddComponent<ScreenFadeMgr>();
+        new GameObject("BrunoCollaborationManager").AddComponent<BrunoCollaborationManager>();
+        var server = new GameObject("HTTPServer");
+        var http = server.AddComponent<HTTPServer>();
+        http.RequestHandler = server.AddComponent<BrunoServer>();
+        // BRUNO_LAN_PORT, BRUNO_LAN_ADDRESS and BRUNO_LAN_BROADCAST set the LAN server's port, the
+        // address it listens on and where its UDP broadcasts go.
+        int lanPort;
+        if (int.TryParse(Environment.GetEnvironmentVariable("BRUNO_LAN_PORT"), out lanPort))
+          http.ServicePort = lanPort;
+        http.BindAddress = Environment.GetEnvironmentVariable("BRUNO_LAN_ADDRESS") ?? http.BindAddress;
+        http.BroadcastAddresses = Environment.GetEnvironmentVariable("BRUNO_LAN_BROADCAST") ?? http.BroadcastAddresses;
+        var room = new GameObject("RoomManager");
+        room.AddComponent<ModelKeyBoardControls>();
+        room.AddComponent<RoomManager>().ModelRoot = new GameObject("ModelRoot");
+        new GameObject("GameManager").AddComponent<GameManager>();
         return true;
       default:
         return false;

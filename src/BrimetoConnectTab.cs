@@ -369,12 +369,13 @@ public class BrimetoConnectTab : TabItemBase, IAdvancedImageListDelegate
         bool isSkp = fe.name.ToLower().EndsWith(".skp");
 
         // Reuses saved model data for this id when it exists. Only a new entry gets metadata from
-        // the file entity and its folder created.
+        // the file entity and its folder created. A .skp is opened as it is; any other model comes
+        // as the service's BSQ conversion (DownloadFile below).
         var md = DownloadManager.LoadModelData(fe.id);
         if (md == null) {
             md = new BrunoModelData(fe.id, fe.name, string.Empty,
 				fe.thumbNailURLs.IsNullOrEmpty() ? null : fe.thumbNailURLs[0],
-				isSkp ? BrunoModelData.ModelFileType.SKP : BrunoModelData.ModelFileType.Unknown)
+				isSkp ? BrunoModelData.ModelFileType.SKP : BrunoModelData.ModelFileType.BSQ)
 			{
 				InitialScaleText = item.InitialScaleText,
 				Modified = fe.modifiedOndate

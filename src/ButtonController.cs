@@ -3,21 +3,30 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 /// <summary>
-/// Hover behaviour of a UI button: while the pointer is over it, its image is lit with the
-/// emission colour. Also holds the button's hover text.
+/// A UI button's label text and hover glow: while the pointer is over the button, its image is lit
+/// with the emission colour.
 /// </summary>
 public class ButtonController : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
 {
 	/// <summary>
-	/// The text shown for the button while it is hovered (its tooltip).
+	/// Where the button's text is shown.
 	/// </summary>
-	public string text;
+	public Text TextLabel;
 
 	[SerializeField]
 	private Color _emissionColor = Color.white;
 
 	private bool _isLit;
 	private Color _unlitColor;
+
+	/// <summary>
+	/// The button's text (for a tab button, what the tab does).
+	/// </summary>
+	public string text
+	{
+		get { return TextLabel.text; }
+		set { TextLabel.text = value; }
+	}
 
 	public Color EmissionColor
 	{

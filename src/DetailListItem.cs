@@ -9,6 +9,8 @@ public partial class DetailListItem : MonoBehaviour
     public GridLayoutGroup ImageItems;
     public Button DetailButton;
     public Text ButtonText;
+    public GameObject TextArea;
+    public GameObject ScaleArea;
 
     public RectTransform rectTransform
     {

@@ -153,8 +153,9 @@ public class GameManager : UnitySingleton<GameManager>
     }
 
     /// <summary>
-    /// Loads the model into the room in front of the viewer, then places it with the anchor tool.
-    /// A model already in the room (re-anchoring) is placed again as it is.
+    /// Loads the model (downloading a shared one first) into the room in front of the viewer, then
+    /// places it with the anchor tool. A model already in the room (re-anchoring) is placed again
+    /// as it is.
     /// </summary>
     private void _LoadAndPlace(object oData)
     {
@@ -165,11 +166,36 @@ public class GameManager : UnitySingleton<GameManager>
             return;
         }
 
-        BrunoModelData md = oData as BrunoModelData;
-        if (md == null)
+        string shared = oData as string;
+        if (shared != null)
         {
+            // A model shared in a collaboration room: "fileId;networkId".
+            string[] parts = shared.Split(';');
+            Singleton<BrunoCollaborationModelMgr>.Instance().DownloadModel(ProgressPanel.Show(), parts[0], (res, received) =>
+            {
+                UnitySingleton<UiDispatcher>.Instance().Dispatch(() =>
+                {
+                    if (received == null)
+                    {
+                        StateManager.Instance().Notify(SM_INPUT.Cancel);
+                        return;
+                    }
+                    received.NetworkId = int.Parse(parts[1]);
+                    _AddAndPlace(received);
+                });
+            });
             return;
         }
+
+        BrunoModelData md = oData as BrunoModelData;
+        if (md != null)
+        {
+            _AddAndPlace(md);
+        }
+    }
+
+    private void _AddAndPlace(BrunoModelData md)
+    {
         UnifiedCamera view = UnifiedCamera.Instance();
         Vector3 forward = view.GetCameraForward();
         forward.y = 0;

@@ -37,8 +37,9 @@ public static class LaunchURLManager
                 string layers = Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath));
                 string cachedLayers = Path.Combine(Path.GetDirectoryName(cached), Path.GetFileNameWithoutExtension(cached));
                 PlatformUtils.CreateFolder(cachedLayers);
-                foreach (string f in Directory.GetFiles(layers))
-                    File.Copy(f, Path.Combine(cachedLayers, Path.GetFileName(f)), true);
+                if (Directory.Exists(layers))
+                    foreach (string f in Directory.GetFiles(layers))
+                        File.Copy(f, Path.Combine(cachedLayers, Path.GetFileName(f)), true);
             }
         }
         md.MarkOpened();

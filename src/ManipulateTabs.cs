@@ -156,6 +156,7 @@ public class ManipulateTabs : MonoBehaviour, ITabbedMenuProvider, IModelHolderAt
 			yield return null;
 
 			tabItems.Add(_settingsTab = ToolBase.LoadTool<SettingsTab>(null, true));
+			_settingsTab.ShowPanelForModel(_modelHolder);
 			yield return null;
 
             tabItems.Add(_placeMeHereTab = ToolBase.LoadTool<PlaceMeHereTab>(null, true));

@@ -241,5 +241,44 @@ namespace Tests
         settings.DimensionUnits = units;
       }
     }
+
+    /// <summary>The main app with a model placed, its manipulation tabs open on the given tab.</summary>
+    static BrunoModelHolder ManipulateTheModel<T>() where T : ITabItem
+    {
+      MainAppTests.StartWithAModelPlaced();
+      BrunoModelHolder holder = RoomManager.Instance().GetFirstModelHolder();
+      RoomManager.Instance().StartManipulation(holder);
+      Driver.Frames(10);
+      ManipulateTabs tabs = MainWindowPanel.FindPanel<ManipulateTabs>();
+      tabs.TabMenu.SelectTab(tabs.TabItems.OfType<T>().Single());
+      Driver.Frames(10);
+      return holder;
+    }
+
+    [Fact]
+    public void TransformTabMovesTheModelByATypedOffsetAndUndoes()
+    {
+      BrunoModelHolder holder = ManipulateTheModel<TransformTab>();
+      Assert.True(MainAppTests.Shows("Move"));
+      Vector3 before = holder.GetModelPosition();
+
+      Assert.True(Driver.Click("XAxis/ManualInput"));
+      foreach (string key in new[] { "Key_0", "Key_.", "Key_5" })
+      {
+        Assert.True(Driver.Click(key));
+      }
+      Assert.True(Driver.Click("KeyDone"));
+      Driver.Frames(2);
+      Assert.True(Vector3.Distance(before + Vector3.right * 0.5f, holder.GetModelPosition()) < 1e-4f, holder.GetModelPosition().ToString());
+
+      Assert.True(Driver.Click("UndoButton"));
+      Assert.True(Vector3.Distance(before, holder.GetModelPosition()) < 1e-4f);
+
+      // The strip's other tools open in its place.
+      Assert.True(Driver.Click("Rotate"));
+      Driver.Frames(2);
+      Assert.NotNull(Object.FindObjectOfType<RotateModelTab>());
+      Assert.Null(Object.FindObjectOfType<MoveModelTab>());
+    }
   }
 }

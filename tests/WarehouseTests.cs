@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
-using System.Threading;
 using Brimeto.Core;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Hosting;
@@ -15,33 +15,37 @@ using Xunit;
 namespace Tests
 {
   /// <summary>
-  /// The 3D Warehouse (job C6) against the local replacement service (stubs/Services), started here
-  /// over a data folder the test makes, with the app pointed at it through its settings.
+  /// The 3D Warehouse (job C6) from the main app's start tabs, against the local replacement
+  /// service (stubs/Services) started here over a data folder the test makes, with the app pointed
+  /// at it through its settings.
   /// </summary>
   public class WarehouseTests : IDisposable
   {
+    const string Triangle = @"<?xml version=""1.0""?>
+<COLLADA xmlns=""http://www.collada.org/2005/11/COLLADASchema"" version=""1.4.1""><library_geometries><geometry id=""g""><mesh>
+ <source id=""p""><float_array id=""pa"" count=""9"">0 0 0 1 0 0 0 0 1</float_array><technique_common><accessor source=""#pa"" count=""3"" stride=""3""/></technique_common></source>
+ <vertices id=""v""><input semantic=""POSITION"" source=""#p""/></vertices><triangles count=""1"" material=""m""><input semantic=""VERTEX"" source=""#v"" offset=""0""/><p>0 1 2</p></triangles>
+</mesh></geometry></library_geometries><library_visual_scenes><visual_scene id=""s""><node id=""n""><instance_geometry url=""#g""/></node></visual_scene></library_visual_scenes>
+<scene><instance_visual_scene url=""#s""/></scene></COLLADA>";
+
     readonly string _data;
     readonly string _oldPersistent = Application.persistentDataPath;
     readonly WebApplication _service;
     readonly string _url;
+    readonly int _appPort = 18000 + Environment.ProcessId % 2000;
 
     public WarehouseTests()
     {
       _data = Path.Combine(Path.GetTempPath(), "warehouse-test-" + Guid.NewGuid().ToString("N"));
       Write("users.json", "[{\"id\":\"u1\",\"email\":\"demo.user@mail.example\",\"password\":\"demo-password\",\"firstName\":\"Demo\",\"lastName\":\"User\"}]");
-      // Chair 01..22 (entities; u1 made the odd ones) and the collection Chairs (Chair 01-03).
-      var entries = new JArray();
-      for (int i = 1; i <= 22; i++)
+      // Chair 01..22 (u1 made the odd ones; fewer downloads the higher the number) and the
+      // collection Chairs holding Chair 01-03.
+      var entries = new JArray(Enumerable.Range(1, 22).Select(i => new JObject
       {
-        entries.Add(new JObject
-        {
-          ["id"] = "chair-" + i.ToString("00"), ["title"] = "Chair " + i.ToString("00"), ["class"] = "entity",
-          ["creator"] = new JObject { ["id"] = i % 2 == 1 ? "u1" : "u2", ["displayName"] = i % 2 == 1 ? "Demo User" : "Other" },
-          ["createTime"] = "2024-01-" + i.ToString("00") + "T10:00:00.000Z", ["modifyTime"] = "2024-02-01T10:00:00.000Z",
-          ["downloads"] = 100 - i,
-          ["binaries"] = new JObject { ["k2"] = "files/chair.kmz", ["st"] = "files/chair.png" }
-        });
-      }
+        ["id"] = "chair-" + i.ToString("00"), ["title"] = "Chair " + i.ToString("00"), ["class"] = "entity",
+        ["creator"] = new JObject { ["id"] = i % 2 == 1 ? "u1" : "u2", ["displayName"] = i % 2 == 1 ? "Demo User" : "Other" },
+        ["downloads"] = 100 - i, ["binaries"] = new JObject { ["k2"] = "files/chair.kmz", ["st"] = "files/chair.png" }
+      }));
       entries.Add(new JObject
       {
         ["id"] = "chairs", ["title"] = "Chairs", ["class"] = "collection", ["creator"] = new JObject { ["id"] = "u2" },
@@ -49,7 +53,11 @@ namespace Tests
       });
       Write("warehouse/entries.json", entries.ToString());
       File.Copy(Path.Combine(Application.RootPath, "tests", "data", "skp", "brick.png"), Write("warehouse/files/chair.png", ""), true);
-      Write("warehouse/files/chair.kmz", "PK: the chair's KMZ");
+      using (var kmz = ZipFile.Open(Path.Combine(_data, "warehouse", "files", "chair.kmz"), ZipArchiveMode.Create))
+      using (var dae = new StreamWriter(kmz.CreateEntry("models/chair.dae").Open()))
+      {
+        dae.Write(Triangle);
+      }
 
       _service = Services.Program.Build(_data, "https://127.0.0.1:0");
       _service.Start();
@@ -62,11 +70,14 @@ namespace Tests
       RoomSettings.Instance().WarehouseSID = null;
       RoomSettings.Instance().WarehouseUID = null;
       Scenes.Build("bruno");
-      Driver.Frames(3);
+      // the app's LAN server, which takes the sign-in callback, on a port of this test's own
+      UnityEngine.Object.FindObjectOfType<HTTPServer>().ServicePort = _appPort;
+      Driver.Frames(10);
     }
 
     public void Dispose()
     {
+      Driver.Reset();
       _service.StopAsync().GetAwaiter().GetResult();
       ((IDisposable)_service).Dispose();
       Environment.SetEnvironmentVariable("BRIMETO_WAREHOUSE_URL", null);
@@ -85,130 +96,137 @@ namespace Tests
       return full;
     }
 
-    /// <summary>Runs a search call and waits for its answer (it comes on a worker thread).</summary>
-    static List<BrunoModelData> Await(Action<ModelSourceSearchResult> call, out string error)
+    static T Tab<T>(string button) where T : Component, ITabItem
     {
-      string err = null;
-      List<BrunoModelData> found = null;
-      using (var done = new ManualResetEventSlim())
+      Assert.True(Driver.Click(button));
+      Driver.Frames(2);
+      return Engine.AllGameObjects().Select(go => go.GetComponent<T>()).First(t => t != null);
+    }
+
+    /// <summary>Runs frames until the condition holds (answers come from worker threads).</summary>
+    static void Until(Func<bool> condition, string what)
+    {
+      for (int i = 0; i < 1000 && !condition(); i++)
       {
-        call((source, e, results) => { err = e; found = results; done.Set(); });
-        Assert.True(done.Wait(15000), "no answer");
+        Driver.Frames(1);
+        System.Threading.Thread.Sleep(10);
       }
-      error = err;
-      return found;
+      Assert.True(condition(), what + "\n" + Driver.Screen());
     }
 
-    static List<string> Titles(List<BrunoModelData> found)
+    static List<string> Shown()
     {
-      return found.Select(m => m.DisplayName).ToList();
+      return Engine.AllGameObjects().Where(go => go.activeInHierarchy && go.name == "PreviewText")
+                   .Select(go => go.GetComponent<UnityEngine.UI.Text>().text).ToList();
     }
 
-    [Fact]
-    public void SearchesSortedPageByPage()
+    static void Search(string text)
     {
-      var warehouse = new WarehouseModelSource { UseLoggedInCredentials = false };
-      string error;
-      var page1 = Await(r => warehouse.Search("chair", 0, 21, "title DESC", r, null), out error);
-      Assert.Null(error);
-      Assert.Equal(21, page1.Count);
-      Assert.Equal(new[] { "Chairs", "Chair 22", "Chair 21" }, Titles(page1).Take(3));
-      var collection = Assert.IsType<WarehouseCollectionData>(page1[0]);
-      Assert.Equal(3, collection.EntityCount);
-      var model = Assert.IsType<WarehouseData>(page1[1]);
-      Assert.Equal(BrunoModelData.ModelFileType.KMZ, model.DownloadFileType);
-      Assert.Equal("Other", model.Author);
-      Assert.Equal(78, model.Popular);
-      Assert.StartsWith(_url + "warehouse/getbinary?subjectId=chair-22", model.DownloadURL);
-
-      var page2 = Await(r => warehouse.Search("chair", 1, 21, "title DESC", r, null), out error);
-      Assert.Equal(new[] { "Chair 02", "Chair 01" }, Titles(page2));
-      var popular = Await(r => warehouse.Search("chair", 0, 2, "popularity DESC", r, null), out error);
-      Assert.Equal(new[] { "Chair 01", "Chair 02" }, Titles(popular));
+      Assert.True(Driver.Click("Search"));
+      Assert.True(Driver.Type("SearchField", text));
     }
 
     [Fact]
-    public void OpensACollectionAndFindsWhatHoldsAModel()
+    public void SearchesSortsPagesOpensACollectionAndOpensAModel()
     {
-      var warehouse = new WarehouseModelSource { UseLoggedInCredentials = false };
-      string error;
-      var items = Await(r => warehouse.GetCollection("chairs", 0, 21, "title ASC", r), out error);
-      Assert.Equal(new[] { "Chair 01", "Chair 02", "Chair 03" }, Titles(items));
+      WarehouseTab tab = Tab<WarehouseTab>("Warehouse");
+      Search("chair");
+      Until(() => Shown().Count == 21, "first page");
 
-      var chair = (WarehouseData)items[1];
-      List<BrunoModelData> parents = null;
-      using (var done = new ManualResetEventSlim())
-      {
-        chair.LoadParentCollections(found => { parents = found; done.Set(); });
-        Assert.True(done.Wait(15000));
-      }
-      Assert.Equal(new[] { "Chairs" }, Titles(parents));
-    }
+      Assert.True(Driver.Click("Sort"));
+      Assert.True(Driver.Click("Title Z-A"));
+      Until(() => Shown().Count == 21 && Shown()[0] == "Chairs", "sorted on the server");
+      Assert.Equal(new[] { "Chairs", "Chair 22", "Chair 21" }, Shown().Take(3));
+      tab.LoadMoreResults();   // what the list asks for when scrolled to its end
+      Until(() => Shown().Count == 23, "second page appended");
+      Assert.Equal(new[] { "Chair 02", "Chair 01" }, Shown().Skip(21));
 
-    [Fact]
-    public void ASearchWithNoResultIsAnEmptyListNotAnError()
-    {
-      var warehouse = new WarehouseModelSource { UseLoggedInCredentials = false };
-      string error;
-      Assert.Empty(Await(r => warehouse.Search("table", 0, 21, "title ASC", r, null), out error));
-      Assert.Null(error);
-      // an unknown sort is refused by the service: the search failed
-      Assert.Null(Await(r => warehouse.Search("chair", 0, 21, "colour ASC", r, null), out error));
-      Assert.Equal("Failed to load", error);
-    }
+      Assert.True(Driver.Click("Chairs"));
+      Until(() => Shown().Count == 3, "the collection's models");
+      Assert.Equal(new[] { "Chair 03", "Chair 02", "Chair 01" }, Shown());
+      Assert.NotNull(Driver.Find("Chairs"));   // its breadcrumb
 
-    [Fact]
-    public void DownloadsAModelAndItsPreviewIntoTheCache()
-    {
-      var warehouse = new WarehouseModelSource { UseLoggedInCredentials = false };
-      string error;
-      var model = Await(r => warehouse.Search("chair 05", 0, 21, null, r, null), out error).Single();
-      bool? preview = null, done = null;
-      DownloadManager.DownloadPreview(model, ok => preview = ok);
-      DownloadManager.DownloadModel(model, ok => done = ok, progress => false);
-      for (int i = 0; i < 300 && (preview == null || done == null); i++)
-      {
-        Thread.Sleep(20);
-      }
-      Assert.True(preview);
-      Assert.True(done);
+      Assert.True(Driver.Click("Chair 02"));
+      Until(() => UnityEngine.Object.FindObjectsOfType<BrunoModelHolder>()
+                  .Any(h => h.Data != null && h.Data.DisplayName == "Chair 02" && h.GetComponentsInChildren<MeshFilter>(true).Length == 1),
+            "the model in the room");
       Assert.Equal(File.ReadAllBytes(Path.Combine(_data, "warehouse", "files", "chair.kmz")),
-                   File.ReadAllBytes(DownloadManager.GetModelDataDownloadFile(model)));
-      Assert.EndsWith(Path.Combine("dlmgrtemp", "chair-05", "download.kmz"), DownloadManager.GetModelDataDownloadFile(model));
-      Assert.Equal(new FileInfo(Path.Combine(_data, "warehouse", "files", "chair.png")).Length,
-                   new FileInfo(DownloadManager.GetModelDataDownloadPreview(model)).Length);
+                   File.ReadAllBytes(Path.Combine(Application.persistentDataPath, "dlmgrtemp", "chair-02", "download.kmz")));
+      Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "dlmgrtemp", "chair-02", "preview")));
     }
 
     [Fact]
-    public void SignedInTheUserInfoGivesTheIdAndSearchesShowTheirUploads()
+    public void ASearchWithNoResultOrAFailedOneSaysSo()
     {
-      // the browser's part: the login page sends it on to the app's callback with the SID
-      string launch;
+      Tab<WarehouseTab>("Warehouse");
+      Search("table");
+      // the toast, and the list stays as it was
+      Until(() => Driver.Find("Search returned no results") != null, "the toast for none");
+
+      Environment.SetEnvironmentVariable("BRIMETO_WAREHOUSE_URL", "https://localhost:1/");
+      Assert.True(Driver.Type("SearchField", "chair"));
+      Until(() => Driver.Find("Search failed, try again") != null, "the toast for a failure");
+    }
+
+    [Fact]
+    public void SignsInThroughTheBrowserAndMyModelsListsTheirUploads()
+    {
+      string opened = null;
+      Application.LogCallback onLog = (text, stack, type) =>
+      {
+        if (text.StartsWith("Application.OpenURL ")) opened = text.Substring("Application.OpenURL ".Length);
+      };
+      Application.logMessageReceived += onLog;
+      try
+      {
+        Assert.True(Driver.Click("MenuButton"));
+        Assert.True(Driver.Click("Accounts"));
+        Assert.True(Driver.Click("Sign In"));
+      }
+      finally
+      {
+        Application.logMessageReceived -= onLog;
+      }
+      Assert.Equal(_url + "login/brimetoid/skpaction", opened);
+
+      // the browser: the login page, then on to the app's callback (its LAN server's /login)
       using (var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
       {
-        var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = "demo.user@mail.example", ["password"] = "demo-password" });
-        HttpResponseMessage reply = browser.PostAsync(_url + "login/brimetoid/skpaction", form).GetAwaiter().GetResult();
-        Assert.StartsWith("http://localhost:8086/login?src=", reply.Headers.Location.ToString());
-        launch = Uri.UnescapeDataString(reply.Headers.Location.Query.Substring("?src=".Length));
+        Assert.Contains("<form", browser.GetStringAsync(opened).GetAwaiter().GetResult());
+        var form = new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+          ["email"] = "demo.user@mail.example", ["password"] = "demo-password", ["callback"] = "http://localhost:" + _appPort + "/login"
+        });
+        HttpResponseMessage reply = browser.PostAsync(opened, form).GetAwaiter().GetResult();
+        Assert.Equal(System.Net.HttpStatusCode.Redirect, reply.StatusCode);
+        Assert.Contains("You may close this tab", browser.GetStringAsync(reply.Headers.Location).GetAwaiter().GetResult());
       }
-      var warehouse = new WarehouseModelSource();
-      RoomSettings.Instance().WarehouseSID = JObject.Parse(Uri.UnescapeDataString(launch.Substring(launch.IndexOf('@') + 1)))["token"].Value<string>();
-      RoomSettings.Instance().WarehouseSIDExp = DateTime.Now.AddHours(1);
-      Result result = null;
-      JObject info = null;
-      using (var done = new ManualResetEventSlim())
+      Until(() => Driver.Find("Sign Out") != null, "signed in");
+      Assert.Equal("u1", RoomSettings.Instance().WarehouseUID);   // from userinfo
+
+      Tab<LocalModelTab>("Local models");
+      Until(() => Shown().Count == 11, "the user's own uploads");
+      Assert.Equal(Enumerable.Range(0, 11).Select(i => "Chair " + (2 * i + 1).ToString("00")).OrderBy(s => s), Shown().OrderBy(s => s));
+    }
+
+    [Fact]
+    public void AWrongPasswordStaysOnTheLoginPage()
+    {
+      using (var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
       {
-        warehouse.GetUserInfo((r, json) => { result = r; info = json; done.Set(); });
+        var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = "demo.user@mail.example", ["password"] = "wrong" });
+        HttpResponseMessage reply = browser.PostAsync(_url + "login/brimetoid/skpaction", form).GetAwaiter().GetResult();
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, reply.StatusCode);
+        Assert.Null(reply.Headers.Location);
+      }
+      // and with no signed-in SID the app gets no user info
+      Result result = null;
+      using (var done = new System.Threading.ManualResetEventSlim())
+      {
+        new WarehouseModelSource().GetUserInfo((r, json) => { result = r; done.Set(); });
         Assert.True(done.Wait(15000));
       }
-      Assert.Same(Result.Success, result);
-      RoomSettings.Instance().WarehouseUID = info["3dw_id"].Value<string>();
-      Assert.Equal("u1", RoomSettings.Instance().WarehouseUID);
-
-      string error;
-      var mine = Await(r => warehouse.Search(string.Empty, 0, 21, "title ASC", r, null), out error);
-      Assert.Equal(11, mine.Count);
-      Assert.All(mine, m => Assert.Equal("Demo User", ((WarehouseData)m).Author));
+      Assert.True(result.Failed());
     }
   }
 }

@@ -38,6 +38,24 @@ namespace UnityStandIn
             }
         }
 
+        /// <summary>
+        /// Runs frames at the frame rate, as a running game does, for the given seconds: work that
+        /// other threads hand to the main thread (the LAN server's requests) is done meanwhile.
+        /// </summary>
+        public static void Run(float seconds)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            for (int i = 0; watch.Elapsed.TotalSeconds < seconds; i++)
+            {
+                Frames(1);
+                int wait = (int)((i + 1) * Time.FrameStep * 1000 - watch.ElapsedMilliseconds);
+                if (wait > 0)
+                {
+                    System.Threading.Thread.Sleep(wait);
+                }
+            }
+        }
+
         public static void Key(KeyCode key)
         {
             Input.s_down.Add(key);
@@ -76,7 +94,10 @@ namespace UnityStandIn
                 ?? active.FirstOrDefault(go => go.name == target);
         }
 
-        /// <summary>Clicks the object (or the first clickable object above it), then runs a frame.</summary>
+        /// <summary>
+        /// Presses, releases and clicks the object (or the first handler above it) as a real click
+        /// does, so the press selects a selectable, then runs a frame.
+        /// </summary>
         public static bool Click(string target)
         {
             GameObject go = Find(target);
@@ -84,7 +105,10 @@ namespace UnityStandIn
             {
                 return false;
             }
-            ExecuteEvents.ExecuteHierarchy(go, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+            var pointer = new PointerEventData(EventSystem.current);
+            ExecuteEvents.ExecuteHierarchy(go, pointer, ExecuteEvents.pointerDownHandler);
+            ExecuteEvents.ExecuteHierarchy(go, pointer, ExecuteEvents.pointerUpHandler);
+            ExecuteEvents.ExecuteHierarchy(go, pointer, ExecuteEvents.pointerClickHandler);
             Frames(1);
             return true;
         }
@@ -113,6 +137,51 @@ namespace UnityStandIn
                 Print(root, 0, sb);
             }
             return sb.ToString();
+        }
+
+        /// <summary>
+        /// The object tree under the object X (every root when X is empty), active or not: names,
+        /// components (but transforms and mesh renderers), and each mesh's vertex and index counts.
+        /// </summary>
+        public static string Objects(string target)
+        {
+            var sb = new StringBuilder();
+            GameObject[] roots = string.IsNullOrEmpty(target)
+                ? Engine.AllGameObjects().Where(go => go.transform.parent == null).ToArray()
+                : Engine.AllGameObjects().Where(go => PathOf(go) == target || PathOf(go).EndsWith("/" + target) || go.name == target).Take(1).ToArray();
+            foreach (GameObject root in roots)
+            {
+                PrintObject(root, 0, sb);
+            }
+            return sb.ToString();
+        }
+
+        static void PrintObject(GameObject go, int depth, StringBuilder sb)
+        {
+            sb.Append(new string(' ', depth * 2)).Append(go.name);
+            if (!go.activeSelf)
+            {
+                sb.Append(" (inactive)");
+            }
+            foreach (Component c in go.GetComponents<Component>())
+            {
+                if (c is MeshFilter filter && filter.sharedMesh != null)
+                {
+                    Mesh mesh = filter.sharedMesh;
+                    sb.Append(" [mesh ").Append(mesh.vertexCount).Append(" vertices, ")
+                        .Append(mesh.subMeshCount == 0 ? 0 : Enumerable.Range(0, mesh.subMeshCount).Sum(i => mesh.GetIndices(i).Length))
+                        .Append(' ').Append(mesh.subMeshCount > 0 ? mesh.GetTopology(0).ToString().ToLowerInvariant() : "indices").Append(']');
+                }
+                else if (!(c is Transform) && !(c is MeshFilter) && !(c is MeshRenderer))
+                {
+                    sb.Append(" <").Append(c.GetType().Name).Append('>');
+                }
+            }
+            sb.AppendLine();
+            foreach (Transform child in go.transform)
+            {
+                PrintObject(child.gameObject, depth + 1, sb);
+            }
         }
 
         static bool Shows(Component c)
@@ -175,8 +244,14 @@ namespace UnityStandIn
                 case "frames":
                     Frames(int.Parse(arg));
                     return true;
+                case "run":
+                    Run(float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture));
+                    return true;
                 case "screen":
                     output.Write(Screen());
+                    return true;
+                case "objects":
+                    output.Write(Objects(arg));
                     return true;
                 case "click":
                     if (!Click(arg))
@@ -209,7 +284,7 @@ namespace UnityStandIn
                     CameraFeed.FrameFile = Path.GetFullPath(arg);
                     return true;
                 default:
-                    output.WriteLine("unknown command: " + parts[0] + " (frames N, screen, click X, type X TEXT, key K, tap X Y, plane X Y Z SIZEX SIZEZ [YAW [TILT]], camframe FILE, quit)");
+                    output.WriteLine("unknown command: " + parts[0] + " (frames N, run SECONDS, screen, objects [X], click X, type X TEXT, key K, tap X Y, plane X Y Z SIZEX SIZEZ [YAW [TILT]], camframe FILE, quit)");
                     return true;
             }
         }

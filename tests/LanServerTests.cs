@@ -1,0 +1,428 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Brimeto.Core;
+using Core.Networking;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Hosting;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityStandIn;
+using Xunit;
+
+namespace Tests
+{
+  /// <summary>
+  /// The LAN server (HTTPServer answering through BrunoServer in the bruno scene, on a free port of
+  /// 127.0.0.1), the LAN room's pose maths, the remote rooms against the local replacement service,
+  /// and raw TCP messages between two ends on 127.0.0.1.
+  /// </summary>
+  public class LanServerTests
+  {
+    /// <summary>
+    /// Every bruno scene the tests build keeps its LAN server on 127.0.0.1 (a free port, broadcasts
+    /// to 127.0.0.1 only), never on the machine's network.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void KeepLanServersOnLoopback()
+    {
+      Environment.SetEnvironmentVariable("BRUNO_LAN_ADDRESS", "127.0.0.1");
+      Environment.SetEnvironmentVariable("BRUNO_LAN_BROADCAST", "127.0.0.1");
+      Environment.SetEnvironmentVariable("BRUNO_LAN_PORT", FreePort().ToString());
+    }
+
+    static int FreePort()
+    {
+      var listener = new TcpListener(IPAddress.Loopback, 0);
+      listener.Start();
+      int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+      listener.Stop();
+      return port;
+    }
+
+    /// <summary>The bruno scene, its LAN server listening and broadcasting on 127.0.0.1 only.</summary>
+    static HTTPServer StartBruno()
+    {
+      Driver.Reset();
+      Scenes.Build("bruno");
+      HTTPServer http = HTTPServer.Instance();
+      http.BindAddress = "127.0.0.1";
+      http.BroadcastAddresses = "127.0.0.1";
+      http.ServicePort = FreePort();
+      Driver.Frames(1);
+      return http;
+    }
+
+    /// <summary>Runs frames until the callback has given its value (at most 10 s).</summary>
+    static T Await<T>(Action<Action<T>> call)
+    {
+      T result = default(T);
+      var done = new ManualResetEventSlim();
+      call(value => { result = value; done.Set(); });
+      var stop = DateTime.Now.AddSeconds(10);
+      while (!done.IsSet && DateTime.Now < stop)
+      {
+        Driver.Frames(1);
+        done.Wait(10);
+      }
+      Assert.True(done.IsSet, "no answer in time");
+      return result;
+    }
+
+    static JObject GetJSON(string url)
+    {
+      var rc = new RestClient();
+      rc.SetTimeout(5000);
+      JObject json;
+      Assert.False(rc.DownloadJSON(url, out json).Failed());
+      return json;
+    }
+
+    // ---- the LAN server ----
+
+    [Fact]
+    public void ServerAnswersIsRunningAndServerInfoOverHttp()
+    {
+      StartBruno();
+      JObject running = GetJSON(BrunoServer.GetBrunoURL("127.0.0.1", "/isrunning", BrunoServer.kvp("probe", "a b")));
+      Assert.Equal("Running", (string)running["Status"]);
+      Assert.Equal("a b", (string)running["probe"]);
+
+      JObject info = Await<JObject>(done => BrunoServer.Instance().GetServerInfo("127.0.0.1", done));
+      Assert.StartsWith("SVR-", (string)info["serverid"]);
+      Assert.Equal(BrunoServer.Instance().ServerId, (string)info["serverid"]);
+      Assert.Equal(Dns.GetHostName(), (string)info["host"]);
+
+      Assert.Equal("Invalid Request", (string)GetJSON(BrunoServer.GetBrunoURL("127.0.0.1", "/nothing"))["Error"]);
+    }
+
+    [Fact]
+    public void PushedModelIsStoredAndServedBack()
+    {
+      StartBruno();
+      string id = "push-" + Guid.NewGuid().ToString("N");
+      byte[] model = Encoding.ASCII.GetBytes("a model pushed from the desktop");
+      var rc = new RestClient();
+      rc.SetTimeout(5000);
+      Stream reply;
+      long length;
+      Assert.False(rc.DownloadFromURL(BrunoServer.GetBrunoURL("127.0.0.1", "/model/data", BrunoServer.kvp("modelid", id),
+          BrunoServer.kvp("modelname", "Harbour"), BrunoServer.kvp("filetype", "bsq"), BrunoServer.kvp("initialscale", "0.5")),
+        RestClient.Verb.PUT, out reply, out length, model, "application/octet-stream").Failed());
+      string text;
+      StreamUtils.ReadAsUTF8String(reply, out text);
+      Assert.Equal("Success", (string)JObject.Parse(text)["Status"]);
+
+      BrunoModelData md = DownloadManager.LoadModelData(id);
+      Assert.Equal("Harbour", md.DisplayName);
+      Assert.Equal("1:2", md.InitialScaleText);
+      Assert.Equal(BrunoModelData.ModelSource.ValnoTec, md.Origin);
+      Assert.Equal(model, File.ReadAllBytes(DownloadManager.GetModelDataDownloadFile(md)));
+
+      byte[] served = Await<byte[]>(done => BrunoServer.Instance().GetModelData("127.0.0.1", id, done));
+      Assert.Equal(model, served);
+      Assert.Equal("Harbour", (string)GetJSON(BrunoServer.GetBrunoURL("127.0.0.1", "/model/info", BrunoServer.kvp("modelid", id)))["DisplayName"]);
+      Assert.Equal("Invalid Model ID", (string)GetJSON(BrunoServer.GetBrunoURL("127.0.0.1", "/model/data", BrunoServer.kvp("modelid", "..")))["Error"]);
+    }
+
+    [Fact]
+    public void DiscoverOverUdpIsAnsweredWithTheServerId()
+    {
+      HTTPServer http = StartBruno();
+      using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+      {
+        udp.Client.ReceiveTimeout = 5000;
+        byte[] discover = Encoding.UTF8.GetBytes("{\"msg\":\"discover\"}");
+        udp.Send(discover, discover.Length, new IPEndPoint(IPAddress.Loopback, http.ServicePort));
+        IPEndPoint from = null;
+        JObject reply = JObject.Parse(Encoding.UTF8.GetString(udp.Receive(ref from)));
+        Assert.Equal("host", (string)reply["msg"]);
+        Assert.Equal(BrunoServer.Instance().ServerId, (string)reply["serverid"]);
+        Assert.Equal(http.ServicePort, from.Port);
+      }
+    }
+
+    // ---- the LAN room's pose maths ----
+
+    [Fact]
+    public void ForeignRoomPointsMapOntoThisRoomsRegistration()
+    {
+      Driver.Reset();
+      var rrm = Singleton<RemoteRegistrationManager>.Instance();
+      var foreign = new RemoteRegistrationManager.RoomRegistration(new Vector3(1, 0, 0), new Vector3(0, 0, 1));
+      // Unregistered, points and rotations come back unchanged.
+      rrm.LeaveRoom();
+      Assert.Equal(new Vector3(2, 0, 0), rrm.GetLocalPoint(new Vector3(2, 0, 0), foreign));
+
+      rrm.Register(new Vector3(0, 0, 0), new Vector3(1, 0, 0), null);
+      // The foreign wall faces +z, ours +x: a quarter turn about y, then the origins meet.
+      Vector3 p = rrm.GetLocalPoint(new Vector3(1, 0, 2), foreign);
+      Assert.True(Vector3.Distance(new Vector3(2, 0, 0), p) < 1e-4f, p.ToString());
+      Quaternion q = rrm.GetLocalRotation(Quaternion.identity, foreign);
+      Assert.True(Quaternion.Angle(Quaternion.Euler(0, 90, 0), q) < 0.01f, q.ToString());
+
+      // The registration travels as JSON (the "reg" of /room/info and the "ref" of modelupdate).
+      var back = new RemoteRegistrationManager.RoomRegistration(rrm.MyRegistrationToJSON());
+      Assert.Equal(rrm.MyRoom.origin, back.origin);
+      Assert.Equal(rrm.MyRoom.normal, back.normal);
+      rrm.LeaveRoom();
+    }
+
+    [Fact]
+    public void RegistrationPoseRoundTripsThroughWorldSpace()
+    {
+      Driver.Reset();
+      var reg = RegistrationManager.Instance();
+      reg.Transform = new Pose { m_oPosition = new Vector3(1, 2, 3), m_oRotation = Quaternion.Euler(0, 90, 0) };
+      Pose world = reg.TransformLocalToWorld(new Vector3(2, 2, 2), Quaternion.identity);
+      // (2,2,2) less (1,2,3) is (1,0,-1); turned back a quarter turn about y it is (1,0,1).
+      Assert.True(Vector3.Distance(new Vector3(1, 0, 1), world.m_oPosition) < 1e-4f, world.m_oPosition.ToString());
+      Pose local = reg.TransformWorldToLocal(world);
+      Assert.True(Vector3.Distance(new Vector3(2, 2, 2), local.m_oPosition) < 1e-4f, local.m_oPosition.ToString());
+      Assert.True(Quaternion.Angle(Quaternion.identity, local.m_oRotation) < 0.01f);
+      reg.Transform = null;
+    }
+
+    // ---- remote rooms ----
+
+    [Fact]
+    public void RemoteRoomIsCreatedFoundByPinAndPassesStateCommands()
+    {
+      string data = Path.Combine(Path.GetTempPath(), "rooms-test-" + Guid.NewGuid().ToString("N"));
+      Directory.CreateDirectory(data);
+      WebApplication service = Services.Program.Build(data, "http://127.0.0.1:0");
+      service.Start();
+      var rooms = Singleton<RemoteRoomManager>.Instance();
+      try
+      {
+        Environment.SetEnvironmentVariable("BRUNO_ROOMS_URL", Services.Program.Addresses(service)[0]);
+        StartBruno();
+        string me = BrunoServer.Instance().ServerId;
+
+        RemoteRoomManager.RemoteRoomData created = Await<RemoteRoomManager.RemoteRoomData>(done => rooms.CreateRoom("Harbour", me, r => done(r)));
+        Assert.Matches("^[0-9]{6}$", created.RoomPin);
+        RemoteRoomManager.RemoteRoomData found = Await<RemoteRoomManager.RemoteRoomData>(done => rooms.GetRoomFromPin(created.RoomPin, done));
+        Assert.Equal(created.RoomId, found.RoomId);
+        Assert.Equal("Harbour", found.RoomName);
+        Assert.Equal(me, found.OwnerId);
+        Assert.Null(Await<RemoteRoomManager.RemoteRoomData>(done => rooms.GetRoomFromId(Guid.NewGuid().ToString(), done)));
+
+        // A command another device sends reaches this one through the room, once.
+        rooms.ActiveRemoteRoom = found;
+        var command = new JObject { ["allowroaming"] = true };
+        Await<RemoteRoomManager.RemoteRoomData>(done => rooms.UpdateActiveRoomState("SVR-OTHER", null, new List<JObject> { command }, done));
+        RemoteRoomManager.RemoteRoomData mine = Await<RemoteRoomManager.RemoteRoomData>(done => rooms.UpdateActiveRoomState(me, null, null, done));
+        Assert.True(JToken.DeepEquals(command, mine.RemoteCommands.Single()));
+        Assert.True((bool)mine.CurrentState["allowroaming"]);
+        mine = Await<RemoteRoomManager.RemoteRoomData>(done => rooms.UpdateActiveRoomState(me, null, null, done));
+        Assert.Empty(mine.RemoteCommands);
+      }
+      finally
+      {
+        rooms.LeaveRoom();
+        Environment.SetEnvironmentVariable("BRUNO_ROOMS_URL", null);
+        service.StopAsync().GetAwaiter().GetResult();
+        ((IDisposable)service).Dispose();
+        Directory.Delete(data, true);
+      }
+    }
+
+    // ---- raw TCP messages (Core.Networking) ----
+    // ---- raw TCP messages (Core.Networking) ----
+
+    /// <summary>A listener on a free loopback port.</summary>
+    static TcpListener Listen()
+    {
+      var listener = new TcpListener(IPAddress.Loopback, 0);
+      listener.Start();
+      return listener;
+    }
+
+    static int PortOf(TcpListener listener)
+    {
+      return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    static byte[] Pattern(int length)
+    {
+      return Enumerable.Range(0, length).Select(i => (byte)(i * 7 + 3)).ToArray();
+    }
+
+    [Fact]
+    public void DuplexRequestInFragmentsGetsItsReplyWithTheReplyCommand()
+    {
+      Driver.Reset();
+      var listener = Listen();
+      var client = new CTcpDuplexClient();
+      var peer = new CTcpDuplexClient();
+      try
+      {
+        Assert.False(client.Connect("127.0.0.1", PortOf(listener)).Failed());
+        Assert.False(peer.Attach(listener.AcceptSocket(), 5000, 5000).Failed());
+        long seenCommand = 0;
+        byte[] seen = null;
+        // The peer answers each request after a pause, so the client is already waiting.
+        peer.EventFinalFragmentRead += (fragment, duplex) =>
+        {
+          seenCommand = fragment.m_nCommand;
+          seen = fragment.m_oStream.ToArray();
+          Thread.Sleep(200);
+          duplex.SendResponse(fragment.m_nCommand + 1, new MemoryStream(seen.Reverse().ToArray()), fragment.m_nRequestID);
+        };
+        Assert.False(peer.StartReaderThread().Failed());
+
+        byte[] request = Pattern(5000); // three fragments of at most 2048 bytes
+        Guid id;
+        Assert.False(client.SendRequest(41, new MemoryStream(request), out id).Failed());
+        long command;
+        Stream reply;
+        Assert.False(client.RecvMessage(id, 5000, out command, out reply).Failed());
+
+        Assert.Equal(41, seenCommand);
+        Assert.Equal(request, seen);
+        Assert.Equal(42, command);
+        Assert.Equal(request.Reverse().ToArray(), ((MemoryStream)reply).ToArray());
+      }
+      finally
+      {
+        client.Close();
+        peer.Close();
+        listener.Stop();
+      }
+    }
+
+    [Fact]
+    public void DuplexFailedResultCodeReachesTheWaitingRequest()
+    {
+      Driver.Reset();
+      var listener = Listen();
+      var client = new CTcpDuplexClient();
+      var peer = new CTcpDuplexClient();
+      try
+      {
+        Assert.False(client.Connect("127.0.0.1", PortOf(listener)).Failed());
+        Assert.False(peer.Attach(listener.AcceptSocket(), 5000, 5000).Failed());
+        peer.EventFinalFragmentRead += (fragment, duplex) =>
+          duplex.SendResponse(new Result(WINERROR.ERROR_BAD_ARGUMENTS, "no such command"), fragment.m_nRequestID);
+        Assert.False(peer.StartReaderThread().Failed());
+
+        Guid id;
+        Assert.False(client.SendRequest(7, new MemoryStream(new byte[] { 1 }), out id).Failed());
+        long command;
+        Stream reply;
+        Result result = client.RecvMessage(id, 5000, out command, out reply);
+
+        Assert.True(result.Failed());
+        Assert.Equal((int)WINERROR.ERROR_BAD_ARGUMENTS, result.m_nError);
+        Assert.Equal("no such command", result.m_sError);
+        Assert.Null(reply);
+      }
+      finally
+      {
+        client.Close();
+        peer.Close();
+        listener.Stop();
+      }
+    }
+
+    /// <summary>One fragment as it goes over the wire: the layout, then every byte XOR 0xBD.</summary>
+    static byte[] Fragment(int type, long command, Guid id, bool final, byte[] data)
+    {
+      var ms = new MemoryStream();
+      var w = new BinaryWriter(ms);
+      w.Write(type);
+      w.Write(command);
+      w.Write(id.ToByteArray());
+      w.Write(final);
+      w.Write(data.Length);
+      w.Write(data);
+      return ms.ToArray().Select(b => (byte)(b ^ 0xBD)).ToArray();
+    }
+
+    static byte[] ReadExactly(NetworkStream stream, int count)
+    {
+      var buffer = new byte[count];
+      int offset = 0;
+      while (offset < count)
+      {
+        int n = stream.Read(buffer, offset, count - offset);
+        Assert.True(n > 0, "connection closed");
+        offset += n;
+      }
+      return buffer.Select(b => (byte)(b ^ 0xBD)).ToArray();
+    }
+
+    [Fact]
+    public void DuplexClientAnswersAKeepAliveWithTheSameRequestId()
+    {
+      Driver.Reset();
+      var listener = Listen();
+      var client = new CTcpDuplexClient();
+      try
+      {
+        Assert.False(client.Connect("127.0.0.1", PortOf(listener)).Failed());
+        using (var raw = listener.AcceptTcpClient())
+        {
+          var stream = raw.GetStream();
+          stream.ReadTimeout = 5000;
+          var id = Guid.NewGuid();
+          byte[] keepAlive = Fragment(3, 1000001, id, true, new byte[0]);
+          stream.Write(keepAlive, 0, keepAlive.Length);
+
+          byte[] header = ReadExactly(stream, 4 + 8 + 16 + 1 + 4);
+          Assert.Equal(3, BitConverter.ToInt32(header, 0));
+          Assert.Equal(1000002, BitConverter.ToInt64(header, 4));
+          Assert.Equal(id, new Guid(header.Skip(12).Take(16).ToArray()));
+          Assert.Equal(0, BitConverter.ToInt32(header, 29));
+        }
+      }
+      finally
+      {
+        client.Close();
+        listener.Stop();
+      }
+    }
+
+    [Fact]
+    public void PlainClientMessageAndResultCodeRoundTrip()
+    {
+      Driver.Reset();
+      var listener = Listen();
+      var client = new CTcpClient();
+      var peer = new CTcpClient();
+      try
+      {
+        Assert.False(client.Connect("127.0.0.1", PortOf(listener)).Failed());
+        Assert.False(peer.Attach(listener.AcceptSocket(), 5000, 5000).Failed());
+
+        byte[] payload = Pattern(300000); // beyond the in-memory limit: read into a temporary file
+        Assert.False(client.WriteMessage(12, new MemoryStream(payload)).Failed());
+        long command;
+        Stream received;
+        Assert.False(peer.ReadMessage(out command, out received).Failed());
+        Assert.Equal(12, command);
+        Assert.IsNotType<MemoryStream>(received);
+        var copy = new MemoryStream();
+        received.CopyTo(copy);
+        received.Dispose();
+        Assert.Equal(payload, copy.ToArray());
+
+        Assert.False(peer.WriteResultCode(new Result(WINERROR.ERROR_TIMEOUT, "too slow")).Failed());
+        Result answer = client.ReadMessage();
+        Assert.Equal((int)WINERROR.ERROR_TIMEOUT, answer.m_nError);
+        Assert.Equal("too slow", answer.m_sError);
+      }
+      finally
+      {
+        client.Close();
+        peer.Close();
+        listener.Stop();
+      }
+    }
+  }
+}
