@@ -36,6 +36,9 @@ namespace Tests
       Write("projects/p1/project.json", "{\"name\":\"Harbour\",\"createdBy\":\"u1\",\"users\":[\"u1\"]}");
       Write("projects/p1/files/notes.txt", "notes");
       File.WriteAllBytes(Write("projects/p1/files/Models/box.bsq", ""), _model);
+      // a model the main app lists, with the service's BSQ conversion beside it
+      Write("projects/p1/files/Models/box.dae", "<COLLADA/>");
+      File.WriteAllBytes(Write("projects/p1/files/Models/box.dae.bsq", ""), _model);
 
       _service = Services.Program.Build(_data, "https://127.0.0.1:0");
       _service.Start();
@@ -45,9 +48,12 @@ namespace Tests
       StartApp("bruno");
     }
 
-    static void StartApp(string scene)
+    void StartApp(string scene)
     {
       Driver.Reset();
+      Application.persistentDataPath = Path.Combine(_data, "app-" + scene);
+      RoomSettings.Instance().TIDUser = null;
+      RoomSettings.Instance().TIDPass = null;
       Scenes.Build(scene);
       Driver.Frames(3);
     }
@@ -67,6 +73,17 @@ namespace Tests
       Directory.CreateDirectory(Path.GetDirectoryName(full));
       File.WriteAllText(full, text);
       return full;
+    }
+
+    /// <summary>Runs frames while the service answers, until the text shows.</summary>
+    static void WaitFor(string text)
+    {
+      for (int i = 0; i < 500 && Driver.Find(text) == null; i++)
+      {
+        System.Threading.Thread.Sleep(10);
+        Driver.Frames(1);
+      }
+      Assert.True(Driver.Find(text) != null, text + " not shown");
     }
 
     static BrimetoConnectController Connect
@@ -97,6 +114,53 @@ namespace Tests
       Assert.NotNull(model);
       Assert.NotEmpty(model.GetComponentsInChildren<MeshFilter>(true));
       Assert.Equal(SM_STATE2.ModelPPE, SampleStateManager.Instance().GetCurrentState());
+    }
+
+    [Fact]
+    public void MainAppRefusesAWrongPasswordAndSignsIn()
+    {
+      WaitFor("Connect");
+      Assert.True(Driver.Click("Connect"));
+      Assert.True(Driver.Type("UserNameInput", Email));
+      Assert.True(Driver.Type("PasswordInput", "wrong"));
+      Assert.True(Driver.Click("LoginButton"));
+      WaitFor("Access denied");
+      Assert.Null(Connect.GetCurrentUserEmail());
+
+      Assert.True(Driver.Type("PasswordInput", Password));
+      Assert.True(Driver.Click("LoginButton"));
+      WaitFor("Select a region");
+      Assert.Equal(Email, Connect.GetCurrentUserEmail());
+      WaitFor("Local");
+    }
+
+    [Fact]
+    public void MainAppBrowsesShowsDetailsAndOpensAModel()
+    {
+      WaitFor("Connect");
+      Driver.Click("Connect");
+      Driver.Type("UserNameInput", Email);
+      Driver.Type("PasswordInput", Password);
+      Driver.Click("LoginButton");
+      foreach (string item in new[] { "Local", "Harbour", "Models" })
+      {
+        WaitFor(item);
+        Driver.Click(item);
+      }
+      WaitFor("box.dae");
+      Assert.Null(Driver.Find("notes.txt"));   // not a model the app opens
+
+      Assert.True(Driver.Click("Info"));
+      WaitFor("Open");
+      Assert.NotNull(Driver.Find("Initial Scale"));
+      Assert.True(Driver.Click("Open"));
+      for (int i = 0; i < 500 && RoomManager.Instance().GetFirstModelHolder() == null; i++)
+      {
+        System.Threading.Thread.Sleep(10);
+        Driver.Frames(1);
+      }
+      Assert.NotNull(RoomManager.Instance().GetFirstModelHolder());
+      Assert.NotNull(Engine.AllGameObjects().FirstOrDefault(go => go.name == "BSQ Model"));
     }
 
     [Fact]
@@ -142,7 +206,7 @@ namespace Tests
       Assert.Same(Result.Success, Connect.GetProjectsForUser(regions[0], out projects));
       ProjectEntity project = Assert.Single(projects);
       Assert.Equal("Harbour", project.name);
-      Assert.Equal(2, project.filesCount);
+      Assert.Equal(3, project.filesCount);
 
       List<FileEntity> root;
       Assert.Same(Result.Success, Connect.GetFolderContentsForProject(project, out root));
@@ -151,9 +215,8 @@ namespace Tests
 
       List<FileEntity> models;
       Assert.Same(Result.Success, Connect.GetFolderContents(root[0], out models));
-      FileEntity box = Assert.Single(models);
-      Assert.Equal(FileTypeEnum.kTypeModelFile, box.type);
-      Assert.Equal(_model.Length, box.size);
+      Assert.Equal(new[] { "box.bsq:kTypeModelFile", "box.dae:kTypeModelFile" }, models.Select(f => f.name + ":" + f.type));
+      Assert.Equal(_model.Length, models[0].size);
     }
 
     [Fact]

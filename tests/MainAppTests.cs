@@ -16,8 +16,24 @@ namespace Tests
   /// menu, settings, about/support/legal, the tour guide, the headset and tracking panels, pinning,
   /// tool palettes, the browsable list and the screen fade.
   /// </summary>
-  public class MainAppTests
+  public class MainAppTests : IDisposable
   {
+    static readonly List<string> _dataFolders = new List<string>();
+
+    /// <summary>Removes the data folders the tests made.</summary>
+    public void Dispose()
+    {
+      Driver.Reset();
+      foreach (string folder in _dataFolders)
+      {
+        if (Directory.Exists(folder))
+        {
+          Directory.Delete(folder, true);
+        }
+      }
+      _dataFolders.Clear();
+    }
+
     /// <summary>Builds the bruno scene over a fresh data folder and runs it until the start tabs are loaded.</summary>
     internal static void StartMainApp(string dataFolder = null)
     {
@@ -38,6 +54,7 @@ namespace Tests
     {
       string folder = Path.Combine(Path.GetTempPath(), "mainapp-" + Guid.NewGuid().ToString("N"));
       Directory.CreateDirectory(folder);
+      _dataFolders.Add(folder);
       File.WriteAllText(Path.Combine(folder, "settings.json"), Newtonsoft.Json.JsonConvert.SerializeObject(new RoomSettings()));
       return folder;
     }
@@ -287,6 +304,7 @@ namespace Tests
       Assert.Equal(new[] { "Apple house" }, ListedNames(list));
       Assert.True(Driver.Type("SearchField", ""));
       Assert.Equal(3, ListedNames(list).Length);
+
       // The search field takes its text from the on-screen keyboard; Enter searches.
       Assert.True(Driver.Click("SearchField"));
       foreach (string key in new[] { "Key_Shift", "Key_t", "Key_o", "Key_x", "Key_Backspace", "Key_Enter" })
@@ -559,6 +577,28 @@ namespace Tests
       Assert.Equal(SM_STATE.StartBruno, StateManager.Instance().GetCurrentState());
       Assert.False(Shows("Downloading model..."));
       Assert.NotNull(MainWindowPanel.FindPanel<BrunoStartTabs>());
+    }
+
+    [Fact]
+    public void RoomTabsGoBackToTheModelTabsAndTheMenuReturns()
+    {
+      StartWithAModelPlaced();
+      var menu = MainWindowPanel.FindPanel<TabbedMenuTool>();
+      Assert.IsType<BrunoRoomTabs>(menu.Provider);
+      Assert.True(Shows("Settings"));
+
+      // In the room the corner button is Back: it swaps in the model's own tabs.
+      Assert.True(Driver.Click("MenuButton"));
+      Driver.Frames(5);
+      Assert.IsType<ManipulateTabs>(menu.Provider);
+      Assert.Same(menu, MainWindowPanel.FindPanel<TabbedMenuTool>());
+
+      // There it is the menu, which brings the room's tabs back for the same model.
+      Assert.True(Driver.Click("MenuButton"));
+      Driver.Frames(5);
+      Assert.IsType<BrunoRoomTabs>(menu.Provider);
+      Assert.True(Shows("Settings"));
+      Assert.Single(PinnablePanelRoot.Instance().GetComponentsInChildren<MainWindowPanel>());
     }
   }
 }

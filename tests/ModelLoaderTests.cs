@@ -527,5 +527,45 @@ namespace Tests
                 Application.persistentDataPath = saved;
             }
         }
+        // --- The room (host -- bruno): a file opened from My Models loads into a model holder,
+        // is placed with a tap, and its scenes switch from the room's Scenes tab
+        [Fact]
+        public void OpenedFileLoadsIntoTheRoomAndItsScenesSwitch()
+        {
+            Driver.Reset();
+            string saved = Application.persistentDataPath;
+            Application.persistentDataPath = NewDir();
+            try
+            {
+                string dir = NewDir();
+                string zFile = SaveHoloZU(dir);
+                Scenes.Build("bruno");
+                Driver.Frames(10);
+                LaunchURLManager.OnFile("Local", zFile);
+                GameObject modelRoot = GameObject.Find("ModelRoot");
+                FramesUntil(() => modelRoot.GetComponentInChildren<MeshFilter>() != null);
+                BrunoModelHolder holder = modelRoot.GetComponentInChildren<BrunoModelHolder>();
+                Assert.Equal("Model_0", holder.name);
+                Assert.Equal(6, holder.GetComponentInChildren<MeshFilter>().sharedMesh.vertexCount);
+                Assert.Equal(LayerMask.NameToLayer("Model"), holder.GetComponentInChildren<MeshFilter>().gameObject.layer);
+                Assert.NotNull(holder.GetBoundBox());
+
+                // place it on a floor with a tap; the room's tabs open on the model
+                Driver.Command("plane 0 -1.5 0 20 20", TextWriter.Null);
+                Driver.Frames(10);
+                Driver.Tap(640, 500);
+                Driver.Frames(30);
+                Assert.True(Driver.Click("Scenes"));
+                Driver.Frames(5);
+                Assert.True(Driver.Click("NoLayer0"));
+                Driver.Frames(30);
+                Assert.Equal("NoLayer0", holder.GetModel().GetCurrentSceneName());
+                Assert.False(holder.GetModel().GetLayerVisibility("Layer0"));
+            }
+            finally
+            {
+                Application.persistentDataPath = saved;
+            }
+        }
     }
 }

@@ -195,7 +195,7 @@ namespace Tests
         Assert.Contains("<form", browser.GetStringAsync(opened).GetAwaiter().GetResult());
         var form = new FormUrlEncodedContent(new Dictionary<string, string>
         {
-          ["email"] = "demo.user@mail.example", ["password"] = "demo-password", ["callback"] = "http://localhost:" + _appPort + "/login"
+          ["email"] = "demo.user@mail.example", ["password"] = "demo-password", ["callback"] = "http://127.0.0.1:" + _appPort + "/login"
         });
         HttpResponseMessage reply = browser.PostAsync(opened, form).GetAwaiter().GetResult();
         Assert.Equal(System.Net.HttpStatusCode.Redirect, reply.StatusCode);
