@@ -194,6 +194,15 @@ public class HTTPServer : UnitySingleton<HTTPServer>
 	{
 		HttpListenerRequest request = context.Request;
 		HttpListenerResponse response = context.Response;
+		IPEndPoint remote;
+		try
+		{
+			remote = request.RemoteEndPoint;
+		}
+		catch (NullReferenceException)
+		{
+			return; // the listener has answered it itself (a PUT without a length gets 411) and closed it
+		}
 		try
 		{
 			string path = request.Url.AbsolutePath;
@@ -201,7 +210,7 @@ public class HTTPServer : UnitySingleton<HTTPServer>
 			Dictionary<string, string> headers = new Dictionary<string, string>();
 			foreach (string key in request.Headers.AllKeys)
 				headers[key] = request.Headers[key];
-			string fromHost = AddressText(request.RemoteEndPoint.Address);
+			string fromHost = AddressText(remote.Address);
 
 			JObject reply;
 			HTTPServerDelegate handler = Handler;

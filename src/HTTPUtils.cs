@@ -11,9 +11,9 @@ using Brimeto.Core;
 /// <summary>
 /// The HTTP requests of the Connect client. A request goes to scheme://basePath+path[?query],
 /// with the given headers, and must answer within the timeout (milliseconds). Success is the
-/// shared Result.Success with the reply body in the out stream; any failure is a Result carrying
-/// a WebException (ProtocolError for an error status, Timeout, ConnectFailure...) and a null
-/// stream.
+/// shared Result.Success with the reply body in the out stream; a failed request is a Result
+/// carrying a WebException (ProtocolError for an error status, Timeout, ConnectFailure...) and a
+/// null stream, and a download cancelled through the progress function gives Result.Cancelled.
 /// </summary>
 public static class HTTPUtils
 {

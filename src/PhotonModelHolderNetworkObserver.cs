@@ -122,7 +122,7 @@ public class PhotonModelHolderNetworkObserver : PhotonNetworkEntity
             {
                 if (correctMode == ModelHolder.RoomMode.ImmersiveMode)
                     m_ModelHolder.SetImmersiveMode(modelPos, modelRot, scale);
-                else if (correctMode == ModelHolder.RoomMode.ImmersiveMode)
+                else if (m_ModelHolder.Mode == ModelHolder.RoomMode.ImmersiveMode)
                     m_ModelHolder.ResetToLastSavedTableTop();
             }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Brimeto.Core;
+using ExitGames.Client.Photon;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Hosting;
 using PRIROVEX.Collaboration;
@@ -52,7 +53,8 @@ namespace Tests
       Assert.Equal("Collaboration Setup Done", Toast());
       var host = new PhotonPeer("anna");
       host.CreateRoom("Harbour", new RoomOptions { maxPlayers = 4 });
-      host.RaiseEvent(CollaborationConstants.MODEL_SELECT_EVENT, "FBX/house.bsq;1001", EventCaching.AddToRoomCache);
+      int view = host.Instantiate(Constants.Collaboration.kNetworkModelName, Vector3.zero, Quaternion.identity, true)[0];
+      host.RaiseEvent(CollaborationConstants.MODEL_SELECT_EVENT, "/FBX/BrimetoNewZealand_03a.skp;" + view, EventCaching.AddToRoomCache);
       Driver.Frames(1);
 
       Assert.True(Driver.Click("Harbour"));
@@ -63,6 +65,7 @@ namespace Tests
       Assert.False(CollaborationManager.Instance().isHost());
       Assert.NotNull(Driver.Find("RoboHeadAvatar(Clone)"));
       Assert.Equal(SM_STATE2.ModelRC, SampleStateManager.Instance().GetCurrentState());
+      FramesUntil(() => PhotonView.Find(view).GetComponentInParent<ModelHolder>() != null);
     }
 
     [Fact]
@@ -252,6 +255,179 @@ namespace Tests
       {
         Environment.SetEnvironmentVariable("BRIMETO_MODELSTORE_URL", null);
       }
+    }
+    /// <summary>The model store of the local services, which the app is pointed at while it lives.</summary>
+    sealed class ModelStore : IDisposable
+    {
+      public readonly string Data = Path.Combine(Path.GetTempPath(), "modelstore-" + Guid.NewGuid().ToString("N"));
+      readonly WebApplication _service;
+
+      public ModelStore()
+      {
+        Directory.CreateDirectory(Path.Combine(Data, "models"));
+        _service = Services.Program.Build(Data, "https://127.0.0.1:0");
+        _service.Start();
+        Environment.SetEnvironmentVariable("BRIMETO_MODELSTORE_URL", "https://localhost:" + new Uri(Services.Program.Addresses(_service)[0]).Port + "/models/");
+      }
+
+      public void Dispose()
+      {
+        Environment.SetEnvironmentVariable("BRIMETO_MODELSTORE_URL", null);
+        _service.StopAsync().GetAwaiter().GetResult();
+        ((IDisposable)_service).Dispose();
+        Directory.Delete(Data, true);
+      }
+    }
+
+    static readonly string[] Corners = { "8", "0 0 0", "0 0 1", "0 1 0", "0 1 1", "1 0 0", "1 0 1", "1 1 0", "1 1 1" };
+
+    /// <summary>Waits for the model the app loads to be placed with a tap in front of the viewer.</summary>
+    static void PlaceTheModel()
+    {
+      MainAppTests.FramesUntil(() => UnityEngine.Object.FindObjectOfType<PlaceModelPalette>() != null);
+      Driver.Frames(5);
+      Driver.Tap(640, 360);
+      MainAppTests.FramesUntil(() => StateManager.Instance().GetCurrentState() == SM_STATE.Explore
+        && MainWindowPanel.FindPanel<BrunoRoomTabs>() != null && MainWindowPanel.FindPanel<BrunoRoomTabs>().TabItems != null);
+      MainAppTests.DismissTips();
+    }
+
+    /// <summary>The main app with a point cloud (with its preview) opened from My Models and placed.</summary>
+    static void StartBrunoWithAModel()
+    {
+      string data = Path.Combine(Path.GetTempPath(), "collab-app-" + Guid.NewGuid().ToString("N"));
+      Directory.CreateDirectory(data);
+      File.WriteAllText(Path.Combine(data, "settings.json"), Newtonsoft.Json.JsonConvert.SerializeObject(new RoomSettings()));
+      Application.persistentDataPath = data;
+      var model = new BrunoModelData("corners", "Corners", null, null, BrunoModelData.ModelFileType.PTS);
+      model.InternalDataFile = Path.Combine(data, "corners.pts");
+      model.Origin = BrunoModelData.ModelSource.External;
+      File.WriteAllLines(model.InternalDataFile, Corners);
+      Directory.CreateDirectory(DownloadManager.GetModelDataFolder(model));
+      File.WriteAllBytes(DownloadManager.GetModelDataDownloadPreview(model), new byte[] { 1 });
+      DownloadManager.SaveModelData(model);
+      MainAppTests.StartMainApp(data);
+      MainAppTests.DismissTips();
+      Driver.Click("Corners");
+      PlaceTheModel();
+    }
+
+    static Vector3 RelativeToRoot(Vector3 world)
+    {
+      return BrunoCollaborationManager.Instance().m_RootTransform.InverseTransformPoint(world);
+    }
+
+    [Fact]
+    public void BrunoHostsARoomSharesTheModelAndHandsOver()
+    {
+      using (var store = new ModelStore())
+      {
+        StartBrunoWithAModel();
+        Driver.Click("Collaboration");
+        Driver.Frames(3);
+        Driver.Click("Public");
+        Driver.Click("Start Session");
+        Driver.Frames(2);
+        Driver.Click("No");
+        string room = PhotonServer.RoomNames().Single();
+        MainAppTests.FramesUntil(() => PhotonServer.CachedEvents(room).Length == 1);
+        Hashtable props = PhotonServer.RoomProperties(room);
+        Assert.Equal(Singleton<RoomSettings>.Instance().DefaultUserName, props["RN"]);
+        Assert.Equal(0, props["RS"]);
+        string[] load = ((string)PhotonServer.CachedEvents(room)[0].content).Split(';');
+        Assert.True(File.Exists(Path.Combine(store.Data, "models", load[0] + ".data")));
+
+        var anna = new PhotonPeer("anna");
+        anna.JoinRoom(room);
+        Driver.Frames(2);
+        Assert.Contains(anna.Events, e => e.code == 0);
+        BrunoModelHolder holder = RoomManager.Instance().GetFirstModelHolder();
+        holder.SetModelPosition(holder.GetModelPosition() + new Vector3(0.25f, 0f, 0f), false);
+        Driver.Frames(1);
+        object[] sent = anna.Received(int.Parse(load[1]));
+        Assert.Equal(RelativeToRoot(holder.GetModelPosition()), (Vector3)sent[1]);
+        Assert.Equal(holder.GetModelScaleText(), sent[3]);
+
+        // Presenter handoff, the microphone, then leaving the room.
+        anna.RaiseEvent((byte)CollaborationConstants.CollaborationEvents.kChangeHost, anna.ID.ToString());
+        Driver.Frames(2);
+        Assert.True(Driver.Click("Yes"));
+        Driver.Frames(2);
+        Assert.False(BrunoCollaborationManager.Instance().isHost());
+        Assert.True(anna.Player.isMasterClient);
+        Driver.Click("Microphone");
+        Assert.False(UnityEngine.Object.FindObjectOfType<PhotonVoiceRecorder>().Transmit);
+        Driver.Click("Leave Room");
+        Driver.Click("Yes");
+        Driver.Frames(5);
+        Assert.Equal(new[] { "anna" }, PhotonServer.Players(room).Select(p => p.name));
+        Assert.Equal(SM_STATE.StartBruno, StateManager.Instance().GetCurrentState());
+      }
+    }
+
+    [Fact]
+    public void BrunoJoinsAPrivateRoomByPinAndGetsItsModel()
+    {
+      using (var store = new ModelStore())
+      {
+        var shared = new BrunoModelData("corners", "Corners", null, null, BrunoModelData.ModelFileType.PTS);
+        File.WriteAllText(Path.Combine(store.Data, "models", "f1.json"), shared.ToJSON().ToString());
+        File.WriteAllLines(Path.Combine(store.Data, "models", "f1.data"), Corners);
+        File.WriteAllBytes(Path.Combine(store.Data, "models", "f1.preview"), new byte[] { 1 });
+        MainAppTests.StartMainApp();
+        MainAppTests.DismissTips();
+        var anna = new PhotonPeer("anna");
+        anna.CreateRoom("ROOM-A", new RoomOptions { customRoomProperties = new Hashtable { { "RN", "Anna" }, { "RP", "1234" }, { "RS", 2 } }, customRoomPropertiesForLobby = new[] { "RN", "RP", "RS" } });
+        int view = anna.Instantiate("Collaboration/BrunoNetworkModelHolder", Vector3.zero, Quaternion.identity, true)[0];
+        anna.RaiseEvent(0, "f1;" + view, EventCaching.AddToRoomCache);
+        new PhotonPeer("bob").CreateRoom("ROOM-B", new RoomOptions { customRoomProperties = new Hashtable { { "RN", "Bob" }, { "RS", 0 } }, customRoomPropertiesForLobby = new[] { "RN", "RS" } });
+
+        // Leaving the tab while not in a room shuts collaboration down; coming back starts it again.
+        Driver.Click("Collaboration");
+        Driver.Click("Local models");
+        Driver.Click("Collaboration");
+        Driver.Frames(3);
+        Assert.True(MainAppTests.Shows("Bob"));
+        Assert.False(MainAppTests.Shows("Anna"));
+        Driver.Click("Join with PIN");
+        NumPadInputField pin = UnityEngine.Object.FindObjectOfType<CollaborationTab>().RoomPinInput;
+        pin.text = "9999";
+        Driver.Click("Join Room");
+        Assert.True(MainAppTests.Shows("Room PIN Invalid"));
+        pin.text = "1234";
+        Driver.Click("Join Room");
+        PlaceTheModel();
+        Assert.Equal("ROOM-A", PhotonNetwork.room.name);
+        Assert.Equal(1, RoomManager.Instance().GetModelCount());
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<BrunoPhotonAvatarController>());
+
+        anna.Serialize(view, (byte)0, new Vector3(0.5f, 0f, 0f), Quaternion.identity, "1:2", 0, null, null);
+        Driver.Frames(2);
+        BrunoModelHolder holder = RoomManager.Instance().GetFirstModelHolder();
+        Assert.Equal("1:2", holder.GetModelScaleText());
+        Assert.Equal(new Vector3(0.5f, 0f, 0f), RelativeToRoot(holder.GetModelPosition()));
+      }
+    }
+    [Fact]
+    public void EntityInfoCalloutFollowsThePresenter()
+    {
+      MainAppTests.StartWithAModelPlaced();
+      new PhotonPeer("anna").CreateRoom("R", new RoomOptions { customRoomProperties = new Hashtable { { "RN", "Anna" }, { "RS", 0 } }, customRoomPropertiesForLobby = new[] { "RN", "RS" } });
+      Driver.Click("Collaboration");
+      Driver.Frames(3);
+      Assert.True(Driver.Click("Anna"));
+      Driver.Frames(3);
+      Assert.Equal("R", PhotonNetwork.room.name);
+
+      PhotonPeer presenter = new PhotonPeer("presenter");
+      presenter.JoinRoom("R");
+      var show = new Hashtable { { "EI", (long?)42L }, { "EP", (Vector3?)new Vector3(0.5f, 0.5f, 1f) }, { "EO", (Vector3?)new Vector3(0.5f, 0.5f, 0f) } };
+      presenter.RaiseEvent((byte)BrunoPhotonSessionManager.BrunoCollaborationConstants.kEntityInfoDisplay, show);
+      Driver.Frames(5);
+      Assert.NotNull(UnityEngine.Object.FindObjectOfType<EntityInfoTab>());
+      presenter.RaiseEvent((byte)BrunoPhotonSessionManager.BrunoCollaborationConstants.kEntityInfoDisplay, new Hashtable { { "EI", null }, { "EP", null }, { "EO", null } });
+      Driver.Frames(5);
+      Assert.Null(UnityEngine.Object.FindObjectOfType<EntityInfoTab>());
     }
   }
 }

@@ -64,6 +64,7 @@ namespace Tests
       ((IDisposable)_service).Dispose();
       Environment.SetEnvironmentVariable("BRIMETO_CONNECT_URL", null);
       Environment.SetEnvironmentVariable("BRIMETO_IDENTITY_URL", null);
+      Application.persistentDataPath = null;
       Directory.Delete(_data, true);
     }
 
@@ -114,6 +115,36 @@ namespace Tests
       Assert.NotNull(model);
       Assert.NotEmpty(model.GetComponentsInChildren<MeshFilter>(true));
       Assert.Equal(SM_STATE2.ModelPPE, SampleStateManager.Instance().GetCurrentState());
+    }
+
+    [Fact]
+    public void SampleAppSignsInFromAQrCode()
+    {
+      // the camera sees a QR code holding "user,apikey"
+      ZXing.Common.BitMatrix code = new ZXing.QrCode.QRCodeWriter().encode(Email + "," + ApiKey, ZXing.BarcodeFormat.QR_CODE, 0, 0);
+      int scale = 8, size = (code.Width + 8) * scale;
+      var pixels = new Color32[size * size];
+      for (int y = 0; y < size; y++)
+      {
+        for (int x = 0; x < size; x++)
+        {
+          int col = x / scale - 4, row = y / scale - 4;
+          bool dark = col >= 0 && row >= 0 && col < code.Width && row < code.Height && code[col, row];
+          byte grey = dark ? (byte)0 : (byte)255;
+          pixels[(size - 1 - y) * size + x] = new Color32(grey, grey, grey, 255);   // rows run from the bottom up
+        }
+      }
+      var frame = new Texture2D(size, size, TextureFormat.RGB24, false);
+      frame.SetPixels32(pixels);
+      File.WriteAllBytes(Path.Combine(_data, "qr.png"), frame.EncodeToPNG());
+
+      StartApp("samples");
+      CameraFeed.FrameFile = Path.Combine(_data, "qr.png");
+      Driver.Click("Connect Demo");
+      Assert.True(Driver.Click("QR Login"));
+      Driver.Frames(30);
+      Assert.Equal(Email, Connect.GetCurrentUserEmail());
+      Assert.Equal(SM_STATE2.BrimetoConnectRegionListing, SampleStateManager.Instance().GetCurrentState());
     }
 
     [Fact]

@@ -74,6 +74,19 @@ namespace Tests
       return result;
     }
 
+    /// <summary>Runs frames until the condition holds (at most 10 s).</summary>
+    static void FramesUntil(Func<bool> condition)
+    {
+      var stop = DateTime.Now.AddSeconds(10);
+      bool reached;
+      while (!(reached = condition()) && DateTime.Now < stop)
+      {
+        Driver.Frames(1);
+        Thread.Sleep(5);
+      }
+      Assert.True(reached, "not reached in time");
+    }
+
     static JObject GetJSON(string url)
     {
       var rc = new RestClient();
@@ -101,22 +114,28 @@ namespace Tests
       Assert.Equal("Invalid Request", (string)GetJSON(BrunoServer.GetBrunoURL("127.0.0.1", "/nothing"))["Error"]);
     }
 
+    /// <summary>PUT /model/data as the desktop pushes a model; the server's reply.</summary>
+    static JObject PushModel(string id, string name, string fileType, byte[] model)
+    {
+      var rc = new RestClient();
+      rc.SetTimeout(5000);
+      Stream reply;
+      long length;
+      Assert.False(rc.DownloadFromURL(BrunoServer.GetBrunoURL("127.0.0.1", "/model/data", BrunoServer.kvp("modelid", id),
+          BrunoServer.kvp("modelname", name), BrunoServer.kvp("filetype", fileType), BrunoServer.kvp("initialscale", "0.5")),
+        RestClient.Verb.PUT, out reply, out length, model, "application/octet-stream").Failed());
+      string text;
+      StreamUtils.ReadAsUTF8String(reply, out text);
+      return JObject.Parse(text);
+    }
+
     [Fact]
     public void PushedModelIsStoredAndServedBack()
     {
       StartBruno();
       string id = "push-" + Guid.NewGuid().ToString("N");
       byte[] model = Encoding.ASCII.GetBytes("a model pushed from the desktop");
-      var rc = new RestClient();
-      rc.SetTimeout(5000);
-      Stream reply;
-      long length;
-      Assert.False(rc.DownloadFromURL(BrunoServer.GetBrunoURL("127.0.0.1", "/model/data", BrunoServer.kvp("modelid", id),
-          BrunoServer.kvp("modelname", "Harbour"), BrunoServer.kvp("filetype", "bsq"), BrunoServer.kvp("initialscale", "0.5")),
-        RestClient.Verb.PUT, out reply, out length, model, "application/octet-stream").Failed());
-      string text;
-      StreamUtils.ReadAsUTF8String(reply, out text);
-      Assert.Equal("Success", (string)JObject.Parse(text)["Status"]);
+      Assert.Equal("Success", (string)PushModel(id, "Harbour", "bsq", model)["Status"]);
 
       BrunoModelData md = DownloadManager.LoadModelData(id);
       Assert.Equal("Harbour", md.DisplayName);
@@ -145,6 +164,67 @@ namespace Tests
         Assert.Equal(BrunoServer.Instance().ServerId, (string)reply["serverid"]);
         Assert.Equal(http.ServicePort, from.Port);
       }
+    }
+
+    static void SendUdp(int port, JObject message)
+    {
+      using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+      {
+        byte[] data = Encoding.UTF8.GetBytes(message.ToString());
+        udp.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, port));
+      }
+    }
+
+    static JObject Gaze(string serverId, string owner, string modelId)
+    {
+      return new JObject
+      {
+        ["msg"] = "gaze", ["serverid"] = serverId, ["owner"] = owner, ["modelref"] = modelId,
+        ["ray"] = new JObject { ["origin"] = "0;1;0", ["dir"] = "0;0;1" },
+        ["hideavatar"] = true, ["remote"] = false, ["avatar"] = "Avatar01", ["username"] = "Peer", ["scale"] = "1:1", ["time"] = 5,
+      };
+    }
+
+    [Fact]
+    public void PushedModelOpensInTheLanRoomThatOtherDevicesJoinAndSee()
+    {
+      MainAppTests.StartMainApp();
+      MainAppTests.DismissTips();
+      int port = HTTPServer.Instance().ServicePort;
+      var rrm = Singleton<RemoteRegistrationManager>.Instance();
+      rrm.LeaveRoom();
+      byte[] wall = { 0xFF, 0xD8, 1, 2, 3 };
+      rrm.Register(new Vector3(0, 0, 2), new Vector3(0, 0, -1), wall);
+
+      // The desktop pushes a model: My Models lists it, and placing it opens the room's session.
+      string corners = "8\n0 0 0\n0 0 1\n0 1 0\n0 1 1\n1 0 0\n1 0 1\n1 1 0\n1 1 1\n";
+      Assert.Equal("Success", (string)PushModel("lan-corners", "LanCorners", "pts", Encoding.ASCII.GetBytes(corners))["Status"]);
+      FramesUntil(() => Driver.Click("LanCorners"));
+      FramesUntil(() => UnityEngine.Object.FindObjectOfType<PlaceModelPalette>() != null);
+      Driver.Frames(5);
+      Driver.Tap(640, 360);
+      FramesUntil(() => rrm.State == RemoteRegistrationManager.RegistrationState.SessionActive);
+
+      // A device of this room reports its gaze over UDP and becomes a participant.
+      string me = BrunoServer.Instance().ServerId;
+      SendUdp(port, Gaze("SVR-PEER", me, "lan-corners"));
+      FramesUntil(() => rrm.GetNumRoomParticipants() == 1);
+      JObject info = Await<JObject>(done => BrunoServer.Instance().GetRoomInfo("127.0.0.1", done));
+      Assert.Equal(2, (int)info["participants"]);
+      Assert.True((bool)info["roomactive"]);
+      Assert.Equal("LanCorners", (string)info["modelname"]);
+      Assert.Equal("127.0.0.1", rrm.GetLocalHosts().Single());
+
+      // The owner of another room shows up the same way: its room, image and model are fetched.
+      SendUdp(port, Gaze("SVR-OTHER", "SVR-OTHER", "lan-corners"));
+      RemoteRegistrationManager.RemoteRoom room = null;
+      FramesUntil(() => (room = rrm.GetRemoteRooms().FirstOrDefault(r => r.ServerId == "SVR-OTHER" && r.LastUpdated > DateTime.MinValue)) != null);
+      Assert.Equal("lan-corners", room.ModelId);
+      Assert.Equal(BrunoModelData.ModelFileType.PTS, room.ModelType);
+      Assert.Equal(wall, room.jpegData);
+      Assert.Equal(new Vector3(0, 0, -1), room.Reference.normal);
+      Assert.Equal(1, rrm.GetNumRoomParticipants());
+      rrm.LeaveRoom();
     }
 
     // ---- the LAN room's pose maths ----
@@ -221,6 +301,20 @@ namespace Tests
         Assert.True((bool)mine.CurrentState["allowroaming"]);
         mine = Await<RemoteRoomManager.RemoteRoomData>(done => rooms.UpdateActiveRoomState(me, null, null, done));
         Assert.Empty(mine.RemoteCommands);
+
+        // The room's model goes up (data, preview, description) and comes down where the room is joined.
+        byte[] model = Encoding.ASCII.GetBytes("1\n0 0 0\n");
+        File.WriteAllBytes(Path.Combine(data, "house.pts"), model);
+        File.WriteAllBytes(Path.Combine(data, "house.png"), new byte[] { 0x89, 0x50, 0x4E, 0x47 });
+        var description = new BrunoModelData("room-" + Guid.NewGuid().ToString("N"), "House", null, null, BrunoModelData.ModelFileType.PTS);
+        Assert.False(Await<Result>(done => rooms.UploadFile(found.RoomId, Path.Combine(data, "house.pts"), RemoteRoomManager.ModelFileType.Data, done)).Failed());
+        Assert.False(Await<Result>(done => rooms.UploadFile(found.RoomId, Path.Combine(data, "house.png"), RemoteRoomManager.ModelFileType.Preview, done)).Failed());
+        Assert.False(Await<Result>(done => rooms.UploadFileMetadata(found.RoomId, description.ToString(), done)).Failed());
+        RemoteRoomManager.RemoteRoomData joined = Await<RemoteRoomManager.RemoteRoomData>(done => rooms.GetRoomFromPin(created.RoomPin, done));
+        Assert.True(joined.CanBeJoined());
+        BrunoModelData downloaded = Await<BrunoModelData>(done => joined.DownloadModel(done));
+        Assert.Equal("House", downloaded.DisplayName);
+        Assert.Equal(model, File.ReadAllBytes(DownloadManager.GetModelDataDownloadFile(downloaded)));
       }
       finally
       {

@@ -37,7 +37,17 @@ namespace Tests
     /// <summary>Builds the bruno scene over a fresh data folder and runs it until the start tabs are loaded.</summary>
     internal static void StartMainApp(string dataFolder = null)
     {
+      // The warehouse tab searches when shown: a closed port on this machine unless a test serves one.
+      foreach (string url in new[] { "BRIMETO_WAREHOUSE_URL", "BRIMETO_WAREHOUSE_LOGIN_URL" })
+      {
+        Environment.SetEnvironmentVariable(url, Environment.GetEnvironmentVariable(url) ?? "https://127.0.0.1:1/");
+      }
       Driver.Reset();
+      // The settings and the model lists' page and folder live in statics for the app's whole
+      // run: a new run.
+      typeof(Singleton<RoomSettings>).TypeInitializer.Invoke(null, null);
+      typeof(WarehouseTab).TypeInitializer.Invoke(null, null);
+      typeof(LocalModelTab).TypeInitializer.Invoke(null, null);
       Application.persistentDataPath = dataFolder ?? NewDataFolder();
       Scenes.Build("bruno");
       HTTPServer.Instance().BindAddress = "127.0.0.1";
@@ -366,21 +376,21 @@ namespace Tests
       var warehouse = MainWindowPanel.FindPanel<BrunoStartTabs>().TabItems.OfType<WarehouseTab>().Single();
       Assert.Same(local, menu.CurrentTab);
 
+      // Menu content takes the tab's place; a tab brings its content back.
+      Driver.Click("MenuButton");
+      Assert.True(Driver.Click("About"));
+      Assert.Null(menu.CurrentTab);
+      Assert.False(local.gameObject.activeSelf);
+      Assert.True(Driver.Click("Local models"));
+      Assert.Same(local, menu.CurrentTab);
+      Assert.False(Shows("Bruno v1.0"));
+
       Assert.True(Driver.Click("Warehouse"));
       Assert.Same(warehouse, menu.CurrentTab);
       Assert.True(warehouse.gameObject.activeSelf);
       Assert.False(local.gameObject.activeSelf);
       Assert.True(warehouse.TabButton.ShowBorder);
       Assert.False(local.TabButton.ShowBorder);
-
-      // Menu content takes the tab's place; a tab brings its content back.
-      Driver.Click("MenuButton");
-      Assert.True(Driver.Click("About"));
-      Assert.Null(menu.CurrentTab);
-      Assert.False(warehouse.gameObject.activeSelf);
-      Assert.True(Driver.Click("Local models"));
-      Assert.Same(local, menu.CurrentTab);
-      Assert.False(Shows("Bruno v1.0"));
     }
 
     [Fact]

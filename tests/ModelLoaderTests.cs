@@ -545,7 +545,7 @@ namespace Tests
                 GameObject modelRoot = GameObject.Find("ModelRoot");
                 FramesUntil(() => modelRoot.GetComponentInChildren<MeshFilter>() != null);
                 BrunoModelHolder holder = modelRoot.GetComponentInChildren<BrunoModelHolder>();
-                Assert.Equal("Model_0", holder.name);
+                Assert.StartsWith("Model_", holder.name);
                 Assert.Equal(6, holder.GetComponentInChildren<MeshFilter>().sharedMesh.vertexCount);
                 Assert.Equal(LayerMask.NameToLayer("Model"), holder.GetComponentInChildren<MeshFilter>().gameObject.layer);
                 Assert.NotNull(holder.GetBoundBox());

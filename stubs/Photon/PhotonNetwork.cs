@@ -496,7 +496,7 @@ internal sealed class LocalClient : IPhotonEndpoint
             if (view.isMine)
             {
                 var stream = new PhotonStream(true, null);
-                view.Serialize(stream, new PhotonMessageInfo(m_player, view));
+                view.Serialize(stream, new PhotonMessageInfo());
                 if (stream.Count > 0)
                 {
                     PhotonServer.Send(this, view.viewID, stream.ToArray());
@@ -508,7 +508,7 @@ internal sealed class LocalClient : IPhotonEndpoint
                 if (data != null && data.Sender != m_player.ID && data.Sequence != view.m_lastRead)
                 {
                     view.m_lastRead = data.Sequence;
-                    view.Serialize(new PhotonStream(false, data.Values), new PhotonMessageInfo(PhotonPlayer.Find(data.Sender), view));
+                    view.Serialize(new PhotonStream(false, data.Values), new PhotonMessageInfo());
                 }
             }
         }
@@ -579,7 +579,7 @@ internal sealed class LocalClient : IPhotonEndpoint
                 Debug.LogWarning("Received RPC \"" + method + "\" for viewID " + viewId + " but this PhotonView does not exist!");
                 return;
             }
-            view.Execute(method, args, new PhotonMessageInfo(PhotonPlayer.Find(sender), view));
+            view.Execute(method, args, new PhotonMessageInfo());
         });
     }
 

@@ -131,7 +131,9 @@ namespace UnityStandIn
         /// The host's peer command:
         ///   peer rooms                                 the server's rooms: properties, players,
         ///                                              cached events, what each view last sent
-        ///   peer NAME create ROOM [KEY=VALUE ...]      (properties listed in the lobby too)
+        ///   peer NAME create ROOM [KEY=VALUE ...]      (properties listed in the lobby too; a
+        ///                                              VALUE is an int, true/false, or text,
+        ///                                              "quoted" to keep digits text)
         ///   peer NAME join ROOM | leave
         ///   peer NAME event CODE [cached] TEXT
         ///   peer NAME set KEY=VALUE ...                the peer's player properties
@@ -217,6 +219,11 @@ namespace UnityStandIn
                 string value = pair.Substring(eq + 1);
                 int i;
                 bool b;
+                if (value.Length >= 2 && value.StartsWith("\"") && value.EndsWith("\""))
+                {
+                    props[pair.Substring(0, eq)] = value.Substring(1, value.Length - 2);
+                    continue;
+                }
                 props[pair.Substring(0, eq)] = int.TryParse(value, out i) ? (object)i : bool.TryParse(value, out b) ? (object)b : value;
             }
             return props;

@@ -50,11 +50,6 @@ public class PhotonStream
         get { return m_writing; }
     }
 
-    public bool isReading
-    {
-        get { return !m_writing; }
-    }
-
     internal int Count
     {
         get { return m_values.Count; }
@@ -91,18 +86,9 @@ public class PhotonStream
     }
 }
 
+/// <summary>Passed with each OnPhotonSerializeView call and to an RPC method that asks for it.</summary>
 public struct PhotonMessageInfo
 {
-    public readonly PhotonPlayer sender;
-    public readonly PhotonView photonView;
-    public readonly double timestamp;
-
-    internal PhotonMessageInfo(PhotonPlayer sender, PhotonView view)
-    {
-        this.sender = sender;
-        photonView = view;
-        timestamp = Time.time;
-    }
 }
 
 public class PhotonView : Photon.MonoBehaviour

@@ -8,6 +8,10 @@ namespace UnityEngine.EventSystems {
         // The state object created by this input module
         protected readonly MouseState m_MouseState = new MouseState();
 
+        // The object that takes scroll events while a finger is down, and the finger's last position
+        protected GameObject m_oScrollHandler;
+        protected Vector3? m_oLastFingerPosition;
+
         protected TrackedInputModule()
             : base() {
             Debug.Log("TrackedInputModule start...");
