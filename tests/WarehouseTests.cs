@@ -137,8 +137,8 @@ namespace Tests
       Assert.True(Driver.Click("Title Z-A"));
       Until(() => Shown().Count == 21 && Shown()[0] == "Chairs", "sorted on the server");
       Assert.Equal(new[] { "Chairs", "Chair 22", "Chair 21" }, Shown().Take(3));
-      tab.LoadMoreResults();   // what the list asks for when scrolled to its end
-      Until(() => Shown().Count == 23, "second page appended");
+      // scrolled down to its end, the list asks for the next page
+      Until(() => Driver.Click("ScrollDownButton") && Shown().Count == 23, "second page appended");
       Assert.Equal(new[] { "Chair 02", "Chair 01" }, Shown().Skip(21));
 
       Assert.True(Driver.Click("Chairs"));

@@ -112,14 +112,6 @@ namespace UnityStandIn
                 bool standIn = t.Assembly == s_standIn;
                 foreach (FieldInfo f in t.GetFields(Flags))
                 {
-                    if (f.IsInitOnly || f.IsLiteral || !(standIn || IsSerialized(f)))
-                    {
-                        continue;
-                    }
-                    if (typeof(Delegate).IsAssignableFrom(f.FieldType))
-                    {
-                        continue;
-                    }
                     if (typeof(UnityEngine.Events.UnityEventBase).IsAssignableFrom(f.FieldType))
                     {
                         var fromEvent = (UnityEngine.Events.UnityEventBase)f.GetValue(from);
@@ -128,6 +120,10 @@ namespace UnityStandIn
                         {
                             toEvent.m_PersistentCalls.AddRange(fromEvent.m_PersistentCalls.Select(c => ((Object)Map(c.target, map, 0), c.method, c.argument)));
                         }
+                        continue;
+                    }
+                    if (f.IsInitOnly || f.IsLiteral || !(standIn || IsSerialized(f)) || typeof(Delegate).IsAssignableFrom(f.FieldType))
+                    {
                         continue;
                     }
                     f.SetValue(to, Map(f.GetValue(from), map, 0));

@@ -2,8 +2,9 @@
 // normalized values (0 bottom/left .. 1 top/right); scroll and drag events move it by the part
 // of the content hidden beyond the viewport. Content is not moved (no layout). With nothing wired,
 // viewport and content are the editor's default children ("Viewport" holding "Content"), made on
-// first use.
+// first use. onValueChanged is raised when a position changes.
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -18,8 +19,23 @@ namespace UnityEngine.UI
 
         Vector2 m_Normalized = new Vector2(0f, 1f);
 
+        public class ScrollRectEvent : UnityEvent<Vector2>
+        {
+        }
+
+        public ScrollRectEvent onValueChanged { get; } = new ScrollRectEvent();
+
         protected ScrollRect()
         {
+        }
+
+        void SetNormalized(Vector2 value)
+        {
+            if (value != m_Normalized)
+            {
+                m_Normalized = value;
+                onValueChanged.Invoke(value);
+            }
         }
 
         public RectTransform content
@@ -52,14 +68,14 @@ namespace UnityEngine.UI
         public float horizontalNormalizedPosition
         {
             get { return m_Normalized.x; }
-            set { m_Normalized.x = Mathf.Clamp01(value); }
+            set { SetNormalized(new Vector2(Mathf.Clamp01(value), m_Normalized.y)); }
         }
 
         /// <summary>0 bottom .. 1 top, clamped.</summary>
         public float verticalNormalizedPosition
         {
             get { return m_Normalized.y; }
-            set { m_Normalized.y = Mathf.Clamp01(value); }
+            set { SetNormalized(new Vector2(m_Normalized.x, Mathf.Clamp01(value))); }
         }
 
         /// <summary>Moves the position as if the content moved by offset pixels (content moved up shows more of the bottom).</summary>
