@@ -11,6 +11,8 @@ public static class Program
   {
     string scene = args.Length > 0 ? args[0] : "samples";
     Driver.Reset();
+    // --no-touch: a device without a touch screen (a desktop), which e.g. gets the room's mini-map.
+    Driver.TouchScreen = Array.IndexOf(args, "--no-touch") < 0;
     UnityEngine.Application.persistentDataPath = System.IO.Path.Combine(UnityEngine.Application.RootPath, ".data", scene);
     if (!Scenes.Build(scene))
     {

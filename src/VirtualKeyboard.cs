@@ -25,7 +25,7 @@ public class VirtualKeyboard : PanelBase {
     #endregion
 
     #region Members
-    protected InputFieldEx m_oInput;
+    protected PRIROVEXInputField m_oInput;
     protected BumpDistance m_oParentDialog;
 
     /// <summary>
@@ -43,7 +43,7 @@ public class VirtualKeyboard : PanelBase {
     #endregion
 
     #region Methods
-    public virtual Result Launch(InputFieldEx oInput) {
+    public virtual Result Launch(PRIROVEXInputField oInput) {
         Result oResult;
 
         try {
@@ -182,7 +182,7 @@ public class VirtualKeyboard : PanelBase {
         switch (oKey.m_nKeyType) {
         case VirtualKeyType.Key:
             // Character can be updated to whatever is stored in the oKey object. (DYNAMIC OR STATIC KEY);
-            this.m_oInput.ProcessVirtualKey(oKey);
+            this.m_oInput._ProcessVirtualKey(oKey);
             // Only character keys clear one-shot shift. Caps lock persists.
             this._ResetShiftKey();
             break;
@@ -191,7 +191,7 @@ public class VirtualKeyboard : PanelBase {
         case VirtualKeyType.Right:
         case VirtualKeyType.Tab:
         case VirtualKeyType.Enter:
-            this.m_oInput.ProcessVirtualKey(oKey);
+            this.m_oInput._ProcessVirtualKey(oKey);
             break;
         case VirtualKeyType.CapsLock:
             this.IsCapsLockPressed = !this.IsCapsLockPressed;

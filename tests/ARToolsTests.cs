@@ -280,5 +280,122 @@ namespace Tests
       Assert.NotNull(Object.FindObjectOfType<RotateModelTab>());
       Assert.Null(Object.FindObjectOfType<MoveModelTab>());
     }
+
+    /// <summary>A 1 m COLLADA cube (z up), made of twelve triangles.</summary>
+    const string CubeDae = @"<?xml version=""1.0""?>
+<COLLADA xmlns=""http://www.collada.org/2005/11/COLLADASchema"" version=""1.4.1"">
+ <asset><unit meter=""1""/><up_axis>Z_UP</up_axis></asset>
+ <library_effects><effect id=""fx""><profile_COMMON><technique sid=""c""><lambert>
+  <diffuse><color>1 1 1 1</color></diffuse></lambert></technique></profile_COMMON></effect></library_effects>
+ <library_materials><material id=""white""><instance_effect url=""#fx""/></material></library_materials>
+ <library_geometries><geometry id=""g""><mesh>
+  <source id=""p""><float_array id=""pa"" count=""24"">0 0 0 1 0 0 1 1 0 0 1 0 0 0 1 1 0 1 1 1 1 0 1 1</float_array>
+   <technique_common><accessor source=""#pa"" count=""8"" stride=""3""/></technique_common></source>
+  <vertices id=""v""><input semantic=""POSITION"" source=""#p""/></vertices>
+  <triangles count=""12"" material=""m""><input semantic=""VERTEX"" source=""#v"" offset=""0""/><p>0 2 1 0 3 2 4 5 6 4 6 7 0 1 5 0 5 4 1 2 6 1 6 5 2 3 7 2 7 6 3 0 4 3 4 7</p></triangles>
+ </mesh></geometry></library_geometries>
+ <library_visual_scenes><visual_scene id=""s""><node id=""n""><instance_geometry url=""#g""><bind_material><technique_common><instance_material symbol=""m"" target=""#white""/></technique_common></bind_material></instance_geometry></node></visual_scene></library_visual_scenes>
+ <scene><instance_visual_scene url=""#s""/></scene>
+</COLLADA>";
+
+    /// <summary>
+    /// The main app with a cube of triangles opened as a local file (My Models' folder button) and
+    /// placed with a tap: the room shows its tabs.
+    /// </summary>
+    static BrunoModelHolder StartWithACubePlaced(bool touchScreen = true)
+    {
+      MainAppTests.StartMainApp();
+      Driver.TouchScreen = touchScreen;
+      MainAppTests.DismissTips();
+      string file = System.IO.Path.Combine(Application.persistentDataPath, "cube.dae");
+      System.IO.File.WriteAllText(file, CubeDae);
+      LaunchURLManager.OnFile("Local", file);
+      MainAppTests.FramesUntil(() => Object.FindObjectOfType<PlaceModelPalette>() != null);
+      Driver.Frames(5);
+      Driver.Tap(640, 360);
+      MainAppTests.FramesUntil(() => StateManager.Instance().GetCurrentState() == SM_STATE.Explore
+        && MainWindowPanel.FindPanel<BrunoRoomTabs>() != null && MainWindowPanel.FindPanel<BrunoRoomTabs>().TabItems != null);
+      MainAppTests.DismissTips();
+      return RoomManager.Instance().GetFirstModelHolder();
+    }
+
+    /// <summary>The placed model's manipulation tabs, open on the given tab.</summary>
+    static T OpenModelTab<T>(BrunoModelHolder holder) where T : ITabItem
+    {
+      RoomManager.Instance().StartManipulation(holder);
+      Driver.Frames(10);
+      ManipulateTabs tabs = MainWindowPanel.FindPanel<ManipulateTabs>();
+      T tab = tabs.TabItems.OfType<T>().Single();
+      tabs.TabMenu.SelectTab(tab);
+      Driver.Frames(10);
+      return tab;
+    }
+
+    [Fact]
+    public void DimensionTabMeasuresBetweenTwoTapsOnTheModel()
+    {
+      BrunoModelHolder holder = StartWithACubePlaced();
+      OpenModelTab<DimensionTab>(holder);
+
+      // Two taps across the cube's front face, near its sides: the ends snap onto the side edges.
+      Vector3 front = holder.GetComponentInChildren<MeshFilter>().GetComponent<Renderer>().bounds.min;
+      Vector3 left = Camera.main.WorldToScreenPoint(front + new Vector3(0.3f, 0.5f, 0f));
+      Vector3 right = Camera.main.WorldToScreenPoint(front + new Vector3(0.7f, 0.5f, 0f));
+      Driver.Tap(left.x, left.y);
+      Driver.Frames(2);
+      Assert.True(MainAppTests.Shows("Tap to select second point"));
+      Driver.Tap(right.x, right.y);
+      Driver.Frames(2);
+      Assert.True(MainAppTests.Shows("1.000 m"));
+      Assert.True(MainAppTests.Shows("Tap to select first point"));
+    }
+
+    [Fact]
+    public void WalkTabMovesTheModelUnderAHeldFingerInImmersiveMode()
+    {
+      BrunoModelHolder holder = StartWithACubePlaced();
+      // Jump into the cube's room with a tap on it (as the room's jump tab does).
+      OpenModelTab<PlaceMeHereTab>(holder);
+      Vector3 screen = Camera.main.WorldToScreenPoint(holder.GetComponentInChildren<MeshFilter>().GetComponent<Renderer>().bounds.center);
+      Driver.Tap(screen.x, screen.y);
+      Driver.Frames(60);
+      Assert.Equal(RoomManager.RoomMode.ImmersiveMode, RoomManager.Instance().Mode);
+
+      // A finger held for a second walks the viewer forward (+z) at 3 mph: the model moves back.
+      OpenModelTab<WalkTab>(holder);
+      Vector3 before = holder.GetModelPosition();
+      Driver.Hold(640, 300);
+      Driver.Frames(29);
+      Driver.Release();
+      Vector3 after = holder.GetModelPosition();
+      Assert.InRange(before.z - after.z, 1.2f, 1.45f);
+      Assert.Equal(before.x, after.x, 3);
+    }
+
+    [Fact]
+    public void MiniMapTabShowsWithoutATouchScreenAndItsMarkerFollowsTheViewer()
+    {
+      BrunoModelHolder holder = StartWithACubePlaced(touchScreen: false);
+      BrunoRoomTabs room = MainWindowPanel.FindPanel<BrunoRoomTabs>();
+      MiniMapTab map = room.TabItems.OfType<MiniMapTab>().Single();
+      room.TabMenu.SelectTab(map);
+      Driver.Frames(10);
+      Assert.True(MainAppTests.Shows("1 m"));
+
+      // The viewer over the cube shows on the map; stepping right moves the marker across it.
+      Vector3 centre = holder.GetComponentInChildren<MeshFilter>().GetComponent<Renderer>().bounds.center;
+      Camera.main.transform.position = centre;
+      Driver.Frames(2);
+      Assert.True(map.UserPosition.gameObject.activeInHierarchy);
+      Vector2 before = map.UserPosition.anchoredPosition;
+      Camera.main.transform.position += Vector3.right * 0.25f;
+      Driver.Frames(2);
+      Assert.True(map.UserPosition.gameObject.activeInHierarchy);
+      Assert.NotEqual(before.x, map.UserPosition.anchoredPosition.x, 0);
+
+      // A touch screen gets no mini-map.
+      holder = StartWithACubePlaced();
+      Assert.Empty(MainWindowPanel.FindPanel<BrunoRoomTabs>().TabItems.OfType<MiniMapTab>());
+    }
   }
 }

@@ -610,5 +610,204 @@ namespace Tests
       Assert.True(Shows("Settings"));
       Assert.Single(PinnablePanelRoot.Instance().GetComponentsInChildren<MainWindowPanel>());
     }
+
+    [Fact]
+    public void TextFieldsTakeTheVirtualKeyboardsKeysUntilEnter()
+    {
+      StartMainApp();
+      var errors = new List<string>();
+      Application.LogCallback onLog = (message, stack, type) => { if (type == LogType.Exception) errors.Add(message); };
+      Application.logMessageReceived += onLog;
+      DismissTips();
+      Assert.True(Driver.Click("Connect"));
+      Assert.False(Shows("Shift"));
+      Assert.True(Driver.Click("UserNameInput"));
+      Assert.True(Shows("Shift"));
+      // Shift makes the next letter upper case only; the number pad is reached through "123".
+      foreach (string key in new[] { "Key_a", "Key_b", "Key_Shift", "Key_c", "Key_d", "NumbersButton", "Key_1", "Key_Enter" })
+      {
+        Assert.True(Driver.Click(key), key);
+      }
+      Assert.Equal("abCd1", UnityEngine.Object.FindObjectOfType<AccountTabItem>().UserNameInput.text);
+      Assert.False(Shows("Shift"));
+
+      // The Collaboration tab's name field shows with no live keyboard of its own (which would throw on start).
+      Assert.True(Driver.Click("Collaboration"));
+      Driver.Frames(3);
+      Application.logMessageReceived -= onLog;
+      Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void ADestructiveButtonWarnsOnTheFirstClickAndActsOnTheSecond()
+    {
+      StartMainApp();
+      DismissTips();
+      var button = new GameObject("WipeButton");
+      button.transform.SetParent(UnityEngine.Object.FindObjectOfType<MainWindowPanel>().transform, false);
+      button.AddComponent<Image>();
+      button.AddComponent<Button>();
+      var destructive = button.AddComponent<DestructiveButton>();
+      destructive.DestructiveMessage = "Wipe everything?";
+      destructive.DestructiveClick = new Button.ButtonClickedEvent();
+      int wiped = 0;
+      destructive.DestructiveClick.AddListener(() => wiped++);
+      Driver.Frames(2);
+
+      Assert.True(Driver.Click("WipeButton"));
+      Assert.Equal(0, wiped);
+      Assert.True(Shows("Wipe everything?"));
+      Assert.True(Driver.Click("WipeButton"));
+      Assert.Equal(1, wiped);
+      Assert.False(Shows("Wipe everything?"));
+    }
+      [Fact]
+    public void RegisterFromTheCollaborationTabAnchorsTheRoomAtAPickedWall()
+    {
+      // The room registration lives on in memory: a new run.
+      typeof(Singleton<RemoteRegistrationManager>).TypeInitializer.Invoke(null, null);
+      StartWithAModelPlaced();
+      Assert.True(Driver.Click("Collaboration"));
+      Driver.Frames(3);
+      // A wall 2 m ahead of the viewer.
+      GoogleARCore.Session.AddPlane(new Vector3(0f, 0f, 2f), 2f, 2f, 0f, 90f);
+      Assert.True(Driver.Click("Register"));
+      Driver.Frames(3);
+      Assert.NotNull(UnityEngine.Object.FindObjectOfType<RegisterPanel>());
+      Assert.True(Shows("Tap a wall to register the room"));
+
+      Driver.Tap(640, 360);
+      Driver.Frames(3);
+      Assert.Null(UnityEngine.Object.FindObjectOfType<RegisterPanel>());
+      RemoteRegistrationManager registration = Singleton<RemoteRegistrationManager>.Instance();
+      Assert.True(Vector3.Distance(new Vector3(0f, 0f, 2f), registration.MyRoom.origin) < 1e-3f);
+      Assert.True(Vector3.Distance(Vector3.forward, registration.MyRoom.normal) < 1e-3f);
+      // The camera's snapshot of the room goes with it.
+      Assert.NotEmpty(registration.JPEG);
+    }
+
+    /// <summary>A 2 m square floor (Collada, z up) among My Models.</summary>
+    const string FloorDae = @"<?xml version=""1.0""?>
+<COLLADA xmlns=""http://www.collada.org/2005/11/COLLADASchema"" version=""1.4.1"">
+ <asset><unit meter=""1""/><up_axis>Z_UP</up_axis></asset>
+ <library_effects><effect id=""fx""><profile_COMMON><technique sid=""c""><lambert>
+  <diffuse><color>1 0 0 1</color></diffuse></lambert></technique>
+  <extra><technique profile=""GOOGLEEARTH""><double_sided>1</double_sided></technique></extra></profile_COMMON></effect></library_effects>
+ <library_materials><material id=""red""><instance_effect url=""#fx""/></material></library_materials>
+ <library_geometries><geometry id=""g""><mesh>
+  <source id=""p""><float_array id=""pa"" count=""12"">0 0 0 2 0 0 2 2 0 0 2 0</float_array>
+   <technique_common><accessor source=""#pa"" count=""4"" stride=""3""/></technique_common></source>
+  <vertices id=""v""><input semantic=""POSITION"" source=""#p""/></vertices>
+  <triangles count=""2"" material=""m""><input semantic=""VERTEX"" source=""#v"" offset=""0""/><p>0 1 2 0 2 3</p></triangles>
+ </mesh></geometry></library_geometries>
+ <library_visual_scenes><visual_scene id=""s""><node id=""n"">
+  <matrix>1 0 0 0 0 1 0 0 0 0 1 0 0 0 0 1</matrix>
+  <instance_geometry url=""#g""><bind_material><technique_common><instance_material symbol=""m"" target=""#red""/></technique_common></bind_material></instance_geometry>
+ </node></visual_scene></library_visual_scenes>
+ <scene><instance_visual_scene url=""#s""/></scene>
+</COLLADA>";
+
+    [Fact]
+    public void ImmersiveModeJumpsToAPointAtEyeHeightAndReturnsToTheTabletop()
+    {
+      // The room registration lives on in memory: a new run.
+      typeof(Singleton<RemoteRegistrationManager>).TypeInitializer.Invoke(null, null);
+      string data = NewDataFolder();
+      Application.persistentDataPath = data;
+      var floor = new BrunoModelData("floor", "Floor", null, null, BrunoModelData.ModelFileType.DAE);
+      floor.InternalDataFile = Path.Combine(data, "floor.dae");
+      File.WriteAllText(floor.InternalDataFile, FloorDae);
+      floor.Origin = BrunoModelData.ModelSource.External;
+      PlatformUtils.CreateFolder(DownloadManager.GetModelDataFolder(floor));
+      DownloadManager.SaveModelData(floor);
+      StartMainApp(data);
+      DismissTips();
+      Assert.True(Driver.Click("Floor"));
+      FramesUntil(() => UnityEngine.Object.FindObjectOfType<PlaceModelPalette>() != null);
+      Driver.Frames(5);
+      Driver.Tap(640, 360);
+      FramesUntil(() => StateManager.Instance().GetCurrentState() == SM_STATE.Explore
+        && MainWindowPanel.FindPanel<BrunoRoomTabs>() != null && MainWindowPanel.FindPanel<BrunoRoomTabs>().TabItems != null);
+      DismissTips();
+      BrunoModelHolder holder = RoomManager.Instance().GetFirstModelHolder();
+      Vector3 tabletop = holder.GetModelPosition();
+      // The viewer stands up, looking down onto the floor model.
+      Camera.main.transform.position = new Vector3(0f, 1.6f, 0f);
+      Driver.Frames(2);
+
+      Assert.True(Driver.Click("MenuButton"));
+      Driver.Frames(5);
+      var tabs = (ManipulateTabs)MainWindowPanel.FindPanel<TabbedMenuTool>().Provider;
+      FramesUntil(() => tabs.TabItems != null);
+      tabs.TabMenu.SelectTab(tabs.TabItems.OfType<PlaceMeHereTab>().Single());
+      Driver.Frames(5);
+      DismissTips();
+      Vector3 point = holder.GetModelPosition() + new Vector3(1f, 0f, 1.5f);
+      Vector3 onScreen = Camera.main.WorldToScreenPoint(point);
+      Driver.Tap(onScreen.x, onScreen.y);
+      Driver.Frames(2);
+      FramesUntil(() => !holder.IsTransitioning());
+
+      Assert.Equal(RoomManager.RoomMode.ImmersiveMode, RoomManager.Instance().Mode);
+      Assert.Equal("1:1", holder.GetModelScaleText());
+      // The floor is now an eye height below the eyes, and the viewer stands on it.
+      Vector3 corner = holder.GetModelPosition();
+      Assert.Equal(1.6f - Singleton<RoomSettings>.Instance().GetEyeHeight(), corner.y, 3);
+      Assert.InRange(-corner.x, 0f, 2f);
+      Assert.InRange(-corner.z, 0f, 2f);
+
+      tabs.TabMenu.SelectTab(tabs.TabItems.OfType<TableTopTab>().Single());
+      Driver.Frames(2);
+      FramesUntil(() => !holder.IsTransitioning());
+      Assert.Equal(RoomManager.RoomMode.ExploreMode, RoomManager.Instance().Mode);
+      Assert.True(Vector3.Distance(tabletop, holder.GetModelPosition()) < 1e-3f);
+    }
+
+    static List<Touch> Touches()
+    {
+      return (List<Touch>)typeof(Input).GetField("s_touches", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+    }
+
+    /// <summary>Puts the fingers down, moves them to the given places and lifts them.</summary>
+    static void Gesture(Vector2[] from, Vector2[] to)
+    {
+      List<Touch> touches = Touches();
+      for (int i = 0; i < from.Length; i++) touches.Add(new Touch { fingerId = i, position = from[i], phase = TouchPhase.Began });
+      Driver.Frames(1);
+      for (int i = 0; i < to.Length; i++) touches[i] = new Touch { fingerId = i, position = to[i], phase = TouchPhase.Moved };
+      Driver.Frames(1);
+      touches.Clear();
+      Driver.Frames(2);
+    }
+
+    [Fact]
+    public void TouchGesturesScaleMoveAndTurnTheModelAndTheAnchorIsRestored()
+    {
+      StartWithAModelPlaced();
+      BrunoModelHolder holder = RoomManager.Instance().GetFirstModelHolder();
+      Vector3 placed = holder.GetModelPosition();
+      // The cube's centre stays put under the gestures that scale and turn.
+      Vector3 centre = placed + new Vector3(0.5f, 0.5f, 0.5f);
+
+      // Pinch out: the fingers twice as far apart double the model.
+      Gesture(new[] { new Vector2(500, 300), new Vector2(600, 300) }, new[] { new Vector2(450, 300), new Vector2(650, 300) });
+      Assert.Equal(2f, holder.GetModelScale(), 3);
+      Assert.True(Vector3.Distance(centre, holder.GetModelPosition() + new Vector3(1f, 1f, 1f)) < 1e-3f);
+
+      // Two fingers up a tenth of the screen width: the model rises 0.1 m.
+      Vector3 before = holder.GetModelPosition();
+      Gesture(new[] { new Vector2(500, 300), new Vector2(600, 300) }, new[] { new Vector2(500, 428), new Vector2(600, 428) });
+      Assert.True(Vector3.Distance(before + new Vector3(0f, 0.1f, 0f), holder.GetModelPosition()) < 1e-3f);
+
+      // One finger an eighth of the width to the right: a quarter turn.
+      Gesture(new[] { new Vector2(500, 300) }, new[] { new Vector2(660, 300) });
+      Assert.Equal(270f, holder.GetModelRotation().eulerAngles.y, 1);
+
+      // The anchor saved when the model was placed puts it back.
+      UnitySingleton<GameManager>.Instance().RestoreModelPosition(holder);
+      Assert.True(Vector3.Distance(placed, holder.GetModelPosition()) < 1e-3f);
+      Assert.Equal("1:1", holder.GetModelScaleText());
+      Assert.Equal(Quaternion.identity, holder.GetModelRotation());
+    }
   }
 }

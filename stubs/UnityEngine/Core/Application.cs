@@ -76,6 +76,11 @@ namespace UnityEngine
             Debug.Log("Application.OpenURL " + url);
         }
 
+        internal static void ForgetLogHandlers()
+        {
+            logMessageReceived = null;
+        }
+
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
             logMessageReceived?.Invoke(condition, stackTrace, type);

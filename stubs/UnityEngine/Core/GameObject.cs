@@ -130,6 +130,12 @@ namespace UnityEngine
                 }
             }
             Component c = CreateComponent(componentType);
+            // As on the engine, a mesh collider added beside a mesh filter takes its mesh.
+            MeshFilter filter = c is MeshCollider ? GetComponent<MeshFilter>() : null;
+            if (filter != null)
+            {
+                ((MeshCollider)c).sharedMesh = filter.sharedMesh;
+            }
             m_components.Add(c);
             if (activeInHierarchy)
             {

@@ -17,10 +17,8 @@ namespace UnityEngine
         {
             get { return true; }
         }
-        public static bool touchSupported
-        {
-            get { return true; }
-        }
+        /// <summary>The device has a touch screen; the host's --no-touch and the tests set it through Driver.TouchScreen.</summary>
+        public static bool touchSupported { get; internal set; } = true;
 
         public static bool anyKey
         {

@@ -2,7 +2,8 @@
 // load as TextAsset, images as Texture2D/Sprite, `<path>.prefab.json` as a prefab (see
 // UnityStandIn.Prefabs). With no file, a GameObject prefab carries the MonoBehaviour named like
 // the path's last part where one exists; a material takes the shader named in
-// `<path>.mat.json` ({ "shader": "Legacy Shaders/Transparent/Diffuse" }), else "Standard";
+// `<path>.mat.json` ({ "shader": "Legacy Shaders/Transparent/Diffuse" }), else "Standard", and
+// carries a render texture as its main texture where the file names one ("renderTexture": [w, h, depth]);
 // textures, sprites and clips with no file are blank.
 using System;
 using System.Collections.Generic;
@@ -88,8 +89,13 @@ namespace UnityEngine
             if (type == typeof(Material))
             {
                 string file = FindFile(path, new[] { ".mat.json" });
-                string shader = file == null ? null : (string)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file))["shader"];
-                return new Material(Shader.Find(shader ?? "Standard"));
+                Newtonsoft.Json.Linq.JObject json = file == null ? null : Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file));
+                var material = new Material(Shader.Find((string)json?["shader"] ?? "Standard"));
+                if (json?["renderTexture"] is Newtonsoft.Json.Linq.JArray size)
+                {
+                    material.mainTexture = new RenderTexture((int)size[0], (int)size[1], (int)size[2]);
+                }
+                return material;
             }
             if (type == typeof(AudioClip))
             {

@@ -21,8 +21,10 @@ namespace UnityStandIn
             Input.s_held.Clear();
             Input.EndFrame();
             Input.s_touches.Clear();
+            Input.touchSupported = true;
             PlayerPrefs.Forget();
             Application.QuitRequested = false;
+            Application.ForgetLogHandlers();
             GoogleARCore.Session.Forget();
             Tango.VideoOverlayProvider.Intrinsics = null;
             CameraFeed.Forget();
@@ -70,6 +72,36 @@ namespace UnityStandIn
             Input.s_down.Add(KeyCode.Mouse0);
             Frames(1);
             Input.s_touches[0] = new Touch { fingerId = 0, position = new Vector2(x, y), phase = TouchPhase.Ended, tapCount = 1 };
+            Frames(1);
+        }
+
+        /// <summary>The device has a touch screen (Input.touchSupported); true after Reset.</summary>
+        public static bool TouchScreen
+        {
+            get { return Input.touchSupported; }
+            set { Input.touchSupported = value; }
+        }
+
+        /// <summary>A finger (and the mouse) down at a screen point for one frame, and held there until Release.</summary>
+        public static void Hold(float x, float y)
+        {
+            Input.mousePosition = new Vector3(x, y, 0f);
+            Input.s_touches.Add(new Touch { fingerId = 0, position = new Vector2(x, y), phase = TouchPhase.Began, tapCount = 1 });
+            Input.s_down.Add(KeyCode.Mouse0);
+            Input.s_held.Add(KeyCode.Mouse0);
+            Frames(1);
+        }
+
+        /// <summary>The held finger (and mouse button) lifts, then a frame runs.</summary>
+        public static void Release()
+        {
+            Input.s_held.Remove(KeyCode.Mouse0);
+            for (int i = 0; i < Input.s_touches.Count; i++)
+            {
+                Touch t = Input.s_touches[i];
+                t.phase = TouchPhase.Ended;
+                Input.s_touches[i] = t;
+            }
             Frames(1);
         }
 
