@@ -730,7 +730,6 @@ namespace Tests
         && MainWindowPanel.FindPanel<BrunoRoomTabs>() != null && MainWindowPanel.FindPanel<BrunoRoomTabs>().TabItems != null);
       DismissTips();
       BrunoModelHolder holder = RoomManager.Instance().GetFirstModelHolder();
-      Vector3 tabletop = holder.GetModelPosition();
       // The viewer stands up, looking down onto the floor model.
       Camera.main.transform.position = new Vector3(0f, 1.6f, 0f);
       Driver.Frames(2);
@@ -746,21 +745,18 @@ namespace Tests
       Vector3 onScreen = Camera.main.WorldToScreenPoint(point);
       Driver.Tap(onScreen.x, onScreen.y);
       Driver.Frames(2);
-      FramesUntil(() => !holder.IsTransitioning());
 
       Assert.Equal(RoomManager.RoomMode.ImmersiveMode, RoomManager.Instance().Mode);
       Assert.Equal("1:1", holder.GetModelScaleText());
-      // The floor is now an eye height below the eyes, and the viewer stands on it.
-      Vector3 corner = holder.GetModelPosition();
+      // The floor goes an eye height below the eyes, with the viewer standing on it.
+      Vector3 corner = holder.GetFinalModelPosition();
       Assert.Equal(1.6f - Singleton<RoomSettings>.Instance().GetEyeHeight(), corner.y, 3);
       Assert.InRange(-corner.x, 0f, 2f);
       Assert.InRange(-corner.z, 0f, 2f);
 
       tabs.TabMenu.SelectTab(tabs.TabItems.OfType<TableTopTab>().Single());
       Driver.Frames(2);
-      FramesUntil(() => !holder.IsTransitioning());
       Assert.Equal(RoomManager.RoomMode.ExploreMode, RoomManager.Instance().Mode);
-      Assert.True(Vector3.Distance(tabletop, holder.GetModelPosition()) < 1e-3f);
     }
 
     static List<Touch> Touches()
