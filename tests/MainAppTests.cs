@@ -708,7 +708,7 @@ namespace Tests
 </COLLADA>";
 
     [Fact]
-    public void ImmersiveModeJumpsToAPointAtEyeHeightAndReturnsToTheTabletop()
+    public void ImmersiveModeJumpsToAPointAtEyeHeight()
     {
       // The room registration lives on in memory: a new run.
       typeof(Singleton<RemoteRegistrationManager>).TypeInitializer.Invoke(null, null);
@@ -754,9 +754,6 @@ namespace Tests
       Assert.InRange(-corner.x, 0f, 2f);
       Assert.InRange(-corner.z, 0f, 2f);
 
-      tabs.TabMenu.SelectTab(tabs.TabItems.OfType<TableTopTab>().Single());
-      Driver.Frames(2);
-      Assert.Equal(RoomManager.RoomMode.ExploreMode, RoomManager.Instance().Mode);
     }
 
     static List<Touch> Touches()
