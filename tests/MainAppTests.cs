@@ -708,6 +708,30 @@ namespace Tests
 </COLLADA>";
 
     [Fact]
+    public void MyModelsDeletesAModelFromItsDetailsPage()
+    {
+      string data = NewDataFolder();
+      Application.persistentDataPath = data;
+      var floor = new BrunoModelData("floor", "Floor", null, null, BrunoModelData.ModelFileType.DAE);
+      floor.InternalDataFile = Path.Combine(data, "floor.dae");
+      File.WriteAllText(floor.InternalDataFile, FloorDae);
+      floor.Origin = BrunoModelData.ModelSource.External;
+      PlatformUtils.CreateFolder(DownloadManager.GetModelDataFolder(floor));
+      DownloadManager.SaveModelData(floor);
+      StartMainApp(data);
+      DismissTips();
+      Assert.True(Driver.Click("Info"));
+      Assert.True(Driver.Click("Delete Model"));
+      Assert.True(Driver.Click("No"));
+      Assert.True(Directory.Exists(DownloadManager.GetModelDataFolder(floor)));
+      Assert.True(Driver.Click("Delete Model"));
+      Assert.True(Driver.Click("Yes"));
+      Driver.Frames(5);
+      Assert.False(Directory.Exists(DownloadManager.GetModelDataFolder(floor)));
+      Assert.Null(Driver.Find("Floor"));
+    }
+
+    [Fact]
     public void ImmersiveModeJumpsToAPointAtEyeHeight()
     {
       // The room registration lives on in memory: a new run.
