@@ -707,10 +707,9 @@ namespace Tests
  <scene><instance_visual_scene url=""#s""/></scene>
 </COLLADA>";
 
-    [Fact]
-    public void MyModelsDeletesAModelFromItsDetailsPage()
+    /// <summary>Puts the floor among My Models in the data folder.</summary>
+    static BrunoModelData SaveFloorModel(string data)
     {
-      string data = NewDataFolder();
       Application.persistentDataPath = data;
       var floor = new BrunoModelData("floor", "Floor", null, null, BrunoModelData.ModelFileType.DAE);
       floor.InternalDataFile = Path.Combine(data, "floor.dae");
@@ -718,6 +717,14 @@ namespace Tests
       floor.Origin = BrunoModelData.ModelSource.External;
       PlatformUtils.CreateFolder(DownloadManager.GetModelDataFolder(floor));
       DownloadManager.SaveModelData(floor);
+      return floor;
+    }
+
+    [Fact]
+    public void MyModelsDeletesAModelFromItsDetailsPage()
+    {
+      string data = NewDataFolder();
+      BrunoModelData floor = SaveFloorModel(data);
       StartMainApp(data);
       DismissTips();
       Assert.True(Driver.Click("Info"));
@@ -737,13 +744,7 @@ namespace Tests
       // The room registration lives on in memory: a new run.
       typeof(Singleton<RemoteRegistrationManager>).TypeInitializer.Invoke(null, null);
       string data = NewDataFolder();
-      Application.persistentDataPath = data;
-      var floor = new BrunoModelData("floor", "Floor", null, null, BrunoModelData.ModelFileType.DAE);
-      floor.InternalDataFile = Path.Combine(data, "floor.dae");
-      File.WriteAllText(floor.InternalDataFile, FloorDae);
-      floor.Origin = BrunoModelData.ModelSource.External;
-      PlatformUtils.CreateFolder(DownloadManager.GetModelDataFolder(floor));
-      DownloadManager.SaveModelData(floor);
+      BrunoModelData floor = SaveFloorModel(data);
       StartMainApp(data);
       DismissTips();
       Assert.True(Driver.Click("Floor"));
