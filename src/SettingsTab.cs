@@ -27,6 +27,7 @@ public class SettingsTab : TabItemBase
         {
             AnalyticsManager.RecordEvent("SettingsAutoSelect", val.ToString());
             RoomSettings.Instance().AutoSelectImmersiveOrTabletop = val;
+            RoomSettings.Instance().Save();
         }
         );
 

@@ -268,10 +268,9 @@ namespace Tests
       Assert.Equal(DimensionUtils.DisplayUnits.Feet, RoomSettings.Instance().DimensionUnits);
       Assert.Contains("\"DimensionUnits\":\"Feet\"", File.ReadAllText(Path.Combine(data, "settings.json")));
 
-      // Auto select is saved with the next save.
+      // Auto select, the last change, is saved too.
       Assert.True(Driver.Click("AutoSelectImmersiveOrTabletop"));
       Assert.False(RoomSettings.Instance().AutoSelectImmersiveOrTabletop);
-      RoomSettings.Instance().Save();
 
       // Changed in memory only: the restart reads the file back.
       RoomSettings.Instance().DimensionUnits = DimensionUtils.DisplayUnits.Meters;
@@ -281,6 +280,7 @@ namespace Tests
       Assert.False(RoomSettings.Instance().AutoSelectImmersiveOrTabletop);
       OpenSettings();
       Assert.Contains("LabelText \"Feet\"", Driver.Screen());
+      Assert.Contains("AutoSelectImmersiveOrTabletop [ ]", Driver.Screen());
     }
 
     /// <summary>The names the list shows, in their order.</summary>
