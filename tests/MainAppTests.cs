@@ -423,6 +423,37 @@ namespace Tests
     }
 
     [Fact]
+    public void ScaleHandlesOfAPoppedOutWindowScaleItWhenDragged()
+    {
+      StartMainApp();
+      Driver.TouchScreen = false;
+      DismissTips();
+      var window = OpenSettings().GetComponentInParent<MainWindowPanel>();
+      Assert.True(Driver.Click(Driver.PathOf(window.gameObject) + "/HeaderArea/TransformButton"));
+      Driver.Frames(2);
+      ScaleHandle[] handles = window.GetComponentsInChildren<ScaleHandle>();
+      Assert.Equal(4, handles.Length);
+
+      // The gaze on the top right handle highlights it; dragging it outwards grows the window.
+      ScaleHandle corner = handles.OrderBy(h => h.transform.position.x + h.transform.position.y).Last();
+      Camera.main.transform.LookAt(corner.transform.position);
+      Driver.Frames(1);
+      Assert.Same(corner.HighlightMaterial, corner.GetComponent<MeshRenderer>().sharedMaterial);
+      float scale = window.transform.localScale.x;
+      Driver.Hold(640, 360);
+      Touches()[0] = new Touch { fingerId = 0, position = new Vector2(660, 380), phase = TouchPhase.Moved };
+      Driver.Frames(1);
+      Driver.Release();
+      Assert.InRange(window.transform.localScale.x, scale * 1.2f, scale * 2f);
+
+      // A click with the gaze away from the handles ends the scaling.
+      Camera.main.transform.rotation = Quaternion.identity;
+      Driver.Tap(640, 360);
+      Driver.Frames(3);
+      Assert.Empty(window.GetComponentsInChildren<ScaleHandle>());
+    }
+
+    [Fact]
     public void PaletteIsPinnedWhereTheGazeMeetsASurface()
     {
       StartMainApp();
