@@ -16,6 +16,7 @@ public class GameManager : UnitySingleton<GameManager>
 
     private PanelManager _panels = new PanelManager();
     private IProgressPanel _downloadPanel;
+    private bool _isTracking = true;
 
     /// <summary>
     /// Subscribing before Start(SM_STATE.Start) lets the first enter event reach _OnEnterState.
@@ -28,6 +29,27 @@ public class GameManager : UnitySingleton<GameManager>
         StateManager.Instance().EnterStateEvent += _OnEnterState;
         StateManager.Instance().LeaveStateEvent += _OnLeaveState;
         StateManager.Instance().Start(SM_STATE.Start);
+    }
+
+    /// <summary>
+    /// Watches the AR device's tracking: a loss shows the tracking-lost panel; on its return a
+    /// placed model needs anchoring again (the panel asks, or re-anchors it in immersive mode).
+    /// </summary>
+    public void Update()
+    {
+        bool isTracking = GoogleARCore.Session.Status == GoogleARCore.SessionStatus.Tracking;
+        if (isTracking != _isTracking)
+        {
+            _isTracking = isTracking;
+            if (isTracking)
+            {
+                TrackingLostPanel.TrackingRestored(RoomManager.Instance().GetFirstModelHolder() != null);
+            }
+            else
+            {
+                TrackingLostPanel.Show();
+            }
+        }
     }
 
     /// <summary>

@@ -519,23 +519,16 @@ namespace Tests
     public void TrackingLostThenRestoredAsksToReanchorThePlacedModel()
     {
       StartWithAModelPlaced();
-      TrackingLostPanel.Show();
+      Driver.Command("tracking off", Console.Out);
       Driver.Frames(2);
-      Assert.True(TrackingLostPanel.IsVisible);
-      Assert.False(TrackingLostPanel.IsTrackingGood);
+      Assert.True(Shows("Tracking lost. Look around slowly to find your surroundings again."));
 
-      // A restore that needs no anchor just closes the panel.
-      TrackingLostPanel.TrackingRestored(false);
+      // Back on track, the placed model may have drifted: Yes places it again.
+      Driver.Command("tracking on", Console.Out);
       Driver.Frames(2);
-      Assert.False(TrackingLostPanel.IsVisible);
-
-      TrackingLostPanel.Show();
-      Driver.Frames(2);
-      TrackingLostPanel.TrackingRestored(true);
-      Driver.Frames(2);
-      Assert.True(TrackingLostPanel.IsPromptingReanchor);
       Assert.True(Driver.Click("Yes"));
       Driver.Frames(3);
+      Assert.False(TrackingLostPanel.IsVisible);
       Assert.Equal(SM_STATE.PlaceModel, StateManager.Instance().GetCurrentState());
       Assert.NotNull(UnityEngine.Object.FindObjectOfType<PlaceModelPalette>());
     }

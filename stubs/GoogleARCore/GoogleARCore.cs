@@ -1,7 +1,9 @@
 // Stand-in for the GoogleARCore 1.x SDK (no device here): Session.GetTrackables, TrackedPlane with
-// its centre pose, boundary polygon and tracking state, TrackableQueryFilter and TrackingState.
+// its centre pose, boundary polygon and tracking state, TrackableQueryFilter and TrackingState,
+// and the session's Status (SessionStatus: tracking, or tracking lost).
 // The planes come from the host or a test: Session.AddPlane puts one in, TrackedPlane.Update moves
-// or reshapes it and TrackedPlane.Stop ends its tracking, as the device's plane finding would.
+// or reshapes it and TrackedPlane.Stop ends its tracking, as the device's plane finding would; the
+// host's `tracking off|on` sets the Status.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -11,6 +13,12 @@ namespace GoogleARCore
     {
         Tracking,
         Stopped
+    }
+
+    public enum SessionStatus
+    {
+        Tracking,
+        LostTracking
     }
 
     public enum TrackableQueryFilter
@@ -65,6 +73,9 @@ namespace GoogleARCore
     {
         static readonly List<Trackable> s_Trackables = new List<Trackable>();
 
+        /// <summary>The device's tracking: LostTracking while it can't tell where it is (the host's input).</summary>
+        public static SessionStatus Status { get; internal set; }
+
         /// <summary>
         /// Fills the list with the session's trackables of type T. With New, only those first
         /// reported in this frame: a plane the host added is new in the first frame that asks.
@@ -117,10 +128,11 @@ namespace GoogleARCore
             return AddPlane(new Pose(center, rotation), corners);
         }
 
-        /// <summary>Forgets every trackable (the driver's reset).</summary>
+        /// <summary>Forgets every trackable and tracks again (the driver's reset).</summary>
         public static void Forget()
         {
             s_Trackables.Clear();
+            Status = SessionStatus.Tracking;
         }
     }
 }

@@ -312,11 +312,14 @@ namespace UnityStandIn
                     float[] p = arg.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
                     GoogleARCore.Session.AddPlane(new Vector3(p[0], p[1], p[2]), p[3], p[4], p.Length > 5 ? p[5] : 0f, p.Length > 6 ? p[6] : 0f);
                     return true;
+                case "tracking":
+                    GoogleARCore.Session.Status = arg == "off" ? GoogleARCore.SessionStatus.LostTracking : GoogleARCore.SessionStatus.Tracking;
+                    return true;
                 case "camframe":
                     CameraFeed.FrameFile = Path.GetFullPath(arg);
                     return true;
                 default:
-                    output.WriteLine("unknown command: " + parts[0] + " (frames N, run SECONDS, screen, objects [X], click X, type X TEXT, key K, tap X Y, plane X Y Z SIZEX SIZEZ [YAW [TILT]], camframe FILE, quit)");
+                    output.WriteLine("unknown command: " + parts[0] + " (frames N, run SECONDS, screen, objects [X], click X, type X TEXT, key K, tap X Y, plane X Y Z SIZEX SIZEZ [YAW [TILT]], tracking off|on, camframe FILE, quit)");
                     return true;
             }
         }
