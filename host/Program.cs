@@ -13,6 +13,8 @@ public static class Program
     Driver.Reset();
     // --no-touch: a device without a touch screen (a desktop), which e.g. gets the room's mini-map.
     Driver.TouchScreen = Array.IndexOf(args, "--no-touch") < 0;
+    // --vr: a VR build with no headset present, which waits for one (WaitingForVRPanel).
+    Driver.VRBuild = Array.IndexOf(args, "--vr") >= 0;
     UnityEngine.Application.persistentDataPath = System.IO.Path.Combine(UnityEngine.Application.RootPath, ".data", scene);
     if (!Scenes.Build(scene))
     {

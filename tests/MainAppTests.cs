@@ -34,8 +34,8 @@ namespace Tests
       _dataFolders.Clear();
     }
 
-    /// <summary>Builds the bruno scene over a fresh data folder and runs it until the start tabs are loaded.</summary>
-    internal static void StartMainApp(string dataFolder = null)
+    /// <summary>Builds the bruno scene (a VR build with no headset: vrBuild) over a fresh data folder and runs it until the start tabs are loaded.</summary>
+    internal static void StartMainApp(string dataFolder = null, bool vrBuild = false)
     {
       // The warehouse tab searches when shown: a closed port on this machine unless a test serves one.
       foreach (string url in new[] { "BRIMETO_WAREHOUSE_URL", "BRIMETO_WAREHOUSE_LOGIN_URL" })
@@ -43,6 +43,7 @@ namespace Tests
         Environment.SetEnvironmentVariable(url, Environment.GetEnvironmentVariable(url) ?? "https://127.0.0.1:1/");
       }
       Driver.Reset();
+      Driver.VRBuild = vrBuild;
       // The settings and the model lists' page and folder live in statics for the app's whole
       // run: a new run.
       typeof(Singleton<RoomSettings>).TypeInitializer.Invoke(null, null);
@@ -498,14 +499,12 @@ namespace Tests
     [Fact]
     public void WithoutAHeadsetTheAppWaitsThenGoesOnWithoutVR()
     {
-      StartMainApp();
-      DismissTips();
-      StateManager.Instance().Notify(SM_INPUT.VRNotPresent);
-      Driver.Frames(2);
+      StartMainApp(vrBuild: true);
       Assert.Equal(SM_STATE.WaitForVRDevice, StateManager.Instance().GetCurrentState());
       Assert.Null(MainWindowPanel.FindPanel<BrunoStartTabs>());
       Assert.True(Shows("Continue without VR"));
 
+      // Continue closes the panel, whose Cancel goes back to the start: the start tabs.
       Assert.True(Driver.Click("Continue without VR"));
       Driver.Frames(5);
       Assert.True(WaitingForVRPanel.ContinueWithoutVR);

@@ -22,6 +22,7 @@ namespace UnityStandIn
             Input.EndFrame();
             Input.s_touches.Clear();
             Input.touchSupported = true;
+            VRBuild = false;
             PlayerPrefs.Forget();
             Application.QuitRequested = false;
             Application.ForgetLogHandlers();
@@ -80,6 +81,13 @@ namespace UnityStandIn
         {
             get { return Input.touchSupported; }
             set { Input.touchSupported = value; }
+        }
+
+        /// <summary>A VR build (XRSettings.supportedDevices lists Windows MR) with no headset present; false after Reset.</summary>
+        public static bool VRBuild
+        {
+            get { return UnityEngine.XR.XRSettings.supportedDevices.Length > 0; }
+            set { UnityEngine.XR.XRSettings.supportedDevices = value ? new[] { "WindowsMR" } : new string[0]; }
         }
 
         /// <summary>A finger (and the mouse) down at a screen point for one frame, and held there until Release.</summary>
