@@ -24,6 +24,7 @@ public class SamplePanelDemo : PanelBase
         ModelHolder oHolder = oCenter.AddComponent<ModelHolder>();
         oHolder.SetModel(new ModelWrapper(GameObject.CreatePrimitive(PrimitiveType.Cube)));
         oHolder.SetModelScale(0.2f, false);
+        oHolder.SetModelPosition(UnitySingleton<UnifiedCamera>.Instance().GetCenterTransform().position + UnitySingleton<UnifiedCamera>.Instance().GetCenterTransform().forward.normalized * 1f, false);
         ModelSceneManager.Instance().AddModel(oCenter.name, oHolder);
         SampleMoveRotateScale oPanel = LoadPanel<SampleMoveRotateScale>("Panels/SampleMoveRotateScale");
         oPanel.Attach(oHolder);
