@@ -739,6 +739,25 @@ namespace Tests
     }
 
     [Fact]
+    public void TheInitialScaleTypedOnTheDetailsPageIsSavedAndUsedWhenTheModelOpens()
+    {
+      string data = NewDataFolder();
+      SaveFloorModel(data);
+      StartMainApp(data);
+      DismissTips();
+      Assert.True(Driver.Click("Info"));
+      Assert.True(Driver.Click("ScaleField"));
+      foreach (string key in new[] { "Key_5", "Key_0", "KeyDone" })
+      {
+        Assert.True(Driver.Click(key));
+      }
+      Assert.Equal("1:50", DownloadManager.LoadModelData("floor").InitialScaleText);
+      Assert.True(Driver.Click("Open"));
+      FramesUntil(() => UnityEngine.Object.FindObjectOfType<PlaceModelPalette>() != null);
+      Assert.Equal("1:50", RoomManager.Instance().GetFirstModelHolder().GetModelScaleText());
+    }
+
+    [Fact]
     public void ImmersiveModeJumpsToAPointAtEyeHeight()
     {
       // The room registration lives on in memory: a new run.
