@@ -64,7 +64,12 @@ public class GameManager : UnitySingleton<GameManager>
         switch (nNewState)
         {
             case SM_STATE.Start:
-                // Start only chooses the app's flow.
+                // Start chooses the app's flow; a cleared room (leaving the model or the session)
+                // gives up its models first.
+                if (nInput == SM_INPUT.RoomCleared)
+                {
+                    RoomManager.Instance().ClearRoom();
+                }
                 StateManager.Instance().NotifyDispatched(EmbeddedHelper.IsEmbedded ? SM_INPUT.StartEmbedded : SM_INPUT.StartBruno);
                 break;
 

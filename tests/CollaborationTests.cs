@@ -365,21 +365,28 @@ namespace Tests
       }
     }
 
+    /// <summary>The peer makes the private room ROOM-A (PIN 1234) sharing the corners as f1 from the store; gives the model's view.</summary>
+    static int AnnaSharesTheCornersInAPrivateRoom(ModelStore store, PhotonPeer anna)
+    {
+      var shared = new BrunoModelData("corners", "Corners", null, null, BrunoModelData.ModelFileType.PTS);
+      File.WriteAllText(Path.Combine(store.Data, "models", "f1.json"), shared.ToJSON().ToString());
+      File.WriteAllLines(Path.Combine(store.Data, "models", "f1.data"), Corners);
+      File.WriteAllBytes(Path.Combine(store.Data, "models", "f1.preview"), new byte[] { 1 });
+      anna.CreateRoom("ROOM-A", new RoomOptions { customRoomProperties = new Hashtable { { "RN", "Anna" }, { "RP", "1234" }, { "RS", 2 } }, customRoomPropertiesForLobby = new[] { "RN", "RP", "RS" } });
+      int view = anna.Instantiate("Collaboration/BrunoNetworkModelHolder", Vector3.zero, Quaternion.identity, true)[0];
+      anna.RaiseEvent(0, "f1;" + view, EventCaching.AddToRoomCache);
+      return view;
+    }
+
     [Fact]
     public void BrunoJoinsAPrivateRoomByPinAndGetsItsModel()
     {
       using (var store = new ModelStore())
       {
-        var shared = new BrunoModelData("corners", "Corners", null, null, BrunoModelData.ModelFileType.PTS);
-        File.WriteAllText(Path.Combine(store.Data, "models", "f1.json"), shared.ToJSON().ToString());
-        File.WriteAllLines(Path.Combine(store.Data, "models", "f1.data"), Corners);
-        File.WriteAllBytes(Path.Combine(store.Data, "models", "f1.preview"), new byte[] { 1 });
         MainAppTests.StartMainApp();
         MainAppTests.DismissTips();
         var anna = new PhotonPeer("anna");
-        anna.CreateRoom("ROOM-A", new RoomOptions { customRoomProperties = new Hashtable { { "RN", "Anna" }, { "RP", "1234" }, { "RS", 2 } }, customRoomPropertiesForLobby = new[] { "RN", "RP", "RS" } });
-        int view = anna.Instantiate("Collaboration/BrunoNetworkModelHolder", Vector3.zero, Quaternion.identity, true)[0];
-        anna.RaiseEvent(0, "f1;" + view, EventCaching.AddToRoomCache);
+        int view = AnnaSharesTheCornersInAPrivateRoom(store, anna);
         new PhotonPeer("bob").CreateRoom("ROOM-B", new RoomOptions { customRoomProperties = new Hashtable { { "RN", "Bob" }, { "RS", 0 } }, customRoomPropertiesForLobby = new[] { "RN", "RS" } });
 
         // Leaving the tab while not in a room shuts collaboration down; coming back starts it again.
@@ -406,6 +413,31 @@ namespace Tests
         BrunoModelHolder holder = RoomManager.Instance().GetFirstModelHolder();
         Assert.Equal("1:2", holder.GetModelScaleText());
         Assert.Equal(new Vector3(0.5f, 0f, 0f), RelativeToRoot(holder.GetModelPosition()));
+      }
+    }
+    [Fact]
+    public void LeavingARoomClearsItsModelAndJoiningAgainByPinLoadsItOnce()
+    {
+      using (var store = new ModelStore())
+      {
+        MainAppTests.StartMainApp();
+        MainAppTests.DismissTips();
+        AnnaSharesTheCornersInAPrivateRoom(store, new PhotonPeer("anna"));
+        for (int join = 0; join < 2; join++)
+        {
+          Driver.Click("Collaboration");
+          Driver.Frames(3);
+          Driver.Click("Join with PIN");
+          UnityEngine.Object.FindObjectOfType<CollaborationTab>().RoomPinInput.text = "1234";
+          Driver.Click("Join Room");
+          PlaceTheModel();
+          Assert.Equal(1, RoomManager.Instance().GetModelCount());
+          Driver.Click("Collaboration");
+          Driver.Click("Leave Room");
+          Driver.Click("Yes");
+          MainAppTests.FramesUntil(() => MainWindowPanel.FindPanel<BrunoStartTabs>()?.TabItems != null);
+          Assert.Equal(0, RoomManager.Instance().GetModelCount());
+        }
       }
     }
     [Fact]

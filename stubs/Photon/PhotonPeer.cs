@@ -138,6 +138,7 @@ namespace UnityStandIn
         ///   peer NAME event CODE [cached] TEXT
         ///   peer NAME set KEY=VALUE ...                the peer's player properties
         ///   peer NAME rpc VIEWID METHOD
+        ///   peer NAME instantiate PREFAB               a room object from Resources; prints its view ids
         ///   peer NAME show                             what the peer received
         /// </summary>
         public static void Command(string line, TextWriter output)
@@ -150,7 +151,7 @@ namespace UnityStandIn
             }
             if (w.Length < 2)
             {
-                output.WriteLine("usage: peer rooms | peer NAME create|join|leave|event|set|rpc|show ...");
+                output.WriteLine("usage: peer rooms | peer NAME create|join|leave|event|set|rpc|instantiate|show ...");
                 return;
             }
             PhotonPeer peer;
@@ -183,6 +184,13 @@ namespace UnityStandIn
                     if (w.Length > 3)
                     {
                         peer.RPC(int.Parse(w[2]), w[3]);
+                    }
+                    break;
+                case "instantiate":
+                    ok = w.Length > 2;
+                    if (ok)
+                    {
+                        output.WriteLine("views " + string.Join(" ", peer.Instantiate(w[2], Vector3.zero, Quaternion.identity, true)));
                     }
                     break;
                 case "show":
