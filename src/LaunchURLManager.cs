@@ -24,6 +24,9 @@ public static class LaunchURLManager
         string cached = DownloadManager.GetModelDataDownloadFile(md);
         PlatformUtils.CreateFolder(Path.GetDirectoryName(cached));
         File.Copy(filePath, cached, true);
+        // No preview comes with a file: an empty one stands in (a .skp renders its own into it),
+        // so the model can be shared like a downloaded one.
+        File.WriteAllBytes(DownloadManager.GetModelDataDownloadPreview(md), new byte[0]);
         if (md.DownloadFileType == BrunoModelData.ModelFileType.HoloZ)
         {
             // A .z that is no zip is the HoloZU model itself, with its layers in the folder named

@@ -365,6 +365,33 @@ namespace Tests
       }
     }
 
+    [Fact]
+    public void BrunoHostsAModelOpenedFromAFileAndAJoiningPeerGetsIt()
+    {
+      using (var store = new ModelStore())
+      {
+        MainAppTests.StartMainApp();
+        MainAppTests.DismissTips();
+        string file = Path.Combine(Application.persistentDataPath, "corners.pts");
+        File.WriteAllLines(file, Corners);
+        LaunchURLManager.OnFile("Local", file);
+        PlaceTheModel();
+        Driver.Click("Collaboration");
+        Driver.Frames(3);
+        Driver.Click("Public");
+        Driver.Click("Start Session");
+        Driver.Frames(2);
+        Driver.Click("No");
+        string room = PhotonServer.RoomNames().Single();
+        MainAppTests.FramesUntil(() => PhotonServer.CachedEvents(room).Length == 1);
+        var bob = new PhotonPeer("bob");
+        bob.JoinRoom(room);
+        Driver.Frames(2);
+        string fileId = ((string)bob.Events.Single(e => e.code == 0).content).Split(';')[0];
+        Assert.Equal(Corners, File.ReadAllLines(Path.Combine(store.Data, "models", fileId + ".data")));
+      }
+    }
+
     /// <summary>The peer makes the private room ROOM-A (PIN 1234) sharing the corners as f1 from the store; gives the model's view.</summary>
     static int AnnaSharesTheCornersInAPrivateRoom(ModelStore store, PhotonPeer anna)
     {
