@@ -126,7 +126,7 @@ public class BrunoServer : UnitySingleton<BrunoServer>, HTTPServerDelegate
 					}
 					ret.Add("modelpos", Vector3ToString(mh.GetModelPosition()));
 					ret.Add("modelrot", QuaternionToString(mh.GetModelRotation()));
-					ret.Add("modelscale", new JValue(mh.GetModelScale()));
+					ret.Add("modelscale", mh.GetModelScaleText());
 					var model = mh.GetModel();
 					try
 					{

@@ -227,6 +227,29 @@ namespace Tests
       rrm.LeaveRoom();
     }
 
+    [Fact]
+    public void ARecallByThePresenterKeepsTheRoomsModelScale()
+    {
+      typeof(Singleton<RemoteRegistrationManager>).TypeInitializer.Invoke(null, null);
+      MainAppTests.StartMainApp();
+      MainAppTests.DismissTips();
+      // Pushed at the initial scale 1:2, then opened and placed.
+      PushModel("lan-half", "LanHalf", "pts", Encoding.ASCII.GetBytes("8\n0 0 0\n0 0 1\n0 1 0\n0 1 1\n1 0 0\n1 0 1\n1 1 0\n1 1 1\n"));
+      FramesUntil(() => Driver.Click("LanHalf"));
+      FramesUntil(() => UnityEngine.Object.FindObjectOfType<PlaceModelPalette>() != null);
+      Driver.Frames(5);
+      Driver.Tap(640, 360);
+
+      // In one process the presenter is this device's own server (127.0.0.1): once it is a
+      // participant, it lets the room roam, then recalls it to its own model pose.
+      SendUdp(HTTPServer.Instance().ServicePort, Gaze("SVR-PRESENTER", BrunoServer.Instance().ServerId, "lan-half"));
+      FramesUntil(() => Singleton<RemoteRegistrationManager>.Instance().GetNumRoomParticipants() == 1);
+      Await<JObject>(done => BrunoServer.Instance().PutRoomRoam("127.0.0.1", true, done));
+      Await<JObject>(done => BrunoServer.Instance().PutRoomRoam("127.0.0.1", false, done));
+      FramesUntil(() => MainAppTests.Shows("You have been recalled to the presenter"));
+      Assert.Equal("1:2", RoomManager.Instance().GetFirstModelHolder().GetModelScaleText());
+    }
+
     // ---- the LAN room's pose maths ----
 
     [Fact]
