@@ -248,6 +248,7 @@ namespace Tests
       Await<JObject>(done => BrunoServer.Instance().PutRoomRoam("127.0.0.1", false, done));
       FramesUntil(() => MainAppTests.Shows("You have been recalled to the presenter"));
       Assert.Equal("1:2", RoomManager.Instance().GetFirstModelHolder().GetModelScaleText());
+      Singleton<RemoteRegistrationManager>.Instance().RemoveRoomParticipant("SVR-PRESENTER");
     }
 
     // ---- the LAN room's pose maths ----
