@@ -337,10 +337,11 @@ namespace Tests
       BrunoModelHolder holder = StartWithACubePlaced();
       OpenModelTab<DimensionTab>(holder);
 
-      // Two taps across the cube's front face, near its sides: the ends snap onto the side edges.
+      // Two taps on the cube's front face, the second on its bottom right corner, where the
+      // line's end and its length label then lie under the finger: the ends snap onto the corners.
       Vector3 front = holder.GetComponentInChildren<MeshFilter>().GetComponent<Renderer>().bounds.min;
-      Vector3 left = Camera.main.WorldToScreenPoint(front + new Vector3(0.3f, 0.5f, 0f));
-      Vector3 right = Camera.main.WorldToScreenPoint(front + new Vector3(0.7f, 0.5f, 0f));
+      Vector3 left = Camera.main.WorldToScreenPoint(front + new Vector3(0.1f, 0.1f, 0f));
+      Vector3 right = Camera.main.WorldToScreenPoint(front + new Vector3(0.999f, 0.001f, 0f));
       Driver.Tap(left.x, left.y);
       Driver.Frames(2);
       Assert.True(MainAppTests.Shows("Tap to select second point"));
@@ -348,6 +349,12 @@ namespace Tests
       Driver.Frames(2);
       Assert.True(MainAppTests.Shows("1.000 m"));
       Assert.True(MainAppTests.Shows("Tap to select first point"));
+
+      // A third tap starts a new line.
+      Driver.Tap(left.x, left.y);
+      Driver.Frames(2);
+      Assert.True(MainAppTests.Shows("Tap to select second point"));
+      Assert.Equal(2, Object.FindObjectsOfType<DimensionItem>().Length);
     }
 
     [Fact]
