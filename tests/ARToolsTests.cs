@@ -299,16 +299,34 @@ namespace Tests
 </COLLADA>";
 
     /// <summary>
-    /// The main app with a cube of triangles opened as a local file (My Models' folder button) and
-    /// placed with a tap: the room shows its tabs.
+    /// Two 6 m square floors 0.2 m thick, 3 m apart, as one BSQ mesh (millimetres, z up).
     /// </summary>
-    static BrunoModelHolder StartWithACubePlaced(bool touchScreen = true)
+    static byte[] StoreysBsq()
+    {
+      var points = new List<float>();
+      var corners = new List<ushort>();
+      foreach (float floor in new[] { 0f, 3000f })
+      {
+        int first = points.Count / 3;
+        foreach (float z in new[] { floor, floor + 200f }) foreach (float y in new[] { 0f, 6000f }) foreach (float x in new[] { 0f, 6000f }) points.AddRange(new[] { x, y, z });
+        foreach (int i in new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 }) corners.Add((ushort)(first + i));
+      }
+      return ModelLoaderTests.Bsq(
+        ("GEOM", ModelLoaderTests.Body(b => { b.Write(0u); ModelLoaderTests.Floats(b, points.ToArray()); ModelLoaderTests.Floats(b, new float[points.Count]); b.Write((uint)corners.Count); corners.ForEach(b.Write); })),
+        ("TRAF", ModelLoaderTests.Body(b => { b.Write(0u); foreach (float f in new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 }) b.Write(f); })));
+    }
+
+    /// <summary>
+    /// The main app with a model (a cube of triangles unless given) opened as a local file (My
+    /// Models' folder button) and placed with a tap: the room shows its tabs.
+    /// </summary>
+    static BrunoModelHolder StartWithACubePlaced(bool touchScreen = true, string name = "cube.dae", byte[] model = null)
     {
       MainAppTests.StartMainApp();
       Driver.TouchScreen = touchScreen;
       MainAppTests.DismissTips();
-      string file = System.IO.Path.Combine(Application.persistentDataPath, "cube.dae");
-      System.IO.File.WriteAllText(file, CubeDae);
+      string file = System.IO.Path.Combine(Application.persistentDataPath, name);
+      System.IO.File.WriteAllBytes(file, model ?? System.Text.Encoding.UTF8.GetBytes(CubeDae));
       LaunchURLManager.OnFile("Local", file);
       MainAppTests.FramesUntil(() => Object.FindObjectOfType<PlaceModelPalette>() != null);
       Driver.Frames(5);
@@ -377,6 +395,42 @@ namespace Tests
       Vector3 after = holder.GetModelPosition();
       Assert.InRange(before.z - after.z, 1.2f, 1.45f);
       Assert.Equal(before.x, after.x, 3);
+    }
+
+    [Fact]
+    public void WalkTabsSettingsTakeEffectAndItsElevatorLiftsTheViewerAStorey()
+    {
+      BrunoModelHolder holder = StartWithACubePlaced(name: "storeys.bsq", model: StoreysBsq());
+      // Jump onto the ground floor with a tap on its front edge.
+      OpenModelTab<PlaceMeHereTab>(holder);
+      Vector3 edge = Camera.main.WorldToScreenPoint(holder.GetComponentInChildren<MeshFilter>().GetComponent<Renderer>().bounds.min + new Vector3(0.5f, 0.1f, 0f));
+      Driver.Tap(edge.x, edge.y);
+      Driver.Frames(60);
+      OpenModelTab<WalkTab>(holder);
+      Assert.True(Driver.Click("Walk"));
+
+      // Without gravity and at 6 mph, a finger held for a second walks the viewer 2.7 m onto the floor.
+      Assert.True(Driver.Click("Walk settings"));
+      Assert.True(Driver.Click("Gravity"));
+      Assert.True(Driver.Click("Collision"));
+      Assert.False(RoomSettings.Instance().ImmersiveWalkGravity || RoomSettings.Instance().ImmersiveWalkCollision);
+      foreach (string key in new[] { "SpeedInputField", "Key_Bk", "Key_6", "KeyDone" })
+      {
+        Assert.True(Driver.Click(key), key);
+      }
+      Vector3 before = holder.GetModelPosition();
+      Driver.Hold(640, 300);
+      Driver.Frames(29);
+      Driver.Release();
+      Assert.InRange(before.z - holder.GetModelPosition().z, 2.5f, 2.9f);
+
+      // Up a floor: the model goes down under the viewer, whose eyes are then an eye height over
+      // the upper floor (3.2 m over the model's base); there is no floor above that.
+      Assert.True(Driver.Click("Up a floor"));
+      Driver.Frames(70);
+      Assert.Equal(-RoomSettings.Instance().GetEyeHeight() - 3.2f, holder.GetModelPosition().y, 2);
+      Assert.True(Driver.Click("Up a floor"));
+      Assert.True(MainAppTests.Shows("No floor found"));
     }
 
     [Fact]

@@ -49,7 +49,7 @@ namespace Tests
         }
 
         // --- BSQ: "BSQ1", then blocks of tag, length, payload (see BsqReaderTests)
-        static byte[] Bsq(params (string tag, byte[] body)[] blocks)
+        internal static byte[] Bsq(params (string tag, byte[] body)[] blocks)
         {
             var ms = new MemoryStream();
             var w = new BinaryWriter(ms);
@@ -63,14 +63,14 @@ namespace Tests
             return ms.ToArray();
         }
 
-        static byte[] Body(Action<BinaryWriter> write)
+        internal static byte[] Body(Action<BinaryWriter> write)
         {
             var ms = new MemoryStream();
             write(new BinaryWriter(ms));
             return ms.ToArray();
         }
 
-        static void Floats(BinaryWriter w, params float[] v)
+        internal static void Floats(BinaryWriter w, params float[] v)
         {
             w.Write((uint)v.Length);
             foreach (float f in v) w.Write(f);
