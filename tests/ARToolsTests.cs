@@ -458,5 +458,15 @@ namespace Tests
       holder = StartWithACubePlaced();
       Assert.Empty(MainWindowPanel.FindPanel<BrunoRoomTabs>().TabItems.OfType<MiniMapTab>());
     }
+
+    [Fact]
+    public void MiniMapRulerShowsABsqModelsHeight()
+    {
+      // The BSQ model's root is turned from z up: its floors are 3.2 m high, 6 m across.
+      StartWithACubePlaced(false, "storeys.bsq", StoreysBsq());
+      Assert.True(Driver.Click("Mini-map"));
+      Driver.Frames(10);
+      Assert.Equal("3 m", Object.FindObjectOfType<MiniMapTab>().HiElevText.text);
+    }
   }
 }
