@@ -106,8 +106,10 @@ public static class PositioningUtils
         }
     }
     /// <summary>
-    /// Builds the QR-to-world transform as world-from-camera times a Y flip times camera-from-QR,
-    /// then flips Z on the QR side; the order matters because matrix products are not commutative.
+    /// Builds the QR-to-world transform as world-from-camera times a Y flip times camera-from-QR;
+    /// the order matters because matrix products are not commutative. The Y flip is the one change
+    /// of handedness (the QR code's frame to Unity's left-handed world), so the result holds a
+    /// mirror.
     /// </summary>
     public static void getTransformQRToUW (Matrix4x4 cTqr)
     {
@@ -120,15 +122,6 @@ public static class PositioningUtils
         cUcAdj.SetColumn(2, new Vector4(0, 0, 1, 0));
         cUcAdj.SetColumn(3, new Vector4(0, 0, 0, 1));
         transformQRToUW = uTc * cUcAdj * cTqr ;
-        Matrix4x4 unityFrameAdj = Matrix4x4.zero;
-        unityFrameAdj.m00 = 1.0f;
-        unityFrameAdj.m11 = 1.0f;
-        // Right-multiplying by a Z flip changes the handedness of the marker frame so QR-space
-        // points map into Unity's left-handed world.
-        unityFrameAdj.m22 = -1.0f;
-        unityFrameAdj.m33 = 1.0f;
-       
-        transformQRToUW = transformQRToUW * unityFrameAdj;
     }
     /// <summary>
     /// Only meaningful after getTransformQRToUW has run; before that the static matrix is all zeros

@@ -23,7 +23,7 @@ public  class QRSamplePanelDemo : PanelBase
             {
                 HotSpotPanelDemo _hotSpotPanel = PanelBase.LoadPanel<HotSpotPanelDemo>("Panels/HotSpotPanel");
                 _hotSpotPanel.ShowPanel(this, true);
-                _hotSpotPanel.SetAxes(oDlg.m_position, oDlg.m_rotation);
+                _hotSpotPanel.SetAxes(oDlg.m_position, oDlg.m_rotation, oDlg.m_scale);
             },
             null);
 

@@ -177,16 +177,17 @@ namespace Tests
       Camera.main.transform.position = new Vector3(0.6f, 0.9f, 0.4f);
       Camera.main.transform.rotation = Quaternion.Euler(75f, 10f, 0f);
 
-      // A 50 cm code on the floor. Its text gives, in a room frame of its own, the centres of the
-      // bottom-left, top-left and top-right finder patterns and of the alignment pattern (module
-      // centres 3.5 and N - 3.5, and N - 6.5 for the alignment pattern of version 6: N = 41).
+      // A 50 cm code on the floor. Its text gives, in a room frame of its own (x east, y north, z
+      // up, the floor 1.2 m up), the centres of the bottom-left, top-left and top-right finder
+      // patterns and of the alignment pattern (module centres 3.5 and N - 3.5, and N - 6.5 for the
+      // alignment pattern of version 6: N = 41).
       Vector3 topLeft = new Vector3(0.4f, 0f, 0.85f);
       const float size = 0.5f;
       const int n = 41;
       float module = size / n;
       Vector2[] centres = { new Vector2(3.5f, n - 3.5f), new Vector2(3.5f, 3.5f), new Vector2(n - 3.5f, 3.5f), new Vector2(n - 6.5f, n - 6.5f) };
       Vector3[] world = centres.Select(c => topLeft + new Vector3(c.x * module, 0f, -c.y * module)).ToArray();
-      Vector3[] room = world.Select(w => new Vector3(w.x + 9.65f, w.z + 19.2f, 0f)).ToArray();
+      Vector3[] room = world.Select(w => new Vector3(w.x + 9.65f, w.z + 19.2f, 1.2f)).ToArray();
       string text = string.Join(":", room.Select(r => string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F4},{1:F4},{2:F4}", r.x, r.y, r.z)));
       int modules;
       CameraFeed.FrameFile = QrCodeFrame(text, topLeft, size, out modules);
@@ -200,10 +201,11 @@ namespace Tests
       HotSpotPanelDemo hotSpot = Object.FindObjectOfType<HotSpotPanelDemo>();
       Assert.NotNull(hotSpot);
       Transform axes = hotSpot.m_oAxes.transform;
-      // The room frame placed in the world puts each room point where the camera saw it.
+      // The room frame placed in the world (a mirror: its handedness is not the world's) puts each
+      // room point where the camera saw it.
       for (int i = 0; i < 4; i++)
       {
-        Vector3 placed = axes.rotation * room[i] + axes.position;
+        Vector3 placed = axes.localToWorldMatrix.MultiplyPoint(room[i]);
         Assert.True(Vector3.Distance(placed, world[i]) < 0.01f, "point " + i + ": " + placed + " for " + world[i]);
       }
       Assert.Null(Object.FindObjectOfType<QRPositionReader>());
