@@ -283,6 +283,18 @@ namespace Tests
       Assert.Null(Object.FindObjectOfType<MoveModelTab>());
     }
 
+    [Fact]
+    public void RotateTabTurnsTheModelByATypedAngleOnATouchScreen()
+    {
+      BrunoModelHolder holder = ManipulateTheModel<TransformTab>();
+      Assert.True(Driver.Click("Rotate"));
+      foreach (string key in new[] { "ZRotation/ManualInput", "Key_9", "Key_0", "KeyDone" })
+      {
+        Assert.True(Driver.Click(key), key);
+      }
+      Assert.Equal(90f, Quaternion.Angle(Quaternion.identity, holder.GetModelRotation()), 1);
+    }
+
     /// <summary>A 1 m COLLADA cube (z up), made of twelve triangles.</summary>
     const string CubeDae = @"<?xml version=""1.0""?>
 <COLLADA xmlns=""http://www.collada.org/2005/11/COLLADASchema"" version=""1.4.1"">

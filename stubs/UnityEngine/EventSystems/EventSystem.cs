@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.EventSystems.EventSystem (no Unity here): the current event system, the
-// selected object, raycasts over every enabled raycaster, and the frame tick that lets the active
-// input module on the same object process its input.
+// selected object, raycasts over every enabled raycaster (and the object the driver's last click
+// pressed), and the frame tick that lets the active input module on the same object process its
+// input.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -100,13 +101,25 @@ namespace UnityEngine.EventSystems
         }
 
         /// <summary>
-        /// Clears the list, asks every enabled raycaster to append its hits, then orders them by
+        /// What the driver's last click pressed, and where the pointer was then: the stand-in lays
+        /// out no UI, so no ray finds it, yet the finger is over it until the pointer moves.
+        /// </summary>
+        internal static GameObject s_Pressed;
+        internal static Vector2 s_PressedAt;
+
+        /// <summary>
+        /// Clears the list (but for the object the last click pressed, while the pointer stays put),
+        /// asks every enabled raycaster to append its hits, then orders them by
         /// distance (nearest first; a stable order, so a raycaster's own order is kept among equal
         /// distances), a higher draw depth first among equal distances.
         /// </summary>
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
             raycastResults.Clear();
+            if (s_Pressed != null && s_Pressed.activeInHierarchy && eventData.position == s_PressedAt)
+            {
+                raycastResults.Add(new RaycastResult { gameObject = s_Pressed, screenPosition = eventData.position, worldPosition = s_Pressed.transform.position });
+            }
             foreach (BaseRaycaster raycaster in BaseRaycaster.Active.ToArray())
             {
                 if (raycaster == null || !raycaster.IsActive())

@@ -29,6 +29,7 @@ namespace UnityStandIn
             Tango.VideoOverlayProvider.Intrinsics = null;
             CameraFeed.Forget();
             PhotonServer.Forget();
+            EventSystem.s_Pressed = null;
         }
 
         public static void Frames(int count)
@@ -67,6 +68,7 @@ namespace UnityStandIn
         /// <summary>A finger (and the mouse) down at a screen point for one frame, then up.</summary>
         public static void Tap(float x, float y)
         {
+            EventSystem.s_Pressed = null;
             Input.mousePosition = new Vector3(x, y, 0f);
             Input.s_touches.Add(new Touch { fingerId = 0, position = new Vector2(x, y), phase = TouchPhase.Began, tapCount = 1 });
             Input.s_down.Add(KeyCode.Mouse0);
@@ -85,6 +87,7 @@ namespace UnityStandIn
         /// <summary>A finger (and the mouse) down at a screen point for one frame, and held there until Release.</summary>
         public static void Hold(float x, float y)
         {
+            EventSystem.s_Pressed = null;
             Input.mousePosition = new Vector3(x, y, 0f);
             Input.s_touches.Add(new Touch { fingerId = 0, position = new Vector2(x, y), phase = TouchPhase.Began, tapCount = 1 });
             Input.s_down.Add(KeyCode.Mouse0);
@@ -137,6 +140,9 @@ namespace UnityStandIn
             {
                 return false;
             }
+            // The finger that pressed it stays over it, as on a touch screen, until the pointer moves.
+            EventSystem.s_Pressed = go;
+            EventSystem.s_PressedAt = Input.mousePosition;
             var pointer = new PointerEventData(EventSystem.current);
             ExecuteEvents.ExecuteHierarchy(go, pointer, ExecuteEvents.pointerDownHandler);
             ExecuteEvents.ExecuteHierarchy(go, pointer, ExecuteEvents.pointerUpHandler);
