@@ -177,16 +177,17 @@ namespace Tests
       Camera.main.transform.position = new Vector3(0.6f, 0.9f, 0.4f);
       Camera.main.transform.rotation = Quaternion.Euler(75f, 10f, 0f);
 
-      // A 50 cm code on the floor. Its text gives, in a room frame of its own, the centres of the
-      // bottom-left, top-left and top-right finder patterns and of the alignment pattern (module
-      // centres 3.5 and N - 3.5, and N - 6.5 for the alignment pattern of version 6: N = 41).
+      // A 50 cm code on the floor. Its text gives, in a room frame of its own (x east, y north, z
+      // up, the floor 1.2 m up), the centres of the bottom-left, top-left and top-right finder
+      // patterns and of the alignment pattern (module centres 3.5 and N - 3.5, and N - 6.5 for the
+      // alignment pattern of version 6: N = 41).
       Vector3 topLeft = new Vector3(0.4f, 0f, 0.85f);
       const float size = 0.5f;
       const int n = 41;
       float module = size / n;
       Vector2[] centres = { new Vector2(3.5f, n - 3.5f), new Vector2(3.5f, 3.5f), new Vector2(n - 3.5f, 3.5f), new Vector2(n - 6.5f, n - 6.5f) };
       Vector3[] world = centres.Select(c => topLeft + new Vector3(c.x * module, 0f, -c.y * module)).ToArray();
-      Vector3[] room = world.Select(w => new Vector3(w.x + 9.65f, w.z + 19.2f, 0f)).ToArray();
+      Vector3[] room = world.Select(w => new Vector3(w.x + 9.65f, w.z + 19.2f, 1.2f)).ToArray();
       string text = string.Join(":", room.Select(r => string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F4},{1:F4},{2:F4}", r.x, r.y, r.z)));
       int modules;
       CameraFeed.FrameFile = QrCodeFrame(text, topLeft, size, out modules);
@@ -200,10 +201,11 @@ namespace Tests
       HotSpotPanelDemo hotSpot = Object.FindObjectOfType<HotSpotPanelDemo>();
       Assert.NotNull(hotSpot);
       Transform axes = hotSpot.m_oAxes.transform;
-      // The room frame placed in the world puts each room point where the camera saw it.
+      // The room frame placed in the world (a mirror: its handedness is not the world's) puts each
+      // room point where the camera saw it.
       for (int i = 0; i < 4; i++)
       {
-        Vector3 placed = axes.rotation * room[i] + axes.position;
+        Vector3 placed = axes.localToWorldMatrix.MultiplyPoint(room[i]);
         Assert.True(Vector3.Distance(placed, world[i]) < 0.01f, "point " + i + ": " + placed + " for " + world[i]);
       }
       Assert.Null(Object.FindObjectOfType<QRPositionReader>());
@@ -281,6 +283,18 @@ namespace Tests
       Assert.Null(Object.FindObjectOfType<MoveModelTab>());
     }
 
+    [Fact]
+    public void RotateTabTurnsTheModelByATypedAngleOnATouchScreen()
+    {
+      BrunoModelHolder holder = ManipulateTheModel<TransformTab>();
+      Assert.True(Driver.Click("Rotate"));
+      foreach (string key in new[] { "ZRotation/ManualInput", "Key_9", "Key_0", "KeyDone" })
+      {
+        Assert.True(Driver.Click(key), key);
+      }
+      Assert.Equal(90f, Quaternion.Angle(Quaternion.identity, holder.GetModelRotation()), 1);
+    }
+
     /// <summary>A 1 m COLLADA cube (z up), made of twelve triangles.</summary>
     const string CubeDae = @"<?xml version=""1.0""?>
 <COLLADA xmlns=""http://www.collada.org/2005/11/COLLADASchema"" version=""1.4.1"">
@@ -299,16 +313,34 @@ namespace Tests
 </COLLADA>";
 
     /// <summary>
-    /// The main app with a cube of triangles opened as a local file (My Models' folder button) and
-    /// placed with a tap: the room shows its tabs.
+    /// Two 6 m square floors 0.2 m thick, 3 m apart, as one BSQ mesh (millimetres, z up).
     /// </summary>
-    static BrunoModelHolder StartWithACubePlaced(bool touchScreen = true)
+    static byte[] StoreysBsq()
+    {
+      var points = new List<float>();
+      var corners = new List<ushort>();
+      foreach (float floor in new[] { 0f, 3000f })
+      {
+        int first = points.Count / 3;
+        foreach (float z in new[] { floor, floor + 200f }) foreach (float y in new[] { 0f, 6000f }) foreach (float x in new[] { 0f, 6000f }) points.AddRange(new[] { x, y, z });
+        foreach (int i in new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 }) corners.Add((ushort)(first + i));
+      }
+      return ModelLoaderTests.Bsq(
+        ("GEOM", ModelLoaderTests.Body(b => { b.Write(0u); ModelLoaderTests.Floats(b, points.ToArray()); ModelLoaderTests.Floats(b, new float[points.Count]); b.Write((uint)corners.Count); corners.ForEach(b.Write); })),
+        ("TRAF", ModelLoaderTests.Body(b => { b.Write(0u); foreach (float f in new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 }) b.Write(f); })));
+    }
+
+    /// <summary>
+    /// The main app with a model (a cube of triangles unless given) opened as a local file (My
+    /// Models' folder button) and placed with a tap: the room shows its tabs.
+    /// </summary>
+    static BrunoModelHolder StartWithACubePlaced(bool touchScreen = true, string name = "cube.dae", byte[] model = null)
     {
       MainAppTests.StartMainApp();
       Driver.TouchScreen = touchScreen;
       MainAppTests.DismissTips();
-      string file = System.IO.Path.Combine(Application.persistentDataPath, "cube.dae");
-      System.IO.File.WriteAllText(file, CubeDae);
+      string file = System.IO.Path.Combine(Application.persistentDataPath, name);
+      System.IO.File.WriteAllBytes(file, model ?? System.Text.Encoding.UTF8.GetBytes(CubeDae));
       LaunchURLManager.OnFile("Local", file);
       MainAppTests.FramesUntil(() => Object.FindObjectOfType<PlaceModelPalette>() != null);
       Driver.Frames(5);
@@ -337,10 +369,11 @@ namespace Tests
       BrunoModelHolder holder = StartWithACubePlaced();
       OpenModelTab<DimensionTab>(holder);
 
-      // Two taps across the cube's front face, near its sides: the ends snap onto the side edges.
+      // Two taps on the cube's front face, the second on its bottom right corner, where the
+      // line's end and its length label then lie under the finger: the ends snap onto the corners.
       Vector3 front = holder.GetComponentInChildren<MeshFilter>().GetComponent<Renderer>().bounds.min;
-      Vector3 left = Camera.main.WorldToScreenPoint(front + new Vector3(0.3f, 0.5f, 0f));
-      Vector3 right = Camera.main.WorldToScreenPoint(front + new Vector3(0.7f, 0.5f, 0f));
+      Vector3 left = Camera.main.WorldToScreenPoint(front + new Vector3(0.1f, 0.1f, 0f));
+      Vector3 right = Camera.main.WorldToScreenPoint(front + new Vector3(0.999f, 0.001f, 0f));
       Driver.Tap(left.x, left.y);
       Driver.Frames(2);
       Assert.True(MainAppTests.Shows("Tap to select second point"));
@@ -348,6 +381,12 @@ namespace Tests
       Driver.Frames(2);
       Assert.True(MainAppTests.Shows("1.000 m"));
       Assert.True(MainAppTests.Shows("Tap to select first point"));
+
+      // A third tap starts a new line.
+      Driver.Tap(left.x, left.y);
+      Driver.Frames(2);
+      Assert.True(MainAppTests.Shows("Tap to select second point"));
+      Assert.Equal(2, Object.FindObjectsOfType<DimensionItem>().Length);
     }
 
     [Fact]
@@ -370,6 +409,42 @@ namespace Tests
       Vector3 after = holder.GetModelPosition();
       Assert.InRange(before.z - after.z, 1.2f, 1.45f);
       Assert.Equal(before.x, after.x, 3);
+    }
+
+    [Fact]
+    public void WalkTabsSettingsTakeEffectAndItsElevatorLiftsTheViewerAStorey()
+    {
+      BrunoModelHolder holder = StartWithACubePlaced(name: "storeys.bsq", model: StoreysBsq());
+      // Jump onto the ground floor with a tap on its front edge.
+      OpenModelTab<PlaceMeHereTab>(holder);
+      Vector3 edge = Camera.main.WorldToScreenPoint(holder.GetComponentInChildren<MeshFilter>().GetComponent<Renderer>().bounds.min + new Vector3(0.5f, 0.1f, 0f));
+      Driver.Tap(edge.x, edge.y);
+      Driver.Frames(60);
+      OpenModelTab<WalkTab>(holder);
+      Assert.True(Driver.Click("Walk"));
+
+      // Without gravity and at 6 mph, a finger held for a second walks the viewer 2.7 m onto the floor.
+      Assert.True(Driver.Click("Walk settings"));
+      Assert.True(Driver.Click("Gravity"));
+      Assert.True(Driver.Click("Collision"));
+      Assert.False(RoomSettings.Instance().ImmersiveWalkGravity || RoomSettings.Instance().ImmersiveWalkCollision);
+      foreach (string key in new[] { "SpeedInputField", "Key_Bk", "Key_6", "KeyDone" })
+      {
+        Assert.True(Driver.Click(key), key);
+      }
+      Vector3 before = holder.GetModelPosition();
+      Driver.Hold(640, 300);
+      Driver.Frames(29);
+      Driver.Release();
+      Assert.InRange(before.z - holder.GetModelPosition().z, 2.5f, 2.9f);
+
+      // Up a floor: the model goes down under the viewer, whose eyes are then an eye height over
+      // the upper floor (3.2 m over the model's base); there is no floor above that.
+      Assert.True(Driver.Click("Up a floor"));
+      Driver.Frames(70);
+      Assert.Equal(-RoomSettings.Instance().GetEyeHeight() - 3.2f, holder.GetModelPosition().y, 2);
+      Assert.True(Driver.Click("Up a floor"));
+      Assert.True(MainAppTests.Shows("No floor found"));
     }
 
     [Fact]
@@ -396,6 +471,16 @@ namespace Tests
       // A touch screen gets no mini-map.
       holder = StartWithACubePlaced();
       Assert.Empty(MainWindowPanel.FindPanel<BrunoRoomTabs>().TabItems.OfType<MiniMapTab>());
+    }
+
+    [Fact]
+    public void MiniMapRulerShowsABsqModelsHeight()
+    {
+      // The BSQ model's root is turned from z up: its floors are 3.2 m high, 6 m across.
+      StartWithACubePlaced(false, "storeys.bsq", StoreysBsq());
+      Assert.True(Driver.Click("Mini-map"));
+      Driver.Frames(10);
+      Assert.Equal("3 m", Object.FindObjectOfType<MiniMapTab>().HiElevText.text);
     }
   }
 }
