@@ -983,6 +983,7 @@ public class SKPEntityBehavior : MonoBehaviour
 
                 // Commit changes in mesh data to make visible changes
                 GetComponent<MeshFilter>().sharedMesh = newMesh;
+                GetComponent<MeshCollider>().sharedMesh = newMesh;
 
                 // Rebuilds the submeshes from the shifted, remapped nodes. The siblings are
                 // destroyed only after that, since their trees were read until now.
