@@ -34,10 +34,9 @@ namespace Tests
 
         static string CopyHouse()
         {
-            string dir = NewDir();
-            foreach (var name in new[] { "house.skp", "brick.png", "wood.ppm" })
-                File.Copy(DataFile(name), Path.Combine(dir, name));
-            return Path.Combine(dir, "house.skp");
+            string file = Path.Combine(NewDir(), "house.skp");
+            File.Copy(DataFile("house.skp"), file);
+            return file;
         }
 
         static void Start()
@@ -209,6 +208,47 @@ namespace Tests
                 Assert.All(ys.Take(2), y => Assert.Equal(farY, y, 3));
                 Assert.All(ys.Skip(2), y => Assert.NotEqual(farY, y, 3));
             }
+        }
+
+        // The house (alone in a new folder) opened with My Models' Open file in the main app: copied
+        // into the download cache and loaded, ready to be placed.
+        static void OpenTheHouseFromAFile()
+        {
+            MainAppTests.StartMainApp();
+            MainAppTests.DismissTips();
+            LaunchURLManager.OnFile("Local", CopyHouse());
+            MainAppTests.FramesUntil(() => UnityEngine.Object.FindObjectOfType<PlaceModelPalette>() != null);
+        }
+
+        [Fact]
+        public void TexturedHouseOpensFromAFile()
+        {
+            OpenTheHouseFromAFile();
+            Driver.Frames(3); // textures arriving from the task pool
+            var materials = GameObject.Find("ModelRoot").GetComponentsInChildren<MeshRenderer>().SelectMany(r => r.sharedMaterials);
+            Assert.Contains(materials, Brick);
+            Assert.Contains(materials, m => Wood(m) && m.mainTexture.width == 2);
+        }
+
+        [Fact]
+        public void EveryPieceOfTheMergedHouseAnswersATap()
+        {
+            OpenTheHouseFromAFile();
+            Driver.Command("plane 0 -1 2 4 4", TextWriter.Null);
+            Driver.Frames(10);
+            Driver.Tap(640, 600);
+            MainAppTests.FramesUntil(() => StateManager.Instance().GetCurrentState() == SM_STATE.Explore
+                && MainWindowPanel.FindPanel<BrunoRoomTabs>() != null);
+            MainAppTests.DismissTips();
+
+            // seen from 8 m in front, a tap on the wall (the floor is the first piece merged)
+            Bounds house = GameObject.Find("ModelRoot").GetComponentInChildren<MeshRenderer>().bounds;
+            Camera.main.transform.position = house.center + new Vector3(0f, 0f, -8f);
+            Driver.Frames(2);
+            Vector3 wall = Camera.main.WorldToScreenPoint(new Vector3(house.min.x + 1f, house.min.y + 0.5f, house.max.z));
+            Driver.Tap(wall.x, wall.y);
+            Driver.Frames(10);
+            Assert.NotNull(MainWindowPanel.FindPanel<ManipulateTabs>());
         }
 
         [Fact]

@@ -12,14 +12,16 @@
  *
  * Model file: one statement per line, words separated by blanks, "double quotes" around a word
  * with blanks, '#' starts a comment. Lengths are in inches (the library's unit), Z is up.
- * Layers and materials must be declared before they are used; definitions may come later.
+ * Layers, textures and materials must be declared before they are used; definitions may come later.
  *
  *   units inches|feet|mm|cm|m                 display unit reported by SUModelGetUnits
  *   axes X Y Z                                origin of the model axes
  *   camera eye X Y Z target X Y Z up X Y Z [fov DEG] [ortho HEIGHT]        default camera
  *   layer NAME [hidden]                       "Layer0" always exists and comes first
- *   material NAME [color R G B [A]] [opacity 0..1] [texture FILE [colorize]]
- *                                             FILE (PNG, or PPM P6) is relative to the model file
+ *   texture NAME                              the texture file NAME (PNG, or PPM P6) held in the
+ *     BASE64                                  model, as base64 lines (as `base64 FILE` writes them)
+ *   end
+ *   material NAME [color R G B [A]] [opacity 0..1] [texture NAME [colorize]]
  *   scene NAME [camera keys as above] [nocamera] [noanimation] [hide LAYER]...
  *                                             activating it shows every layer but the hidden ones
  *   face [material M] [back M] [layer L] [hidden]
@@ -72,7 +74,7 @@ typedef struct { double x, y, z; } Pt;
 typedef struct { int kind; int id; int64_t pid; } Head;
 
 typedef struct Layer { Head h; char *name; bool visible; } Layer;
-typedef struct Texture { Head h; char *file_name; char *path; uint32_t width, height; bool alpha; } Texture;
+typedef struct Texture { Head h; char *file_name; uint8_t *data; long size; uint32_t width, height; bool alpha; } Texture;
 typedef struct Material {
     Head h; char *name; uint8_t rgba[4]; int type; bool use_opacity; double opacity; Texture *tex;
 } Material;
@@ -106,6 +108,7 @@ typedef struct Model {
     Head h; int units; Entities root; Camera cam; Axes axes; Scene *active;
     Layer **layers; int nlayers;
     Material **mats; int nmats;
+    Texture **texs; int ntexs;
     CompDef **defs; int ndefs;    /* component definitions */
     CompDef **gdefs; int ngdefs;  /* group definitions */
     Scene **scenes; int nscenes;
@@ -291,17 +294,20 @@ static bool triangulate(Model *m, Face *f)
 
 /* ---------- texture files ---------- */
 
-static uint8_t *read_file(const char *path, long *size)
+/* decodes base64 text in place; returns the byte count or -1 */
+static long base64_decode(char *s, long n)
 {
-    FILE *fp = fopen(path, "rb");
-    if (!fp) return NULL;
-    fseek(fp, 0, SEEK_END);
-    *size = ftell(fp);
-    fseek(fp, 0, SEEK_SET);
-    uint8_t *b = malloc(*size + 1);
-    if (fread(b, 1, *size, fp) != (size_t)*size) { free(b); b = NULL; }
-    fclose(fp);
-    return b;
+    static const char digits[] = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+/";
+    uint32_t acc = 0;
+    long k = 0;
+    int bits = 0;
+    for (long i = 0; i < n && s[i] != '='; i++) {
+        const char *p = strchr(digits, s[i]);
+        if (!p) return -1;
+        acc = acc << 6 | (uint32_t)(p - digits);
+        if ((bits += 6) >= 8) s[k++] = (char)(acc >> (bits -= 8));
+    }
+    return k;
 }
 
 /* reads a PPM (P6) header; returns the offset of the pixels or -1 */
@@ -322,25 +328,20 @@ static long ppm_header(const uint8_t *b, long size, uint32_t *w, uint32_t *h)
 
 static bool texture_info(Texture *t)
 {
-    long size;
-    uint8_t *b = read_file(t->path, &size);
-    if (!b) return false;
-    bool ok = true;
-    if (size >= 26 && memcmp(b, "\x89PNG\r\n\x1a\n", 8) == 0) {
+    const uint8_t *b = t->data;
+    if (t->size >= 26 && memcmp(b, "\x89PNG\r\n\x1a\n", 8) == 0) {
         t->width = (uint32_t)b[16] << 24 | b[17] << 16 | b[18] << 8 | b[19];
         t->height = (uint32_t)b[20] << 24 | b[21] << 16 | b[22] << 8 | b[23];
         t->alpha = b[25] == 4 || b[25] == 6;
-    } else if (ppm_header(b, size, &t->width, &t->height) < 0) {
-        ok = false;
+        return true;
     }
-    free(b);
-    return ok;
+    return ppm_header(b, t->size, &t->width, &t->height) >= 0;
 }
 
 /* ---------- model file reader ---------- */
 
 typedef struct {
-    Model *m; const char *file; char *dir; int line; char *words[64]; int nw; bool failed;
+    Model *m; const char *file; int line; char *words[64]; int nw; bool failed;
 } Reader;
 
 static void fail(Reader *r, const char *msg, const char *what)
@@ -396,6 +397,13 @@ static Material *find_material(Reader *r, const char *name)
     return NULL;
 }
 
+static Texture *find_texture(Reader *r, const char *name)
+{
+    for (int i = 0; i < r->m->ntexs; i++) if (!strcmp(r->m->texs[i]->file_name, name)) return r->m->texs[i];
+    fail(r, "unknown texture", name);
+    return NULL;
+}
+
 static Layer *new_layer(Model *m, const char *name, bool visible)
 {
     Layer *l = mnew(m, sizeof(Layer));
@@ -444,9 +452,10 @@ static void elem_words(Reader *r, Elem *e, Material **back, char **name, int i)
 
 /* what an open block collects */
 typedef struct {
-    int kind; /* K_MODEL (top level), K_COMPDEF, K_GROUP, K_INSTANCE, K_FACE */
-    Entities *ents; Face *face; double *m; Pt t, s; double rot;
+    int kind; /* K_MODEL (top level), K_COMPDEF, K_GROUP, K_INSTANCE, K_FACE, K_TEXTURE */
+    Entities *ents; Face *face; Texture *tex; double *m; Pt t, s; double rot;
     Pt *pts; double *st; int n, cap;
+    char *text; long len; /* a texture's base64 text */
 } Block;
 
 static void add_point(Block *b, Pt p, double s, double t)
@@ -480,9 +489,16 @@ static void close_block(Reader *r, Block *b)
         b->m[4] = -s * b->s.y; b->m[5] = c * b->s.y;
         b->m[10] = b->s.z;
         b->m[12] = b->t.x; b->m[13] = b->t.y; b->m[14] = b->t.z;
+    } else if (b->kind == K_TEXTURE) {
+        Texture *t = b->tex;
+        t->size = base64_decode(b->text, b->len);
+        t->data = mnew(m, t->size > 0 ? t->size : 0);
+        if (t->size > 0) memcpy(t->data, b->text, t->size);
+        if (t->size < 0 || !texture_info(t)) fail(r, "can't read texture (base64 of a PNG or PPM P6)", t->file_name);
     }
     free(b->pts);
     free(b->st);
+    free(b->text);
 }
 
 static void init_elem(Model *m, Head *h, Elem *e, int kind)
@@ -513,6 +529,15 @@ static void read_line(Reader *r, Block *stack, int *depth)
             (*depth)--;
         } else {
             fail(r, "expected v, hole or end, not", k);
+        }
+        return;
+    }
+    if (b->kind == K_TEXTURE && strcmp(k, "end")) {
+        for (int i = 0; i < r->nw; i++) {
+            long n = strlen(r->words[i]);
+            b->text = realloc(b->text, b->len + n + 1);
+            memcpy(b->text + b->len, r->words[i], n);
+            b->len += n;
         }
         return;
     }
@@ -578,6 +603,13 @@ static void read_line(Reader *r, Block *stack, int *depth)
         PUSH(m, m->defs, m->ndefs, d);
         nb->kind = K_COMPDEF; nb->ents = &d->ents;
         (*depth)++;
+    } else if (!strcmp(k, "texture")) {
+        Texture *t = mnew(m, sizeof(Texture));
+        init_head(m, &t->h, K_TEXTURE);
+        t->file_name = mstr(m, word(r, 1));
+        PUSH(m, m->texs, m->ntexs, t);
+        nb->kind = K_TEXTURE; nb->tex = t;
+        (*depth)++;
     } else if (!strcmp(k, "units")) {
         static const char *names[] = { "inches", "feet", "mm", "cm", "m" };
         const char *w = word(r, 1);
@@ -609,13 +641,7 @@ static void read_line(Reader *r, Block *stack, int *depth)
                 mt->opacity = num(r, ++i);
                 mt->use_opacity = true;
             } else if (!strcmp(w, "texture")) {
-                Texture *t = mnew(m, sizeof(Texture));
-                init_head(m, &t->h, K_TEXTURE);
-                t->file_name = mstr(m, word(r, ++i));
-                t->path = t->file_name[0] == '/' ? t->file_name : mnew(m, strlen(r->dir) + strlen(t->file_name) + 1);
-                if (t->path != t->file_name) { strcpy(t->path, r->dir); strcat(t->path, t->file_name); }
-                if (!texture_info(t)) fail(r, "can't read texture (PNG or PPM P6)", t->path);
-                mt->tex = t;
+                mt->tex = find_texture(r, word(r, ++i));
                 mt->type = MAT_TEXTURED;
             } else if (!strcmp(w, "colorize")) {
                 mt->type = MAT_COLORIZED_TEXTURE;
@@ -651,9 +677,6 @@ static int read_model(Model *m, const char *path)
     FILE *fp = fopen(path, "r");
     if (!fp) return R_FILE;
     Reader r = { .m = m, .file = path };
-    const char *slash = strrchr(path, '/');
-    r.dir = mnew(m, strlen(path) + 2);
-    if (slash) memcpy(r.dir, path, slash - path + 1);
     Block stack[64];
     int depth = 0;
     memset(stack, 0, sizeof stack);
@@ -678,7 +701,7 @@ static int read_model(Model *m, const char *path)
         m->scenes[i]->cam = m->cam;
         m->scenes[i]->cam.h = h;
     }
-    while (depth > 0) { free(stack[depth].pts); free(stack[depth].st); depth--; }
+    while (depth > 0) { free(stack[depth].pts); free(stack[depth].st); free(stack[depth].text); depth--; }
     return r.failed ? R_PARSE : R_OK;
 }
 
@@ -1091,13 +1114,9 @@ EXPORT int SUTextureWriteToFile(Texture *t, const char *path)
 {
     CHECK(t, K_TEXTURE);
     if (!path) return R_NULL_INPUT;
-    long size;
-    uint8_t *b = read_file(t->path, &size);
-    if (!b) return R_FILE;
     FILE *fp = fopen(path, "wb");
-    bool ok = fp && fwrite(b, 1, size, fp) == (size_t)size;
+    bool ok = fp && fwrite(t->data, 1, t->size, fp) == (size_t)t->size;
     if (fp && fclose(fp) != 0) ok = false;
-    free(b);
     return ok ? R_OK : R_FILE;
 }
 
@@ -1127,18 +1146,15 @@ EXPORT int SUTextureGetImageRep(Texture *t, ImageRep **rep)
     CHECK(t, K_TEXTURE);
     if (!rep || !*rep) return R_NULL_OUTPUT;
     CHECK(*rep, K_IMAGEREP);
-    long size;
-    uint8_t *b = read_file(t->path, &size);
-    if (!b) return R_FILE;
+    const uint8_t *b = t->data;
     uint32_t w, h;
-    long off = ppm_header(b, size, &w, &h);
-    if (off < 0 || off + 3L * w * h > size) { free(b); return R_NO_DATA; }
+    long off = ppm_header(b, t->size, &w, &h);
+    if (off < 0 || off + 3L * w * h > t->size) return R_NO_DATA;
     ImageRep *r = *rep;
     free(r->data);
     r->data = malloc(3 * (size_t)w * h);
     memcpy(r->data, b + off, 3 * (size_t)w * h);
     r->width = w; r->height = h; r->bpp = 24; r->pad = 0;
-    free(b);
     return R_OK;
 }
 
