@@ -46,6 +46,15 @@ public static partial class RaycastUtils
 			{
 				continue;
 			}
+			// A plain mesh collider is cast again along the original ray, for the same reason.
+			if (!priroVexRaycastHit.simpleMeshCollider && array2[i].collider is MeshCollider)
+			{
+				if (!array2[i].collider.Raycast(oRay, out array2[i], maxDist))
+				{
+					continue;
+				}
+				priroVexRaycastHit = new PRIROVEXRaycastHit(array2[i]);
+			}
 			if (priroVexRaycastHit.transform.gameObject.layer == nModelLayer)
 			{
 				if (!result.HasValue || priroVexRaycastHit.distance < result.Value.distance)

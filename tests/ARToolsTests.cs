@@ -337,10 +337,10 @@ namespace Tests
       BrunoModelHolder holder = StartWithACubePlaced();
       OpenModelTab<DimensionTab>(holder);
 
-      // Two taps across the cube's front face, near its sides: the ends snap onto the side edges.
+      // Two taps on the cube's front face, 2 cm from its bottom corners: the ends snap onto them.
       Vector3 front = holder.GetComponentInChildren<MeshFilter>().GetComponent<Renderer>().bounds.min;
-      Vector3 left = Camera.main.WorldToScreenPoint(front + new Vector3(0.3f, 0.5f, 0f));
-      Vector3 right = Camera.main.WorldToScreenPoint(front + new Vector3(0.7f, 0.5f, 0f));
+      Vector3 left = Camera.main.WorldToScreenPoint(front + new Vector3(0.02f, 0.02f, 0f));
+      Vector3 right = Camera.main.WorldToScreenPoint(front + new Vector3(0.98f, 0.02f, 0f));
       Driver.Tap(left.x, left.y);
       Driver.Frames(2);
       Assert.True(MainAppTests.Shows("Tap to select second point"));
@@ -350,16 +350,27 @@ namespace Tests
       Assert.True(MainAppTests.Shows("Tap to select first point"));
     }
 
+    /// <summary>
+    /// Jumps onto the placed cube's top with a tap on it (as the room's jump tab does), the viewer
+    /// standing up above it.
+    /// </summary>
+    static void JumpOntoTheCube(BrunoModelHolder holder)
+    {
+      OpenModelTab<PlaceMeHereTab>(holder);
+      Camera.main.transform.position = new Vector3(0f, 1.6f, 0f);
+      Driver.Frames(2);
+      Bounds cube = holder.GetComponentInChildren<MeshFilter>().GetComponent<Renderer>().bounds;
+      Vector3 screen = Camera.main.WorldToScreenPoint(new Vector3(cube.center.x, cube.max.y, cube.center.z));
+      Driver.Tap(screen.x, screen.y);
+      Driver.Frames(60);
+      Assert.Equal(RoomManager.RoomMode.ImmersiveMode, RoomManager.Instance().Mode);
+    }
+
     [Fact]
     public void WalkTabMovesTheModelUnderAHeldFingerInImmersiveMode()
     {
       BrunoModelHolder holder = StartWithACubePlaced();
-      // Jump into the cube's room with a tap on it (as the room's jump tab does).
-      OpenModelTab<PlaceMeHereTab>(holder);
-      Vector3 screen = Camera.main.WorldToScreenPoint(holder.GetComponentInChildren<MeshFilter>().GetComponent<Renderer>().bounds.center);
-      Driver.Tap(screen.x, screen.y);
-      Driver.Frames(60);
-      Assert.Equal(RoomManager.RoomMode.ImmersiveMode, RoomManager.Instance().Mode);
+      JumpOntoTheCube(holder);
 
       // A finger held for a second walks the viewer forward (+z) at 3 mph: the model moves back.
       OpenModelTab<WalkTab>(holder);
@@ -370,6 +381,18 @@ namespace Tests
       Vector3 after = holder.GetModelPosition();
       Assert.InRange(before.z - after.z, 1.2f, 1.45f);
       Assert.Equal(before.x, after.x, 3);
+    }
+
+    [Fact]
+    public void ImmersiveWalkKeepsTheViewerAnEyeHeightAboveTheDaeFloor()
+    {
+      BrunoModelHolder holder = StartWithACubePlaced();
+      JumpOntoTheCube(holder);
+      // With no input the walk tab keeps the cube's top (a plain mesh collider) an eye height down.
+      OpenModelTab<WalkTab>(holder);
+      Driver.Frames(30);
+      Bounds cube = holder.GetComponentInChildren<MeshFilter>().GetComponent<Renderer>().bounds;
+      Assert.Equal(Camera.main.transform.position.y - Singleton<RoomSettings>.Instance().GetEyeHeight(), cube.max.y, 3);
     }
 
     [Fact]
