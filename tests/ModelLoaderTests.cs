@@ -443,18 +443,15 @@ namespace Tests
         {
             Start();
             string zFile = SaveHoloZU(NewDir(), glass: true);
+            // as RoomManager.LoadHoloZU makes it: the material templates come from the resources
             var settings = new ValnoTecSettings();
-            var model = new ValnoTecModel(settings)
-            {
-                MaterialTempate = new Material(Shader.Find("Opaque")),
-                TransparentMaterialTemplate = new Material(Shader.Find("Transparent")),
-            };
+            var model = new ValnoTecModel(settings);
             Assert.False(Run(done => model.LoadModel(zFile, done)).Failed());
             MeshRenderer renderer = model.GetRootGameObject().GetComponentInChildren<MeshRenderer>();
             Func<Material> glass = () => Array.Find(renderer.sharedMaterials, m => m.name == "Glass");
-            Assert.Equal("Transparent", glass().shader.name);
+            Assert.Equal("Legacy Shaders/Transparent/Diffuse", glass().shader.name);
             settings.TransparencyEnabled = false;
-            Assert.Equal("Opaque", glass().shader.name);
+            Assert.Equal("Legacy Shaders/Diffuse", glass().shader.name);
 
             // a ValnoTec change notification (an edge added, moved, removed) reaches the model
             Driver.Frames(1);
