@@ -112,6 +112,30 @@ namespace Tests
     }
 
     [Fact]
+    public void ModelOptionsPanelOpensTheEditPanelsAndTheSessionSettings()
+    {
+      OpenRoomBrowser();
+      var host = new PhotonPeer("anna");
+      host.CreateRoom("Harbour", new RoomOptions { maxPlayers = 4 });
+      int view = host.Instantiate(Constants.Collaboration.kNetworkModelName, Vector3.zero, Quaternion.identity, true)[0];
+      host.RaiseEvent(CollaborationConstants.MODEL_SELECT_EVENT, "/FBX/BrimetoNewZealand_03a.skp;" + view, EventCaching.AddToRoomCache);
+      Driver.Frames(1);
+      Driver.Click("Harbour");
+      Driver.Frames(2);
+      FramesUntil(() => PhotonView.Find(view).GetComponentInParent<ModelHolder>() != null);
+
+      // The model panel's menu (its M key): each edit button opens its panel on the model.
+      Driver.Key(KeyCode.M);
+      foreach (string edit in new[] { "Move", "Rotate", "Scale" })
+      {
+        Assert.True(Driver.Click("ModelOptionsPanel(Clone)/Button" + edit));
+        Assert.NotNull(Driver.Find(edit + "ModelPanel(Clone)"));
+      }
+      Assert.True(Driver.Click("ModelOptionsPanel(Clone)/ButtonCollaboration"));
+      Assert.Equal("2 Users", Driver.Find("CollaborationSettings/m_Panel/m_DurationText").GetComponent<UnityEngine.UI.Text>().text);
+    }
+
+    [Fact]
     public void ReconnectingHandlesEachEventOnce()
     {
       CollaborationManager mgr = ConnectSample();
