@@ -844,6 +844,9 @@ public partial class RoomManager : UnitySingleton<RoomManager>
     private void LoadModel(LoadInfo li, IProgressPanel progressPanel)
     {
         AnalyticsManager.StartEvent("LoadingModel");
+        // A model opened into the room, from any source, is dated (its details page, "Recent").
+        li.modelData.MarkOpened();
+        DownloadManager.SaveModelData(li.modelData);
         var zFile = li.modelData.InternalDataFile;
         var modelType = li.modelData.OpenFileType;
         switch (modelType)

@@ -739,6 +739,23 @@ namespace Tests
     }
 
     [Fact]
+    public void OpeningAModelFromMyModelsDatesItsDetailsPage()
+    {
+      string data = NewDataFolder();
+      SaveFloorModel(data);
+      StartMainApp(data);
+      DismissTips();
+      Assert.True(Driver.Click("Floor"));
+      FramesUntil(() => UnityEngine.Object.FindObjectOfType<PlaceModelPalette>() != null);
+
+      // After a restart the details page gives today as the day it was opened.
+      StartMainApp(data);
+      DismissTips();
+      Assert.True(Driver.Click("Info"));
+      Assert.True(Shows(DateTime.Now.ToShortDateString()));
+    }
+
+    [Fact]
     public void ImmersiveModeJumpsToAPointAtEyeHeight()
     {
       // The room registration lives on in memory: a new run.
