@@ -48,6 +48,10 @@ namespace Tests
       typeof(Singleton<RoomSettings>).TypeInitializer.Invoke(null, null);
       typeof(WarehouseTab).TypeInitializer.Invoke(null, null);
       typeof(LocalModelTab).TypeInitializer.Invoke(null, null);
+      // So does the room registration, with the LAN room of an earlier run (running a type
+      // initializer again does nothing on .NET: the instance is replaced).
+      typeof(Singleton<RemoteRegistrationManager>).GetField("m_oInstance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+        .SetValue(null, new RemoteRegistrationManager());
       Application.persistentDataPath = dataFolder ?? NewDataFolder();
       Scenes.Build("bruno");
       HTTPServer.Instance().BindAddress = "127.0.0.1";
@@ -664,8 +668,6 @@ namespace Tests
       [Fact]
     public void RegisterFromTheCollaborationTabAnchorsTheRoomAtAPickedWall()
     {
-      // The room registration lives on in memory: a new run.
-      typeof(Singleton<RemoteRegistrationManager>).TypeInitializer.Invoke(null, null);
       StartWithAModelPlaced();
       Assert.True(Driver.Click("Collaboration"));
       Driver.Frames(3);
@@ -758,8 +760,6 @@ namespace Tests
     [Fact]
     public void ImmersiveModeJumpsToAPointAtEyeHeight()
     {
-      // The room registration lives on in memory: a new run.
-      typeof(Singleton<RemoteRegistrationManager>).TypeInitializer.Invoke(null, null);
       string data = NewDataFolder();
       BrunoModelData floor = SaveFloorModel(data);
       StartMainApp(data);
