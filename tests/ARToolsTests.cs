@@ -369,10 +369,11 @@ namespace Tests
       BrunoModelHolder holder = StartWithACubePlaced();
       OpenModelTab<DimensionTab>(holder);
 
-      // Two taps on the cube's front face, the second on its bottom right corner, where the
-      // line's end and its length label then lie under the finger: the ends snap onto the corners.
+      // Two taps on the cube's front face, 2 cm from its bottom left corner and on its bottom right
+      // one, where the line's end and its length label then lie under the finger: the ends snap
+      // onto the corners.
       Vector3 front = holder.GetComponentInChildren<MeshFilter>().GetComponent<Renderer>().bounds.min;
-      Vector3 left = Camera.main.WorldToScreenPoint(front + new Vector3(0.1f, 0.1f, 0f));
+      Vector3 left = Camera.main.WorldToScreenPoint(front + new Vector3(0.02f, 0.02f, 0f));
       Vector3 right = Camera.main.WorldToScreenPoint(front + new Vector3(0.999f, 0.001f, 0f));
       Driver.Tap(left.x, left.y);
       Driver.Frames(2);
@@ -389,16 +390,27 @@ namespace Tests
       Assert.Equal(2, Object.FindObjectsOfType<DimensionItem>().Length);
     }
 
+    /// <summary>
+    /// Jumps onto the placed cube's top with a tap on it (as the room's jump tab does), the viewer
+    /// standing up above it.
+    /// </summary>
+    static void JumpOntoTheCube(BrunoModelHolder holder)
+    {
+      OpenModelTab<PlaceMeHereTab>(holder);
+      Camera.main.transform.position = new Vector3(0f, 1.6f, 0f);
+      Driver.Frames(2);
+      Bounds cube = holder.GetComponentInChildren<MeshFilter>().GetComponent<Renderer>().bounds;
+      Vector3 screen = Camera.main.WorldToScreenPoint(new Vector3(cube.center.x, cube.max.y, cube.center.z));
+      Driver.Tap(screen.x, screen.y);
+      Driver.Frames(60);
+      Assert.Equal(RoomManager.RoomMode.ImmersiveMode, RoomManager.Instance().Mode);
+    }
+
     [Fact]
     public void WalkTabMovesTheModelUnderAHeldFingerInImmersiveMode()
     {
       BrunoModelHolder holder = StartWithACubePlaced();
-      // Jump into the cube's room with a tap on it (as the room's jump tab does).
-      OpenModelTab<PlaceMeHereTab>(holder);
-      Vector3 screen = Camera.main.WorldToScreenPoint(holder.GetComponentInChildren<MeshFilter>().GetComponent<Renderer>().bounds.center);
-      Driver.Tap(screen.x, screen.y);
-      Driver.Frames(60);
-      Assert.Equal(RoomManager.RoomMode.ImmersiveMode, RoomManager.Instance().Mode);
+      JumpOntoTheCube(holder);
 
       // A finger held for a second walks the viewer forward (+z) at 3 mph: the model moves back.
       OpenModelTab<WalkTab>(holder);
@@ -445,6 +457,18 @@ namespace Tests
       Assert.Equal(-RoomSettings.Instance().GetEyeHeight() - 3.2f, holder.GetModelPosition().y, 2);
       Assert.True(Driver.Click("Up a floor"));
       Assert.True(MainAppTests.Shows("No floor found"));
+    }
+
+    [Fact]
+    public void ImmersiveWalkKeepsTheViewerAnEyeHeightAboveTheDaeFloor()
+    {
+      BrunoModelHolder holder = StartWithACubePlaced();
+      JumpOntoTheCube(holder);
+      // With no input the walk tab keeps the cube's top (a plain mesh collider) an eye height down.
+      OpenModelTab<WalkTab>(holder);
+      Driver.Frames(30);
+      Bounds cube = holder.GetComponentInChildren<MeshFilter>().GetComponent<Renderer>().bounds;
+      Assert.Equal(Camera.main.transform.position.y - Singleton<RoomSettings>.Instance().GetEyeHeight(), cube.max.y, 3);
     }
 
     [Fact]

@@ -49,6 +49,10 @@ namespace Tests
       typeof(Singleton<RoomSettings>).TypeInitializer.Invoke(null, null);
       typeof(WarehouseTab).TypeInitializer.Invoke(null, null);
       typeof(LocalModelTab).TypeInitializer.Invoke(null, null);
+      // So does the room registration, with the LAN room of an earlier run (running a type
+      // initializer again does nothing on .NET: the instance is replaced).
+      typeof(Singleton<RemoteRegistrationManager>).GetField("m_oInstance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+        .SetValue(null, new RemoteRegistrationManager());
       Application.persistentDataPath = dataFolder ?? NewDataFolder();
       Scenes.Build("bruno");
       HTTPServer.Instance().BindAddress = "127.0.0.1";
@@ -687,8 +691,6 @@ namespace Tests
       [Fact]
     public void RegisterFromTheCollaborationTabAnchorsTheRoomAtAPickedWall()
     {
-      // The room registration lives on in memory: a new run.
-      typeof(Singleton<RemoteRegistrationManager>).TypeInitializer.Invoke(null, null);
       StartWithAModelPlaced();
       Assert.True(Driver.Click("Collaboration"));
       Driver.Frames(3);
@@ -781,10 +783,25 @@ namespace Tests
     }
 
     [Fact]
+    public void OpeningAModelFromMyModelsDatesItsDetailsPage()
+    {
+      string data = NewDataFolder();
+      SaveFloorModel(data);
+      StartMainApp(data);
+      DismissTips();
+      Assert.True(Driver.Click("Floor"));
+      FramesUntil(() => UnityEngine.Object.FindObjectOfType<PlaceModelPalette>() != null);
+
+      // After a restart the details page gives today as the day it was opened.
+      StartMainApp(data);
+      DismissTips();
+      Assert.True(Driver.Click("Info"));
+      Assert.True(Shows(DateTime.Now.ToShortDateString()));
+    }
+
+    [Fact]
     public void ImmersiveModeJumpsToAPointAtEyeHeight()
     {
-      // The room registration lives on in memory: a new run.
-      typeof(Singleton<RemoteRegistrationManager>).TypeInitializer.Invoke(null, null);
       string data = NewDataFolder();
       BrunoModelData floor = SaveFloorModel(data);
       StartMainApp(data);
