@@ -342,12 +342,7 @@ namespace Tests
       string file = System.IO.Path.Combine(Application.persistentDataPath, name);
       System.IO.File.WriteAllBytes(file, model ?? System.Text.Encoding.UTF8.GetBytes(CubeDae));
       LaunchURLManager.OnFile("Local", file);
-      MainAppTests.FramesUntil(() => Object.FindObjectOfType<PlaceModelPalette>() != null);
-      Driver.Frames(5);
-      Driver.Tap(640, 360);
-      MainAppTests.FramesUntil(() => StateManager.Instance().GetCurrentState() == SM_STATE.Explore
-        && MainWindowPanel.FindPanel<BrunoRoomTabs>() != null && MainWindowPanel.FindPanel<BrunoRoomTabs>().TabItems != null);
-      MainAppTests.DismissTips();
+      MainAppTests.PlaceTheModel();
       return RoomManager.Instance().GetFirstModelHolder();
     }
 

@@ -306,16 +306,6 @@ namespace Tests
     static readonly string[] Corners = { "8", "0 0 0", "0 0 1", "0 1 0", "0 1 1", "1 0 0", "1 0 1", "1 1 0", "1 1 1" };
 
     /// <summary>Waits for the model the app loads to be placed with a tap in front of the viewer.</summary>
-    static void PlaceTheModel()
-    {
-      MainAppTests.FramesUntil(() => UnityEngine.Object.FindObjectOfType<PlaceModelPalette>() != null);
-      Driver.Frames(5);
-      Driver.Tap(640, 360);
-      MainAppTests.FramesUntil(() => StateManager.Instance().GetCurrentState() == SM_STATE.Explore
-        && MainWindowPanel.FindPanel<BrunoRoomTabs>() != null && MainWindowPanel.FindPanel<BrunoRoomTabs>().TabItems != null);
-      MainAppTests.DismissTips();
-    }
-
     /// <summary>The main app with a point cloud (with its preview) opened from My Models and placed.</summary>
     static void StartBrunoWithAModel()
     {
@@ -333,7 +323,7 @@ namespace Tests
       MainAppTests.StartMainApp(data);
       MainAppTests.DismissTips();
       Driver.Click("Corners");
-      PlaceTheModel();
+      MainAppTests.PlaceTheModel();
     }
 
     static Vector3 RelativeToRoot(Vector3 world)
@@ -399,7 +389,7 @@ namespace Tests
         string file = Path.Combine(Application.persistentDataPath, "corners.pts");
         File.WriteAllLines(file, Corners);
         LaunchURLManager.OnFile("Local", file);
-        PlaceTheModel();
+        MainAppTests.PlaceTheModel();
         Driver.Click("Collaboration");
         Driver.Frames(3);
         Driver.Click("Public");
@@ -454,7 +444,7 @@ namespace Tests
         Assert.True(MainAppTests.Shows("Room PIN Invalid"));
         pin.text = "1234";
         Driver.Click("Join Room");
-        PlaceTheModel();
+        MainAppTests.PlaceTheModel();
         Assert.Equal("ROOM-A", PhotonNetwork.room.name);
         Assert.Equal(1, RoomManager.Instance().GetModelCount());
         Assert.Single(UnityEngine.Object.FindObjectsOfType<BrunoPhotonAvatarController>());
@@ -481,7 +471,7 @@ namespace Tests
           Driver.Click("Join with PIN");
           UnityEngine.Object.FindObjectOfType<CollaborationTab>().RoomPinInput.text = "1234";
           Driver.Click("Join Room");
-          PlaceTheModel();
+          MainAppTests.PlaceTheModel();
           Assert.Equal(1, RoomManager.Instance().GetModelCount());
           Driver.Click("Collaboration");
           Driver.Click("Leave Room");

@@ -230,15 +230,12 @@ namespace Tests
     [Fact]
     public void ARecallByThePresenterKeepsTheRoomsModelScale()
     {
-      typeof(Singleton<RemoteRegistrationManager>).TypeInitializer.Invoke(null, null);
       MainAppTests.StartMainApp();
       MainAppTests.DismissTips();
       // Pushed at the initial scale 1:2, then opened and placed.
       PushModel("lan-half", "LanHalf", "pts", Encoding.ASCII.GetBytes("8\n0 0 0\n0 0 1\n0 1 0\n0 1 1\n1 0 0\n1 0 1\n1 1 0\n1 1 1\n"));
       FramesUntil(() => Driver.Click("LanHalf"));
-      FramesUntil(() => UnityEngine.Object.FindObjectOfType<PlaceModelPalette>() != null);
-      Driver.Frames(5);
-      Driver.Tap(640, 360);
+      MainAppTests.PlaceTheModel();
 
       // In one process the presenter is this device's own server (127.0.0.1): once it is a
       // participant, it lets the room roam, then recalls it to its own model pose.
@@ -248,7 +245,6 @@ namespace Tests
       Await<JObject>(done => BrunoServer.Instance().PutRoomRoam("127.0.0.1", false, done));
       FramesUntil(() => MainAppTests.Shows("You have been recalled to the presenter"));
       Assert.Equal("1:2", RoomManager.Instance().GetFirstModelHolder().GetModelScaleText());
-      Singleton<RemoteRegistrationManager>.Instance().RemoveRoomParticipant("SVR-PRESENTER");
     }
 
     // ---- the LAN room's pose maths ----

@@ -139,6 +139,12 @@ namespace Tests
       StartMainApp(data);
       DismissTips();
       Assert.True(Driver.Click("Corners"));
+      PlaceTheModel();
+    }
+
+    /// <summary>Places the model that is being opened with a tap once the anchor tool shows: the room then shows its tabs.</summary>
+    internal static void PlaceTheModel()
+    {
       FramesUntil(() => UnityEngine.Object.FindObjectOfType<PlaceModelPalette>() != null);
       Driver.Frames(5);
       Driver.Tap(640, 360);
@@ -807,12 +813,7 @@ namespace Tests
       StartMainApp(data);
       DismissTips();
       Assert.True(Driver.Click("Floor"));
-      FramesUntil(() => UnityEngine.Object.FindObjectOfType<PlaceModelPalette>() != null);
-      Driver.Frames(5);
-      Driver.Tap(640, 360);
-      FramesUntil(() => StateManager.Instance().GetCurrentState() == SM_STATE.Explore
-        && MainWindowPanel.FindPanel<BrunoRoomTabs>() != null && MainWindowPanel.FindPanel<BrunoRoomTabs>().TabItems != null);
-      DismissTips();
+      PlaceTheModel();
       BrunoModelHolder holder = RoomManager.Instance().GetFirstModelHolder();
       // The viewer stands up, looking down onto the floor model.
       Camera.main.transform.position = new Vector3(0f, 1.6f, 0f);
