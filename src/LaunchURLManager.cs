@@ -45,7 +45,6 @@ public static class LaunchURLManager
                         File.Copy(f, Path.Combine(cachedLayers, Path.GetFileName(f)), true);
             }
         }
-        md.MarkOpened();
         DownloadManager.SaveModelData(md);
         UnityEngine.Debug.Log(string.Format("Opening {0} file {1}", source, filePath));
         StateManager.Instance().NotifyDispatched(SM_INPUT.ModelPicked, md);
