@@ -15,6 +15,7 @@ public static class Scenes
         BuildCommon();
         new GameObject("CollaborationManager").AddComponent<CollaborationManager>();
         new GameObject("ModelSceneManager").AddComponent<ModelSceneManager>();
+        new GameObject("ImmersiveManager").AddComponent<ImmersiveManager>();
         new GameObject("SampleGestureManager").AddComponent<SampleGestureManager>();
         new GameObject("SampleGameManager").AddComponent<SampleGameManager>();
         return true;

@@ -3,7 +3,7 @@ using UnityEngine;
 /// <summary>
 /// Picks where to anchor content in the room: once StartAnchorTracking is called, a select on a
 /// surface raises EventAnchorPicked with that point, turned to face the user, and closes the panel.
-/// A select that hits no surface keeps the panel tracking.
+/// A select that hits no surface keeps the panel tracking. The found surfaces show while it tracks.
 /// </summary>
 public class PlacementPanel : PanelBase
 {
@@ -15,6 +15,7 @@ public class PlacementPanel : PanelBase
     public void StartAnchorTracking()
     {
         m_bTracking = true;
+        UnitySingleton<SurfaceObserverManager>.Instance().SetSpotlightModeOn();
     }
 
     public override void Update()
@@ -39,6 +40,7 @@ public class PlacementPanel : PanelBase
         Quaternion qRotation = vToUser.sqrMagnitude > 0f ? Quaternion.LookRotation(vToUser.normalized, Vector3.up) : Quaternion.identity;
 
         m_bTracking = false;
+        UnitySingleton<SurfaceObserverManager>.Instance().SetRenderModeOff();
         if (EventAnchorPicked != null)
         {
             EventAnchorPicked(vPosition, qRotation);

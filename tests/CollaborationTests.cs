@@ -136,6 +136,35 @@ namespace Tests
     }
 
     [Fact]
+    public void CollaborateModelIsPlacedByATapOnAFloorAndATapOnItOpensItsOptions()
+    {
+      OpenRoomBrowser();
+      GoogleARCore.Session.AddPlane(new Vector3(0f, -1f, 2f), 6f, 6f);
+      Assert.True(Driver.Click("Collaborate Model"));
+      FramesUntil(() => UnityEngine.Object.FindObjectOfType<ModelHolder>() != null);
+      ModelHolder holder = UnityEngine.Object.FindObjectOfType<ModelHolder>();
+      Assert.False(holder.GetModel().GetRootGameObject().activeSelf);
+
+      Ray ray = Camera.main.ScreenPointToRay(new Vector3(640, 200, 0));
+      Vector3 floor = ray.origin + ray.direction * ((-1f - ray.origin.y) / ray.direction.y);
+      Driver.Tap(640, 200);
+      Driver.Frames(40);
+      Assert.True(holder.GetModel().GetRootGameObject().activeSelf);
+      Assert.True(Vector3.Distance(floor, holder.GetModelPosition()) < 0.01f);
+      Assert.Null(Driver.Find("ModelOptionsPanel(Clone)"));
+
+      Driver.Tap(640, 200);
+      Driver.Frames(2);
+      var options = Driver.Find("ModelOptionsPanel(Clone)").GetComponent<ModelOptionsPanel>();
+      Assert.True(Driver.Click("ModelOptionsPanel(Clone)/ButtonImmersive"));
+      Assert.Equal(ModelHolder.RoomMode.ImmersiveMode, holder.Mode);
+      Assert.False(options.m_MoveBtn.interactable);
+      Assert.True(Driver.Click("ModelOptionsPanel(Clone)/ButtonImmersive"));
+      Assert.Equal(ModelHolder.RoomMode.ExploreMode, holder.Mode);
+      Assert.True(options.m_MoveBtn.interactable);
+    }
+
+    [Fact]
     public void ReconnectingHandlesEachEventOnce()
     {
       CollaborationManager mgr = ConnectSample();
