@@ -146,7 +146,7 @@ namespace Tests
       Assert.False(holder.GetModel().GetRootGameObject().activeSelf);
 
       Ray ray = Camera.main.ScreenPointToRay(new Vector3(640, 200, 0));
-      Vector3 floor = ray.origin + ray.direction * ((-1f - ray.origin.y) / ray.direction.y);
+      Vector3 floor = ray.GetPoint((-1f - ray.origin.y) / ray.direction.y);
       Driver.Tap(640, 200);
       Driver.Frames(40);
       Assert.True(holder.GetModel().GetRootGameObject().activeSelf);
@@ -360,20 +360,27 @@ namespace Tests
       return BrunoCollaborationManager.Instance().m_RootTransform.InverseTransformPoint(world);
     }
 
+    /// <summary>Hosts a public session from the Collaboration tab, with the room's model in it, and gives the room's name once the model's load event is cached.</summary>
+    static string HostAPublicSession()
+    {
+      Driver.Click("Collaboration");
+      Driver.Frames(3);
+      Driver.Click("Public");
+      Driver.Click("Start Session");
+      Driver.Frames(2);
+      Driver.Click("No");
+      string room = PhotonServer.RoomNames().Single();
+      MainAppTests.FramesUntil(() => PhotonServer.CachedEvents(room).Length == 1);
+      return room;
+    }
+
     [Fact]
     public void BrunoHostsARoomSharesTheModelAndHandsOver()
     {
       using (var store = new ModelStore())
       {
         StartBrunoWithAModel();
-        Driver.Click("Collaboration");
-        Driver.Frames(3);
-        Driver.Click("Public");
-        Driver.Click("Start Session");
-        Driver.Frames(2);
-        Driver.Click("No");
-        string room = PhotonServer.RoomNames().Single();
-        MainAppTests.FramesUntil(() => PhotonServer.CachedEvents(room).Length == 1);
+        string room = HostAPublicSession();
         Hashtable props = PhotonServer.RoomProperties(room);
         Assert.Equal(Singleton<RoomSettings>.Instance().DefaultUserName, props["RN"]);
         Assert.Equal(0, props["RS"]);
@@ -419,14 +426,7 @@ namespace Tests
         File.WriteAllLines(file, Corners);
         LaunchURLManager.OnFile("Local", file);
         MainAppTests.PlaceTheModel();
-        Driver.Click("Collaboration");
-        Driver.Frames(3);
-        Driver.Click("Public");
-        Driver.Click("Start Session");
-        Driver.Frames(2);
-        Driver.Click("No");
-        string room = PhotonServer.RoomNames().Single();
-        MainAppTests.FramesUntil(() => PhotonServer.CachedEvents(room).Length == 1);
+        string room = HostAPublicSession();
         var bob = new PhotonPeer("bob");
         bob.JoinRoom(room);
         Driver.Frames(2);
