@@ -80,6 +80,11 @@ public class AdvancedImageList : MonoBehaviour
 
     private void OnDestroy()
     {
+        if (_activeLoad != null)
+        {
+            UiDispatcher.Instance().StopCoroutine(_activeLoad);
+            _activeLoad = null;
+        }
         ClearList();
     }
 
