@@ -329,7 +329,7 @@ public partial class AdvancedImageListEmbed : MonoBehaviour {
 		float gridSize = _gridWidth / 3f - ContentGrid.spacing.x;
 		_cellSizeGrid = new Vector2(gridSize, gridSize * 0.7f);
 
-		ContentGrid.cellSize = _parent.Delegate.HasThumbnails ? _cellSizeGrid : _cellSizeList;
+		ContentGrid.cellSize = (_parent.Delegate.HasThumbnails && !GridLayoutImage.activeSelf) ? _cellSizeGrid : _cellSizeList;
 	}
 
 	public void OnSearch() {
