@@ -95,11 +95,10 @@ public class AdvancedImageListItemPreview : PreviewButton
     private bool _layoutGrid = true;
     public bool LayoutGrid
     {
-        // Reports the info icon's state rather than _layoutGrid, so it reads false in grid mode
-        // whenever HasInfo is false or the object is inactive.
+        // Reports _layoutGrid, independent of the info icon's state.
         get
         {
-            return InfoIcon.activeInHierarchy;
+            return _layoutGrid;
         }
         set
         {
@@ -151,6 +150,7 @@ public class AdvancedImageListItemPreview : PreviewButton
                 {
                     // Without a sprite the image collapses to nothing and the text fills the whole
                     // item.
+                    previewRT.anchorMax = new Vector2(0, 1);
                     previewRT.sizeDelta = Vector2.zero;
 
                     textRT.anchorMax = new Vector2(1, 1);
