@@ -440,7 +440,7 @@ public partial class BSQModel : IModel
                     if (_useMatrixShader)
                     {
                         var box = new BSQBBox(meshFilter.sharedMesh.bounds);
-                        geomBoundsMap.Add(geoid, box);
+                        geomBoundsMap[geoid] = box;
                         // The stored box is copied because GetTransformedBounds overwrites its
                         // corners, and the map entry must stay in mesh space for later instances
                         // of this geometry.
