@@ -43,7 +43,7 @@ namespace Brimeto.Vce.Data.Skp.SkpLib
         /// actually filled, which can be fewer than len.
         /// </summary>
         [DllImport(DllPath.SLAPI, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true, SetLastError = true, EntryPoint = "SUCurveGetEdges")]
-        public static extern SkpResult GetEdges(System.IntPtr curve_ref, UInt32 len, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0), Out] System.IntPtr[] edges, out UInt32 count);
+        public static extern SkpResult GetEdges(System.IntPtr curve_ref, UInt32 len, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1), Out] System.IntPtr[] edges, out UInt32 count);
         /// <summary>
         /// This name hides object.GetType for this static class, so callers must name CurveAPI
         /// explicitly.
