@@ -476,6 +476,8 @@ public class BrimetoConnectTab : TabItemBase, IAdvancedImageListDelegate
 		ModelSelection.ItemSelected -= _FileSelected;
 		ModelSelection.ItemSelected -= _ProjectSelected;
 		ModelSelection.ItemSelected -= _RegionSelected;
+		ModelSelection.InfoSelected -= _FileInfoSelected;
+		ModelSelection.InfoSelected -= _ProjectInfoSelected;
 		
 		// Going back walks out of folders first, then the project, then the region, and logs out
 		// only from the top level.
@@ -517,6 +519,11 @@ public class BrimetoConnectTab : TabItemBase, IAdvancedImageListDelegate
     private void _SetupInitialState()
     {
 		_tabMenu.SetMenuIcon(TabMenuIcon.Menu);
+		ModelSelection.ItemSelected -= _FileSelected;
+		ModelSelection.ItemSelected -= _ProjectSelected;
+		ModelSelection.ItemSelected -= _RegionSelected;
+		ModelSelection.InfoSelected -= _FileInfoSelected;
+		ModelSelection.InfoSelected -= _ProjectInfoSelected;
         // The deepest existing selection is restored: files when a project is set, otherwise
         // projects when a region is set.
         if (UnitySingleton<BrimetoConnectController>.Instance().SelectedProject != null) {
@@ -624,6 +631,8 @@ public class BrimetoConnectTab : TabItemBase, IAdvancedImageListDelegate
 		ModelSelection.ItemSelected -= _FileSelected;
 		ModelSelection.ItemSelected -= _ProjectSelected;
 		ModelSelection.ItemSelected -= _RegionSelected;
+		ModelSelection.InfoSelected -= _FileInfoSelected;
+		ModelSelection.InfoSelected -= _ProjectInfoSelected;
 		
 		// Crumb 0 is Start and crumb 1 is the region. Deeper crumbs are folders, because
 		// SelectedProject is not cleared there.
@@ -770,7 +779,9 @@ public class BrimetoConnectTab : TabItemBase, IAdvancedImageListDelegate
 					Result status = UnitySingleton<BrimetoConnectController>.Instance().GetURLStream(
 						PreviewURL, out downloadStream);
 					if (!status.Failed()) {
-						status = StreamUtils.ReadAsBytes(downloadStream, out fileBytes);
+						using (downloadStream) {
+							status = StreamUtils.ReadAsBytes(downloadStream, out fileBytes);
+						}
                     }
 
 					if (status.Failed() || fileBytes == null) {
