@@ -556,7 +556,7 @@ public class BrunoCollaborationManager : UnitySingleton<BrunoCollaborationManage
     /// <param name="foreignRot">Foriegn Quaternion.</param>
     /// <param name="foreignReg">Foriegn reg.</param>
     public Quaternion GetLocalRotation(Quaternion foreignRot, BrunoPhotonUser foreignReg) {
-        // The registration rotation is multiplied on the right of foreignRot.
-        return foreignRot * GetRotation(foreignReg);
+        // The registration rotation is multiplied on the left of foreignRot.
+        return GetRotation(foreignReg) * foreignRot;
     }
 }
