@@ -386,7 +386,7 @@ public class BrunoModelHolder : ModelHolder, IValnoTecModelViewer
                                                 float.MaxValue);
                 bool modelDownIntersect = downHit != null && downHit.Value.distance <= lowerCastDistance;
 
-                return (modelUpIntersect || (modelDownIntersect));
+                return (modelUpIntersect && (modelDownIntersect));
             }
         }
         return (null);
