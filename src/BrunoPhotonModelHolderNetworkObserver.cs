@@ -151,6 +151,7 @@ public class BrunoPhotonModelHolderNetworkObserver : PhotonNetworkEntity
 			{
 				photonView.TransferOwnership(0);	//Host ownerId is always 0 in Photon
 				SendLoadModelEvent(networkId);
+				_wasMine = true;
 				return;
 			}
 
