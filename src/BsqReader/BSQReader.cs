@@ -370,7 +370,7 @@ namespace BsqReader {
         public List<Mesh.Triangle> GetTransformedTriangles (float scale) {
             // acquire the mesh
             Mesh geometryMesh = Geometry.GetMesh();
-            Matrix4 mat = Transform.Matrix;
+            Matrix4 mat = Transform != null ? Transform.Matrix : Matrix4.Identity;
 
             // A geometry that cannot be converted yields an empty list rather than null.
             if (geometryMesh == null) {
@@ -402,6 +402,9 @@ namespace BsqReader {
         /// </summary>
         public UnityEngine.Matrix4x4 getTransformMatrix () {
             UnityEngine.Matrix4x4 unityMatrix = UnityEngine.Matrix4x4.identity;
+            if (Transform == null) {
+                return unityMatrix;
+            }
             Matrix4 otkMatrix = Transform.Matrix;
             unityMatrix.m00 = otkMatrix.Column0.X;
             unityMatrix.m01 = otkMatrix.Column0.Y;
