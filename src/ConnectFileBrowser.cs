@@ -86,8 +86,12 @@ public class ConnectFileBrowser : MonoBehaviour
 			} else {
 				string downloadedFile;
 				bool inCache;
-				BrimetoConnectController.Instance().DownloadFile(entity, out downloadedFile, out inCache, null);
-				SampleStateManager.Instance().Notify(SM_INPUT2.BrimetoConnectModelSelected, downloadedFile);      
+				Brimeto.Core.Result result = BrimetoConnectController.Instance().DownloadFile(entity, out downloadedFile, out inCache, null);
+				if (result == Result.Success) {
+					SampleStateManager.Instance().Notify(SM_INPUT2.BrimetoConnectModelSelected, downloadedFile);      
+				} else {
+					MessageBox.ShowError (result.ToString());
+				}
 			}
 		} catch (Exception) {
 
