@@ -101,6 +101,12 @@ namespace Core.Networking
             }
 
             base.Close();
+
+            lock (m_oWriteLock)
+            {
+                m_oWriteBuffer.SetLength(0);
+                m_oWriteBuffer.Seek(0, SeekOrigin.Begin);
+            }
         }
 
         // Sends a generic, user-defined request to the server asynchronously. The reader thread
