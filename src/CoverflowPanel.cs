@@ -184,7 +184,7 @@ public class CoverflowPanel : MonoBehaviour {
 
         // Coroutines cannot start on an inactive object. Start runs the pending load if it has not
         // run yet.
-        if (this.gameObject.activeInHierarchy) {
+        if (this.gameObject.activeInHierarchy && null != _coverflowTemplate) {
             this._activeLoad = StartCoroutine(LoadDataImpl());
         }
     }
