@@ -83,8 +83,8 @@ public class CreateRoomPanel : PanelBase
 
     public void OnCloseClicked()
     {
-        // Calls the base method directly, which skips the unsubscribe in ClosePanel.
-        base.ClosePanel();
+        // Goes through ClosePanel so the session event is unsubscribed.
+        ClosePanel();
     }
 
     public void OnNameEditClicked()
