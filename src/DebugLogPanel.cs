@@ -30,7 +30,7 @@ public class DebugLogPanel : PanelBase
 
         LogText = m_logText;
         LogText.text = string.Empty;
-        // This handler is never removed, so it keeps being called after this panel is destroyed.
+        // This handler removes itself on the first log received after this panel is destroyed.
         Application.logMessageReceived += HandleLog;
 
         base.Awake();
@@ -38,11 +38,16 @@ public class DebugLogPanel : PanelBase
     void HandleLog(string logString, string stackTrace, LogType type)
     {
 
+        if (this == null) {
+            Application.logMessageReceived -= HandleLog;
+            return;
+        }
+
         string htmlString = string.Empty;
 
         if (type == LogType.Error) {
-            // For errors the stack trace is shown in place of the message text.
-            htmlString = "\n<color=red>" + type.ToString() + " : " + stackTrace + "</color>";
+            // For errors the message text is shown.
+            htmlString = "\n<color=red>" + type.ToString() + " : " + logString + "</color>";
         }
         else if (type == LogType.Exception)
         {
