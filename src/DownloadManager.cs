@@ -198,6 +198,11 @@ public class DownloadManager
         if (!(PlatformUtils.DoesFileExist(tempFile)))
             tempFile = f.InternalDataFile;
         string tempPrev = GetModelDataDownloadPreview(f);
+        byte[] data = null;
+        byte[] prevData = null;
+        if (PlatformUtils.ReadAllBytes(tempFile, out data).Failed())
+            return;
+        PlatformUtils.ReadAllBytes(tempPrev, out prevData);
 
         // The flag and ID change before the new paths are computed, so the paths resolve into the
         // permanent folder under the new ID.
@@ -212,12 +217,9 @@ public class DownloadManager
         // Clears any existing permanent folder for this ID before copying, so old files are not
         // left behind.
         PlatformUtils.DeleteFolder(file);
-        byte[] data = null;
-        PlatformUtils.ReadAllBytes(tempFile, out data);
         PlatformUtils.CreateFolder(file);
         PlatformUtils.WriteAllBytes(newFile, data);
-        PlatformUtils.ReadAllBytes(tempPrev, out data);
-        PlatformUtils.WriteAllBytes(newPrev, data);
+        PlatformUtils.WriteAllBytes(newPrev, prevData);
 
         // The temp folder is removed only after both files have been copied.
         PlatformUtils.DeleteFolder(tempFolder);
