@@ -41,10 +41,10 @@ public class JsonUnityConverter : JsonConverter {
 				}
 				string propName = reader.Value.ToString();
 				reader.Read();
-				// Only Float tokens are taken, so an integer written as 1 rather than 1.0 arrives
-				// as an Integer token and leaves that component at its default.
-				if (reader.TokenType == JsonToken.Float) {
-					double? propValue = reader.Value as double?;
+				// Float and Integer tokens are both taken, so an integer written as 1 rather than 1.0
+				// is read as that component's value.
+				if (reader.TokenType == JsonToken.Float || reader.TokenType == JsonToken.Integer) {
+					double? propValue = Convert.ToDouble( reader.Value );
 					reader.Read();
 					if (propName == null || !propValue.HasValue) {
 						return vec;
@@ -84,8 +84,8 @@ public class JsonUnityConverter : JsonConverter {
 				}
 				string propName = reader.Value.ToString();
 				reader.Read();
-				if (reader.TokenType == JsonToken.Float) {
-					double? propValue = reader.Value as double?;
+				if (reader.TokenType == JsonToken.Float || reader.TokenType == JsonToken.Integer) {
+					double? propValue = Convert.ToDouble( reader.Value );
 					reader.Read();
 					if (propName == null || !propValue.HasValue) {
 						return rot;
