@@ -27,6 +27,8 @@ public class LocalModelTab : TabItemBase, IAdvancedImageListDelegate
   private static string _currCollectionName = null;
 
   private int _lastIndex = -1;
+  // Set when a page is reloaded in place rather than added to the list.
+  private bool _replacePage = false;
 
   /// <summary>
   /// Bit values must stay powers of two and keep the order of _filterCategories, since the list
@@ -254,7 +256,7 @@ public class LocalModelTab : TabItemBase, IAdvancedImageListDelegate
 
         // ToDictionary throws if the warehouse returns the same ID twice.
         var warehouseDict = results.ToDictionary(m => m.ID);
-        LocalModelSelection.LoadData(displayResults.Cast<IPreviewProvider>(), _currPage != 0, (item) =>
+        LocalModelSelection.LoadData(displayResults.Cast<IPreviewProvider>(), _currPage != 0 && !_replacePage, (item) =>
         {
           var isCollection = item.ModelData as WarehouseCollectionData;
           var isWarehouseSource = item.ModelData as WarehouseData;
@@ -352,6 +354,7 @@ public class LocalModelTab : TabItemBase, IAdvancedImageListDelegate
   public void LoadMoreResults()
   {
     ++_currPage;
+    _replacePage = false;
     _LoadWarehouseResults(string.Empty);
   }
 
@@ -361,6 +364,7 @@ public class LocalModelTab : TabItemBase, IAdvancedImageListDelegate
   public void OnPrevPage()
   {
     _currPage = Math.Max(0, _currPage - 1);
+    _replacePage = true;
     _LoadWarehouseResults(string.Empty);
   }
 
