@@ -135,7 +135,7 @@ public partial class MeshInterrogator : MonoBehaviour {
           }
         }
       }
-      foreach (var v in vertexInfo) v.clear();
+      foreach (var v in vertexInfo) if (v != null) v.clear();
       foreach (var t in triInfo) t.clear();
       #endregion
 
