@@ -15,6 +15,8 @@ public class MessageBoxPanel : PanelBase
     private Action _onCancel;
 
     private List<CanvasGroup> _ownerCanvasGroups = new List<CanvasGroup>();
+    private static readonly Dictionary<CanvasGroup, int> _blockCounts = new Dictionary<CanvasGroup, int>();
+    private static readonly Dictionary<CanvasGroup, KeyValuePair<bool, bool>> _savedStates = new Dictionary<CanvasGroup, KeyValuePair<bool, bool>>();
 
     public void OnYes()
     {
@@ -66,6 +68,12 @@ public class MessageBoxPanel : PanelBase
             }
             // Blocking raycasts and interaction makes the owner modal until the box closes. Each
             // group is remembered so it can be restored.
+            int count;
+            if (!_blockCounts.TryGetValue(cg, out count))
+            {
+                _savedStates[cg] = new KeyValuePair<bool, bool>(cg.interactable, cg.blocksRaycasts);
+            }
+            _blockCounts[cg] = count + 1;
             cg.interactable = cg.blocksRaycasts = false;
 
             _ownerCanvasGroups.Add(cg);
@@ -76,12 +84,24 @@ public class MessageBoxPanel : PanelBase
     {
         foreach (var canvasGroup in _ownerCanvasGroups)
         {
+            int count;
+            if (!_blockCounts.TryGetValue(canvasGroup, out count)) continue;
+            if (count > 1)
+            {
+                _blockCounts[canvasGroup] = count - 1;
+                continue;
+            }
+            _blockCounts.Remove(canvasGroup);
+            var saved = _savedStates[canvasGroup];
+            _savedStates.Remove(canvasGroup);
             // An owner may have been destroyed while the box was open.
             if (canvasGroup != null)
             {
-                canvasGroup.interactable = canvasGroup.blocksRaycasts = true;
+                canvasGroup.interactable = saved.Key;
+                canvasGroup.blocksRaycasts = saved.Value;
             }
         }
+        _ownerCanvasGroups.Clear();
     }
 
     private static MessageBoxPanel CreateMessageBoxPanel(Canvas owner, string message)
