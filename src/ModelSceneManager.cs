@@ -59,6 +59,12 @@ public partial class ModelSceneManager :UnitySingleton<ModelSceneManager>
         // passed on as it comes, so a failed status still creates and registers a scene object.
         StartCoroutine(model.LoadModel(modelData.ModelPath,(status) =>
         {
+            if (modelData.ModelID != null && modelsDict.ContainsKey(modelData.ModelID))
+            {
+                if (onLoadCompleted != null)
+                    onLoadCompleted(modelData.ModelID, new Result(WINERROR.ERROR_ALREADY_EXITS, "Already loaded"));
+                return;
+            }
             var sceneModelObject = new GameObject(modelData.ModelPath);
             sceneModelObject.transform.parent = this.transform;
             sceneModelObject.transform.localScale = new Vector3(1f, 1f, 1f);
@@ -76,7 +82,7 @@ public partial class ModelSceneManager :UnitySingleton<ModelSceneManager>
             }
 
             // Dictionary.Add throws on a duplicate key. A second load of the same ModelID started
-            // before the first finished is not caught by the check above.
+            // before the first finished is caught by the check at the start of this callback.
             modelsDict.Add(Key, sceneModelObject);
 
             model.ModelID=Key;
