@@ -159,6 +159,9 @@ public class MoveModelTab : TabItemBase {
 	/// gestures.
 	/// </summary>
 	void LateUpdate() {
+		if (m_oModelHolder == null) {
+			return;
+		}
 		_ProcessGizmo();
 	}
 
