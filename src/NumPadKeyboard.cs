@@ -38,6 +38,13 @@ public partial class NumPadKeyboard : MonoBehaviour
     private bool _enableMinus = true;
     private bool _enableDot = true;
 
+    private bool _layoutSaved;
+    private int _minusSibling;
+    private Transform _bkParent;
+    private int _bkSibling;
+    private Vector2 _keyPadPos;
+    private Vector2 _keyPadSize;
+
     /// <summary>
     /// Constructor a new instance of the class.
     /// </summary>
@@ -124,7 +131,7 @@ public partial class NumPadKeyboard : MonoBehaviour
             // Only one keypad may live under an embed parent, so any keypad already there is
             // destroyed first.
             var existingKeyPad = inputField.EmbedParentObject.GetComponentInChildren<NumPadKeyboard>();
-            if (existingKeyPad != null) {
+            if (existingKeyPad != null && existingKeyPad != this) {
                 GameObject.Destroy(existingKeyPad.gameObject);
             }
 
@@ -173,6 +180,25 @@ public partial class NumPadKeyboard : MonoBehaviour
         var minusUI = MinusButton.GetComponentsInChildren<UIBehaviour>(true);
         foreach (var ui in minusUI) {
             ui.enabled = _enableMinus;
+        }
+
+        var padRect = (RectTransform)KeyPad.transform;
+        if (!_layoutSaved) {
+            _layoutSaved = true;
+            _minusSibling = MinusButton.transform.GetSiblingIndex();
+            _bkParent = KeyBk.transform.parent;
+            _bkSibling = KeyBk.transform.GetSiblingIndex();
+            _keyPadPos = padRect.anchoredPosition;
+            _keyPadSize = padRect.sizeDelta;
+        } else {
+            KeyBk.transform.SetParent(_bkParent, false);
+            KeyBk.transform.SetSiblingIndex(_bkSibling);
+            MinusButton.transform.SetSiblingIndex(_minusSibling);
+            DotButton.SetActive(true);
+            MinusButton.SetActive(true);
+            ValueEntry.SetActive(true);
+            padRect.anchoredPosition = _keyPadPos;
+            padRect.sizeDelta = _keyPadSize;
         }
 
         // For whole numbers that allow a sign, the minus key takes the dot key's slot and the dot
