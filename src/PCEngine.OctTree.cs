@@ -88,9 +88,9 @@ public partial class PCEngine
 
                 for(int octant = 0; octant < 8; ++octant)
                 {
-                    // Each group goes to the first octant its bounds touch, even if it spans
-                    // several. Octants are tested in index order.
-                    if(cBounds[octant].Intersects(grp.Bound))
+                    // Each group goes to the first octant that contains the centre of its bounds,
+                    // even if it spans several. Octants are tested in index order.
+                    if(cBounds[octant].Contains(grp.Bound.center))
                     {
                         childGrps[octant].Add(grp);
                         // The slot is nulled so the group is not placed a second time by the
