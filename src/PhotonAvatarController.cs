@@ -125,7 +125,7 @@ public partial class PhotonAvatarController : PhotonNetworkEntity
         photonStream.SendNext(headRelativeRot);
 
         photonStream.SendNext(gazePos);
-        photonStream.SendNext(gazeNormal);
+        photonStream.SendNext(Quaternion.Inverse(root.rotation) * gazeNormal);
     }
 
     public void Update()
@@ -167,7 +167,7 @@ public partial class PhotonAvatarController : PhotonNetworkEntity
 
                 if (m_GazeCursor != null)
                 {
-                    Quaternion rot = Quaternion.FromToRotation(Vector3.up, correctGazeNormal);
+                    Quaternion rot = Quaternion.FromToRotation(Vector3.up, root.rotation * correctGazeNormal);
                     m_GazeCursor.transform.position = gazePos;
                     m_GazeCursor.transform.rotation = rot;
                 }
