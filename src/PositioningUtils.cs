@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Globalization;
 using UnityEngine;
 using Tango;
 
@@ -416,7 +417,7 @@ public static class PositioningUtils
             string[] objPoint = values[i].Split(',');
             for (int j = 0; j < 3; ++j)
             {
-                objPts[i * 3 + j] = (float)Convert.ToDouble(objPoint[j]);
+                objPts[i * 3 + j] = (float)Convert.ToDouble(objPoint[j], CultureInfo.InvariantCulture);
             }
 
             imgPts[i * 2] = (float)qrScanResult.ResultPoints[i].X;
