@@ -46,6 +46,10 @@ public static partial class RaycastUtils
 			{
 				continue;
 			}
+			if (!(bool)priroVexRaycastHit.simpleMeshCollider)
+			{
+				priroVexRaycastHit.distance -= num;
+			}
 			// A plain mesh collider is cast again along the original ray, for the same reason.
 			if (!priroVexRaycastHit.simpleMeshCollider && array2[i].collider is MeshCollider)
 			{
