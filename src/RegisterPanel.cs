@@ -163,6 +163,8 @@ public partial class RegisterPanel : PanelBase
 
     public override void OnDestroy()
     {
+        StopWebCam();
+
         // The texture is created here or by LoadImage, so it is destroyed with the panel; the
         // shared material itself is kept.
         if (RoomImage != null && RoomImage.sharedMaterial != null && RoomImage.sharedMaterial.mainTexture != null)
