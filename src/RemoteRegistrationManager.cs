@@ -47,10 +47,14 @@ public partial class RemoteRegistrationManager : Singleton<RemoteRegistrationMan
 			if (Updated != null) {
 				Updated (this);
 			}
-			foreach (RemoteRoomUpdateDelegate callback in _onUpdateCallback) {
+			RemoteRoomUpdateDelegate[] callbacks;
+			lock (_onUpdateCallback) {
+				callbacks = _onUpdateCallback.ToArray ();
+				_onUpdateCallback.Clear ();
+			}
+			foreach (RemoteRoomUpdateDelegate callback in callbacks) {
 				callback (this);
 			}
-			_onUpdateCallback.Clear ();
 		}
 
 		/// <summary>
@@ -60,7 +64,9 @@ public partial class RemoteRegistrationManager : Singleton<RemoteRegistrationMan
 		public void ForceUpdate (RemoteRoomUpdateDelegate onDone)
 		{
 			if (onDone != null) {
-				_onUpdateCallback.Add (onDone);
+				lock (_onUpdateCallback) {
+					_onUpdateCallback.Add (onDone);
+				}
 			}
 			if (IsUpdating) {
 				return;
@@ -590,7 +596,7 @@ public partial class RemoteRegistrationManager : Singleton<RemoteRegistrationMan
 	{
 		// Quaternion products don't commute; swapping the operands changes the result. While
 		// unregistered this returns foreignRot unchanged.
-		return foreignRot * GetRotation (foreignReg);
+		return GetRotation (foreignReg) * foreignRot;
 	}
 	
 
