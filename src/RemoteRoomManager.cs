@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System.Text;
@@ -563,9 +564,16 @@ class RemoteRoomManager : Singleton<RemoteRoomManager>
             {
                 return null;
             }
-            // JObject.Parse throws on a body that is not a JSON object. That exception is not
-            // caught here and reaches the caller.
-            return JObject.Parse(data);
+            // JObject.Parse throws on a body that is not a JSON object. That case is reported as
+            // null.
+            try
+            {
+                return JObject.Parse(data);
+            }
+            catch (JsonException)
+            {
+                return null;
+            }
         }
     }
 
