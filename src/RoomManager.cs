@@ -1179,7 +1179,8 @@ public partial class RoomManager : UnitySingleton<RoomManager>
         {
             if (progressPanel.DidCancel)
             {
-                LoadAndUploadComplete(modelHolder, li, model, progressPanel);
+                RemoveModelHolder(modelHolder);
+                LoadCancelled(li, model, progressPanel);
                 yield break;
             }
 
