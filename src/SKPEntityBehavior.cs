@@ -240,7 +240,7 @@ public class SKPEntityBehavior : MonoBehaviour
                 newMergedEntity[subMesh].ToArray(), 0,
                 _mergedTriangleCacheNodes, mtic, newMergedEntity[subMesh].Count);
 
-            triOffset += pos[subMesh];
+            triOffset += Math.Max(pos[subMesh], 1);
             mtic += newMergedCache[subMesh].Count;
         }
 
