@@ -10,11 +10,12 @@ public class SolidColor : MonoBehaviour {
     // Update is called once per frame
     void Update()
     {
-        // A new material is made only when the color changes; a color left at its default
+        // A material is made on the first color change and reused after; a color left at its default
         // (0,0,0,0) never creates one.
         if (ObjectColor != currentColor)
         {
-            materialColored = new Material(Shader.Find("Diffuse"));
+            if (materialColored == null)
+                materialColored = new Material(Shader.Find("Diffuse"));
             materialColored.color = currentColor = ObjectColor;
             GetComponent<Renderer>().material = materialColored;
         }
