@@ -31,7 +31,7 @@ public class ThemeObject : MonoBehaviour
     public UI.Graphic UseGraphic
     {
         // ThemeGraphic when assigned, otherwise this object's own Graphic.
-        get { return ThemeGraphic ?? GetComponent<UI.Graphic>(); }
+        get { return ThemeGraphic != null ? ThemeGraphic : GetComponent<UI.Graphic>(); }
     }
 
     public void SetElementType(ActiveTheme.ThemeElement newType)
@@ -54,7 +54,7 @@ public class ThemeObject : MonoBehaviour
     void Start()
     {
         // Nearest Selectable on this object or above it.
-        _parentSelectable = GetComponent<UI.Selectable>() ?? GetComponentInParent<UI.Selectable>();
+        _parentSelectable = GetComponentInParent<UI.Selectable>();
 
         // Subscribes only when a Graphic exists. Removing an absent handler in OnDestroy is
         // harmless.
