@@ -156,7 +156,10 @@ public partial class ToolTip : MonoBehaviour, IPointerEnterHandler, IPointerExit
                 this._activeToolTipGO = (GameObject)Instantiate(ToolTip.ToolTipTemplate);
                 // Parented to the nearest Canvas above this object. The tooltip is not parented if
                 // there is no canvas above it.
-                this._activeToolTipGO.transform.SetParent(this.GetComponentInParent<Canvas>().transform, false);
+                var parentCanvas = this.GetComponentInParent<Canvas>();
+                if (parentCanvas != null) {
+                    this._activeToolTipGO.transform.SetParent(parentCanvas.transform, false);
+                }
                 this._activeToolTipGO.GetComponentInChildren<Text>().text = this.ToolTipText;
 
                 // Sizing is deferred through UiDispatcher so the new Text can report its preferred
