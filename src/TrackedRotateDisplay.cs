@@ -162,7 +162,7 @@ public partial class TrackedRotateDisplay : MonoBehaviour
             // Example: previous angle π/2 (top), current 0 (right) gives π/2 radians, which is +90
             // degrees.
             float rotationDiff = _startRotateAngle - angle;
-            float angleValue = rotationDiff * Mathf.Rad2Deg;
+            float angleValue = Mathf.DeltaAngle(0f, rotationDiff * Mathf.Rad2Deg);
 
             // The angle is updated on every frame, so each step is measured from the previous
             // frame and not from the first touch.

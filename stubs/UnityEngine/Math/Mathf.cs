@@ -78,6 +78,21 @@ namespace UnityEngine
             return a > b ? a : b;
         }
 
+        /// <summary>The shortest signed difference from current to target, in degrees, above -180 and up to 180.</summary>
+        public static float DeltaAngle(float current, float target)
+        {
+            float delta = (target - current) % 360f;
+            if (delta > 180f)
+            {
+                delta -= 360f;
+            }
+            else if (delta <= -180f)
+            {
+                delta += 360f;
+            }
+            return delta;
+        }
+
         public static float Clamp(float value, float min, float max)
         {
             if (value < min)
