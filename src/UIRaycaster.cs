@@ -32,7 +32,7 @@ public class UIRaycaster : BaseRaycaster
 			RectTransform rt = selectable.transform as RectTransform;
 			if(rt == null) continue;
 
-			if(RectTransformUtility.RectangleContainsScreenPoint(rt, eventData.position, eventData.enterEventCamera)) {
+			if(RectTransformUtility.RectangleContainsScreenPoint(rt, eventData.position, eventCamera)) {
 				rt.GetWorldCorners(hitCorners);
 				// The plane comes from three world corners. Raycast fails when the ray is parallel
 				// to the plane or the plane is behind the ray origin.
