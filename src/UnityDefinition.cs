@@ -59,7 +59,12 @@ public partial class UnityDefinition
 
     public int GetVertexCount()
     {
-        return m_oPoints.Count;
+        int count = 0;
+        foreach (var pointsCollection in m_oPoints)
+        {
+            count += pointsCollection.Count;
+        }
+        return count;
     }
 
     public string GetUVs()
@@ -205,6 +210,7 @@ public partial class UnityDefinition
         m_oIndices = new Dictionary<string, List<List<int>>>();
 
         m_oMaterials = new Dictionary<string, UnityMaterial>();
+        _ParseMaterial(m_oDefaultMaterial);
 
         foreach (var oValnotecFace in m_oFaces)
         {
@@ -466,8 +472,12 @@ public partial class UnityDefinition
         }
 
         // "DefaultTextured" is renamed to "Default" in place on the shared material object, so
-        // later lookups see "Default".
-        if (oValnotecMaterial.m_sName == "DefaultTextured") oValnotecMaterial.m_sName = "Default";
+        // later lookups see "Default". It replaces an already registered "Default" entry.
+        if (oValnotecMaterial.m_sName == "DefaultTextured")
+        {
+            oValnotecMaterial.m_sName = "Default";
+            setDefault = setDefault || m_oMaterials.ContainsKey("Default");
+        }
 
         unityMaterial.IsTransparent = oValnotecMaterial.m_bUseAlpha;
         if(unityMaterial.IsTransparent && !HasTransparentMaterial)
