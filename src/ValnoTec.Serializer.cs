@@ -591,7 +591,11 @@ public static class ValnoTecSerializer {
             var data = r.ReadBytes(a.Length*4);
             Buffer.BlockCopy(data, 0, a, 0, data.Length);
         } else if (a is byte[]) {
-            r.Read(a as byte[], 0, count);
+            var buf = a as byte[];
+            for (int n = 0, got; n < count; n += got) {
+                got = r.Read(buf, n, count - n);
+                if (got == 0) throw new EndOfStreamException();
+            }
         } else {
             throw new ArgumentException(string.Format("{0} should be int, float or byte", typeof(T).Name));
         }
