@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using Brimeto.Core;
 
@@ -11,6 +12,7 @@ public static class ValnotecModelIO
     /// </summary>
     public static Result Save(ValnotecModelDataContainer oValnotecModel, string sExportPath)
     {
+        Action restoreLayers = null;
         try
         {
             foreach (ValnotecLayer oValnotecLayer in oValnotecModel.m_oLayers)
@@ -25,6 +27,9 @@ public static class ValnotecModelIO
                     ValnoTecSerializer.Serialize<ValnotecLayer>(oStreamLayer, oValnotecLayer);
 
                     // definitions and components were serialized separately
+                    var oDefinitions = oValnotecLayer.m_oDefinitions;
+                    var oComponents = oValnotecLayer.m_oComponents;
+                    restoreLayers += () => { oValnotecLayer.m_oDefinitions = oDefinitions; oValnotecLayer.m_oComponents = oComponents; };
                     oValnotecLayer.m_oDefinitions = null;
                     oValnotecLayer.m_oComponents = null;
                 }
@@ -39,6 +44,11 @@ public static class ValnotecModelIO
         catch (Exception e)
         {
             return Result.FromException(e);
+        }
+        finally
+        {
+            if (restoreLayers != null)
+                restoreLayers();
         }
     }
 
@@ -84,7 +94,7 @@ public static class ValnotecModelIO
     {
         string[] floatStrArr = str.Split(ValueDelim, StringSplitOptions.RemoveEmptyEntries);
         // Throws on any non-numeric token, and the caller has to handle that.
-        return ParseFloats(floatStrArr.Select(float.Parse).ToArray());
+        return ParseFloats(floatStrArr.Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray());
     }
 
     /// <summary>
