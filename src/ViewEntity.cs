@@ -57,6 +57,14 @@ public class ViewEntity : IConnectEntity, IEquatable<ViewEntity>
     }
 
     /// <summary>
+    /// Hash of id alone, consistent with Equals.
+    /// </summary>
+    public override int GetHashCode()
+    {
+        return object.ReferenceEquals(this.id, null) ? 0 : this.id.GetHashCode();
+    }
+
+    /// <summary>
     /// Case-insensitive. A null name sorts before any other name.
     /// </summary>
     private class SortByNameAscHelper : IComparer<ViewEntity>
