@@ -37,6 +37,8 @@ public class VirtualKeyboard : PanelBase {
 
     protected bool m_bIsShiftKeyPressed = false;
 
+    private bool m_bKeyListenersAdded = false;
+
     protected bool m_bIsCapsLockPressed = false;
 
     protected VirtualKeyboard.SavedDialogSettings m_oSavedDialogSettings = new VirtualKeyboard.SavedDialogSettings();
@@ -67,12 +69,13 @@ public class VirtualKeyboard : PanelBase {
 
 
             Button[] arrButtons = this.GetComponentsInChildren<Button>();
-            for (int numTemp = 0; numTemp < arrButtons.Length; ++numTemp) {
+            for (int numTemp = 0; !m_bKeyListenersAdded && numTemp < arrButtons.Length; ++numTemp) {
                 Button oButton = arrButtons[numTemp];
                 oButton.onClick.AddListener(() => {
                     this._OnKeyPressed(oButton);
                 });
             }
+            m_bKeyListenersAdded = true;
 
             // Lock down the dialog this input field is on.
             this.m_oParentDialog = m_oInput.GetComponentInParent<BumpDistance>();
