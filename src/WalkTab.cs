@@ -697,11 +697,11 @@ public class WalkTab : TabItemBase
         {
             if(Singleton<RoomSettings>.Instance().ImmersiveWalkCollision )
             {
-                // Both rays look two frame-steps ahead. The step is shortened so the viewer stops
+                // Both rays look two frame-steps plus the clearance ahead. The step is shortened so the viewer stops
                 // _walkDistanceBump (2 ft) short of a hit, and the clamp at 0 never pushes the
                 // viewer backward.
-                PRIROVEXRaycastHit? hit = RaycastUtils.RayCastModel(ray, _modelLayerMask, _modelLayer, walkSpeed*2);
-                PRIROVEXRaycastHit? hit2 = RaycastUtils.RayCastModel(ray2, _modelLayerMask, _modelLayer, walkSpeed*2);
+                PRIROVEXRaycastHit? hit = RaycastUtils.RayCastModel(ray, _modelLayerMask, _modelLayer, walkSpeed*2 + _walkDistanceBump);
+                PRIROVEXRaycastHit? hit2 = RaycastUtils.RayCastModel(ray2, _modelLayerMask, _modelLayer, walkSpeed*2 + _walkDistanceBump);
 
                 if (hit.HasValue)
                 {
