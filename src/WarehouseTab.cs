@@ -57,6 +57,8 @@ public class WarehouseTab : TabItemBase, IAdvancedImageListDelegate
     /// </summary>
     static private string _currentSort = "title ASC";
     private System.Collections.Generic.Dictionary<string, string> _extraParams;
+    // Set when a page is reloaded in place rather than added to the list.
+    private bool _replacePage = false;
 
     /// <summary>
     /// Bit flags, so DefaultFilter can OR models and collections together (value 3).
@@ -151,6 +153,7 @@ public class WarehouseTab : TabItemBase, IAdvancedImageListDelegate
             // The collection is pushed before loading it, so back and the breadcrumbs include it.
             _bkContext.Push(new PageContext((item as WarehouseCollectionData).ID, (item as WarehouseCollectionData).DisplayName, 0, null));
             _currPage = 0;
+            SearchResults.SearchQuery = string.Empty;
             _LoadCollection((item as WarehouseCollectionData).ID, (item as WarehouseCollectionData).DisplayName);
         }
         else
@@ -375,7 +378,7 @@ public class WarehouseTab : TabItemBase, IAdvancedImageListDelegate
                     SearchResults.HasMoreResults = results.Count == NumPerPage;
                     // Pages after the first are appended to the list (second argument true).
                     // Collections get a badge showing their entity count.
-                    SearchResults.LoadData(results.Cast<IPreviewProvider>(), _currPage != 0, (item) => {
+                    SearchResults.LoadData(results.Cast<IPreviewProvider>(), _currPage != 0 && !_replacePage, (item) => {
                         var col = item.ModelData as WarehouseCollectionData;
                         if (col != null)
                         {
@@ -412,6 +415,7 @@ public class WarehouseTab : TabItemBase, IAdvancedImageListDelegate
     public void LoadMoreResults()
     {
         _currPage++;
+        _replacePage = false;
         _LoadResults(SearchResults.SearchQuery);
     }
 
@@ -419,6 +423,7 @@ public class WarehouseTab : TabItemBase, IAdvancedImageListDelegate
     {
         // Clamped so that page 0 stays the lowest page.
         _currPage = Mathf.Max(0, _currPage - 1);
+        _replacePage = true;
         _LoadResults(SearchResults.SearchQuery);
     }
 
@@ -526,6 +531,10 @@ public class WarehouseTab : TabItemBase, IAdvancedImageListDelegate
         if (idx == 0)
         {
             _bkContext.Clear();
+            _currCollection = null;
+            _currCollectionName = null;
+            _currPage = 0;
+            SearchResults.SearchQuery = string.Empty;
             _LoadFeaturedItems();
         }
         else if (idx != _bkContext.Count)
