@@ -77,7 +77,7 @@ public partial class WorkspaceLod
         var cameraForward = UnitySingleton<UnifiedCamera>.Instance().GetCameraForward();
         var cameraUp = UnitySingleton<UnifiedCamera>.Instance().GetCameraGameObject().transform.up;
 
-        if (1.0f / Time.smoothDeltaTime < 20 * 20)
+        if (1.0f / Time.smoothDeltaTime < 20)
         {
             ScaleFactorForLod += 30;
             ToastPanel.Toast("LOD Set to " + ScaleFactorForLod, Color.white, 2);
