@@ -383,6 +383,21 @@ namespace Tests
         }
 
         [Fact]
+        public void PtsOverOneMeshOfPointsOpens()
+        {
+            Start();
+            // 70000 points in one 5 m cell, in no order: more than one mesh holds (PCEngine.MaxPoints)
+            var sb = new StringBuilder("70000\n");
+            for (int i = 0, j = 0; i < 70000; i++, j = i * 7919 % 70000)
+                sb.Append(FormattableString.Invariant($"{j % 50 * 0.1} {j / 50 % 40 * 0.1} {j / 2000 * 0.1}\n"));
+            string file = Path.Combine(NewDir(), "big.pts");
+            File.WriteAllText(file, sb.ToString());
+            IModel model = NewPCModel();
+            Assert.False(Run(done => model.LoadModel(file, done)).Failed());
+            Assert.Equal(2, model.GetRootGameObject().GetComponentsInChildren<MeshFilter>().Length);
+        }
+
+        [Fact]
         public void PtsWithABadLineReportsTheError()
         {
             Start();
