@@ -30,7 +30,7 @@ namespace Brimeto.Vce.Data.Skp.SkpLib
         [DllImport(DllPath.SLAPI, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true, SetLastError = true, EntryPoint = "SUEntityGetNumAttributeDictionaries")]
         public static extern SkpResult NumAttributeDictionaries(System.IntPtr entity_ref, out UInt32 count);
         [DllImport(DllPath.SLAPI, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true, SetLastError = true, EntryPoint = "SUEntityGetAttributeDictionaries")]
-        public static extern SkpResult GetAttributeDictionaries(System.IntPtr entities_ref, UInt32 len, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0), Out] System.IntPtr[] dictionaries, out UInt32 count);
+        public static extern SkpResult GetAttributeDictionaries(System.IntPtr entities_ref, UInt32 len, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1), Out] System.IntPtr[] dictionaries, out UInt32 count);
         /// <summary>
         /// The name must be null-terminated UTF-8. The returned dictionary is owned by the entity
         /// and is never released by the caller.
