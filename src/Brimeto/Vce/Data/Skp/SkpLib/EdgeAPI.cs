@@ -53,7 +53,7 @@ namespace Brimeto.Vce.Data.Skp.SkpLib
         /// unused slots stay untouched.
         /// </summary>
         [DllImport(DllPath.SLAPI, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true, SetLastError = true, EntryPoint = "SUEdgeGetFaces")]
-        public static extern SkpResult GetFaces(System.IntPtr edge_ref, UInt32 len, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0), Out] System.IntPtr[] faces, out UInt32 count);
+        public static extern SkpResult GetFaces(System.IntPtr edge_ref, UInt32 len, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1), Out] System.IntPtr[] faces, out UInt32 count);
 
     }
 
