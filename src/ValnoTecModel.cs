@@ -1014,8 +1014,18 @@ public partial class ValnoTecModel : IModel, IImmersiveModeProvider
 			var oRendererMeshRenderer = oInstanceObject.GetComponent<MeshRenderer>();
 			var mesh = oRendererMeshFilter.mesh;
 			mesh.RecalculateBounds();
-			Vector3 minBounds = oRendererMeshFilter.transform.TransformPoint(mesh.bounds.min);
-			Vector3 maxBounds = oRendererMeshFilter.transform.TransformPoint(mesh.bounds.max);
+			Vector3 minBounds = new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
+			Vector3 maxBounds = -minBounds;
+			// All eight corners are transformed, so a rotated instance keeps its whole extent.
+			for (int i = 0; i < 8; i++)
+			{
+				Vector3 corner = oRendererMeshFilter.transform.TransformPoint(new Vector3(
+					(i & 1) == 0 ? mesh.bounds.min.x : mesh.bounds.max.x,
+					(i & 2) == 0 ? mesh.bounds.min.y : mesh.bounds.max.y,
+					(i & 4) == 0 ? mesh.bounds.min.z : mesh.bounds.max.z));
+				minBounds = Vector3.Min(minBounds, corner);
+				maxBounds = Vector3.Max(maxBounds, corner);
+			}
 			oUnityInstance.mBoundingBox = new AxisAlignedBox3(minBounds, maxBounds);
 			if (_settings.m_bTransparencyEnabled)
 			{
