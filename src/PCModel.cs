@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using System.IO;
+using System.Globalization;
 using System.Diagnostics;
 using System.Linq;
 using Brimeto.Core;
@@ -164,7 +165,7 @@ internal partial class PCModel : IModel,IInsertionPointProvider
                     {
                         // float.Parse throws on any token that is not a number, including an empty
                         // field from a doubled delimiter.
-                        coords[j] = float.Parse(coordsStr[j]);
+                        coords[j] = float.Parse(coordsStr[j], CultureInfo.InvariantCulture);
                     }
 
                     // Swaps the second and third values so the file's Z becomes Unity's up axis,
