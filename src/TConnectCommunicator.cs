@@ -7,6 +7,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using Assets.PRIROVEX.Scripts.BrimetoConnect;
 using SharpCompress.Readers;
 using SharpCompress.Readers.GZip;
@@ -1588,16 +1589,16 @@ public class TConnectCommunicator
             alignEntity.createdByUser = UserEntity.GetUserById(ConstructUserIDFromJSON(alignmentNode["createdBy"]));
             alignEntity.modifiedOndate = (string)alignmentNode["modifiedOn"];
             alignEntity.modifiedByUser = UserEntity.GetUserById(ConstructUserIDFromJSON(alignmentNode["modifiedBy"]));
-            alignEntity.locationX = float.Parse((string)alignmentNode["locationX"]);
-            alignEntity.locationY = float.Parse((string)alignmentNode["locationY"]);
-            alignEntity.locationZ = float.Parse((string)alignmentNode["locationZ"]);
-            alignEntity.axisX = float.Parse((string)alignmentNode["axisX"]);
-            alignEntity.axisY = float.Parse((string)alignmentNode["axisY"]);
-            alignEntity.axisZ = float.Parse((string)alignmentNode["axisZ"]);
-            alignEntity.refDirectionX = float.Parse((string)alignmentNode["refDirectionX"]);
-            alignEntity.refDirectionY = float.Parse((string)alignmentNode["refDirectionY"]);
-            alignEntity.refDirectionZ = float.Parse((string)alignmentNode["refDirectionZ"]);
-            alignEntity.scale = float.Parse((string)alignmentNode["scale"]);
+            alignEntity.locationX = float.Parse((string)alignmentNode["locationX"], CultureInfo.InvariantCulture);
+            alignEntity.locationY = float.Parse((string)alignmentNode["locationY"], CultureInfo.InvariantCulture);
+            alignEntity.locationZ = float.Parse((string)alignmentNode["locationZ"], CultureInfo.InvariantCulture);
+            alignEntity.axisX = float.Parse((string)alignmentNode["axisX"], CultureInfo.InvariantCulture);
+            alignEntity.axisY = float.Parse((string)alignmentNode["axisY"], CultureInfo.InvariantCulture);
+            alignEntity.axisZ = float.Parse((string)alignmentNode["axisZ"], CultureInfo.InvariantCulture);
+            alignEntity.refDirectionX = float.Parse((string)alignmentNode["refDirectionX"], CultureInfo.InvariantCulture);
+            alignEntity.refDirectionY = float.Parse((string)alignmentNode["refDirectionY"], CultureInfo.InvariantCulture);
+            alignEntity.refDirectionZ = float.Parse((string)alignmentNode["refDirectionZ"], CultureInfo.InvariantCulture);
+            alignEntity.scale = float.Parse((string)alignmentNode["scale"], CultureInfo.InvariantCulture);
         }
         catch (Exception e)
         {
@@ -1689,25 +1690,25 @@ public class TConnectCommunicator
         try
         {
             camera.cameraId = (string)cameraNode["cameraId"];
-            camera.targetX = float.Parse((string)cameraNode["targetX"])/1000.0f;
-            camera.targetY = float.Parse((string)cameraNode["targetY"])/1000.0f;
-            camera.targetZ = float.Parse((string)cameraNode["targetZ"])/1000.0f;
-            camera.distance = float.Parse((string)cameraNode["distance"])/1000.0f;
-            camera.pitch = float.Parse((string)cameraNode["pitch"]);
-            camera.yaw = float.Parse((string)cameraNode["yaw"]);
+            camera.targetX = float.Parse((string)cameraNode["targetX"], CultureInfo.InvariantCulture)/1000.0f;
+            camera.targetY = float.Parse((string)cameraNode["targetY"], CultureInfo.InvariantCulture)/1000.0f;
+            camera.targetZ = float.Parse((string)cameraNode["targetZ"], CultureInfo.InvariantCulture)/1000.0f;
+            camera.distance = float.Parse((string)cameraNode["distance"], CultureInfo.InvariantCulture)/1000.0f;
+            camera.pitch = float.Parse((string)cameraNode["pitch"], CultureInfo.InvariantCulture);
+            camera.yaw = float.Parse((string)cameraNode["yaw"], CultureInfo.InvariantCulture);
             camera.projectionType = (string)cameraNode["projectionType"];
             camera.ViewId = (string)cameraNode["viewId"];
             
             string csImageString = (string)cameraNode["upX"];
-            camera.upX = csImageString == null ? 0f : float.Parse(csImageString);
+            camera.upX = csImageString == null ? 0f : float.Parse(csImageString, CultureInfo.InvariantCulture);
             csImageString = (string)cameraNode["upY"];
-            camera.upY = csImageString == null ? 0f : float.Parse(csImageString);
+            camera.upY = csImageString == null ? 0f : float.Parse(csImageString, CultureInfo.InvariantCulture);
             csImageString = (string)cameraNode["upZ"];
-            camera.upZ = csImageString == null ? 0f : float.Parse(csImageString);
+            camera.upZ = csImageString == null ? 0f : float.Parse(csImageString, CultureInfo.InvariantCulture);
             csImageString = (string)cameraNode["viewAngle"];
-            camera.ViewAngle = csImageString == null ? 0f : float.Parse(csImageString);
+            camera.ViewAngle = csImageString == null ? 0f : float.Parse(csImageString, CultureInfo.InvariantCulture);
             csImageString = (string)cameraNode["viewScale"];
-            camera.ViewScale = csImageString == null ? 0f : float.Parse(csImageString);
+            camera.ViewScale = csImageString == null ? 0f : float.Parse(csImageString, CultureInfo.InvariantCulture);
         }
         catch (Exception e)
         {
@@ -1867,33 +1868,33 @@ public class TConnectCommunicator
             entity.projectId = (string)markupNode["projectId"];
             entity.type = (string)markupNode["type"];
             entity.color = ConstructViewBgColorFromJSON(markupNode["color"]);
-            entity.positionX = float.Parse((string)markupNode["positionX"])/1000.0f;
-            entity.positionY = float.Parse((string)markupNode["positionY"])/1000.0f;
-            entity.positionZ = float.Parse((string)markupNode["positionZ"])/1000.0f;
+            entity.positionX = float.Parse((string)markupNode["positionX"], CultureInfo.InvariantCulture)/1000.0f;
+            entity.positionY = float.Parse((string)markupNode["positionY"], CultureInfo.InvariantCulture)/1000.0f;
+            entity.positionZ = float.Parse((string)markupNode["positionZ"], CultureInfo.InvariantCulture)/1000.0f;
             entity.markupType = MarkupEntity.GetMarkupType(entity.type);
 
             switch (entity.markupType)
             {
                 case MarkupTypeEnum.kCloud:
-                    entity.planeA = float.Parse((string)markupNode["planeA"]);
-                    entity.planeB = float.Parse((string)markupNode["planeB"]);
-                    entity.planeC = float.Parse((string)markupNode["planeC"]);
-                    entity.planeD = float.Parse((string)markupNode["planeD"]);
-                    entity.width = float.Parse((string)markupNode["width"]);
-                    entity.height = float.Parse((string)markupNode["height"]);
+                    entity.planeA = float.Parse((string)markupNode["planeA"], CultureInfo.InvariantCulture);
+                    entity.planeB = float.Parse((string)markupNode["planeB"], CultureInfo.InvariantCulture);
+                    entity.planeC = float.Parse((string)markupNode["planeC"], CultureInfo.InvariantCulture);
+                    entity.planeD = float.Parse((string)markupNode["planeD"], CultureInfo.InvariantCulture);
+                    entity.width = float.Parse((string)markupNode["width"], CultureInfo.InvariantCulture);
+                    entity.height = float.Parse((string)markupNode["height"], CultureInfo.InvariantCulture);
                     break;
                 case MarkupTypeEnum.kText:
-                    entity.screenSpaceDistance = float.Parse((string)markupNode["screenSpaceDistance"])/1000.0f;
+                    entity.screenSpaceDistance = float.Parse((string)markupNode["screenSpaceDistance"], CultureInfo.InvariantCulture)/1000.0f;
                     entity.text = (string)markupNode["text"];
-                    entity.position2X = float.Parse((string)markupNode["position2X"])/1000.0f;
-                    entity.position2Y = float.Parse((string)markupNode["position2Y"])/1000.0f;
-                    entity.position2Z = float.Parse((string)markupNode["position2Z"])/1000.0f;
+                    entity.position2X = float.Parse((string)markupNode["position2X"], CultureInfo.InvariantCulture)/1000.0f;
+                    entity.position2Y = float.Parse((string)markupNode["position2Y"], CultureInfo.InvariantCulture)/1000.0f;
+                    entity.position2Z = float.Parse((string)markupNode["position2Z"], CultureInfo.InvariantCulture)/1000.0f;
                     break;
                 case MarkupTypeEnum.kLine:
                 case MarkupTypeEnum.kArrow:
-                    entity.position2X = float.Parse((string)markupNode["position2X"])/1000.0f;
-                    entity.position2Y = float.Parse((string)markupNode["position2Y"])/1000.0f;
-                    entity.position2Z = float.Parse((string)markupNode["position2Z"])/1000.0f;
+                    entity.position2X = float.Parse((string)markupNode["position2X"], CultureInfo.InvariantCulture)/1000.0f;
+                    entity.position2Y = float.Parse((string)markupNode["position2Y"], CultureInfo.InvariantCulture)/1000.0f;
+                    entity.position2Z = float.Parse((string)markupNode["position2Z"], CultureInfo.InvariantCulture)/1000.0f;
                     break;
             }
 
