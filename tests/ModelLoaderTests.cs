@@ -398,6 +398,26 @@ namespace Tests
         }
 
         [Fact]
+        public void PtsOpensAlikeUnderACommaDecimalLocale()
+        {
+            Start();
+            var saved = System.Globalization.CultureInfo.DefaultThreadCurrentCulture;
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                string file = Path.Combine(NewDir(), "cloud.pts");
+                File.WriteAllText(file, "2\n0.5 0 0\n1.5 0 0\n");
+                IModel model = NewPCModel();
+                Assert.False(Run(done => model.LoadModel(file, done)).Failed());
+                Assert.Equal(new Vector3(1, 0, 0), ((IInsertionPointProvider)model).InsertionPoint.Value);
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = saved;
+            }
+        }
+
+        [Fact]
         public void PtsWithABadLineReportsTheError()
         {
             Start();
