@@ -191,7 +191,7 @@ public class BrunoPhotonAvatarController : PhotonNetworkEntity
 		var bRotation = Quaternion.Inverse(myTransform.rotation) * playerRotation;
 		photonStream.SendNext(bRotation);
 		photonStream.SendNext(gazePos);
-		photonStream.SendNext(gazeNormal);
+		photonStream.SendNext(Quaternion.Inverse(myTransform.rotation) * gazeNormal);
 	}
 
 	public void Update()
@@ -233,7 +233,7 @@ public class BrunoPhotonAvatarController : PhotonNetworkEntity
 
 				if(m_GazeCursor != null)
 				{
-					var rot = Quaternion.FromToRotation(Vector3.up, correctGazeNormal);
+					var rot = Quaternion.FromToRotation(Vector3.up, root.rotation * correctGazeNormal);
 					m_GazeCursor.transform.position = gaze;
 					m_GazeCursor.transform.rotation = rot;
 
