@@ -511,6 +511,40 @@ namespace Tests
       }
     }
     [Fact]
+    public void CancellingTheWaitForTheUploadDropsTheHostsModel()
+    {
+      // A model store that takes the upload and never answers keeps the room waiting.
+      var store = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+      store.Start();
+      Environment.SetEnvironmentVariable("BRIMETO_MODELSTORE_URL", "https://localhost:" + ((System.Net.IPEndPoint)store.LocalEndpoint).Port + "/models/");
+      try
+      {
+        string data = MainAppTests.NewDataFolder();
+        MainAppTests.AddLocalModel(data, "corners", "Corners");
+        MainAppTests.StartMainApp(data);
+        MainAppTests.DismissTips();
+        Driver.Click("Collaboration");
+        Driver.Frames(3);
+        Driver.Click("Public");
+        Driver.Click("Start Session");
+        Driver.Frames(3);
+        Driver.Click("No");
+        Driver.Click("Local models");
+        Driver.Click("Corners");
+        MainAppTests.FramesUntil(() => MainAppTests.Shows("Waiting for room to be ready..."));
+        Assert.True(Driver.Click("Cancel"));
+        Driver.Frames(2);
+        Assert.Equal(0, RoomManager.Instance().GetModelCount());
+        Assert.Empty(PhotonServer.CachedEvents(PhotonServer.RoomNames().Single()));
+      }
+      finally
+      {
+        Environment.SetEnvironmentVariable("BRIMETO_MODELSTORE_URL", null);
+        store.Stop();
+      }
+    }
+
+    [Fact]
     public void EntityInfoCalloutFollowsThePresenter()
     {
       MainAppTests.StartWithAModelPlaced();
