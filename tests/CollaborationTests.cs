@@ -545,6 +545,26 @@ namespace Tests
     }
 
     [Fact]
+    public void ModelPlacedByARegisteredPeerTurnsLikeItsPoints()
+    {
+      MainAppTests.StartWithAModelPlaced();
+      var mgr = BrunoCollaborationManager.Instance();
+      // Our registration wall faces +x, the peer's +z: a quarter turn about y between the rooms.
+      mgr.Me().RegistrationPos = Vector3.zero;
+      mgr.Me().RegistrationNormal = Vector3.right;
+      var anna = new BrunoPhotonUser(new PhotonPeer("anna").Player);
+      anna.RegistrationPos = Vector3.zero;
+      anna.RegistrationNormal = Vector3.forward;
+      anna.PlacementPos = new Vector3(0f, 0f, 2f);
+      anna.PlacementRot = Quaternion.Euler(90f, 0f, 0f);
+      BrunoModelHolder holder = RoomManager.Instance().GetFirstModelHolder();
+      CollaborationTab.ApplyModelPosition(holder, anna);
+      // The model's corner (1,0,0) lands where the peer's corner maps to.
+      Vector3 corner = mgr.GetLocalPoint(anna.PlacementPos.Value + anna.PlacementRot.Value * Vector3.right, anna);
+      Assert.True(Vector3.Distance(corner, holder.GetModelPosition() + holder.GetModelRotation() * Vector3.right) < 1e-4f);
+    }
+
+    [Fact]
     public void EntityInfoCalloutFollowsThePresenter()
     {
       MainAppTests.StartWithAModelPlaced();
