@@ -346,6 +346,43 @@ namespace Tests
       }
     }
 
+    [Fact]
+    public void RemoteRoomCallsAnswerNullWhenTheServerSendsAPage()
+    {
+      // A server that answers every request with an HTML error page.
+      var page = new HttpListener();
+      string url = "http://127.0.0.1:" + FreePort() + "/";
+      page.Prefixes.Add(url);
+      page.Start();
+      System.Threading.Tasks.Task.Run(() =>
+      {
+        while (page.IsListening)
+        {
+          try
+          {
+            HttpListenerContext context = page.GetContext();
+            byte[] body = Encoding.UTF8.GetBytes("<html><body>Service unavailable</body></html>");
+            context.Response.OutputStream.Write(body, 0, body.Length);
+            context.Response.Close();
+          }
+          catch (HttpListenerException) { }
+        }
+      });
+      var rooms = Singleton<RemoteRoomManager>.Instance();
+      try
+      {
+        Environment.SetEnvironmentVariable("BRUNO_ROOMS_URL", url.TrimEnd('/'));
+        StartBruno();
+        Assert.Null(Await<RemoteRoomManager.RemoteRoomData>(done => rooms.CreateRoom("Harbour", "me", r => done(r))));
+        Assert.Null(Await<RemoteRoomManager.RemoteRoomData>(done => rooms.GetRoomFromPin("123456", done)));
+      }
+      finally
+      {
+        Environment.SetEnvironmentVariable("BRUNO_ROOMS_URL", null);
+        page.Stop();
+      }
+    }
+
     // ---- raw TCP messages (Core.Networking) ----
     // ---- raw TCP messages (Core.Networking) ----
 
