@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using ZXing.Common;
 using ZXing.QrCode;
 using System;
+using System.Globalization;
 using Tango;
 
 public partial class QRLocalization
@@ -103,7 +104,7 @@ public partial class QRLocalization
             string[] objPoint = values[i].Split(',');
             for(int j =0; j < 3; ++j)
             {
-                objPts[i * 3 + j] = (float) Convert.ToDouble(objPoint[j]);
+                objPts[i * 3 + j] = (float) Convert.ToDouble(objPoint[j], CultureInfo.InvariantCulture);
             }
 
             imgPts[i * 2] = (float) qrScanResult.ResultPoints[i].X;
@@ -287,7 +288,7 @@ public partial class QRLocalization
 
             for (int j = 0; j < 3; ++j)
             {
-                objPts[i * 3 + j] = (float)Convert.ToDouble(objPoint[j]);
+                objPts[i * 3 + j] = (float)Convert.ToDouble(objPoint[j], CultureInfo.InvariantCulture);
             }
 
             imgPts[i * 2] = result.ResultPoints[i].X;
