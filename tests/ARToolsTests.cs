@@ -212,6 +212,22 @@ namespace Tests
     }
 
     [Fact]
+    public void QrCodeGivesTheSamePoseOnADeviceThatWritesDecimalCommas()
+    {
+      // The code's text keeps its dot decimals whatever the device's language.
+      var culture = System.Globalization.CultureInfo.CurrentCulture;
+      System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+      try
+      {
+        QrCodeInTheCameraFrameGivesThePoseOfItsFrame();
+      }
+      finally
+      {
+        System.Globalization.CultureInfo.CurrentCulture = culture;
+      }
+    }
+
+    [Fact]
     public void DimensionLineShowsItsLengthInTheRoomsUnits()
     {
       BuildScene();
