@@ -347,6 +347,26 @@ namespace Tests
     }
 
     [Fact]
+    public void ModelStoredWithWholeNumbersInItsAnchorIsListedAndKeepsIt()
+    {
+      // Model data written elsewhere may give 1 rather than 1.0.
+      string data = NewDataFolder();
+      AddLocalModel(data, "corners", "Corners");
+      string file = DownloadManager.GetModelDataDownloadStorage("corners");
+      var json = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file));
+      json["LastAnchorOffset"] = Newtonsoft.Json.Linq.JObject.Parse("{\"x\":1,\"y\":2.5,\"z\":3}");
+      json["LastAnchorRotation"] = Newtonsoft.Json.Linq.JObject.Parse("{\"x\":0,\"y\":1,\"z\":0,\"w\":0}");
+      File.WriteAllText(file, json.ToString());
+
+      StartMainApp(data);
+      DismissTips();
+      Assert.Equal(new[] { "Corners" }, ListedNames(MainWindowPanel.FindPanel<LocalModelTab>().LocalModelSelection.Control));
+      BrunoModelData model = DownloadManager.LoadModelData("corners");
+      Assert.Equal(new Vector3(1f, 2.5f, 3f), model.LastAnchorOffset);
+      Assert.Equal(new Quaternion(0f, 1f, 0f, 0f), model.LastAnchorRotation);
+    }
+
+    [Fact]
     public void CoverflowCentresTheActiveItemAndSelectsIt()
     {
       StartMainApp();
