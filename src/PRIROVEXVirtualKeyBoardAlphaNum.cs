@@ -13,6 +13,8 @@ public class PRIROVEXVirtualKeyBoardAlphaNum : PanelBase {
 
     private bool m_HardWareKeyBoardDetected;
 
+    private bool m_bKeyListenersAdded = false;
+
     /// <summary>
     /// The number and the letter keypads; one shows at a time.
     /// </summary>
@@ -92,15 +94,15 @@ public class PRIROVEXVirtualKeyBoardAlphaNum : PanelBase {
             this.m_oInput = oInput;
 
             Button[] arrButtons = this.GetComponentsInChildren<Button>();
-            for (int numTemp = 0; numTemp < arrButtons.Length; ++numTemp) {
+            for (int numTemp = 0; !m_bKeyListenersAdded && numTemp < arrButtons.Length; ++numTemp) {
                 Button oButton = arrButtons[numTemp];
                 // oButton is declared inside the loop, so each lambda captures its own button.
-                // Calling Launch again on the same instance adds a second listener to every
-                // button.
+                // Listeners are added on the first Launch only.
                 oButton.onClick.AddListener(() => {
                     this._OnKeyPressed(oButton);
                 });
             }
+            m_bKeyListenersAdded = true;
             
             // After wiring, only the alphabet pad is left visible.
             m_numKeyPad.SetActive(false);
