@@ -73,6 +73,20 @@ namespace Tests
     }
 
     [Fact]
+    public void DebugLogShowsErrorsAndEachMessageOnceAfterReopening()
+    {
+      StartSamples();
+      Driver.Click("Panel Demo");
+      Assert.True(Driver.Click("Debug Log"));
+      Debug.LogError("Model file missing");
+      Assert.Contains("Error : Model file missing", Driver.Screen());
+      Assert.True(Driver.Click("DebugLogPanel(Clone)/ButtonClose"));
+      Assert.True(Driver.Click("Debug Log"));
+      Debug.Log("Model loaded");
+      Assert.Equal("\n<color=white>Log : Model loaded</color>", Object.FindObjectOfType<DebugLogPanel>().m_logText.text);
+    }
+
+    [Fact]
     public void MoveRotateScaleMovesItsCube()
     {
       StartSamples();
