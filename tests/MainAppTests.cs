@@ -217,6 +217,23 @@ namespace Tests
     }
 
     [Fact]
+    public void QuitsBoxKeepsTheWindowBlockedWhenAnotherBoxCloses()
+    {
+      StartMainApp();
+      DismissTips();
+      Func<bool> windowLive = () => Driver.Find("Connect").GetComponentInParent<Button>().IsInteractable();
+      Assert.True(Driver.Click("CloseButton"));
+      Assert.False(windowLive());
+      // A presenter's message comes in over the quit box and is closed first.
+      MessageBoxPanel.ShowOK(null, "Message from Presenter: hello");
+      Assert.True(Driver.Click("OK"));
+      Assert.True(Shows("This will close the application. Continue?"));
+      Assert.False(windowLive());
+      Assert.True(Driver.Click("No"));
+      Assert.True(windowLive());
+    }
+
+    [Fact]
     public void MenuShowsAboutSupportAndLegal()
     {
       StartMainApp();
