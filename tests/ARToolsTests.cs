@@ -351,12 +351,18 @@ namespace Tests
     /// </summary>
     static byte[] StoreysBsq()
     {
+      return BoxesBsq(new float[] { 0, 0, 0, 6000, 6000, 200 }, new float[] { 0, 0, 3000, 6000, 6000, 3200 });
+    }
+
+    /// <summary>Boxes given by their min and max corners (millimetres, z up) as one BSQ mesh.</summary>
+    static byte[] BoxesBsq(params float[][] boxes)
+    {
       var points = new List<float>();
       var corners = new List<ushort>();
-      foreach (float floor in new[] { 0f, 3000f })
+      foreach (float[] box in boxes)
       {
         int first = points.Count / 3;
-        foreach (float z in new[] { floor, floor + 200f }) foreach (float y in new[] { 0f, 6000f }) foreach (float x in new[] { 0f, 6000f }) points.AddRange(new[] { x, y, z });
+        foreach (float z in new[] { box[2], box[5] }) foreach (float y in new[] { box[1], box[4] }) foreach (float x in new[] { box[0], box[3] }) points.AddRange(new[] { x, y, z });
         foreach (int i in new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 }) corners.Add((ushort)(first + i));
       }
       return ModelLoaderTests.Bsq(
@@ -486,6 +492,25 @@ namespace Tests
       Assert.Equal(-RoomSettings.Instance().GetEyeHeight() - 3.2f, holder.GetModelPosition().y, 2);
       Assert.True(Driver.Click("Up a floor"));
       Assert.True(MainAppTests.Shows("No floor found"));
+    }
+
+    [Fact]
+    public void WalkTabStopsTheViewerTwoFeetShortOfAWall()
+    {
+      // A 6 m floor with a wall across its far side; the viewer jumps onto its front edge and holds
+      // a finger long enough to walk into the wall.
+      BrunoModelHolder holder = StartWithACubePlaced(name: "wall.bsq", model: BoxesBsq(new float[] { 0, 0, 0, 6000, 6000, 200 }, new float[] { 0, 5800, 200, 6000, 6000, 3000 }));
+      OpenModelTab<PlaceMeHereTab>(holder);
+      Vector3 edge = Camera.main.WorldToScreenPoint(holder.GetComponentInChildren<MeshFilter>().GetComponent<Renderer>().bounds.min + new Vector3(0.5f, 0.1f, 0f));
+      Driver.Tap(edge.x, edge.y);
+      Driver.Frames(60);
+      OpenModelTab<WalkTab>(holder);
+      Assert.True(Driver.Click("Walk"));
+      Driver.Hold(640, 300);
+      Driver.Frames(200);
+      Driver.Release();
+      PRIROVEXRaycastHit? wall = RaycastUtils.RayCastModel(new Ray(Camera.main.transform.position, Vector3.forward), LayerMask.GetMask("Model"), LayerMask.NameToLayer("Model"));
+      Assert.InRange(wall.Value.distance, 0.6f, 0.7f);
     }
 
     [Fact]
