@@ -272,7 +272,7 @@ public class RotateModelTab : TabItemBase
 				// The plane angle is in radians and grows the other way, so it is reversed and
 				// converted. For example, a start of 0.5 and a new hit of 0.4 gives about 5.7
 				// degrees.
-				rotateDiff = (_startHitAngle - hitAngle) * Mathf.Rad2Deg;
+				rotateDiff = Mathf.DeltaAngle(0f, (_startHitAngle - hitAngle) * Mathf.Rad2Deg);
 				_startHitAngle = hitAngle;
 			}
 
