@@ -195,6 +195,32 @@ namespace Tests
     }
 
     [Fact]
+    public void MainAppKeepsItsPlaceAcrossATabSwitch()
+    {
+      WaitFor("Connect");
+      Driver.Click("Connect");
+      Driver.Type("UserNameInput", Email);
+      Driver.Type("PasswordInput", Password);
+      Driver.Click("LoginButton");
+      foreach (string item in new[] { "Local", "Harbour" })
+      {
+        WaitFor(item);
+        Driver.Click(item);
+      }
+      WaitFor("Models");
+      Assert.True(Driver.Click("Local models"));
+      Assert.True(Driver.Click("Connect"));
+      WaitFor("Select a file");
+      // one tap opens the folder once, so one Back leaves it
+      Assert.True(Driver.Click("Models"));
+      WaitFor("box.dae");
+      Assert.True(Driver.Click("MenuButton"));
+      WaitFor("Select a file");
+      Assert.Null(Driver.Find("box.dae"));
+      Assert.NotNull(Driver.Find("Models"));
+    }
+
+    [Fact]
     public void SignsInWithPasswordAndWithApiKey()
     {
       Assert.True(string.IsNullOrEmpty(Connect.GetCurrentUserEmail()));
