@@ -156,6 +156,32 @@ namespace Tests
     }
 
     [Fact]
+    public void ACollectionOpenedFromASearchSortsItselfAndStartLeavesIt()
+    {
+      Tab<WarehouseTab>("Warehouse");
+      Search("chair");
+      Until(() => Shown().Count == 21, "first page");
+      Assert.True(Driver.Click("Sort"));
+      Assert.True(Driver.Click("Title Z-A"));
+      Until(() => Shown().Count == 21 && Shown()[0] == "Chairs", "sorted on the server");
+      Assert.True(Driver.Click("Chairs"));
+      Until(() => Shown().Count == 3, "the collection's models");
+
+      // a new sort order sorts the open collection, not the search
+      Assert.True(Driver.Click("Sort"));
+      Assert.True(Driver.Click("Title A-Z"));
+      Until(() => Shown().SequenceEqual(new[] { "Chair 01", "Chair 02", "Chair 03" }), "the collection sorted");
+      Driver.Frames(30);   // the list fills one item a frame
+      Assert.Equal(new[] { "Chair 01", "Chair 02", "Chair 03" }, Shown());
+
+      // back at Start, a new sort order no longer loads the collection
+      Assert.True(Driver.Click("Start"));
+      Assert.True(Driver.Click("Sort"));
+      Assert.True(Driver.Click("Title Z-A"));
+      Until(() => Shown().Count == 21, "all models");
+    }
+
+    [Fact]
     public void ASearchWithNoResultOrAFailedOneSaysSo()
     {
       Tab<WarehouseTab>("Warehouse");
