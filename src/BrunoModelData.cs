@@ -276,7 +276,9 @@ public partial class BrunoModelData : IPreviewProvider {
 				Result result;
 				result = client.DownloadFromURL( PreviewURL, out ret_stream, out size, (Func<float, bool>)null);
 				if (!result.Failed()) {
-					result = StreamUtils.ReadAsBytes( ret_stream, out ret_bytes );
+					using ( ret_stream ) {
+						result = StreamUtils.ReadAsBytes( ret_stream, out ret_bytes );
+					}
 				}
 				if (!result.Failed() && ret_bytes != null ) {
 					_previewStream = new MemoryStream( ret_bytes );
