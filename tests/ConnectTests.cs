@@ -118,6 +118,23 @@ namespace Tests
     }
 
     [Fact]
+    public void SampleAppSaysSoWhenAFileFailsToDownload()
+    {
+      Write("projects/p1/files/Models/shed.dae", "<COLLADA/>");   // with no BSQ conversion beside it
+      StartApp("samples");
+      Assert.True(Driver.Click("Connect Demo"));
+      Assert.True(Driver.Click("Test Login"));
+      foreach (string item in new[] { "Local", "Harbour", "Models", "shed.dae" })
+      {
+        Driver.Frames(2);
+        Assert.True(Driver.Click(item), item + " not shown");
+      }
+      Driver.Frames(30);
+      Assert.Equal(SM_STATE2.BrimetoConnectFolderListing, SampleStateManager.Instance().GetCurrentState());
+      Assert.NotNull(Driver.Find("MessageBox(Clone)"));
+    }
+
+    [Fact]
     public void SampleAppSignsInFromAQrCode()
     {
       // the camera sees a QR code holding "user,apikey"
