@@ -145,16 +145,16 @@ public partial class ARCoreMeshConstructor : MonoBehaviour, ISurfaceMeshConstruc
 		return true;
 	}
 
-	private void DestroyEntry(SurfaceEntry arpag)
+	private void DestroyEntry(SurfaceEntry entry)
 	{
-		Destroy(arpag.m_Surface);
+		Destroy(entry.m_Surface);
 	}
 
-	private void UpdateEntry(SurfaceEntry arpag)
+	private void UpdateEntry(SurfaceEntry entry)
 	{
-		if(_UpdateEntryMeshIfNeeded(arpag))
+		if(_UpdateEntryMeshIfNeeded(entry))
 		{
-			_UpdateParticleEffect(arpag);
+			_UpdateParticleEffect(entry);
 		}
 	} 
 
@@ -173,15 +173,15 @@ public partial class ARCoreMeshConstructor : MonoBehaviour, ISurfaceMeshConstruc
 		_removedSurfaces.Clear();
         for (int i = 0; i < m_oSurfaces.Count; i++)
         {
-			SurfaceEntry arpag = m_oSurfaces[i];	
+			SurfaceEntry entry = m_oSurfaces[i];	
             // Planes in any other state, such as paused, are kept but not updated.
-            if (arpag.m_PlaneAnchor.TrackingState == TrackingState.Tracking)
+            if (entry.m_PlaneAnchor.TrackingState == TrackingState.Tracking)
             {
-                UpdateEntry(arpag);
+                UpdateEntry(entry);
             }
-            else if (arpag.m_PlaneAnchor.TrackingState == TrackingState.Stopped)
+            else if (entry.m_PlaneAnchor.TrackingState == TrackingState.Stopped)
             {
-                DestroyEntry(arpag);
+                DestroyEntry(entry);
                 _removedSurfaces.Add(i);
             }
         }

@@ -174,25 +174,25 @@ public partial class ColladaLoader : IModel
         if (SetProgress("Reading model (this may take a moment)", 0.5f)) yield break;
         yield return null;
 
-        COLLADA duo = COLLADA.Load(daeFile);
+        COLLADA collada = COLLADA.Load(daeFile);
         yield return null;
 
         _daeDir = Path.GetDirectoryName(daeFile);
         _InitCaches();
-        _loadIntoCache(duo);
+        _loadIntoCache(collada);
 
         // Create hierarchy
         _rootGO = new GameObject("ColladaModel");
         float modelScale = 0.0254f;
-        if (duo.asset != null && duo.asset.unit != null)
-            modelScale = (float)duo.asset.unit.meter;
+        if (collada.asset != null && collada.asset.unit != null)
+            modelScale = (float)collada.asset.unit.meter;
         _rootGO.transform.localScale = new Vector3(modelScale, modelScale, modelScale); // Specified in meters per unit
 
         Matrix4x4 currMat = Matrix4x4.identity;
 
         if (SetProgress("Loading model", 0)) yield break;
-        _progressContext = ProgressContext.StartProgress(duo.Items.Length);
-        foreach (object item in duo.Items)
+        _progressContext = ProgressContext.StartProgress(collada.Items.Length);
+        foreach (object item in collada.Items)
         {
             if (item is library_visual_scenes)
             {

@@ -62,7 +62,7 @@ public static class DrawingUtils
     }
 
     // Alternate method of doing the same thing as above.
-    public static GameObject CreateAxizLineSegment2(Vector3 oPointA, Vector3 oPointB, Color nColor)
+    public static GameObject CreateAxisLineRenderer(Vector3 oPointA, Vector3 oPointB, Color nColor)
     {
         GameObject oAxisLine = new GameObject("AxizLine");
         LineRenderer lineRenderer = oAxisLine.AddComponent<LineRenderer>();

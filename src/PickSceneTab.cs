@@ -120,8 +120,8 @@ public class PickSceneTab : TabItemBase, IAdvancedImageListDelegate
             if (UnitySingleton<BrunoCollaborationManager>.Instance().IsSupported)
             {
                 var rt = ((_tabMenu as TabbedMenuTool).MenuImage).transform as RectTransform;
-                var RtTab6 = _tabMenu.Provider.TabItems[4].TabButton.transform as RectTransform;
-                TourGuide.ShowGuide(TourGuideTip.MainMenuCollab, new Vector3(400, 200, 0), SM.T("Create or join a collaboration session"), true, null, RtTab6);
+                var rtCollabTab = _tabMenu.Provider.TabItems[4].TabButton.transform as RectTransform;
+                TourGuide.ShowGuide(TourGuideTip.MainMenuCollab, new Vector3(400, 200, 0), SM.T("Create or join a collaboration session"), true, null, rtCollabTab);
             }
         }
     }

@@ -1492,13 +1492,13 @@ public partial class RoomManager : UnitySingleton<RoomManager>
             var hit = GetFirstModelHolder();
             if (hit != null)
             {
-                var medata = UnitySingleton<InputManager>.Instance().GetCurrentRay();
+                var gazeRay = UnitySingleton<InputManager>.Instance().GetCurrentRay();
                 // Gaze is sent in the model's parent space, so receivers can map it onto their own
                 // placement.
                 var modelSpaceRoot = hit.GetModel().GetRootGameObject().transform.parent;
                 Singleton<RemoteRegistrationManager>.Instance().BroadcastGaze(
-                    new Ray(modelSpaceRoot.InverseTransformPoint(medata.origin),
-                        modelSpaceRoot.InverseTransformDirection(medata.direction)),
+                    new Ray(modelSpaceRoot.InverseTransformPoint(gazeRay.origin),
+                        modelSpaceRoot.InverseTransformDirection(gazeRay.direction)),
                     hit.GetModel().ModelID,
                     hit.GetModelScaleText());
             }

@@ -225,7 +225,7 @@ public class SKPEntityBehavior : MonoBehaviour
         _mergedTriangleCache = new int[preCacheLength];
         _mergedTriangleCacheNodes = new SKPEntityNode[preCacheLength];
 
-        int mtic = 0;
+        int cacheIndex = 0;
         // Triangle indices in a raycast count across all submeshes in order, so each submesh's
         // starts are shifted by the triangle totals of the submeshes before it. Example: submesh 0
         // with 12 triangles moves a submesh 1 start of 3 to 15.
@@ -234,14 +234,14 @@ public class SKPEntityBehavior : MonoBehaviour
         {
             Array.Copy(
                 newMergedCache[subMesh].Select(p => p + triOffset).ToArray(), 0,
-                _mergedTriangleCache, mtic, newMergedCache[subMesh].Count);
+                _mergedTriangleCache, cacheIndex, newMergedCache[subMesh].Count);
 
             Array.Copy(
                 newMergedEntity[subMesh].ToArray(), 0,
-                _mergedTriangleCacheNodes, mtic, newMergedEntity[subMesh].Count);
+                _mergedTriangleCacheNodes, cacheIndex, newMergedEntity[subMesh].Count);
 
             triOffset += Math.Max(pos[subMesh], 1);
-            mtic += newMergedCache[subMesh].Count;
+            cacheIndex += newMergedCache[subMesh].Count;
         }
 
         SKPTransMesh smesh = GetComponent<SKPTransMesh>();

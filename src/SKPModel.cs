@@ -1352,7 +1352,7 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
 
         int splitCounter = 0;
         // The piece's first vertex and first face in the merged arrays.
-        int eint = 0;
+        int firstVertex = 0;
         int firstFace = 0;
         foreach (var face in facesSplitting)
         {
@@ -1360,15 +1360,15 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
             objFront.transform.SetParent(parent.transform, false);
 
             var entB = objFront.AddComponent<SKPEntityBehavior>();
-            var lint = vertCntAtIndex[splitCounter];
+            var vertCount = vertCntAtIndex[splitCounter];
 
             // The back side gets its own copy of the vertices, after the front ones, so that each
             // side keeps its normals and UVs.
-            var vertArray = verts.Skip(eint).Take(lint).ToArray();
+            var vertArray = verts.Skip(firstVertex).Take(vertCount).ToArray();
             vertArray = vertArray.Concat(vertArray).ToArray();
-            var frontNormals = normals.Skip(eint).Take(lint).ToArray();
+            var frontNormals = normals.Skip(firstVertex).Take(vertCount).ToArray();
             var normalsArray = frontNormals.Concat(frontNormals.Select(n => -n)).ToArray();
-            var uvArray = uv.Skip(eint).Take(lint).Concat(uvBack.Skip(eint).Take(lint)).ToArray();
+            var uvArray = uv.Skip(firstVertex).Take(vertCount).Concat(uvBack.Skip(firstVertex).Take(vertCount)).ToArray();
 
             var vpos = 0;
             var frontIndices = GetMergedArrayIndexes(itemsF.GetRange(firstFace, face.Count),
@@ -1376,14 +1376,14 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
             vpos = 0;
             var backIndices = GetMergedArrayIndexes(itemsB.GetRange(firstFace, face.Count),
                 tmpPoints.GetRange(firstFace, face.Count), ref vpos);
-            OffsetIndexes(backIndices, lint);
+            OffsetIndexes(backIndices, vertCount);
 
             // The first triangle of each face, for Attach.
             var firstTriangles = new int[face.Count];
             for (int f = 1; f < face.Count; f++)
                 firstTriangles[f] = firstTriangles[f - 1] + itemsF[firstFace + f - 1].Length / 3;
 
-            var mftr = objFront.AddComponent<MeshFilter>();
+            var meshFilter = objFront.AddComponent<MeshFilter>();
             var msh = new Mesh();
 
             msh.vertices = vertArray;
@@ -1407,7 +1407,7 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
                 msh.SetTriangles(backIndices, 1);
             }
 
-            mftr.mesh = msh;
+            meshFilter.mesh = msh;
             var mRend = objFront.AddComponent<MeshRenderer>();
 
             mRend.sharedMaterials = mr;
@@ -1420,7 +1420,7 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
 
             objFront.AddComponent<MeshCollider>();
             splitCounter++;
-            eint += lint;
+            firstVertex += vertCount;
             firstFace += face.Count;
             if (_sw.ElapsedMilliseconds > _loadThresholdMS)
             {

@@ -14,7 +14,7 @@ public class SampleModelManagementPanel : DlgBase
     /// Paths start with "/" because they are appended straight to Application.streamingAssetsPath.
     /// </summary>
     private String brimetoModel ="/FBX/BrimetoNewZealand_03a.skp";
-    private String astoriaHouse ="/FBX/WhistlerLibrary_02.skp";
+    private String whistlerLibrary ="/FBX/WhistlerLibrary_02.skp";
 
     public override void Start()
     {
@@ -152,7 +152,7 @@ public class SampleModelManagementPanel : DlgBase
         // Alternates between the two bundled models on each add.
         if (currentModel.CompareTo(brimetoModel) == 0)
         {
-            currentModel = astoriaHouse;
+            currentModel = whistlerLibrary;
         }
         else
         {

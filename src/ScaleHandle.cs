@@ -185,7 +185,7 @@ public partial class ScaleHandle : MonoBehaviour
 			// A release away from every handle ends the transform operation.
 			if (!anyHighlighted && !anySelected && UnitySingleton<InputManager>.Instance().IsFingerReleased())
 			{
-				UnitySingleton<UiDispatcher>.Instance().Dispatch(new System.Action(bee));
+				UnitySingleton<UiDispatcher>.Instance().Dispatch(new System.Action(_StopParentTransformOperation));
 			}
 		}
 	}
@@ -194,7 +194,7 @@ public partial class ScaleHandle : MonoBehaviour
 	/// Queues a second dispatch. The checks cover the handle or its parent being destroyed before
 	/// the inner callback runs.
 	/// </summary>
-	private void bee() {
+	private void _StopParentTransformOperation() {
 		UnitySingleton<UiDispatcher>.Instance().Dispatch(delegate {
 			if(this != null && transform != null && transform.parent != null){
 				transform.parent.SendMessage ("StopTransformOperation");

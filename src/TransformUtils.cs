@@ -88,7 +88,7 @@ public static partial class TransformUtils
     }
 
     /// <summary>
-    /// This overload only swaps y and z with no negation, so it is not the inverse of ToValnotec2.
+    /// This overload only swaps y and z with no negation, so it is not the inverse of ToValnotecVector.
     /// </summary>
     public static Vector3 FromValnotec(Vector3 oValnotecVector)
     {
@@ -112,7 +112,7 @@ public static partial class TransformUtils
         return new float[] { -oUnityVector.x, -oUnityVector.z, oUnityVector.y };
     }
 
-    public static Vector3 ToValnotec2(Vector3 oUnityVector)
+    public static Vector3 ToValnotecVector(Vector3 oUnityVector)
     {
         return new Vector3(-oUnityVector.x, -oUnityVector.z, oUnityVector.y);
     }
