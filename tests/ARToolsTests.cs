@@ -70,6 +70,11 @@ namespace Tests
       CursorManager cursor = UnitySingleton<CursorManager>.Instance();
       Assert.False(cursor.IsUIHit);
       Assert.Equal(2.5f, cursor.CursorPosition.Value.z, 3);
+      float distance = Vector3.Distance(Camera.main.ScreenPointToRay(new Vector3(640f, 360f, 0f)).origin, cursor.CursorPosition.Value);
+      // Beside the model nothing is hit: the cursor keeps that distance along the finger's ray.
+      Driver.Tap(100, 360);
+      Ray ray = Camera.main.ScreenPointToRay(new Vector3(100f, 360f, 0f));
+      Assert.True(Vector3.Distance(ray.GetPoint(distance), cursor.CursorPosition.Value) < 0.001f, cursor.CursorPosition.Value.ToString());
 
       // A world-space panel in front of the model.
       var canvas = new GameObject("Canvas");
@@ -85,24 +90,6 @@ namespace Tests
       Driver.Tap(640, 360);
       Assert.True(cursor.IsUIHit);
       Assert.InRange(cursor.CursorPosition.Value.z, 1f, 1.5f);
-    }
-
-    [Fact]
-    public void CursorOffTheModelStaysAsFarAwayAsTheModelWas()
-    {
-      BuildScene();
-      var model = new GameObject("Model");
-      model.layer = LayerMask.NameToLayer("Model");
-      model.transform.position = new Vector3(0f, 0f, 3f);
-      model.AddComponent<BoxCollider>();
-
-      Driver.Tap(640, 360);
-      CursorManager cursor = UnitySingleton<CursorManager>.Instance();
-      float distance = Vector3.Distance(Camera.main.ScreenPointToRay(new Vector3(640f, 360f, 0f)).origin, cursor.CursorPosition.Value);
-      // Beside the model nothing is hit: the cursor keeps that distance along the finger's ray.
-      Driver.Tap(100, 360);
-      Ray ray = Camera.main.ScreenPointToRay(new Vector3(100f, 360f, 0f));
-      Assert.True(Vector3.Distance(ray.GetPoint(distance), cursor.CursorPosition.Value) < 0.001f, cursor.CursorPosition.Value.ToString());
     }
 
     /// <summary>A unit cube on the model layer at (0, 0, 3), with the exact mesh collider models get.</summary>

@@ -182,19 +182,25 @@ namespace Tests
       WaitFor("Local");
     }
 
-    [Fact]
-    public void MainAppBrowsesShowsDetailsAndOpensAModel()
+    /// <summary>Signs in on the main app's Connect tab and opens the given list items in turn.</summary>
+    static void SignInOnTheConnectTabAndOpen(params string[] items)
     {
       WaitFor("Connect");
       Driver.Click("Connect");
       Driver.Type("UserNameInput", Email);
       Driver.Type("PasswordInput", Password);
       Driver.Click("LoginButton");
-      foreach (string item in new[] { "Local", "Harbour", "Models" })
+      foreach (string item in items)
       {
         WaitFor(item);
         Driver.Click(item);
       }
+    }
+
+    [Fact]
+    public void MainAppBrowsesShowsDetailsAndOpensAModel()
+    {
+      SignInOnTheConnectTabAndOpen("Local", "Harbour", "Models");
       WaitFor("box.dae");
       Assert.Null(Driver.Find("notes.txt"));   // not a model the app opens
 
@@ -214,16 +220,7 @@ namespace Tests
     [Fact]
     public void MainAppKeepsItsPlaceAcrossATabSwitch()
     {
-      WaitFor("Connect");
-      Driver.Click("Connect");
-      Driver.Type("UserNameInput", Email);
-      Driver.Type("PasswordInput", Password);
-      Driver.Click("LoginButton");
-      foreach (string item in new[] { "Local", "Harbour" })
-      {
-        WaitFor(item);
-        Driver.Click(item);
-      }
+      SignInOnTheConnectTabAndOpen("Local", "Harbour");
       WaitFor("Models");
       Assert.True(Driver.Click("Local models"));
       Assert.True(Driver.Click("Connect"));
