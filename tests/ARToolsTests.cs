@@ -7,7 +7,7 @@ using Xunit;
 namespace Tests
 {
   /// <summary>
-  /// The AR tools (jobs T1-T12 in JOBS.md): surfaces from ARCore planes, QR localisation, the
+  /// The AR tools: surfaces from ARCore planes, QR localisation, the
   /// cursor, measuring and the manipulation tools.
   /// </summary>
   public class ARToolsTests

@@ -15,7 +15,7 @@ using Xunit;
 namespace Tests
 {
   /// <summary>
-  /// Connect (jobs C1-C5) against the local replacement service (stubs/Services), started here
+  /// Connect against the local replacement service (stubs/Services), started here
   /// over a data folder the test makes, with the app pointed at it through its settings.
   /// </summary>
   public class ConnectTests : IDisposable

@@ -15,7 +15,7 @@ using Xunit;
 namespace Tests
 {
   /// <summary>
-  /// The 3D Warehouse (job C6) from the main app's start tabs, against the local replacement
+  /// The 3D Warehouse from the main app's start tabs, against the local replacement
   /// service (stubs/Services) started here over a data folder the test makes, with the app pointed
   /// at it through its settings.
   /// </summary>
