@@ -9,7 +9,7 @@ public class BrunoPhotonSessionManager : PRIROVEX.Collaboration.SessionManager
 {
 	public enum BrunoCollaborationConstants : byte
 	{
-		kLeaveAll = (byte)100,
+		kLeaveAll = 100,
 		kAnchorPointChanged,
 		kEntityInfoDisplay,
 		kDimensionLineStart,

@@ -85,13 +85,13 @@ public class BrunoRoomTabs : MonoBehaviour, ITabbedMenuProvider, IModelHolderAtt
         // tab is then shown for that holder.
         yield return null;
 
-        tabItems.Add(_sceneTab = ToolBase.LoadTool<PickSceneTab>(null, true) as PickSceneTab);
+        tabItems.Add(_sceneTab = ToolBase.LoadTool<PickSceneTab>(null, true));
         _sceneTab.ShowPanelForModel(_modelHolder);
 
         // One tab per frame spreads the loading cost across frames.
         yield return null;
 
-        tabItems.Add(_layerTab = ToolBase.LoadTool<PickLayerTab>(null, true) as PickLayerTab);
+        tabItems.Add(_layerTab = ToolBase.LoadTool<PickLayerTab>(null, true));
         _layerTab.ShowPanelForModel(_modelHolder);
 
         yield return null;
@@ -99,19 +99,19 @@ public class BrunoRoomTabs : MonoBehaviour, ITabbedMenuProvider, IModelHolderAtt
         // no mini map on touch screens
         if (!InputManager.Instance().IsTouchScreen)
         {
-            tabItems.Add(_mapTab = ToolBase.LoadTool<MiniMapTab>(null, true) as MiniMapTab);
+            tabItems.Add(_mapTab = ToolBase.LoadTool<MiniMapTab>(null, true));
             _mapTab.ShowPanelForModel(_modelHolder);
             yield return null;
         }
 
-        tabItems.Add(_settingsTab = ToolBase.LoadTool<SettingsTab>(null, true) as SettingsTab);
+        tabItems.Add(_settingsTab = ToolBase.LoadTool<SettingsTab>(null, true));
         _settingsTab.ShowPanelForModel(_modelHolder);
         yield return null;
 
         // Collaboration is attached to the model rather than shown as a panel for it.
         if (BrunoCollaborationManager.Instance().IsSupported)
         {
-            tabItems.Add(_collabTab = ToolBase.LoadTool<CollaborationTab>(null, true) as CollaborationTab);
+            tabItems.Add(_collabTab = ToolBase.LoadTool<CollaborationTab>(null, true));
             _collabTab.Attach(_modelHolder);
             yield return null;
         }

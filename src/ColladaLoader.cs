@@ -200,7 +200,7 @@ public partial class ColladaLoader : IModel
                 _progressContext.Activate(lv.visual_scene.Length);
                 foreach (visual_scene vs in lv.visual_scene)
                 {
-                    visual_scene newVS = vs as visual_scene;
+                    visual_scene newVS = vs;
                     _progressContext.Activate(newVS.node.Length);
                     foreach (node n in newVS.node)
                     {
@@ -832,7 +832,7 @@ public partial class ColladaLoader : IModel
         {
             // Instantiate in parallel
             GameObject cg = _nodeCache[nodeId];
-            GameObject clone = GameObject.Instantiate(cg) as GameObject;
+            GameObject clone = GameObject.Instantiate(cg);
             clone.transform.SetParent(inCurrObj.transform, false);
         }
         else
@@ -1006,7 +1006,7 @@ public partial class ColladaLoader : IModel
                     // For Google Earth Pro, there is some stuff stored in
                     // node assets that may break the loader, so we'll 
                     // just avoid crashes and carry on.
-                    var nodeVal = n1 as node;
+                    var nodeVal = n1;
                     if (nodeVal != null)
                     {
                         yield return UiDispatcher.Instance().StartCoroutine(_LoadNode(nodeVal, currObj, currMat, isFlipped));

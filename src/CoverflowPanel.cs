@@ -247,7 +247,7 @@ public class CoverflowPanel : MonoBehaviour {
 
         // Add all items
         foreach (IPreviewProvider item in this._dataItems) {
-            GameObject go = Instantiate(_coverflowTemplate) as GameObject;
+            GameObject go = Instantiate(_coverflowTemplate);
             go.transform.SetParent(this.transform, false);
 
             RectTransform rt = go.transform as RectTransform;

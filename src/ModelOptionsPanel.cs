@@ -69,7 +69,7 @@ public partial class ModelOptionsPanel : PanelBase
         moveModelPanel.EventButtonRotate            += OnButtonRotate;
         moveModelPanel.EventButtonScale             += OnButtonScale;
         moveModelPanel.Attach(m_holder);
-        (moveModelPanel as PanelBase).ShowPanel(this, true);
+        moveModelPanel.ShowPanel(this, true);
     }
 
     public virtual void OnButtonRotate()
@@ -84,7 +84,7 @@ public partial class ModelOptionsPanel : PanelBase
         oPanel.EventButtonMove               += OnButtonMove;
         oPanel.EventButtonScale              += OnButtonScale;
         oPanel.Attach(m_holder);
-        (oPanel as PanelBase).ShowPanel(this, true);
+        oPanel.ShowPanel(this, true);
     }
 
 	public virtual void OnButtonScale()
@@ -99,7 +99,7 @@ public partial class ModelOptionsPanel : PanelBase
         scaleModelPanel.EventButtonMove              += OnButtonMove;
         scaleModelPanel.EventButtonRotate            += OnButtonRotate;
         scaleModelPanel.Attach(m_holder);
-        (scaleModelPanel as PanelBase).ShowPanel(this, true);
+        scaleModelPanel.ShowPanel(this, true);
     }
 
     public void onButtonCollaboration()

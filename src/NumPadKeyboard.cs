@@ -74,7 +74,7 @@ public partial class NumPadKeyboard : MonoBehaviour
         var keyPad = parent.GetComponentInChildren<NumPadKeyboard>();
 
         if (keyPad == null) {
-            keyPad = ((GameObject)Instantiate(_template)).GetComponent<NumPadKeyboard>();
+            keyPad = Instantiate(_template).GetComponent<NumPadKeyboard>();
             // The prefab's own anchored offset is captured when a keypad is first created and
             // subtracted in Attach, so the keypad lines up with the field rather than with the
             // prefab's default anchor.

@@ -73,7 +73,7 @@ public class PanelBase : MonoBehaviour
             Debug.LogError("Panel prefab not found: " + sPrefabResourcePath);
             return null;
         }
-        GameObject oPanelObject = (GameObject)Instantiate(oPrefab);
+        GameObject oPanelObject = Instantiate(oPrefab);
         return oPanelObject.GetComponent<T>();
     }
 

@@ -180,7 +180,7 @@ public partial class PhotonAvatarController : PhotonNetworkEntity
     private Material getColorMaterial(Color color)
     {
         Material mat = null;
-        mat = (Material)Material.Instantiate(Resources.Load("Materials/LineMaterial", typeof(Material)) as Material);
+        mat = Material.Instantiate(Resources.Load("Materials/LineMaterial", typeof(Material)) as Material);
         mat.color = color;
 
         return mat;

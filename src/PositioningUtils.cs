@@ -420,7 +420,7 @@ public static class PositioningUtils
                 objPts[i * 3 + j] = (float)Convert.ToDouble(objPoint[j], CultureInfo.InvariantCulture);
             }
 
-            imgPts[i * 2] = (float)qrScanResult.ResultPoints[i].X;
+            imgPts[i * 2] = qrScanResult.ResultPoints[i].X;
             // ZXing gives pixel Y from the top; the solver gets Y measured from the bottom, e.g.
             // 100 in a 720-high texture becomes 620.
             imgPts[i * 2 + 1] = (float)((float)textureHeight - qrScanResult.ResultPoints[i].Y);
@@ -540,10 +540,10 @@ public static class PositioningUtils
         out double[] rotationMatrix, out double[] translationMatrix, out double[] positionVector)
     {
 
-        double focal_x = (double)cameraCalib[0];
-        double focal_y = (double)cameraCalib[1];
-        double principal_x = (double)cameraCalib[2];
-        double principal_y = (double)cameraCalib[3];
+        double focal_x = cameraCalib[0];
+        double focal_y = cameraCalib[1];
+        double principal_x = cameraCalib[2];
+        double principal_y = cameraCalib[3];
 
         rotationMatrix = new double[9];
         translationMatrix = new double[3];

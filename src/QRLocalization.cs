@@ -107,7 +107,7 @@ public partial class QRLocalization
                 objPts[i * 3 + j] = (float) Convert.ToDouble(objPoint[j], CultureInfo.InvariantCulture);
             }
 
-            imgPts[i * 2] = (float) qrScanResult.ResultPoints[i].X;
+            imgPts[i * 2] = qrScanResult.ResultPoints[i].X;
             // Y is measured from the bottom so it matches the solver convention, e.g. 100 in a
             // 720-high texture becomes 620.
             imgPts[i * 2 + 1] = (float)((float)textureHeight - qrScanResult.ResultPoints[i].Y);

@@ -149,9 +149,9 @@ public partial class RemoteRegistrationManager : Singleton<RemoteRegistrationMan
 			// Enum.Parse throws on an unknown file type name.
 			RoomName = serverInfo ["name"].Value<string> ();
 			Participants = serverInfo ["participants"].Value<int> ();
-			ModelId = (string)serverInfo["modelid"].Value<string>();
-			ModelDisplayName = (string)serverInfo["modelname"].Value<string>();
-			ModelInitialScale = (string)serverInfo["modelinitialscale"].Value<string>();
+			ModelId = serverInfo["modelid"].Value<string>();
+			ModelDisplayName = serverInfo["modelname"].Value<string>();
+			ModelInitialScale = serverInfo["modelinitialscale"].Value<string>();
             ModelType = (BrunoModelData.ModelFileType) Enum.Parse(typeof(BrunoModelData.ModelFileType),
 				serverInfo["modelfiletype"].Value<string>());
 			AllowsRoaming = serverInfo["allowsroaming"].Value<bool>();

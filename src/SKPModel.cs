@@ -207,7 +207,7 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
         _modelRoot.transform.localRotation = Quaternion.Euler(-90f, 180f, 0f);
         _modelRoot.transform.localScale = new Vector3(-1, 1, 1);
 
-        Axis axis = _suModel.ModelAxis as Axis;
+        Axis axis = _suModel.ModelAxis;
         if (axis != null)
         {
             _insertionPt = ToVecM(axis.Origin);

@@ -50,7 +50,7 @@ public class SKPTransMesh : MonoBehaviour
         // Need to have a unique copy for shared mesh
         // Or transparents will change in ALL transparent meshes
         // that refer to the same mesh (suchas cubes.sfm)
-        Mesh mesh = GameObject.Instantiate(mf.sharedMesh) as Mesh;
+        Mesh mesh = GameObject.Instantiate(mf.sharedMesh);
         mesh.MarkDynamic();
         GetComponent<MeshFilter>().sharedMesh = mesh;
         RebuildTree();

@@ -1366,7 +1366,7 @@ public class TConnectCommunicator
                             // Write contents of buffer to File from internet /*Stream*/
                             fileStream.Write(buffer, 0, bytesRead);
 
-                            totalBytesDownloaded += (long)bytesRead;
+                            totalBytesDownloaded += bytesRead;
 
                             if (progress != null)
                             {

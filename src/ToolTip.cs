@@ -153,7 +153,7 @@ public partial class ToolTip : MonoBehaviour, IPointerEnterHandler, IPointerExit
         if (this._activeToolTipGO == null) {
             // Instantiate from template if no custom tooltip specified
             if (ToolTip.CustomToolTip == null) {
-                this._activeToolTipGO = (GameObject)Instantiate(ToolTip.ToolTipTemplate);
+                this._activeToolTipGO = Instantiate(ToolTip.ToolTipTemplate);
                 // Parented to the nearest Canvas above this object. The tooltip is not parented if
                 // there is no canvas above it.
                 var parentCanvas = this.GetComponentInParent<Canvas>();

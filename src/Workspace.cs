@@ -81,7 +81,7 @@ public partial class Workspace
         if (this.entityObjects.ContainsKey(entityID))
         {
             List<GameObject> ls;
-            ls = (List<GameObject>)this.entityObjects[entityID];
+            ls = this.entityObjects[entityID];
             return ls;
         }
         else

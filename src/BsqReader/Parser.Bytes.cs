@@ -9,7 +9,7 @@ namespace BsqReader
             {
                 uint count = ReadUInt32();
                 char[] chars = new char[count];
-                for (int i = 0; i < (long)count; i++)
+                for (int i = 0; i < count; i++)
                 {
                     chars[i] = (char)ReadByte();
                 }

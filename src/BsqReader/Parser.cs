@@ -81,7 +81,7 @@ namespace BsqReader
             {
                 uint count = ReadUInt32();
                 System.Collections.Generic.List<float> items = new System.Collections.Generic.List<float>();
-                for (int i = 0; i < (long)count; i++)
+                for (int i = 0; i < count; i++)
                 {
                     items.Add(ReadFloat32());
                 }
@@ -91,14 +91,14 @@ namespace BsqReader
             {
                 uint count = ReadUInt32();
                 System.Collections.Generic.List<ushort> items = new System.Collections.Generic.List<ushort>();
-                for (int i = 0; i < (long)count; i++)
+                for (int i = 0; i < count; i++)
                 {
                     items.Add(ReadUInt16());
                 }
                 if (count % 2 == 1)
                 {
                     // align to uint32 
-                    this.Advance((int)2);
+                    this.Advance(2);
                 }
                 return items;
             }
@@ -175,9 +175,9 @@ namespace BsqReader
                     while (remaining - 8 != 0)
                     {
                         uint headerAndSize = bytes.ReadUInt32();
-                        TGeoAttributeType attribute = (TGeoAttributeType)(((uint)headerAndSize & 0x00070000) >> 16);
-                        TGeoDataType dataType = (TGeoDataType)(((uint)(headerAndSize & 0x00000700)) >> 8);
-                        byte dimensionOrCount = (byte)((uint)headerAndSize & 0x00000007);
+                        TGeoAttributeType attribute = (TGeoAttributeType)((headerAndSize & 0x00070000) >> 16);
+                        TGeoDataType dataType = (TGeoDataType)((headerAndSize & 0x00000700) >> 8);
+                        byte dimensionOrCount = (byte)(headerAndSize & 0x00000007);
                         TGeoAttribute tgeoAttribute;
 
                         if (dataType == TGeoDataType.TGEO_FLOAT32)

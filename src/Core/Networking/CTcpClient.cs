@@ -266,7 +266,7 @@ namespace Core.Networking
 
                 while (nBytesToSend > 0)
                 {
-                    int nBytesRead  = oStream.Read(auData, 0, (int)Math.Min(nBytesToSend, (long)auData.Length));
+                    int nBytesRead  = oStream.Read(auData, 0, (int)Math.Min(nBytesToSend, auData.Length));
                     Result oWrite   = Write(auData, nBytesRead);
                     if (oWrite.Failed())
                         return oWrite;
@@ -381,7 +381,7 @@ namespace Core.Networking
                 byte[] aTemp        = new byte[8192];
                 while (nDataSize > 0)
                 {
-                    int nBytesToWrite   = (int)Math.Min(nDataSize, (long)aTemp.Length);
+                    int nBytesToWrite   = (int)Math.Min(nDataSize, aTemp.Length);
                     Result oWrite       = Read(aTemp, nBytesToWrite);
                     if (oWrite.Failed())
                         return oWrite;

@@ -638,13 +638,13 @@ namespace Core.Networking
         protected virtual void _Encrypt(byte[] oData, int nSize)
         {
             for (int n = 0; n < nSize; n++)
-                oData[n] ^= (byte)189;
+                oData[n] ^= 189;
         }
 
         protected virtual void _Decrypt(byte[] oData, int nSize)
         {
             for (int n = 0; n < nSize; n++)
-                oData[n] ^= (byte)189;
+                oData[n] ^= 189;
         }
 
         // Low level override that provides additional send buffering for performance.

@@ -60,7 +60,7 @@ namespace Tekla.Technology.Proto.SimplifiedBimModel
                 indexedVertices = new Dictionary<IndexedVertex, ushort>();
                 indexes = new List<TriangleMesh.TriangleIndexes>();
                 this.accuracy = accuracy;
-                var originToUse = new Vector3((float) input.Origin.x, (float) input.Origin.y, (float) input.Origin.z);
+                var originToUse = new Vector3(input.Origin.x, input.Origin.y, input.Origin.z);
                 foreach (TriangleMesh.TriangleIndexes triangle in input.Indexes)
                 {
                     var index0 = CreateIndex(input.Vertices[triangle.I0]+originToUse);
