@@ -255,8 +255,6 @@ public class AnchorModelTab : TabItemBase
 		// it is carrying. The previous layer is put back on pick.
 		_modelHolder.gameObject.layer = LayerMask.NameToLayer("Ignore Raycast");
 		
-		float helpWidth = 500;
-		
 		// TouchScreen models can be placed with one shot. No hold.
 		if (UnitySingleton<InputManager>.Instance().EnableMultiTouchGestures)
 		{
@@ -268,14 +266,12 @@ public class AnchorModelTab : TabItemBase
 			case PlacementMode.PositionOnly:
 			case PlacementMode.PositionAndRotationNoHold:
 				InstructionsText.text = SM.T("Tap to anchor model.");
-				helpWidth = 220;
 				break;
 			case PlacementMode.PositionAndRotation:
 				InstructionsText.text = SM.T("Tap to anchor model. Pinch and drag to set rotation.");
 				break;
 			case PlacementMode.PositionRotationAndScale:
 				InstructionsText.text = SM.T("Tap to anchor model. Pinch and drag to set rotation and scale.");
-				helpWidth = 600;
 				break;
 			case PlacementMode.PositionAndScale:
 				InstructionsText.text = SM.T("Tap to anchor model. Pinch and drag to set scale.");

@@ -332,8 +332,7 @@ public class BrunoModelHolder : ModelHolder, IValnoTecModelViewer
     /// <returns> </returns>
     public bool HasAnchor()
     {
-        bool bRet = false;
-        return bRet;
+        return false;
     }
 
     public void ClearAnchor()

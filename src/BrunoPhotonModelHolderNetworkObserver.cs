@@ -108,7 +108,7 @@ public class BrunoPhotonModelHolderNetworkObserver : PhotonNetworkEntity
 			if (isMine())
 				sceneName = m_ModelHolder.GetCurrentSceneName();
 		}
-		catch (Exception e) { }
+		catch (Exception) { }
 
 		photonStream.SendNext(sceneName);
 
@@ -134,7 +134,7 @@ public class BrunoPhotonModelHolderNetworkObserver : PhotonNetworkEntity
 				}
 			}
 		}
-		catch (Exception e) { }
+		catch (Exception) { }
 
 		photonStream.SendNext(layerStates);
 	}

@@ -49,7 +49,7 @@ public class CollaborationSettingsPanel : PanelBase
                 MinimizePanel();
             }
         }
-        catch (System.Exception e) { }
+        catch (System.Exception) { }
     }
 
     //populate users list.

@@ -155,8 +155,6 @@ internal partial class PCModel : IModel,IInsertionPointProvider
                 float xTotal = 0.0f;
                 float yTotal = 0.0f;
                 float zTotal = 0.0f;
-                int total = 0;
-                bool displayedDensityWarning = false;
                 while (line != null)
                 {
                     string[] coordsStr = line.Split(delim);

@@ -1471,7 +1471,6 @@ public class TConnectCommunicator
         if (null != contents)
         {
             JSONArray oJsonResultArray = JSON.Parse(contents).AsArray;
-            int fileCount = 0;
             foreach (JSONNode oFileDetail in oJsonResultArray)
             {
                 FileEntity entry = ConstructFileFromJSON(oFileDetail, project);
@@ -1752,7 +1751,6 @@ public class TConnectCommunicator
         if (null != contents)
         {
             JSONArray oJsonResultArray = JSON.Parse(contents).AsArray;
-            int userCount = 0;
             foreach (JSONNode oUserDetail in oJsonResultArray)
             {
                 UserEntity entry = ConstructUserFromJSON(oUserDetail);

@@ -241,7 +241,6 @@ public partial class WorkspaceLod
     private QuantizedAxisAlignedBox3Tree CreateQuantizedAabbTree()
     {
         var inputBoxes = new List<InputBox>();
-        var index = 0;
 
         if (inputBoxes.Count == 0)
         {
