@@ -367,7 +367,7 @@ public class MiniMapTab : TabItemBase
             const float elevSpeed = 3f;
             // Dividing by 0.0254 turns the input delta, treated as metres, into inches, then
             // scales it by elevSpeed.
-            _SetCurrCamElevation(_elevStartElev + (posDelta.y * elevSpeed)/0.0254f);
+            _SetCurrCamElevation(_elevStartElev + (posDelta.y * elevSpeed)/DimensionUtils.InchesToMeters);
         }
     }
 

@@ -144,7 +144,7 @@ public class PhotonModelHolderNetworkObserver : PhotonNetworkEntity
         eventStr.Append(";");
         eventStr.Append(networkID);
 
-        byte evCodeDelete = 0;
+        byte evCodeDelete = PRIROVEX.Collaboration.CollaborationConstants.MODEL_SELECT_EVENT;
         string dataDelete = string.Empty;
         bool reliableDelete = true;
         RaiseEventOptions opDelete = new RaiseEventOptions();
@@ -153,7 +153,7 @@ public class PhotonModelHolderNetworkObserver : PhotonNetworkEntity
         opDelete.CachingOption = EventCaching.RemoveFromRoomCache;
         PhotonNetwork.RaiseEvent(evCodeDelete, dataDelete, reliableDelete, opDelete);
 
-        byte evCode = 0;
+        byte evCode = PRIROVEX.Collaboration.CollaborationConstants.MODEL_SELECT_EVENT;
         string data = eventStr.ToString();
         bool reliable = true;
         RaiseEventOptions op = new RaiseEventOptions();

@@ -263,7 +263,7 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
                     // 0.0254 turns inches into metres. The longest side is then fitted to 75% of
                     // the view height 2 m away. Example: a 60° FOV gives a height of about 2.31 m,
                     // so a 10 m model scales to about 0.17.
-                    var maxDim = Mathf.Max(dims.x, dims.y, dims.z) * 0.0254f *
+                    var maxDim = Mathf.Max(dims.x, dims.y, dims.z) * DimensionUtils.InchesToMeters *
                                  ScaleUtils.ScaleTextToFloat(PreviewScale);
 
                     var cam = UnityEngine.Camera.main;
@@ -864,7 +864,7 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
         TransformUtils.SetupTransformFromMatrix(inst.transform, matrix);
 
         //put the localpostition into meters            	
-        inst.transform.localPosition *= 0.0254f;
+        inst.transform.localPosition *= DimensionUtils.InchesToMeters;
 
         //mark the instance so that we can access the Material id and instance id easily later.
         inst.GetComponent<SKPEntityBehavior>().Attach(this, entity);

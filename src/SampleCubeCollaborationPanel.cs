@@ -60,6 +60,6 @@ partial class SampleCubeCollaborationPanel : DlgBase
     public void RaiseEvent()
     {
         // Event code 3 is sent with an empty payload to announce the host's cube.
-        PhotonNetwork.RaiseEvent(3, string.Empty, true, RaiseEventOptions.Default);
+        PhotonNetwork.RaiseEvent(PRIROVEX.Collaboration.CollaborationConstants.CUBE_SELECT_EVENT, string.Empty, true, RaiseEventOptions.Default);
     }
 }

@@ -62,7 +62,7 @@ public class SampleModelManagementPanel : DlgBase
                     _holder.SaveModelTransform(position, 1f, rotation);
                     
                     // Table-top mode with 0.0254, the meters-per-inch factor.
-                    _holder.SetTableTopMode(position, rotation, true, 0.0254f, 1f, 1f);
+                    _holder.SetTableTopMode(position, rotation, true, DimensionUtils.InchesToMeters, 1f, 1f);
                     _holder.GetModel().GetRootGameObject().SetActive(true);
                 };
 

@@ -270,7 +270,7 @@ public class ScaleModelTab : TabItemBase
                 // later in the drag cancels here.
                 oFinger = 
                     (Screen.height / Screen.dpi) * 
-                    InputManager.Instance().GetFirstTouchPosition() * 0.0254f * 0.05f / m_nScaleFactor;
+                    InputManager.Instance().GetFirstTouchPosition() * DimensionUtils.InchesToMeters * 0.05f / m_nScaleFactor;
             }
         }
         return oFinger;
