@@ -373,6 +373,20 @@ namespace Tests
       return RoomManager.Instance().GetFirstModelHolder();
     }
 
+    /// <summary>Places the model, jumps onto its front edge with the place-me-here tab and starts
+    /// walking.</summary>
+    static BrunoModelHolder WalkFromTheFrontEdge(string name, byte[] model)
+    {
+      BrunoModelHolder holder = StartWithACubePlaced(name: name, model: model);
+      OpenModelTab<PlaceMeHereTab>(holder);
+      Vector3 edge = Camera.main.WorldToScreenPoint(holder.GetComponentInChildren<MeshFilter>().GetComponent<Renderer>().bounds.min + new Vector3(0.5f, 0.1f, 0f));
+      Driver.Tap(edge.x, edge.y);
+      Driver.Frames(60);
+      OpenModelTab<WalkTab>(holder);
+      Assert.True(Driver.Click("Walk"));
+      return holder;
+    }
+
     /// <summary>The placed model's manipulation tabs, open on the given tab.</summary>
     static T OpenModelTab<T>(BrunoModelHolder holder) where T : ITabItem
     {
@@ -448,14 +462,8 @@ namespace Tests
     [Fact]
     public void WalkTabsSettingsTakeEffectAndItsElevatorLiftsTheViewerAStorey()
     {
-      BrunoModelHolder holder = StartWithACubePlaced(name: "storeys.bsq", model: StoreysBsq());
       // Jump onto the ground floor with a tap on its front edge.
-      OpenModelTab<PlaceMeHereTab>(holder);
-      Vector3 edge = Camera.main.WorldToScreenPoint(holder.GetComponentInChildren<MeshFilter>().GetComponent<Renderer>().bounds.min + new Vector3(0.5f, 0.1f, 0f));
-      Driver.Tap(edge.x, edge.y);
-      Driver.Frames(60);
-      OpenModelTab<WalkTab>(holder);
-      Assert.True(Driver.Click("Walk"));
+      BrunoModelHolder holder = WalkFromTheFrontEdge("storeys.bsq", StoreysBsq());
 
       // Without gravity and at 6 mph, a finger held for a second walks the viewer 2.7 m onto the floor.
       Assert.True(Driver.Click("Walk settings"));
@@ -486,13 +494,7 @@ namespace Tests
     {
       // A 6 m floor with a wall across its far side; the viewer jumps onto its front edge and holds
       // a finger long enough to walk into the wall.
-      BrunoModelHolder holder = StartWithACubePlaced(name: "wall.bsq", model: BoxesBsq(new float[] { 0, 0, 0, 6000, 6000, 200 }, new float[] { 0, 5800, 200, 6000, 6000, 3000 }));
-      OpenModelTab<PlaceMeHereTab>(holder);
-      Vector3 edge = Camera.main.WorldToScreenPoint(holder.GetComponentInChildren<MeshFilter>().GetComponent<Renderer>().bounds.min + new Vector3(0.5f, 0.1f, 0f));
-      Driver.Tap(edge.x, edge.y);
-      Driver.Frames(60);
-      OpenModelTab<WalkTab>(holder);
-      Assert.True(Driver.Click("Walk"));
+      BrunoModelHolder holder = WalkFromTheFrontEdge("wall.bsq", BoxesBsq(new float[] { 0, 0, 0, 6000, 6000, 200 }, new float[] { 0, 5800, 200, 6000, 6000, 3000 }));
       Driver.Hold(640, 300);
       Driver.Frames(200);
       Driver.Release();
