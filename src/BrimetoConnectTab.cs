@@ -473,11 +473,7 @@ public class BrimetoConnectTab : TabItemBase, IAdvancedImageListDelegate
     {
 		// Every selection handler is removed before navigating, because each setup step adds its
 		// own handler again and a stale one would fire too.
-		ModelSelection.ItemSelected -= _FileSelected;
-		ModelSelection.ItemSelected -= _ProjectSelected;
-		ModelSelection.ItemSelected -= _RegionSelected;
-		ModelSelection.InfoSelected -= _FileInfoSelected;
-		ModelSelection.InfoSelected -= _ProjectInfoSelected;
+		_RemoveSelectionHandlers();
 		
 		// Going back walks out of folders first, then the project, then the region, and logs out
 		// only from the top level.
@@ -500,6 +496,15 @@ public class BrimetoConnectTab : TabItemBase, IAdvancedImageListDelegate
 		}
     }
     
+    private void _RemoveSelectionHandlers()
+    {
+		ModelSelection.ItemSelected -= _FileSelected;
+		ModelSelection.ItemSelected -= _ProjectSelected;
+		ModelSelection.ItemSelected -= _RegionSelected;
+		ModelSelection.InfoSelected -= _FileInfoSelected;
+		ModelSelection.InfoSelected -= _ProjectInfoSelected;
+    }
+
     private void _Logout()
     {
         LoginControls.SetActive(true);
@@ -519,11 +524,7 @@ public class BrimetoConnectTab : TabItemBase, IAdvancedImageListDelegate
     private void _SetupInitialState()
     {
 		_tabMenu.SetMenuIcon(TabMenuIcon.Menu);
-		ModelSelection.ItemSelected -= _FileSelected;
-		ModelSelection.ItemSelected -= _ProjectSelected;
-		ModelSelection.ItemSelected -= _RegionSelected;
-		ModelSelection.InfoSelected -= _FileInfoSelected;
-		ModelSelection.InfoSelected -= _ProjectInfoSelected;
+		_RemoveSelectionHandlers();
         // The deepest existing selection is restored: files when a project is set, otherwise
         // projects when a region is set.
         if (UnitySingleton<BrimetoConnectController>.Instance().SelectedProject != null) {
@@ -628,11 +629,7 @@ public class BrimetoConnectTab : TabItemBase, IAdvancedImageListDelegate
 
     public void OnBreadcrumb(int idx)
     {
-		ModelSelection.ItemSelected -= _FileSelected;
-		ModelSelection.ItemSelected -= _ProjectSelected;
-		ModelSelection.ItemSelected -= _RegionSelected;
-		ModelSelection.InfoSelected -= _FileInfoSelected;
-		ModelSelection.InfoSelected -= _ProjectInfoSelected;
+		_RemoveSelectionHandlers();
 		
 		// Crumb 0 is Start and crumb 1 is the region. Deeper crumbs are folders, because
 		// SelectedProject is not cleared there.
