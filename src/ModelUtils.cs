@@ -35,24 +35,11 @@ public static class ModelUtils
             currentMesh.RecalculateBounds(); // メッシュのバウンディングボックスを再計算して最新にするよ
 
             // ローカル座標のバウンディングボックスの最小点と最大点をワールド座標に変換するよ
-            Transform meshTransform = childMeshFilter.transform;
-            Vector3 localMin = currentMesh.bounds.min;
-
-            Vector3 localMax = currentMesh.bounds.max;
-
-            // All eight corners are transformed; each axis is then widened on its own, so the
+            // All eight corners are held by the world box; each axis is widened on its own, so the
             // box stays axis-aligned in world space.
-            Vector3 worldMin = new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-            Vector3 worldMax = new Vector3(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
-            for (int i = 0; i < 8; i++)
-            {
-                Vector3 worldCorner = meshTransform.TransformPoint(new Vector3(
-                    (i & 1) == 0 ? localMin.x : localMax.x,
-                    (i & 2) == 0 ? localMin.y : localMax.y,
-                    (i & 4) == 0 ? localMin.z : localMax.z));
-                worldMin = Vector3.Min(worldMin, worldCorner);
-                worldMax = Vector3.Max(worldMax, worldCorner);
-            }
+            Bounds worldBounds = PCMeshDisplay.TransformBounds(childMeshFilter.transform, currentMesh.bounds);
+            Vector3 worldMin = worldBounds.min;
+            Vector3 worldMax = worldBounds.max;
 
             // minPointとmaxPointを更新するよ
             if (minPoint.x > worldMin.x) minPoint.x = worldMin.x;

@@ -1014,19 +1014,9 @@ public partial class ValnoTecModel : IModel, IImmersiveModeProvider
 			var oRendererMeshRenderer = oInstanceObject.GetComponent<MeshRenderer>();
 			var mesh = oRendererMeshFilter.mesh;
 			mesh.RecalculateBounds();
-			Vector3 minBounds = new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-			Vector3 maxBounds = -minBounds;
-			// All eight corners are transformed, so a rotated instance keeps its whole extent.
-			for (int i = 0; i < 8; i++)
-			{
-				Vector3 corner = oRendererMeshFilter.transform.TransformPoint(new Vector3(
-					(i & 1) == 0 ? mesh.bounds.min.x : mesh.bounds.max.x,
-					(i & 2) == 0 ? mesh.bounds.min.y : mesh.bounds.max.y,
-					(i & 4) == 0 ? mesh.bounds.min.z : mesh.bounds.max.z));
-				minBounds = Vector3.Min(minBounds, corner);
-				maxBounds = Vector3.Max(maxBounds, corner);
-			}
-			oUnityInstance.mBoundingBox = new AxisAlignedBox3(minBounds, maxBounds);
+			// All eight corners are held by the world box, so a rotated instance keeps its whole extent.
+			Bounds worldBounds = PCMeshDisplay.TransformBounds(oRendererMeshFilter.transform, mesh.bounds);
+			oUnityInstance.mBoundingBox = new AxisAlignedBox3(worldBounds.min, worldBounds.max);
 			if (_settings.m_bTransparencyEnabled)
 			{
 				oRendererMeshRenderer.sharedMaterials = oUnityDefinition.GetMaterials(m_oTextures, materialTemplate, transparentMaterialTemplate);
