@@ -69,6 +69,10 @@ namespace Tests
       Application.persistentDataPath = Path.Combine(_data, "app");
       RoomSettings.Instance().WarehouseSID = null;
       RoomSettings.Instance().WarehouseUID = null;
+      // The tab keeps its place in a static for the app's whole run, and a type initializer can't
+      // be run again: a new run starts with none, so opening the tab reloads no earlier page.
+      object places = typeof(WarehouseTab).GetField("_bkContext", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+      places.GetType().GetMethod("Clear").Invoke(places, null);
       Scenes.Build("bruno");
       // the app's LAN server, which takes the sign-in callback, on a port of this test's own
       UnityEngine.Object.FindObjectOfType<HTTPServer>().ServicePort = _appPort;
