@@ -44,13 +44,8 @@ namespace Tests
       }
       Driver.Reset();
       Driver.VRBuild = vrBuild;
-      // The settings and the model lists' page and folder live in statics for the app's whole
-      // run: a new run.
-      typeof(Singleton<RoomSettings>).TypeInitializer.Invoke(null, null);
-      typeof(WarehouseTab).TypeInitializer.Invoke(null, null);
-      typeof(LocalModelTab).TypeInitializer.Invoke(null, null);
-      // So does the room registration, with the LAN room of an earlier run (running a type
-      // initializer again does nothing on .NET: the instance is replaced).
+      // The room registration lives in a static for the app's whole run, with the LAN room of an
+      // earlier run: a new run gets a new one (running a type initializer again does nothing on .NET).
       typeof(Singleton<RemoteRegistrationManager>).GetField("m_oInstance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
         .SetValue(null, new RemoteRegistrationManager());
       Application.persistentDataPath = dataFolder ?? NewDataFolder();
