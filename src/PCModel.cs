@@ -182,11 +182,11 @@ internal partial class PCModel : IModel,IInsertionPointProvider
                         // display shows as grey from the intensity
                         ptData.intensity = coords[3];
                         ptData.color = Color.black;
-                        if (coords.Length > 4)
+                        if (coords.Length > 6)
                         {
                             // Seven or more values are treated as x y z intensity r g b, with 0 to
-                            // 255 colour bytes scaled to 0 to 1. Exactly five or six values index
-                            // past the array.
+                            // 255 colour bytes scaled to 0 to 1. Five or six values keep the
+                            // intensity only.
                             ptData.color = new Color(coords[4] / 255.0f, coords[5] / 255.0f, coords[6] / 255.0f);
                         }
                     }

@@ -427,6 +427,18 @@ namespace Tests
             Result r = Run(done => model.LoadModel(file, done));
             Assert.True(r.Failed());
         }
+
+        [Fact]
+        public void PtsWithFiveOrSixValuesALineOpens()
+        {
+            Start();
+            string file = Path.Combine(NewDir(), "six.pts");
+            File.WriteAllText(file, "2\n0 0 0 51 1\n1 0 0 51 1 2\n");
+            IModel model = NewPCModel();
+            Result r = Run(done => model.LoadModel(file, done));
+            Assert.False(r.Failed(), r.ToString());
+            Assert.Equal(new Vector3(0.5f, 0, 0), ((IInsertionPointProvider)model).InsertionPoint.Value);
+        }
         // --- Download cache: dlmgr/<id>/{download<ext>, preview, modeldata.json}
         [Fact]
         public void DownloadCacheKeepsSortsMovesAndDeletesModels()
