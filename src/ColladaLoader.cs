@@ -828,7 +828,7 @@ public partial class ColladaLoader : IModel
         yield return null;
 
         string nodeId = _GetNodeId(n, isFlipped);
-        if (_nodeCache.ContainsKey(nodeId))
+        if (n.id != null && _nodeCache.ContainsKey(nodeId))
         {
             // Instantiate in parallel
             GameObject cg = _nodeCache[nodeId];

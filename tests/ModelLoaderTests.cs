@@ -226,6 +226,20 @@ namespace Tests
         }
 
         [Fact]
+        public void ColladaNodesWithoutIdKeepTheirOwnPlaces()
+        {
+            Start();
+            // the quad's node without its id, and a second node without an id at an x offset of 7
+            string file = Path.Combine(NewDir(), "two.dae");
+            File.WriteAllText(file, Dae.Replace(@"<node id=""n"">", "<node>").Replace("</node>",
+                @"</node><node><matrix>1 0 0 7 0 1 0 0 0 0 1 0 0 0 0 1</matrix><instance_geometry url=""#g""/></node>"));
+            var model = new ColladaLoader();
+            Assert.False(Run(done => model.LoadBackground(file, done, null)).Failed());
+            MeshFilter[] meshes = model.GetRootGameObject().GetComponentsInChildren<MeshFilter>();
+            Assert.Equal(new[] { 5f, 7f }, Array.ConvertAll(meshes, mf => (float)Math.Round(Math.Abs(mf.transform.parent.localPosition.x), 3)));
+        }
+
+        [Fact]
         public void ColladaArchiveWithoutDaeReportsIt()
         {
             Start();
