@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 using Newtonsoft.Json.Linq;
 using System.IO;
@@ -190,7 +191,7 @@ public class BrunoServer : UnitySingleton<BrunoServer>, HTTPServerDelegate
 		switch(path)
 		{
 		case "/room/vr":
-			ret = SetVRMode(queryParams["modelid"], queryParams["active"] == "1" || queryParams["active"] == "true", float.Parse(queryParams["transitiontime"]));
+			ret = SetVRMode(queryParams["modelid"], queryParams["active"] == "1" || queryParams["active"] == "true", float.Parse(queryParams["transitiontime"], CultureInfo.InvariantCulture));
 			break;
 		case "/room/presenter":
 			ret = SetPresenter(queryParams["ispresenter"] == "1");
@@ -206,14 +207,14 @@ public class BrunoServer : UnitySingleton<BrunoServer>, HTTPServerDelegate
 			break;
 		case "/model/scene":
 			ret = SetModelScene(fromHost, queryParams["modelid"], queryParams["scenename"], Vector3FromString(queryParams["pos"]), QuaternionFromString(queryParams["rot"]), 
-				queryParams["scale"], queryParams["newmode"] == "1" ? RoomManager.RoomMode.ImmersiveMode : RoomManager.RoomMode.ExploreMode, float.Parse(queryParams["transitiontime"]));
+				queryParams["scale"], queryParams["newmode"] == "1" ? RoomManager.RoomMode.ImmersiveMode : RoomManager.RoomMode.ExploreMode, float.Parse(queryParams["transitiontime"], CultureInfo.InvariantCulture));
 			break;
 		case "/model/datastarted":
 			ret = SetModelDataStarted(queryParams["modelid"]);
 			break;
 		case "/model/data":
 			ret = SetModelData(queryParams["modelid"], queryParams["modelname"], queryParams["filetype"], 
-				queryParams.ContainsKey("initialscaletext") ? queryParams["initialscaletext"] : "1:" + (1.0f / float.Parse (queryParams["initialscale"])).ToString(),
+				queryParams.ContainsKey("initialscaletext") ? queryParams["initialscaletext"] : "1:" + (1.0f / float.Parse (queryParams["initialscale"], CultureInfo.InvariantCulture)).ToString(),
 				entityData);
 			break;
 		case "/model/preview":
@@ -302,18 +303,18 @@ public class BrunoServer : UnitySingleton<BrunoServer>, HTTPServerDelegate
 		if (toks.Length < 2)
 			return Vector3.zero;
 		
-		float x = float.Parse(toks[0]);
-		float y = float.Parse(toks[1]);
+		float x = float.Parse(toks[0], CultureInfo.InvariantCulture);
+		float y = float.Parse(toks[1], CultureInfo.InvariantCulture);
 		float z = 0;
 		if (toks.Length >= 3)
-			z = float.Parse(toks[2]);
+			z = float.Parse(toks[2], CultureInfo.InvariantCulture);
 		
 		return new Vector3(x, y, z);
 	}
 	
 	public static string Vector3ToString(Vector3 v)
 	{
-		return String.Format("{0};{1};{2}", v.x, v.y, v.z);
+		return String.Format(CultureInfo.InvariantCulture, "{0};{1};{2}", v.x, v.y, v.z);
 	}
 	
 	public static Quaternion QuaternionFromString(string s)
@@ -322,17 +323,17 @@ public class BrunoServer : UnitySingleton<BrunoServer>, HTTPServerDelegate
 		if (toks.Length < 4)
 			return Quaternion.identity;
 
-		float x = float.Parse(toks[0]);
-		float y = float.Parse(toks[1]);
-		float z = float.Parse(toks[2]);
-		float w = float.Parse(toks[3]);
+		float x = float.Parse(toks[0], CultureInfo.InvariantCulture);
+		float y = float.Parse(toks[1], CultureInfo.InvariantCulture);
+		float z = float.Parse(toks[2], CultureInfo.InvariantCulture);
+		float w = float.Parse(toks[3], CultureInfo.InvariantCulture);
 		
 		return new Quaternion(x, y, z, w);
 	}
 	
 	public static string QuaternionToString(Quaternion q)
 	{
-		return String.Format("{0};{1};{2};{3}", q.x, q.y, q.z, q.w);
+		return String.Format(CultureInfo.InvariantCulture, "{0};{1};{2};{3}", q.x, q.y, q.z, q.w);
 	}
 	
 	#endregion
@@ -859,7 +860,7 @@ public class BrunoServer : UnitySingleton<BrunoServer>, HTTPServerDelegate
 		TaskPool.AddTask(delegate {
 			var ret = BrunoPut(host, "/model/scene", kvp("modelid", modelId), kvp("scenename",  sceneName), 
 			                  kvp("pos", Vector3ToString(modelPos)), kvp("rot", QuaternionToString(modelQuat)), kvp("scale", modelScale), 
-			                  kvp("newmode", newMode == RoomManager.RoomMode.ImmersiveMode ? "1" : "0"), kvp ("transitiontime", transitionTime.ToString()));
+			                  kvp("newmode", newMode == RoomManager.RoomMode.ImmersiveMode ? "1" : "0"), kvp ("transitiontime", transitionTime.ToString(CultureInfo.InvariantCulture)));
 			if (response != null)
 				response(ret);
 		});
@@ -879,7 +880,7 @@ public class BrunoServer : UnitySingleton<BrunoServer>, HTTPServerDelegate
 	{
 		TaskPool.AddTask(delegate {
 			var ret = BrunoPut(host, "/room/vr", kvp("modelid", modelId), kvp("active",  isVR ? "1" : "0"), 
-			                  kvp("transitiontime", transitionTime.ToString()));
+			                  kvp("transitiontime", transitionTime.ToString(CultureInfo.InvariantCulture)));
 			if (response != null)
 				response(ret);
 		});

@@ -150,6 +150,35 @@ namespace Tests
     }
 
     [Fact]
+    public void PoseAndInitialScaleReadAlikeUnderACommaDecimalLocale()
+    {
+      StartBruno();
+      var pos = new Vector3(0.5f, 1.25f, -2.75f);
+      var rot = new Quaternion(0.5f, -0.5f, 0.5f, 0.5f);
+      string posText, rotText;
+      var saved = System.Globalization.CultureInfo.DefaultThreadCurrentCulture;
+      System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo("de-DE");
+      try
+      {
+        // This device writes its pose, reads one from a device with a point-decimal locale, and
+        // takes a model the desktop pushes at the initial scale 0.5.
+        posText = BrunoServer.Vector3ToString(pos);
+        rotText = BrunoServer.QuaternionToString(rot);
+        Assert.Equal(pos, BrunoServer.Vector3FromString("0.5;1.25;-2.75"));
+        string id = "push-" + Guid.NewGuid().ToString("N");
+        Assert.Equal("Success", (string)PushModel(id, "Harbour", "bsq", new byte[] { 1 })["Status"]);
+        Assert.Equal("1:2", DownloadManager.LoadModelData(id).InitialScaleText);
+      }
+      finally
+      {
+        System.Globalization.CultureInfo.DefaultThreadCurrentCulture = saved;
+      }
+      // The device with the point-decimal locale reads the pose this one wrote.
+      Assert.Equal(pos, BrunoServer.Vector3FromString(posText));
+      Assert.Equal(rot, BrunoServer.QuaternionFromString(rotText));
+    }
+
+    [Fact]
     public void DiscoverOverUdpIsAnsweredWithTheServerId()
     {
       HTTPServer http = StartBruno();
