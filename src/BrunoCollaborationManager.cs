@@ -46,6 +46,8 @@ public class BrunoCollaborationManager : UnitySingleton<BrunoCollaborationManage
         if (IsConnected) {
             OnCollaborationSetupReady();
         } else {
+            if (SessionMgr != null)
+                ShutDown();
             SessionMgr = new BrunoPhotonSessionManager(this);
             SessionMgr.hostName = OwnerName;
             SessionMgr.ConnectToServer();

@@ -32,6 +32,8 @@ public class CollaborationManager : UnitySingleton<CollaborationManager>, IColla
         }
         else
         {
+            if (this.RoomManager != null)
+                this.ShutDown();
             this.RoomManager = new PhotonRoomManager(this);
             this.RoomManager.hostName = OwnerName;
             this.RoomManager.ConnectToServer();

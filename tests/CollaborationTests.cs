@@ -182,6 +182,16 @@ namespace Tests
       Driver.Frames(2);
       Assert.Equal(1, models);
       Assert.Single(UnityEngine.Object.FindObjectsOfType<PhotonAvatarController>());
+
+      // The connection drops (no ShutDown); opening the room browser again sets up again.
+      PhotonNetwork.Disconnect();
+      Driver.Frames(2);
+      mgr.StartCollaborationSetup("me");
+      Driver.Frames(2);
+      mgr.RoomManager.GetSessionsList().Single().ConnectSession();
+      Driver.Frames(2);
+      Assert.Equal(2, models);
+      Assert.Single(mgr.GetComponents<PhotonObserver>());
     }
 
     [Fact]
@@ -562,6 +572,28 @@ namespace Tests
       // The model's corner (1,0,0) lands where the peer's corner maps to.
       Vector3 corner = mgr.GetLocalPoint(anna.PlacementPos.Value + anna.PlacementRot.Value * Vector3.right, anna);
       Assert.True(Vector3.Distance(corner, holder.GetModelPosition() + holder.GetModelRotation() * Vector3.right) < 1e-4f);
+    }
+
+    [Fact]
+    public void BrunoSetsUpAgainAfterALostConnectionWithOneObserver()
+    {
+      MainAppTests.StartWithAModelPlaced();
+      new PhotonPeer("anna").CreateRoom("R", new RoomOptions { customRoomProperties = new Hashtable { { "RN", "Anna" }, { "RS", 0 } }, customRoomPropertiesForLobby = new[] { "RN", "RS" } });
+      Driver.Click("Collaboration");
+      Driver.Frames(3);
+      Assert.True(Driver.Click("Anna"));
+      Driver.Frames(3);
+      // Another tab while in the room; the connection drops; the Collaboration tab again.
+      Assert.True(Driver.Click("Settings"));
+      PhotonNetwork.Disconnect();
+      MainAppTests.FramesUntil(() => MainWindowPanel.FindPanel<BrunoStartTabs>()?.TabItems != null);
+      Driver.Click("Collaboration");
+      Driver.Frames(3);
+      Assert.True(Driver.Click("Anna"));
+      Driver.Frames(3);
+      Assert.Equal("R", PhotonNetwork.room.name);
+      Assert.Single(UnityEngine.Object.FindObjectsOfType<BrunoPhotonAvatarController>());
+      Assert.Single(BrunoCollaborationManager.Instance().GetComponents<BrunoPhotonObserver>());
     }
 
     [Fact]
