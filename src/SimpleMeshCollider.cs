@@ -617,9 +617,9 @@ public partial class SimpleMeshCollider : MonoBehaviour
         Vector3 localDest = transform.InverseTransformPoint(ray.GetPoint(1));
         Ray localRay = new Ray(localSource, (localDest - localSource).normalized);
         // The far end is transformed too, so scale carries into the limit: with uniform scale 2, a
-        // world limit of 10 becomes 5 locally. float.MaxValue is passed through untouched instead
-        // of being pushed through GetPoint.
-        float maxDist = maxDistance != float.MaxValue ? Vector3.Distance(transform.InverseTransformPoint(ray.GetPoint(maxDistance)), localRay.origin) : float.MaxValue;
+        // world limit of 10 becomes 5 locally. float.MaxValue and infinity are passed through as
+        // float.MaxValue instead of being pushed through GetPoint.
+        float maxDist = maxDistance < float.MaxValue ? Vector3.Distance(transform.InverseTransformPoint(ray.GetPoint(maxDistance)), localRay.origin) : float.MaxValue;
         // Seeds the closest-hit-so-far distance that the tree walk prunes against.
         hitInfo.distance = maxDist;
 

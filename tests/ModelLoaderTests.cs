@@ -559,6 +559,7 @@ namespace Tests
             Assert.Equal(0, hit.Value.triangleIndex);
             Assert.Equal(5f, hit.Value.distance, 3);
             Assert.Same(smc, hit.Value.simpleMeshCollider);
+            Assert.True(smc.Raycast(inside, out _, float.PositiveInfinity));     // no limit
             // through the box but beside the triangle: no hit
             Assert.False(RaycastUtils.RayCastModel(new Ray(new Vector3(0.9f, 0.9f, 5), Vector3.back), 1 << 8, 8).HasValue);
         }
