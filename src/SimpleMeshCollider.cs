@@ -10,8 +10,8 @@ public partial class SimpleMeshCollider : MonoBehaviour
     /// </summary>
     MeshFilter _mf;
     /// <summary>
-    /// Index array paired with _lastVerts; Raycast reads both under lock, so they must always come
-    /// from the same mesh.
+    /// Index array paired with _lastVerts and _root; Raycast reads them under lock, so they must
+    /// always come from the same mesh.
     /// </summary>
     int[] _lastTris;
     Vector3[] _lastVerts;
@@ -627,14 +627,16 @@ public partial class SimpleMeshCollider : MonoBehaviour
         // the tree while it's recomputing.
         int[] tris = null;
         Vector3[] verts = null;
-        // Indices and vertices are copied as a pair so a finished rebuild cannot mix arrays from
-        // two meshes.
+        KDNode root = null;
+        // The tree, indices and vertices are copied together so a finished rebuild cannot mix
+        // them from two meshes.
         lock (this)
         {
             tris = _lastTris;
             verts = _lastVerts;
+            root = _root;
         }
-        bool hit = _root.Raycast(verts, tris, localRay, ref hitInfo);
+        bool hit = root.Raycast(verts, tris, localRay, ref hitInfo);
         
         if (hit)
         {
@@ -706,11 +708,12 @@ public partial class SimpleMeshCollider : MonoBehaviour
                 allTris.Add (i);
             }
 
-            _root = KDNode.Build(verts, idx, allTris, bounds);
-            // Vertices and indices are swapped together under the same lock that Raycast reads
-            // them under.
+            KDNode root = KDNode.Build(verts, idx, allTris, bounds);
+            // The tree, vertices and indices are swapped together under the same lock that Raycast
+            // reads them under.
             lock (this)
             {
+                _root = root;
                 _lastTris = idx;
                 _lastVerts = verts;
             }
