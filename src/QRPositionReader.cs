@@ -247,6 +247,7 @@ public class QRPositionReader : DlgBase
 			_CleanupCamera();
 
 			_ARFeedReader.enabled = true;
+			m_bIsQrCheckEnabled = true;
 
 			return Brimeto.Core.Result.Success;
 		}
@@ -269,6 +270,7 @@ public class QRPositionReader : DlgBase
 			m_oImageBufferBytes = null;
 
 			_ARFeedReader.enabled = false;
+			m_bIsQrCheckEnabled = false;
 
 			return Brimeto.Core.Result.Success;
 		}

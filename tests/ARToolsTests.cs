@@ -200,8 +200,8 @@ namespace Tests
 
       PanelBase.LoadPanel<QRSamplePanelDemo>("Panels/QRSamplePanelDemo").ShowPanel();
       Assert.True(Driver.Click("Locate from QR code"));
-      // A poll every 3.5 s.
-      Driver.Frames(150);
+      // A poll every 1.5 s.
+      Driver.Frames(60);
 
       HotSpotPanelDemo hotSpot = Object.FindObjectOfType<HotSpotPanelDemo>();
       Assert.NotNull(hotSpot);
