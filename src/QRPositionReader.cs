@@ -146,6 +146,7 @@ public class QRPositionReader : DlgBase
 	protected virtual Brimeto.Core.Result _ProcessSingleFrame()
 	{
 		Debug.Log("_ProcessSingleFrame called");
+		Texture2D arFeedCroppedTexture = null;
 		try
 		{
 			Texture2D arFeedTexture = null;
@@ -155,7 +156,7 @@ public class QRPositionReader : DlgBase
 			// The copy starts at the texture's bottom-left corner and is screen-sized, so the feed
 			// texture must be at least as large as the screen. If it is not, GetPixels throws and
 			// the catch below handles it.
-			Texture2D arFeedCroppedTexture = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
+			arFeedCroppedTexture = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
 			arFeedCroppedTexture.SetPixels(arFeedTexture.GetPixels(0, 0, Screen.width, Screen.height));
 			arFeedCroppedTexture.Apply();
 			byte[] arFeedTextureByte = arFeedTexture.EncodeToPNG();
@@ -215,6 +216,10 @@ public class QRPositionReader : DlgBase
 		{
 			// Just quietly fail.
 			return Brimeto.Core.Result.FromException(ex);
+		}
+		finally
+		{
+			Destroy(arFeedCroppedTexture);
 		}
 	}
 	
