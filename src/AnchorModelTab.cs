@@ -252,7 +252,7 @@ public class AnchorModelTab : TabItemBase
 		         
         _modelHolderPrevLayer = _modelHolder.gameObject.layer;
 		// The model is moved to Ignore Raycast while tracking so the cursor cannot hit the model
-		// it is carrying. The previous layer is put back on pick.
+		// it is carrying. The previous layer is put back on pick or when tracking stops.
 		_modelHolder.gameObject.layer = LayerMask.NameToLayer("Ignore Raycast");
 		
 		// TouchScreen models can be placed with one shot. No hold.
@@ -299,6 +299,11 @@ public class AnchorModelTab : TabItemBase
 	
 	public void StopModelTracking()
 	{
+		// Only a started tracking has a layer to put back.
+		if (_initialScale != null)
+		{
+			_modelHolder.gameObject.layer = _modelHolderPrevLayer;
+		}
 		_initialScale = null;
 		_initialScaleFull = Vector3.one;
 

@@ -302,6 +302,15 @@ namespace Tests
       Driver.Frames(2);
       Assert.NotNull(Object.FindObjectOfType<RotateModelTab>());
       Assert.Null(Object.FindObjectOfType<MoveModelTab>());
+
+      // Leaving the anchor tool without placing the model puts the model back on its layer.
+      int layer = holder.gameObject.layer;
+      Assert.True(Driver.Click("Anchor"));
+      Driver.Frames(2);
+      Assert.Equal(LayerMask.NameToLayer("Ignore Raycast"), holder.gameObject.layer);
+      Assert.True(Driver.Click("Rotate"));
+      Driver.Frames(2);
+      Assert.Equal(layer, holder.gameObject.layer);
     }
 
     [Fact]
