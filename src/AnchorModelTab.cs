@@ -523,6 +523,8 @@ public class AnchorModelTab : TabItemBase
 		{
 			_isPositionLocked = false;
 			_fingerDownTime = 0f;
+			// The next hold captures its own pose.
+			_isFirstHold = true;
 		}
 
 		bool hold = _UserHold();
