@@ -283,7 +283,7 @@ public class DimensionTab : TabItemBase {
     private void _UpdateGuideLine() {
 		if (_guideLine != null) {
 			var cameraPosition = _guideLine.transform.InverseTransformPoint(UnifiedCamera.Instance().GetCameraPosition());
-			var modelPosition = _activeLine.Dimension.EndPoint;
+			var modelPosition = _guideLine.transform.InverseTransformPoint(_activeLine.Dimension.PointTransform.TransformPoint(_activeLine.Dimension.EndPoint));
             // The width grows with camera distance so the guide keeps a roughly constant size on
             // screen. At a distance of 5 the width is 0.01.
             var lineWidth = GuideLineWidth * Vector3.Distance(cameraPosition, modelPosition);

@@ -435,6 +435,25 @@ namespace Tests
       Assert.Equal(2, Object.FindObjectsOfType<DimensionItem>().Length);
     }
 
+    [Fact]
+    public void DimensionGuideRunsAlongTheSnappedEdgeOfAScaledModel()
+    {
+      BrunoModelHolder holder = StartWithACubePlaced();
+      holder.SetModelScale(0.5f, false);
+      OpenModelTab<DimensionTab>(holder);
+
+      // A tap just under the front face's top edge starts a line snapped onto the edge: the guide
+      // runs along the edge (x), through the line's start.
+      Bounds cube = holder.GetComponentInChildren<MeshFilter>().GetComponent<Renderer>().bounds;
+      Vector3 start = new Vector3(cube.min.x + 0.3f * cube.size.x, cube.max.y, cube.min.z);
+      Vector3 screen = Camera.main.WorldToScreenPoint(start - new Vector3(0f, 0.01f, 0f));
+      Driver.Tap(screen.x, screen.y);
+      Driver.Frames(2);
+      Transform guide = GameObject.Find("Dimension Guide").transform;
+      Vector3 middle = guide.TransformPoint(guide.GetComponent<MeshFilter>().sharedMesh.bounds.center);
+      Assert.True(Vector2.Distance(new Vector2(start.y, start.z), new Vector2(middle.y, middle.z)) < 0.005f, middle.ToString("F3"));
+    }
+
     /// <summary>
     /// Jumps onto the placed cube's top with a tap on it (as the room's jump tab does), the viewer
     /// standing up above it.
