@@ -42,12 +42,7 @@ public class BumpDistance : MonoBehaviour
     {
         UpdateWindowBounds();
 
-        // The camera's centre transform is reset to the origin with identity rotation here and
-        // every frame, so all of the maths below assumes a camera at the origin.
         var centerTransform = UnitySingleton<UnifiedCamera>.Instance().GetCenterTransform();
-
-        centerTransform.position = Vector3.zero;
-        centerTransform.rotation = Quaternion.identity;
 
         transform.position = centerTransform.position + (centerTransform.forward.normalized * _GetLocalUiDistance());
 
@@ -79,9 +74,6 @@ public class BumpDistance : MonoBehaviour
             UpdateWindowBounds();
 
             var cameraTransform = UnitySingleton<UnifiedCamera>.Instance().GetCenterTransform();
-
-            cameraTransform.position = Vector3.zero;
-            cameraTransform.rotation = Quaternion.identity;
 
             // DISTANCE
             var distance = Vector3.Distance(cameraTransform.position, transform.position);

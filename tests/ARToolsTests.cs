@@ -92,6 +92,21 @@ namespace Tests
       Assert.InRange(cursor.CursorPosition.Value.z, 1f, 1.5f);
     }
 
+    [Fact]
+    public void MessageBoxKeepsInFrontOfTheViewerWhoTurnsAndSteps()
+    {
+      BuildScene();
+      MessageBoxPanel box = MessageBoxPanel.ShowOK(null, "Hello");
+      Driver.Frames(2);
+      // The viewer turns right and steps back: the box follows, at its distance.
+      Camera.main.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
+      Camera.main.transform.position = new Vector3(0f, 0f, -2f);
+      Driver.Frames(100);
+      Vector3 toBox = box.transform.position - Camera.main.transform.position;
+      Assert.InRange(Vector3.Angle(Camera.main.transform.forward, toBox), 0f, 10f);
+      Assert.Equal(0.9f, toBox.magnitude, 1);
+    }
+
     /// <summary>A unit cube on the model layer at (0, 0, 3), with the exact mesh collider models get.</summary>
     static GameObject ModelCube()
     {
