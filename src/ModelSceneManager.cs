@@ -55,10 +55,16 @@ public partial class ModelSceneManager :UnitySingleton<ModelSceneManager>
                 onLoadCompleted(modelData.ModelID, new Result(WINERROR.ERROR_ALREADY_EXITS, "Already loaded"));
             return;
         }
-        // Everything below runs only when the model's loader invokes the callback. The status is
-        // passed on as it comes, so a failed status still creates and registers a scene object.
+        // Everything below runs only when the model's loader invokes the callback. A failed status
+        // is passed on without creating or registering a scene object.
         StartCoroutine(model.LoadModel(modelData.ModelPath,(status) =>
         {
+            if (status.Failed())
+            {
+                if (onLoadCompleted != null)
+                    onLoadCompleted(modelData.ModelID, status);
+                return;
+            }
             if (modelData.ModelID != null && modelsDict.ContainsKey(modelData.ModelID))
             {
                 if (onLoadCompleted != null)

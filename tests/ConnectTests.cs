@@ -135,6 +135,22 @@ namespace Tests
     }
 
     [Fact]
+    public void SampleAppAddsNoModelWhenAFileFailsToLoad()
+    {
+      Write("projects/p1/files/Models/torn.bsq", "not a model");
+      StartApp("samples");
+      Assert.True(Driver.Click("Connect Demo"));
+      Assert.True(Driver.Click("Test Login"));
+      foreach (string item in new[] { "Local", "Harbour", "Models", "torn.bsq" })
+      {
+        Driver.Frames(2);
+        Assert.True(Driver.Click(item), item + " not shown");
+      }
+      Driver.Frames(30);
+      Assert.DoesNotContain(Engine.AllGameObjects(), go => go.GetComponent<ModelHolder>() != null);
+    }
+
+    [Fact]
     public void SampleAppSignsInFromAQrCode()
     {
       // the camera sees a QR code holding "user,apikey"
