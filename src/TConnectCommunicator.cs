@@ -2028,7 +2028,7 @@ public class TConnectCommunicator
             projectEntity.endDate = (string)projectNode["endDate"];
 
             string thumbnailurl = (string)projectNode["thumbnail"];
-            if (thumbnailurl.StartsWith("http") || thumbnailurl.StartsWith("https"))
+            if (thumbnailurl != null && (thumbnailurl.StartsWith("http") || thumbnailurl.StartsWith("https")))
             {
                 projectEntity.thumbURL = thumbnailurl;
             }

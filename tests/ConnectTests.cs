@@ -307,6 +307,17 @@ namespace Tests
     }
 
     [Fact]
+    public void ReadsAProjectThatHasNoThumbnail()
+    {
+      var connect = new TConnectCommunicator(AppSettings.Instance().ConnectServiceUrl, 30000);
+      ProjectEntity project = Assert.Single(connect.ParseProjects("[{\"id\":\"p2\",\"name\":\"Depot\",\"size\":12,\"rootId\":\"r2\",\"usersCount\":2}]", "//localhost"));
+      Assert.Null(project.thumbURL);
+      Assert.Equal("r2", project.rootID);
+      Assert.Equal(12, project.size);
+      Assert.Equal(2, project.usersCount);
+    }
+
+    [Fact]
     public void DownloadsAModelAsItsBsq()
     {
       SignIn();
