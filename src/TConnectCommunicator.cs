@@ -1152,7 +1152,7 @@ public class TConnectCommunicator
             if (result == Result.Success)
             {
                 long totalBytesDownloaded = 0;
-                using (Stream writeStream = File.OpenWrite(filePath))
+                using (Stream writeStream = File.Create(filePath))
                 {
                     using (responseStream)
                     {
@@ -1247,7 +1247,7 @@ public class TConnectCommunicator
                                                      Timeout, out responseStream);
             if (result == Result.Success)
             {
-                using (Stream writeStream = File.OpenWrite(filePath))
+                using (Stream writeStream = File.Create(filePath))
                 {
                     using (responseStream)
                     {
@@ -1354,7 +1354,7 @@ public class TConnectCommunicator
             {
                 Stream fileStream;
                 long totalBytesDownloaded = 0;
-                using (FileStream localFileToSave = File.OpenWrite(filePath))
+                using (FileStream localFileToSave = File.Create(filePath))
                 {
                     fileStream = localFileToSave;
                     using (Stream inputStream = responseStream)

@@ -345,6 +345,30 @@ namespace Tests
     }
 
     [Fact]
+    public void DownloadsOverALargerLocalCopy()
+    {
+      var connect = new TConnectCommunicator(AppSettings.Instance().ConnectServiceUrl, 30000);
+      Result result;
+      connect.Login(BrimetoIdentityHelper.GetTIDToken(Email, Password), out result);
+      List<RegionEntity> regions;
+      List<ProjectEntity> projects;
+      List<FileEntity> root, models;
+      connect.GetRegions(out regions);
+      connect.GetProjects(regions[0], out projects);
+      connect.GetRootFolderContents(projects[0], out root, false);
+      connect.GetFolderContents(root[0], out models, false);
+
+      string path = Write("local/box.bsq", new string('x', _model.Length + 100));
+      Assert.Same(Result.Success, connect.GetBSQModelFile(models[0], path));
+      Assert.Equal(_model, File.ReadAllBytes(path));
+      Assert.Same(Result.Success, connect.GetFileByID(root[1], path));
+      Assert.Equal("notes", File.ReadAllText(path));
+      File.WriteAllText(path, new string('x', _model.Length + 100));
+      Assert.Same(Result.Success, connect.GetBSQModelFileByID(models[0].id, projects[0].baseURL, path));
+      Assert.Equal(_model, File.ReadAllBytes(path));
+    }
+
+    [Fact]
     public void CreatesListsAndDeletesATask()
     {
       SignIn();
