@@ -550,8 +550,6 @@ public partial class TabbedMenuTool : ToolBase, ITabbedMenu, IMainWindowContent
 				{
 					this.MenuArea.gameObject.SetActive(!this.MenuArea.gameObject.activeInHierarchy);
 					_menuAreaOpened = MenuArea.gameObject.activeInHierarchy;
-					// Opening or closing the menu clears the selected tab.
-					this._selectedItem = null;
 				}
 				break;
 			case TabMenuIcon.Back:

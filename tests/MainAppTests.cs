@@ -194,11 +194,20 @@ namespace Tests
         Assert.True(Shows(tab), tab);
       }
       Assert.False(Shows("Accounts"));
+      Assert.True(Driver.Click("Connect"));
       Assert.True(Driver.Click("MenuButton"));
       foreach (string item in new[] { "Accounts", "About", "Support", "App tour", "Legal" })
       {
         Assert.True(Shows(item), item);
       }
+      // The menu opens and closes over the tab that is open.
+      var menu = MainWindowPanel.FindPanel<TabbedMenuTool>();
+      Driver.Frames(2);
+      Assert.IsType<BrimetoConnectTab>(menu.CurrentTab);
+      Assert.True(Driver.Click("MenuButton"));
+      Driver.Frames(2);
+      Assert.False(Shows("Accounts"));
+      Assert.IsType<BrimetoConnectTab>(menu.CurrentTab);
 
       // Quit asks first; No keeps the app running, Yes ends it.
       Assert.True(Driver.Click("CloseButton"));
