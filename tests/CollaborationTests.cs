@@ -574,24 +574,33 @@ namespace Tests
       Assert.True(Vector3.Distance(corner, holder.GetModelPosition() + holder.GetModelRotation() * Vector3.right) < 1e-4f);
     }
 
-    [Fact]
-    public void BrunoSetsUpAgainAfterALostConnectionWithOneObserver()
+    /// <summary>The main app with a model placed, in Anna's room R, joined from its Collaboration tab.</summary>
+    static void StartAndJoinAnnasRoom()
     {
       MainAppTests.StartWithAModelPlaced();
       new PhotonPeer("anna").CreateRoom("R", new RoomOptions { customRoomProperties = new Hashtable { { "RN", "Anna" }, { "RS", 0 } }, customRoomPropertiesForLobby = new[] { "RN", "RS" } });
-      Driver.Click("Collaboration");
-      Driver.Frames(3);
-      Assert.True(Driver.Click("Anna"));
-      Driver.Frames(3);
-      // Another tab while in the room; the connection drops; the Collaboration tab again.
-      Assert.True(Driver.Click("Settings"));
-      PhotonNetwork.Disconnect();
-      MainAppTests.FramesUntil(() => MainWindowPanel.FindPanel<BrunoStartTabs>()?.TabItems != null);
+      JoinAnnasRoom();
+    }
+
+    /// <summary>Joins Anna's room R from the main app's Collaboration tab.</summary>
+    static void JoinAnnasRoom()
+    {
       Driver.Click("Collaboration");
       Driver.Frames(3);
       Assert.True(Driver.Click("Anna"));
       Driver.Frames(3);
       Assert.Equal("R", PhotonNetwork.room.name);
+    }
+
+    [Fact]
+    public void BrunoSetsUpAgainAfterALostConnectionWithOneObserver()
+    {
+      StartAndJoinAnnasRoom();
+      // Another tab while in the room; the connection drops; the Collaboration tab again.
+      Assert.True(Driver.Click("Settings"));
+      PhotonNetwork.Disconnect();
+      MainAppTests.FramesUntil(() => MainWindowPanel.FindPanel<BrunoStartTabs>()?.TabItems != null);
+      JoinAnnasRoom();
       Assert.Single(UnityEngine.Object.FindObjectsOfType<BrunoPhotonAvatarController>());
       Assert.Single(BrunoCollaborationManager.Instance().GetComponents<BrunoPhotonObserver>());
     }
@@ -599,13 +608,7 @@ namespace Tests
     [Fact]
     public void EntityInfoCalloutFollowsThePresenter()
     {
-      MainAppTests.StartWithAModelPlaced();
-      new PhotonPeer("anna").CreateRoom("R", new RoomOptions { customRoomProperties = new Hashtable { { "RN", "Anna" }, { "RS", 0 } }, customRoomPropertiesForLobby = new[] { "RN", "RS" } });
-      Driver.Click("Collaboration");
-      Driver.Frames(3);
-      Assert.True(Driver.Click("Anna"));
-      Driver.Frames(3);
-      Assert.Equal("R", PhotonNetwork.room.name);
+      StartAndJoinAnnasRoom();
 
       PhotonPeer presenter = new PhotonPeer("presenter");
       presenter.JoinRoom("R");

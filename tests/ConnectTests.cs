@@ -101,15 +101,8 @@ namespace Tests
     public void SampleAppSignsInBrowsesAndOpensAModel()
     {
       StartApp("samples");
-      Assert.True(Driver.Click("Connect Demo"));
-      Assert.True(Driver.Click("Test Login"));
+      SignInOnTheConnectDemoAndOpen("box.bsq");
       Assert.Equal(Email, Connect.GetCurrentUserEmail());
-      foreach (string item in new[] { "Local", "Harbour", "Models", "box.bsq" })
-      {
-        Driver.Frames(2);
-        Assert.True(Driver.Click(item), item + " not shown");
-      }
-      Driver.Frames(30);
       // loaded, waiting to be placed
       GameObject model = Engine.AllGameObjects().FirstOrDefault(go => go.name == "BSQ Model");
       Assert.NotNull(model);
@@ -122,14 +115,7 @@ namespace Tests
     {
       Write("projects/p1/files/Models/shed.dae", "<COLLADA/>");   // with no BSQ conversion beside it
       StartApp("samples");
-      Assert.True(Driver.Click("Connect Demo"));
-      Assert.True(Driver.Click("Test Login"));
-      foreach (string item in new[] { "Local", "Harbour", "Models", "shed.dae" })
-      {
-        Driver.Frames(2);
-        Assert.True(Driver.Click(item), item + " not shown");
-      }
-      Driver.Frames(30);
+      SignInOnTheConnectDemoAndOpen("shed.dae");
       Assert.Equal(SM_STATE2.BrimetoConnectFolderListing, SampleStateManager.Instance().GetCurrentState());
       Assert.NotNull(Driver.Find("MessageBox(Clone)"));
     }
@@ -139,14 +125,7 @@ namespace Tests
     {
       Write("projects/p1/files/Models/torn.bsq", "not a model");
       StartApp("samples");
-      Assert.True(Driver.Click("Connect Demo"));
-      Assert.True(Driver.Click("Test Login"));
-      foreach (string item in new[] { "Local", "Harbour", "Models", "torn.bsq" })
-      {
-        Driver.Frames(2);
-        Assert.True(Driver.Click(item), item + " not shown");
-      }
-      Driver.Frames(30);
+      SignInOnTheConnectDemoAndOpen("torn.bsq");
       Assert.DoesNotContain(Engine.AllGameObjects(), go => go.GetComponent<ModelHolder>() != null);
     }
 
@@ -196,6 +175,19 @@ namespace Tests
       WaitFor("Select a region");
       Assert.Equal(Email, Connect.GetCurrentUserEmail());
       WaitFor("Local");
+    }
+
+    /// <summary>Signs in on the sample's Connect Demo and opens the file in the project's Models folder.</summary>
+    static void SignInOnTheConnectDemoAndOpen(string file)
+    {
+      Assert.True(Driver.Click("Connect Demo"));
+      Assert.True(Driver.Click("Test Login"));
+      foreach (string item in new[] { "Local", "Harbour", "Models", file })
+      {
+        Driver.Frames(2);
+        Assert.True(Driver.Click(item), item + " not shown");
+      }
+      Driver.Frames(30);
     }
 
     /// <summary>Signs in on the main app's Connect tab and opens the given list items in turn.</summary>
