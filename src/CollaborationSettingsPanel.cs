@@ -15,7 +15,6 @@ public class CollaborationSettingsPanel : PanelBase
     #endregion
 
     private PRIROVEX.Collaboration.SessionEntity m_CurrentSession;
-    private float volumeBeforeMute;
 
     /// <summary>
     /// Refreshes at start so the labels match the current session.
@@ -125,19 +124,17 @@ public class CollaborationSettingsPanel : PanelBase
     //Mute/UnMute Togle btn action
     public void OnMute()
     {
-        // Toggle on means unmute. The volume saved earlier is restored, so unmuting before any
-        // mute gives volume 0.
+        // Toggle on means unmute: this user's own avatar sends the microphone to the room only
+        // while it is on. The other users' voices keep playing.
+        PhotonVoiceRecorder recorder = System.Array.Find(FindObjectsOfType<PhotonVoiceRecorder>(), r => r.GetComponent<PhotonView>().isMine);
+        if (recorder != null)
+            recorder.Transmit = m_MicToggleBtn.isOn;
         if (m_MicToggleBtn.isOn)
         {
-            AudioListener.volume = volumeBeforeMute;
-            volumeBeforeMute = 0;
             m_MicText.text = "Mute";
         }
         else
         {
-            volumeBeforeMute = AudioListener.volume;
-            // This mutes the whole audio output through AudioListener, not just the microphone.
-            AudioListener.volume = 0.0f;
             m_MicText.text = "Unmute";
         }
     }//end of func

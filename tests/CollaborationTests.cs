@@ -104,6 +104,16 @@ namespace Tests
       Assert.Equal(Color.red, names.Single(t => t.text == "anna").color);
       Assert.Equal(Color.black, names.Single(t => t.text == "test").color);
 
+      // The mic toggle mutes this user's microphone; the others' voices keep playing.
+      var recorder = Driver.Find("RoboHeadAvatar(Clone)").GetComponent<PhotonVoiceRecorder>();
+      Assert.True(Driver.Click("m_Panel/Mic"));
+      Assert.Equal("Unmute", Driver.Find("m_Panel/Mic/Label").GetComponent<UnityEngine.UI.Text>().text);
+      Assert.False(recorder.Transmit);
+      Assert.Equal(1f, AudioListener.volume);
+      Driver.Click("m_Panel/Mic");
+      Assert.Equal("Mute", Driver.Find("m_Panel/Mic/Label").GetComponent<UnityEngine.UI.Text>().text);
+      Assert.True(recorder.Transmit);
+
       Driver.Click("Stop Session");
       Driver.Frames(2);
       Assert.Null(CollaborationManager.Instance().RoomManager);
