@@ -398,7 +398,7 @@ public partial class RegisterPanel : PanelBase
             v2 = pts[p2] - pts[p0];
 
             cross = Vector3.Cross(v1, v2);
-            return hitCollider.transform.TransformDirection( cross.normalized );
+            return hitCollider.transform.worldToLocalMatrix.transpose.MultiplyVector( cross ).normalized;
         };
 
         pts = hitMesh.vertices; // cache the points so we don't mask hits in these lambdas

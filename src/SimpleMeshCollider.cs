@@ -661,8 +661,9 @@ public partial class SimpleMeshCollider : MonoBehaviour
             Vector3 line2 = a - b;
             Vector3 normal = Vector3.Cross(line1.normalized, line2.normalized).normalized;
 
-            // TransformVector includes scale, hence the renormalize.
-            hitInfo.normal = transform.TransformVector(normal).normalized;
+            // A normal goes to world space by the inverse transpose, so it stays square to the face
+            // under a non-uniform scale.
+            hitInfo.normal = transform.worldToLocalMatrix.transpose.MultiplyVector(normal).normalized;
         }
 
         return hit;

@@ -562,6 +562,15 @@ namespace Tests
             Assert.True(smc.Raycast(inside, out _, float.PositiveInfinity));     // no limit
             // through the box but beside the triangle: no hit
             Assert.False(RaycastUtils.RayCastModel(new Ray(new Vector3(0.9f, 0.9f, 5), Vector3.back), 1 << 8, 8).HasValue);
+
+            // a slanted face under a non-uniform scale: the normal stays square to the face
+            mesh.vertices = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 1), new Vector3(0, 1, 0) };
+            mesh.triangles = new[] { 1, 2, 0 };     // new indices, or the tree is not built again
+            go.transform.localScale = new Vector3(1, 1, 2);
+            smc.sharedMesh = mesh;
+            PRIROVEXRaycastHit slanted = default;
+            FramesUntil(() => smc.Raycast(inside, out slanted, 100f) && slanted.point.z > 0.4f);
+            Assert.Equal(0f, Vector3.Cross(slanted.normal, new Vector3(-2, 0, 1).normalized).magnitude, 3);
         }
         // --- Open a local file (My Models' folder button): copied into the cache and picked
         [Fact]
