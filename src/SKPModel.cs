@@ -988,8 +988,8 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
                 var tex = mat.Texture;
 
                 // Substring finds the extension first so that it is available as the fallback if
-                // Path.GetExtension throws. A name with no '.' throws here before the try.
-                var ext = tex.FileName.Substring(tex.FileName.LastIndexOf('.')).ToLower();
+                // Path.GetExtension throws. A name with no '.' has no extension.
+                var ext = tex.FileName.LastIndexOf('.') < 0 ? string.Empty : tex.FileName.Substring(tex.FileName.LastIndexOf('.')).ToLower();
                 try
                 {
                     ext = Path.GetExtension(tex.FileName).ToLower();

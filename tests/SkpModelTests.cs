@@ -210,6 +210,20 @@ namespace Tests
             }
         }
 
+        // A texture whose file name has no extension is read from its image rep.
+        [Fact]
+        public void TextureWithoutAnExtensionLoads()
+        {
+            Start();
+            string file = Path.Combine(NewDir(), "board.skp");
+            File.WriteAllText(file, string.Join("\n",
+                "texture wood", "  UDYKMiAyCjI1NQqWZDJ4UCh4UCiWZDI=", "end", "material Wood texture wood",
+                "face material Wood back Wood", "v 0 0 0", "v 40 0 0", "v 20 0 40", "end", ""));
+            var model = new SKPModel();
+            Assert.Same(Result.Success, Load(model, file));
+            Assert.Equal(2, Triangles(model, m => m.mainTexture != null && m.mainTexture.width == 2));
+        }
+
         // The house (alone in a new folder) opened with My Models' Open file in the main app: copied
         // into the download cache and loaded, ready to be placed.
         static void OpenTheHouseFromAFile()
