@@ -291,8 +291,14 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
 
         _sw = Stopwatch.StartNew();
         //Load from Root Component
+        var cancelled = false;
         yield return UnitySingleton<UiDispatcher>.Instance().StartCoroutine(
-            LoadInstance(_suModel.GetRootComponent(), null, _modelRoot, -1f, done));
+            LoadInstance(_suModel.GetRootComponent(), null, _modelRoot, -1f, r => cancelled = true));
+        if (cancelled)
+        {
+            done(Result.Cancelled);
+            yield break;
+        }
 
         yield return UnitySingleton<UiDispatcher>.Instance().StartCoroutine(
             SKPEntityBehavior.AttemptChildMerge(_modelRoot, _transMat.shader, null, null, 30f));

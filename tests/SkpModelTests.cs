@@ -210,6 +210,25 @@ namespace Tests
             }
         }
 
+        // A cancel pressed while a group's faces load ends the load once, as cancelled.
+        [Fact]
+        public void CancelInsideAGroupEndsTheLoadOnce()
+        {
+            Start();
+            string file = Path.Combine(NewDir(), "box.skp");
+            File.WriteAllText(file, string.Join("\n",
+                "group name Box", "face", "v 0 0 0", "v 40 0 0", "v 20 0 40", "end", "end", ""));
+            var model = new SKPModel();
+            var results = new System.Collections.Generic.List<Result>();
+            // cancel is pressed once the group's object is made and stays pressed, as on the panel
+            UiDispatcher.Instance().StartCoroutine(model.LoadModel(file, file + ".png", r => results.Add(r),
+                (msg, perc) => model.GetRootGameObject().GetComponentInChildren<SKPEntityBehavior>() != null));
+            for (int i = 0; i < 1000 && results.Count == 0; i++)
+                Driver.Frames(1);
+            Driver.Frames(30);
+            Assert.Equal(new[] { Result.Cancelled }, results);
+        }
+
         // A texture whose file name has no extension is read from its image rep.
         [Fact]
         public void TextureWithoutAnExtensionLoads()
