@@ -50,6 +50,7 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
     private Stopwatch _sw;
     private Dictionary<long, Material> _matMap;
     private Dictionary<long, Texture> _texMap;
+    private Dictionary<long, List<Material>> _texUsers;
     private string[] _supportedExt;
 
     private const int MaxTextureSize = 1024;
@@ -102,6 +103,7 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
         _matMap = new Dictionary<long, Material>();
 
         _texMap = new Dictionary<long, Texture>();
+        _texUsers = new Dictionary<long, List<Material>>();
 
         _supportedExt = new string[] { ".jpg", ".jpeg", ".png", ".tga", };
     }
@@ -1021,10 +1023,12 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
 
                 Texture uTex = null;
                 // Each texture id is loaded once. Null reserves the slot, so later materials that
-                // share the texture skip the load but start with no texture assigned.
+                // share the texture skip the load, start with no texture and wait for it in
+                // _texUsers.
                 if (!_texMap.TryGetValue(tex.PersistentOrID, out uTex))
                 {
                     _texMap[tex.PersistentOrID] = null; //reserver spot
+                    _texUsers[tex.PersistentOrID] = new List<Material>();
                     // Loading runs on a worker thread. Every Unity texture call is sent to the
                     // main thread, and the worker busy-waits on the uTexDone flag between stages.
                     TaskPool.AddTask(() =>
@@ -1118,10 +1122,10 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
                                             tex2.Apply();
                                         }
                                         _texMap[tex.PersistentOrID] = uTex;
-                                        // The material is updated when the texture arrives. A
-                                        // material made earlier from the reserved slot only gets
-                                        // this texture if it is this same instance.
-                                        ret.mainTexture = uTex;
+                                        // Every material made while the texture loaded gets it
+                                        // when it arrives.
+                                        foreach (var user in _texUsers[tex.PersistentOrID])
+                                            user.mainTexture = uTex;
                                     }
                                     uTexDone = true;
                                 });
@@ -1133,6 +1137,8 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
                 }
 
                 ret.mainTexture = uTex;
+                if (uTex == null)
+                    _texUsers[tex.PersistentOrID].Add(ret);
                 if (mat.Type == MaterialType.COLORIZED_TEXTURE)
                 {
                     ret.color = GetColor(mat.Color);

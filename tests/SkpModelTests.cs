@@ -243,6 +243,22 @@ namespace Tests
             Assert.Equal(2, Triangles(model, m => m.mainTexture != null && m.mainTexture.width == 2));
         }
 
+        // Two materials on the same texture both get it.
+        [Fact]
+        public void MaterialsSharingATextureBothGetIt()
+        {
+            Start();
+            string file = Path.Combine(NewDir(), "walls.skp");
+            File.WriteAllText(file, string.Join("\n",
+                "texture brick.png", "  " + Convert.ToBase64String(File.ReadAllBytes(DataFile("brick.png"))), "end",
+                "material Brick texture brick.png", "material Red color 255 0 0 texture brick.png colorize",
+                "face material Brick back Brick", "v 0 0 0", "v 40 0 0", "v 20 0 40", "end",
+                "face material Red back Red", "v 0 9 0", "v 40 9 0", "v 20 9 40", "end", ""));
+            var model = new SKPModel();
+            Assert.Same(Result.Success, Load(model, file));
+            Assert.Equal(4, Triangles(model, Brick));
+        }
+
         // The house (alone in a new folder) opened with My Models' Open file in the main app: copied
         // into the download cache and loaded, ready to be placed.
         static void OpenTheHouseFromAFile()
