@@ -333,7 +333,12 @@ public partial class SKPModel : IModel, IImmersiveModeProvider, IInsertionPointP
 
         yield return UnitySingleton<UiDispatcher>.Instance().StartCoroutine(GenerateThumbnails(_modelRoot,
             previewImageFile,
-            (Result res) => { }));
+            (Result res) => { cancelled = true; }));
+        if (cancelled)
+        {
+            done(Result.Cancelled);
+            yield break;
+        }
 
         //PreparingModel        
         _setProgress(SM.T("Preparing model", "We are preparing the model for display"), 0);

@@ -229,6 +229,23 @@ namespace Tests
             Assert.Equal(new[] { Result.Cancelled }, results);
         }
 
+        // A cancel pressed while the thumbnails are made ends the load as cancelled.
+        [Fact]
+        public void CancelWhileMakingThumbnailsEndsCancelled()
+        {
+            Start();
+            string file = CopyHouse();
+            var model = new SKPModel();
+            var results = new System.Collections.Generic.List<Result>();
+            // cancel is pressed once the preview is written, the first thumbnail
+            UiDispatcher.Instance().StartCoroutine(model.LoadModel(file, file + ".png", r => results.Add(r),
+                (msg, perc) => File.Exists(file + ".png")));
+            for (int i = 0; i < 1000 && results.Count == 0; i++)
+                Driver.Frames(1);
+            Driver.Frames(30);
+            Assert.Equal(new[] { Result.Cancelled }, results);
+        }
+
         // A texture whose file name has no extension is read from its image rep.
         [Fact]
         public void TextureWithoutAnExtensionLoads()
