@@ -634,8 +634,8 @@ public partial class ValnoTecModel : IModel, IImmersiveModeProvider
 			}
 		} catch(Exception e) {
 			oLoadedObjects = null;
-			m_oLayerObjects = null;
-			m_oLayerNameMap = null;
+			m_oLayerObjects.Clear();
+			m_oLayerNameMap.Clear();
 			done(oLoadedObjects, Result.FromException(e));
 			yield break;
 		}
@@ -700,8 +700,8 @@ public partial class ValnoTecModel : IModel, IImmersiveModeProvider
 			done(oLoadedObjects, Result.Success);
 		} catch(Exception e) {
 			oLoadedObjects = null;
-			m_oLayerObjects = null;
-			m_oLayerNameMap = null;
+			m_oLayerObjects.Clear();
+			m_oLayerNameMap.Clear();
 			done(oLoadedObjects, Result.FromException(e));
 		}
 	}

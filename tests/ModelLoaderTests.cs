@@ -264,7 +264,7 @@ namespace Tests
             Assert.Null(found);
         }
         // --- ValnoTec HoloZU: m.z plus m/5_Layer0.l, written by ValnotecModelIO.Save
-        static string SaveHoloZU(string dir, bool glass = false)
+        static string SaveHoloZU(string dir, bool glass = false, Action<ValnotecModelDataContainer> change = null)
         {
             var face = new ValnotecFace(100)
             {
@@ -294,6 +294,7 @@ namespace Tests
                     scene.AddInactiveLayer("Layer0");
                 model.m_oScenes.Add(scene);
             }
+            change?.Invoke(model);
             string zFile = Path.Combine(dir, "m.z");
             Directory.CreateDirectory(Path.Combine(dir, "m"));
             Assert.False(ValnotecModelIO.Save(model, zFile).Failed());
@@ -330,6 +331,20 @@ namespace Tests
             Assert.True(model.GetLayerVisibility("Layer0"));
             Assert.Equal(new Vector3(1, 3, 2), model.GetScenePosition("All"));
             Assert.EndsWith(Path.Combine("m", "3_All.jpg"), model.GetScenePreviewFile("All"));
+        }
+
+        // A load that threw (two layers share a name) leaves the same model able to open a file again
+        [Fact]
+        public void HoloZuOpensAfterALoadThatThrew()
+        {
+            Start();
+            string twice = SaveHoloZU(NewDir(), change: m => m.m_oLayers.Add(new ValnotecLayer(6, "Layer0", true)));
+            var model = new ValnoTecModel(new ValnoTecSettings());
+            Assert.True(Run(done => model.LoadModel(twice, done)).Failed());
+            Driver.Frames(2);       // the failed load's coroutines end
+            Result r = Run(done => model.LoadModel(SaveHoloZU(NewDir()), done));
+            Assert.False(r.Failed(), r.ToString());
+            Assert.Equal(new[] { "Layer0" }, model.GetLayerNames());
         }
 
         [Fact]
