@@ -1175,6 +1175,7 @@ public partial class ValnoTecModel : IModel, IImmersiveModeProvider
 		m_oMeshByInstance.Clear();
 		m_oEntitiesByLayer.Clear();
 		m_oLayerIDsByName.Clear();
+		_instanceCache.Clear();
 
 		// unload existing workspace if present
 		m_oWorkspace = new Workspace();

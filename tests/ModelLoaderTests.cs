@@ -347,6 +347,20 @@ namespace Tests
             Assert.Equal(new[] { "Layer0" }, model.GetLayerNames());
         }
 
+        // A second load into the same model builds its instances afresh, not from the first load's destroyed ones
+        [Fact]
+        public void HoloZuOpensTwiceInOneModel()
+        {
+            Start();
+            string zFile = SaveHoloZU(NewDir());
+            var model = new ValnoTecModel(new ValnoTecSettings());
+            Assert.False(Run(done => model.LoadModel(zFile, done)).Failed());
+            Driver.Frames(2);       // the first load's coroutines end
+            Result r = Run(done => model.LoadModel(zFile, done));
+            Assert.False(r.Failed(), r.ToString());
+            Assert.Single(model.GetRootGameObject().GetComponentsInChildren<MeshFilter>());
+        }
+
         [Fact]
         public void HoloZuWithMissingLayerFileReportsIt()
         {
