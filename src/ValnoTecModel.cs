@@ -1186,7 +1186,7 @@ public partial class ValnoTecModel : IModel, IImmersiveModeProvider
 		// DestroyImmediate so object actually clean up.
 		if (m_rootGameObject != null)
 		{
-			foreach (Transform child in m_rootGameObject.transform)
+			foreach (Transform child in m_rootGameObject.transform.Cast<Transform>().ToList())
 			{
 				UnityEngine.Object.DestroyImmediate(child.gameObject);
 			}
