@@ -817,7 +817,7 @@ public partial class ValnoTecModel : IModel, IImmersiveModeProvider
 			Vector3[] newVerts = new Vector3[oldVertices.Length];
 			for (i = 0; i < oldVertices.Length; i++)
 			{
-				newVerts[i] = oUnityInstance.mOffsetTransform.MultiplyPoint(oldVertices[i]);
+				newVerts[i] = oldVertices[i];
 			}
 			if (oUnityInstance.mHandSystem < 0)
 			{
@@ -978,7 +978,7 @@ public partial class ValnoTecModel : IModel, IImmersiveModeProvider
 			}
 
 			oUnityInstance.mOffsetTransform = tempTransform;
-			oUnityInstance.mHandSystem = quickDet;
+			oUnityInstance.mHandSystem = quickDet * parentDet;
 			if (ShowModelDebug) {
 
 				Debug.Log("Adding mesh for " + oUnityDefinition.m_sName + " to " + oReference.EntityID);
