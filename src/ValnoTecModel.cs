@@ -1531,6 +1531,13 @@ public partial class ValnoTecModel : IModel, IImmersiveModeProvider
 				ValnotecScene oPrevValnotecScene = m_oValnotecScenes.Find(x => string.Compare(x.Label, CurrentScene.Label, StringComparison.CurrentCultureIgnoreCase) == 0);
 				foreach (ValnotecEntity hiddenEntity in oPrevValnotecScene.HiddenEntities)
 				{
+					UnityDefinition definition = null;
+					if (m_oEntitiesInDefinitions.TryGetValue(hiddenEntity.EntityID, out definition))
+					{
+						definition.SetAllFacesVisible();
+						definition.ReloadFaces();
+						ReDrawDefinition(definition);
+					}
 					List<UnityInstance> instanceList = GetInstancesByID(hiddenEntity.EntityID);
 					if (instanceList == null)
 					{

@@ -361,26 +361,29 @@ namespace Tests
             Assert.Single(model.GetRootGameObject().GetComponentsInChildren<MeshFilter>());
         }
 
+        // A second face (101), the instance moved 5 along x, and a scene that hides face 101
+        static void AddFaceAndHidingScene(ValnotecModelDataContainer m)
+        {
+            m.m_oDefinitions[0].m_oFaces.Add(new ValnotecFace(101)
+            {
+                m_oMaterialFront = -1,
+                m_sPoints = ValnotecModelIO.ParseFloats(new float[] { 0, 0, 1, 1, 0, 1, 0, 1, 1 }),
+                m_sNormals = ValnotecModelIO.ParseFloats(new float[] { 0, 0, 1, 0, 0, 1, 0, 0, 1 }),
+                m_sIndices = ValnotecModelIO.ParseInts(new uint[] { 0, 1, 2 }),
+            });
+            m.m_oLayers[0].m_oComponents[0] = new ValnotecComponentReference(20, 10, "TriRef",
+                "1 0 0 0 0 1 0 0 0 0 1 0 5 0 0 1", "1 0 0 0 1 0 0 0 1", 5, false);
+            var scene = new ValnotecScene("NoFace") { EntityID = 9 };
+            scene.HiddenEntities.Add(new ValnotecEntity(101));
+            m.m_oScenes.Add(scene);
+        }
+
         // Hiding a face in a scene redraws the instance (moved 5 along x) as it was first drawn, less that face
         [Fact]
         public void HoloZuSceneThatHidesAFaceRedrawsInPlace()
         {
             Start();
-            string zFile = SaveHoloZU(NewDir(), change: m =>
-            {
-                m.m_oDefinitions[0].m_oFaces.Add(new ValnotecFace(101)
-                {
-                    m_oMaterialFront = -1,
-                    m_sPoints = ValnotecModelIO.ParseFloats(new float[] { 0, 0, 1, 1, 0, 1, 0, 1, 1 }),
-                    m_sNormals = ValnotecModelIO.ParseFloats(new float[] { 0, 0, 1, 0, 0, 1, 0, 0, 1 }),
-                    m_sIndices = ValnotecModelIO.ParseInts(new uint[] { 0, 1, 2 }),
-                });
-                m.m_oLayers[0].m_oComponents[0] = new ValnotecComponentReference(20, 10, "TriRef",
-                    "1 0 0 0 0 1 0 0 0 0 1 0 5 0 0 1", "1 0 0 0 1 0 0 0 1", 5, false);
-                var scene = new ValnotecScene("NoFace") { EntityID = 9 };
-                scene.HiddenEntities.Add(new ValnotecEntity(101));
-                m.m_oScenes.Add(scene);
-            });
+            string zFile = SaveHoloZU(NewDir(), change: AddFaceAndHidingScene);
             var model = new ValnoTecModel(new ValnoTecSettings());
             Assert.False(Run(done => model.LoadModel(zFile, done)).Failed());
             MeshFilter mf = Assert.Single(model.GetRootGameObject().GetComponentsInChildren<MeshFilter>());
@@ -389,6 +392,19 @@ namespace Tests
             Assert.False(model.ShowScene("NoFace", false).Failed());
             Assert.Equal(vertices[..6], mf.sharedMesh.vertices);
             Assert.Equal(triangles[..6], mf.sharedMesh.triangles);
+        }
+
+        // Leaving a scene that hid a face shows it again in the next scene
+        [Fact]
+        public void HoloZuSceneChangeShowsWhatTheLastSceneHid()
+        {
+            Start();
+            var model = new ValnoTecModel(new ValnoTecSettings());
+            Assert.False(Run(done => model.LoadModel(SaveHoloZU(NewDir(), change: AddFaceAndHidingScene), done)).Failed());
+            MeshFilter mf = Assert.Single(model.GetRootGameObject().GetComponentsInChildren<MeshFilter>());
+            model.ShowScene("NoFace", false);
+            model.ShowScene("All", false);
+            Assert.Equal(12, mf.sharedMesh.vertexCount);
         }
 
         [Fact]
