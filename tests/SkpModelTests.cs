@@ -210,6 +210,18 @@ namespace Tests
             }
         }
 
+        // Loads with cancel pressed once `cancel` holds, and kept pressed as on the panel; gives
+        // every result done got.
+        static System.Collections.Generic.List<Result> LoadCancelledWhen(SKPModel model, string file, Func<bool> cancel)
+        {
+            var results = new System.Collections.Generic.List<Result>();
+            UiDispatcher.Instance().StartCoroutine(model.LoadModel(file, file + ".png", r => results.Add(r), (msg, perc) => cancel()));
+            for (int i = 0; i < 1000 && results.Count == 0; i++)
+                Driver.Frames(1);
+            Driver.Frames(30);
+            return results;
+        }
+
         // A cancel pressed while a group's faces load ends the load once, as cancelled.
         [Fact]
         public void CancelInsideAGroupEndsTheLoadOnce()
@@ -219,14 +231,9 @@ namespace Tests
             File.WriteAllText(file, string.Join("\n",
                 "group name Box", "face", "v 0 0 0", "v 40 0 0", "v 20 0 40", "end", "end", ""));
             var model = new SKPModel();
-            var results = new System.Collections.Generic.List<Result>();
-            // cancel is pressed once the group's object is made and stays pressed, as on the panel
-            UiDispatcher.Instance().StartCoroutine(model.LoadModel(file, file + ".png", r => results.Add(r),
-                (msg, perc) => model.GetRootGameObject().GetComponentInChildren<SKPEntityBehavior>() != null));
-            for (int i = 0; i < 1000 && results.Count == 0; i++)
-                Driver.Frames(1);
-            Driver.Frames(30);
-            Assert.Equal(new[] { Result.Cancelled }, results);
+            // cancel is pressed once the group's object is made
+            Assert.Equal(new[] { Result.Cancelled },
+                LoadCancelledWhen(model, file, () => model.GetRootGameObject().GetComponentInChildren<SKPEntityBehavior>() != null));
         }
 
         // A cancel pressed while the thumbnails are made ends the load as cancelled.
@@ -235,15 +242,8 @@ namespace Tests
         {
             Start();
             string file = CopyHouse();
-            var model = new SKPModel();
-            var results = new System.Collections.Generic.List<Result>();
             // cancel is pressed once the preview is written, the first thumbnail
-            UiDispatcher.Instance().StartCoroutine(model.LoadModel(file, file + ".png", r => results.Add(r),
-                (msg, perc) => File.Exists(file + ".png")));
-            for (int i = 0; i < 1000 && results.Count == 0; i++)
-                Driver.Frames(1);
-            Driver.Frames(30);
-            Assert.Equal(new[] { Result.Cancelled }, results);
+            Assert.Equal(new[] { Result.Cancelled }, LoadCancelledWhen(new SKPModel(), file, () => File.Exists(file + ".png")));
         }
 
         // A texture whose file name has no extension is read from its image rep.
