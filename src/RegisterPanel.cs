@@ -390,6 +390,8 @@ public partial class RegisterPanel : PanelBase
             newTris.Add(addVertex(p2));
         };
 
+        // Normals go to world space by the inverse transpose, taken once for all the triangles.
+        Matrix4x4 normalToWorld = hitCollider.transform.worldToLocalMatrix.transpose;
         TriangleNormal calcNormal = delegate(int p0, int p1, int p2)
         {
             Vector3 v1, v2, cross;
@@ -398,7 +400,7 @@ public partial class RegisterPanel : PanelBase
             v2 = pts[p2] - pts[p0];
 
             cross = Vector3.Cross(v1, v2);
-            return hitCollider.transform.worldToLocalMatrix.transpose.MultiplyVector( cross ).normalized;
+            return normalToWorld.MultiplyVector( cross ).normalized;
         };
 
         pts = hitMesh.vertices; // cache the points so we don't mask hits in these lambdas
