@@ -1529,10 +1529,12 @@ public partial class ValnoTecModel : IModel, IImmersiveModeProvider
 			if (CurrentScene != null && CurrentScene.Label != null)
 			{
 				ValnotecScene oPrevValnotecScene = m_oValnotecScenes.Find(x => string.Compare(x.Label, CurrentScene.Label, StringComparison.CurrentCultureIgnoreCase) == 0);
+				// A definition with several hidden faces is shown and redrawn once.
+				var definitionsShown = new HashSet<UnityDefinition>();
 				foreach (ValnotecEntity hiddenEntity in oPrevValnotecScene.HiddenEntities)
 				{
 					UnityDefinition definition = null;
-					if (m_oEntitiesInDefinitions.TryGetValue(hiddenEntity.EntityID, out definition))
+					if (m_oEntitiesInDefinitions.TryGetValue(hiddenEntity.EntityID, out definition) && definitionsShown.Add(definition))
 					{
 						definition.SetAllFacesVisible();
 						definition.ReloadFaces();
